@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using CommonInfrastructure;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Helpers;
 using Welverio.CB.XBRL_Converter.Log;

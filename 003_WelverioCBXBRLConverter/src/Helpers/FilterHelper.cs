@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Welverio.CB.XBRL_Converter.Log.Logger;
+using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.Properties;
 using System;

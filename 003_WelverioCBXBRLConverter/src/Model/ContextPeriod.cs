@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using CommonInfrastructure;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.ViewModel;
 
 namespace Welverio.CB.XBRL_Converter.Model

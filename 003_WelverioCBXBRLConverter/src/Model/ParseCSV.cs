@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.VisualBasic.FileIO;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Services;

@@ -8,7 +8,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Diwen.Xbrl;
 using CommonInfrastructure;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.ViewModel;
 
 namespace Welverio.CB.XBRL_Converter.Model

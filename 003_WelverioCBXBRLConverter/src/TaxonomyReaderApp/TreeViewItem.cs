@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.ViewModel;

@@ -6,10 +6,11 @@ using System.Windows.Input;
 using CommonInfrastructure;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Xbrl_Handle;
 using Welverio.CB.XBRL_Converter.Model;
+using Welverio.CB.XBRL_Converter.View;
 using Diwen.Xbrl;
 using System.IO;
 

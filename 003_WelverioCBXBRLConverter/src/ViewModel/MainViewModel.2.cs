@@ -27,7 +27,6 @@ using Welverio.CB.XBRL_Converter.Xbrl_Handle;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Collections.Concurrent;
-using Microsoft.Threading.Tasks;
 
 using System.Windows.Documents;
 using Welverio.CB.XBRL_Converter.View;

@@ -1,6 +1,5 @@
 using Extended.Windows.Controls;
 using Microsoft.Win32;
-using Welverio.CB.XBRL_Converter.Exceptions;
 using Welverio.CB.XBRL_Converter.Helpers;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;
@@ -26,12 +25,10 @@ using TreeListViewDataItemEventArgs = Telerik.Windows.Controls.TreeListViewDataI
 using TreeListViewDataItem = Telerik.Windows.Controls.TreeListViewDataItem;
 using TreeListViewBranchExpandingEventArgs = Telerik.Windows.Controls.TreeListViewBranchExpandingEventArgs;
 using GridViewColumn = Telerik.Windows.Controls.GridViewColumn;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
-using System.Threading.Tasks.Schedulers;
 using log4net;
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Threading;
 using System.Windows.Controls;
 using GalaSoft.MvvmLight.Command;
 using Diwen.Xbrl;

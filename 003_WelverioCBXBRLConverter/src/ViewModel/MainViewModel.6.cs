@@ -1,6 +1,4 @@
 using CommonInfrastructure;
-using CommonInfrastructure.ConstantsArrays;
-using CommonInfrastructure.Messages;
 using Diwen.Xbrl;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;

@@ -30,7 +30,6 @@ using Welverio.CB.XBRL_Converter.Update;
 using WMM.Utils.Tapioca;
 using Welverio.CB.XBRL_Converter.Config;
 using CommonInfrastructure;
-using Microsoft.Threading.Tasks;
 
 namespace Welverio.CB.XBRL_Converter.ViewModel
 {

@@ -17,11 +17,7 @@ using Telerik.Windows.Controls;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.Xbrl_Handle;
-using Welverio.CB.XBRL_Converter.Xbrl_Handle.TreeViewData;
-using Welverio.CB.XBRL_Converter.Xbrl_Handle.TreeViewData.TrreViewDataModel.Part;
-using Welverio.CB.XBRL_Converter.Xbrl_Handle.Workbooks;
 using CommonInfrastructure;
-using CommonInfrastructure.Constants;
 
 
 namespace Welverio.CB.XBRL_Converter.ViewModel

@@ -14,7 +14,7 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.Properties;

@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.Log;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;

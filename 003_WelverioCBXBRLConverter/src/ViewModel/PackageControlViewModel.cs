@@ -14,7 +14,7 @@ using Diwen.Xbrl;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using CommonInfrastructure;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Helpers;

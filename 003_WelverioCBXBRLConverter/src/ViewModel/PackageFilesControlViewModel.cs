@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.Helpers;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;

@@ -11,7 +11,7 @@ using CommonInfrastructure;
 using Ionic.Zip;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.Log;

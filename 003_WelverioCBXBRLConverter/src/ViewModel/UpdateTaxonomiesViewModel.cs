@@ -15,7 +15,6 @@ using System.Xml.Serialization;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Ionic.Zip;
-using Microsoft.Runtime.CompilerServices;
 using Microsoft.Win32;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;

@@ -1,6 +1,6 @@
 using CommonInfrastructure;
 using System;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;

@@ -4,22 +4,17 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using Welverio.CB.XBRL_Converter.Cor;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Diwen.Xbrl;
 using Telerik.Windows.Documents.Flow.FormatProviders.Html;
 using Telerik.Windows.Documents.Flow.FormatProviders.Html.Handlers;
 using Telerik.Windows.Documents.Spreadsheet.Expressions.Functions;
-using UtilityLibrary;
 using TaxonomyReaderApp;
 using Welverio.CB.XBRL_Converter.Model;
 using TaxonomyReader;
-using Microsoft.Threading.Tasks;
 using log4net;
-using Welverio.CB.XBRL_Converter.Xbrl_Handler;
 
-using Welverio.CB.XBRL_Converter.TapeParameters;
 using Documnet = WMM.Tapioca.Wrappers.Data.DataObjects.Document;
 using System.Windows.Forms;
 

@@ -1,0 +1,9 @@
+namespace CommonInfrastructure
+{
+    /// <summary>
+    /// The program's settings service, registered in ViewModelLocator (Helpers/AppSettingsService).
+    /// </summary>
+    public interface IAppSettingsService
+    {
+    }
+}
