@@ -8,7 +8,6 @@ using Telerik.Windows.Controls;
 using GalaSoft.MvvmLight.Threading;
 using System.Windows.Markup;
 using System.Globalization;
-using Telerik.Windows.Controls.Docking;
 
 namespace Welverio.CB.XBRL_Converter
 {

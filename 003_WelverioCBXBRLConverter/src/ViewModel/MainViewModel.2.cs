@@ -21,7 +21,6 @@ using Ionic.Zip;
 using System.Security.Cryptography;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.TreeView;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.Xbrl_Handle;
 using System.Net.Http;

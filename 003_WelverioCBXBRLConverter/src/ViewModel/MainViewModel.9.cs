@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using GalaSoft.MvvmLight;
 using Microsoft.Win32;
-using Telerik.Windows.Controls.Navigation;
 using System.Collections.Generic;
 using System.Windows;
 using System.Configuration;

@@ -12,7 +12,6 @@ using Diwen.Xbrl;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Telerik.Windows.Data;
 using Telerik.Windows.Controls;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;
