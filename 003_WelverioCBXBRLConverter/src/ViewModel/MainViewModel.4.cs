@@ -19,8 +19,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using WMM.FileDescription;
-using WMM.StructureAnalysis;
 using TreeListViewTreeColumn = Telerik.Windows.Controls.TreeListViewTreeColumn;
 using TreeListViewDataItemEventArgs = Telerik.Windows.Controls.TreeListViewDataItemEventArgs;
 using TreeListViewDataItem = Telerik.Windows.Controls.TreeListViewDataItem;

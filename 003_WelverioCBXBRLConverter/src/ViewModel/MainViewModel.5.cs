@@ -17,7 +17,6 @@ using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Markup;
 using WMM.Tapioca;
-using WMM.Tapioca.XBRL;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Welverio.CB.XBRL_Converter.Log;

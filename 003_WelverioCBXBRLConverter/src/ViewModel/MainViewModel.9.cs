@@ -27,7 +27,6 @@ using Welverio.CB.XBRL_Converter.Export;
 using Welverio.CB.XBRL_Converter.Import;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Update;
-using WMM.Utils.Tapioca;
 using Welverio.CB.XBRL_Converter.Config;
 using CommonInfrastructure;
 using Microsoft.Threading.Tasks;

@@ -20,7 +20,6 @@ using log4net;
 using Welverio.CB.XBRL_Converter.Xbrl_Handler;
 
 using Welverio.CB.XBRL_Converter.TapeParameters;
-using Documnet = WMM.Tapioca.Wrappers.Data.DataObjects.Document;
 using System.Windows.Forms;
 
 namespace Welverio.CB.XBRL_Converter.Xbrl_Handle

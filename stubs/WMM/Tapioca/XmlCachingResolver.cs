@@ -1,0 +1,78 @@
+// Stand-in for the XBRL processor's resolver (WMM.Tapioca.XmlCachingResolver): fetches taxonomy
+// files, serving local copies the loader knows and keeping downloaded ones in a cache folder.
+using System;
+using System.IO;
+using System.Xml;
+
+namespace WMM.Tapioca
+{
+    public class XmlCachingResolver : XmlUrlResolver
+    {
+        private readonly bool useCache;
+        private readonly Loader loader;
+        private readonly string cacheDirectory;
+
+        public XmlCachingResolver(bool useCache, Loader loader)
+            : this(useCache, loader, null)
+        {
+        }
+
+        /// <param name="useCache">Whether remote files are read from and stored in cacheDirectory.</param>
+        /// <param name="loader">Loader whose local documents are served before anything remote.</param>
+        /// <param name="cacheDirectory">Folder for copies of remote files, one subfolder per host.</param>
+        public XmlCachingResolver(bool useCache, Loader loader, string cacheDirectory)
+        {
+            this.useCache = useCache;
+            this.loader = loader;
+            this.cacheDirectory = cacheDirectory;
+        }
+
+        public override object GetEntity(Uri absoluteUri, string role, Type ofObjectToReturn)
+        {
+            if (absoluteUri.IsFile)
+            {
+                return base.GetEntity(absoluteUri, role, ofObjectToReturn);
+            }
+            string local = loader?.FindLocalDocument(absoluteUri);
+            if (local != null)
+            {
+                return File.OpenRead(local);
+            }
+            if (!useCache || string.IsNullOrEmpty(cacheDirectory))
+            {
+                return base.GetEntity(absoluteUri, role, ofObjectToReturn);
+            }
+
+            string cached = Path.Combine(cacheDirectory, absoluteUri.Host,
+                absoluteUri.AbsolutePath.TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
+            if (!File.Exists(cached))
+            {
+                // Downloaded into a temporary file first, so a broken download leaves no cache entry.
+                Directory.CreateDirectory(Path.GetDirectoryName(cached));
+                string partial = cached + ".part";
+                using (Stream remote = (Stream)base.GetEntity(absoluteUri, role, typeof(Stream)))
+                using (FileStream file = File.Create(partial))
+                {
+                    remote.CopyTo(file);
+                }
+                File.Move(partial, cached);
+            }
+            return File.OpenRead(cached);
+        }
+
+        internal XmlDocument Load(Uri location)
+        {
+            XmlReaderSettings settings = new XmlReaderSettings
+            {
+                XmlResolver = this,
+                DtdProcessing = DtdProcessing.Ignore
+            };
+            XmlDocument document = new XmlDocument();
+            using (XmlReader reader = XmlReader.Create(location.AbsoluteUri, settings))
+            {
+                document.Load(reader);
+            }
+            return document;
+        }
+    }
+}
