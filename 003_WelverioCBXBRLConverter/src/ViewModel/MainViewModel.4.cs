@@ -18,8 +18,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using WMM.FileDescription;
-using WMM.StructureAnalysis;
 using GridViewColumn = Telerik.Windows.Controls.GridViewColumn;
 using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;

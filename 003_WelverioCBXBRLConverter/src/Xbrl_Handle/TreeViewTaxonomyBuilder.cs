@@ -12,7 +12,6 @@ using Welverio.CB.XBRL_Converter.Model;
 using TaxonomyReader;
 using log4net;
 
-using Documnet = WMM.Tapioca.Wrappers.Data.DataObjects.Document;
 using System.Windows.Forms;
 
 namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
