@@ -13,6 +13,7 @@ using System.Xml.Linq;
 using System.Windows.Forms;
 using System.Reflection;
 using TaxonomyReader.Controller;
+using static TaxonomyReader.Controller.LinkbaseXmlReaderBase;
 
 namespace TaxonomyReader
 {
@@ -324,12 +325,9 @@ namespace TaxonomyReader
                 {
                     StopLoadingIfUserCanceled(worker);
                     var linkbasePath = GetPathForFile(actualPath, link.Href);
-                    // calculationLink hrefs go into presLinks and presentationLink hrefs go into
-                    // calcLinks. So the "calcLinks" loop below reads presentation files, and the
-                    // calculation files in presLinks are never read.
                     if (link.LinkBaseType == LinkBaseType.calculationLink)
                     {
-                        presLinks.Add(GetActualPath(linkbasePath));
+                        calcLinks.Add(GetActualPath(linkbasePath));
                     }
                     else if (link.LinkBaseType == LinkBaseType.definitionLink)
                     {
@@ -341,7 +339,7 @@ namespace TaxonomyReader
                     }
                     else if (link.LinkBaseType == LinkBaseType.presentationLink)
                     {
-                        calcLinks.Add(GetActualPath(linkbasePath));
+                        presLinks.Add(GetActualPath(linkbasePath));
                     }
                     else if (link.LinkBaseType == LinkBaseType.referenceLink)
                     {
@@ -358,9 +356,9 @@ namespace TaxonomyReader
                 string[] arrlF = null; //массив для пути в xsd
                 if (loadAllLinkBases)
                 {
-                if (calcLinks.Count > 0)
+                if (presLinks.Count > 0)
                 {
-                    foreach (string link in calcLinks)
+                    foreach (string link in presLinks)
                     {
                         StopLoadingIfUserCanceled(worker);
                         if (string.IsNullOrEmpty(link))
@@ -397,6 +395,16 @@ namespace TaxonomyReader
                             }
                         }
                     }
+                }
+
+                foreach (string link in calcLinks)
+                {
+                    StopLoadingIfUserCanceled(worker);
+                    obj = _mSrDr.Deserialize(link, PartPathTaxonomies);
+                    var calcLinkbase = obj as CalculationLinkbaseBO ?? ReadCalculationLinkbase(link, worker);
+                    if (obj == null)
+                        _mSrDr.Serialize(link, calcLinkbase, PartPathTaxonomies);
+                    xsd.CalcLink.Add(calcLinkbase);
                 }
 
                 if (defLinks.Count > 0)
@@ -995,7 +1003,7 @@ namespace TaxonomyReader
             {
                 try
                 {
-                    if (row["use"].ToString() == "prohibit")
+                    if (row["use"].ToString() == ARC_USE_PROHOBIT_STRING)
                         continue;
                 }
                 catch { }
@@ -1009,11 +1017,9 @@ namespace TaxonomyReader
                     childCal.Element_Title = rowCalLoc["title"].ToString();
                 }
                 catch { }
-                // Weight and Order are parsed with the current culture and have no fallback, so a
-                // value such as "1.0" can throw under a culture that uses a comma decimal
-                // separator.
-                childCal.Weight = Convert.ToDouble(row["weight"]);
-                childCal.Order = Convert.ToDouble(row["order"]);
+                // XBRL writes decimals with a point, whatever the current culture.
+                childCal.Weight = Convert.ToDouble(row["weight"], System.Globalization.CultureInfo.InvariantCulture);
+                childCal.Order = Convert.ToDouble(row["order"], System.Globalization.CultureInfo.InvariantCulture);
                 try
                 {
                     childCal.Title = row["title"].ToString();
@@ -1056,203 +1062,6 @@ namespace TaxonomyReader
             {
                 throw new Exception("Метод ReadPresentationLinkbase, сериализация файла " + presLinPath, e);
             }
-        }
-
-        /// <summary>
-        /// Builds the presentation children of pres from parent-child arcs. The grouping of the
-        /// filter has the same "or/and" precedence as in GetHycElements.
-        /// </summary>
-        private void CreatePresentationArc(PresentationBO pres, int presLinkId)
-        {
-            var origRows = GetRowsFromFilter_LikeEnd(_mDtLoc, "presentationLink_id=" + presLinkId + " and href LIKE '*" + pres.Href + "'", "href", pres.Href);
-            string rowFilter = "";
-            bool flag1 = true;
-            HashSet<string> filterValue = new HashSet<string>();
-            foreach (DataRowView origRow in origRows)
-            {
-                if (!flag1)
-                    rowFilter += " or ";
-                rowFilter += "from='" + origRow["label"] + "' ";
-                filterValue.Add(origRow["label"].ToString());
-                flag1 = false;
-            }
-            List<DataRowView> rowsPresArc = GetRowsFromFilter(_mDtPresArc, rowFilter + " and arcrole='http://www.xbrl.org/2003/arcrole/parent-child' and presentationLink_id=" + presLinkId, "from", filterValue); 
-            foreach (var row in rowsPresArc)
-            {
-                try
-                {
-                    if (row["use"].ToString() == "prohibit")
-                        continue;
-                }
-                catch { }
-                var childCal = new PresentationBO { Element_Label = row["to"].ToString() };
-                var rowCalLoc = GetRowFromFilter(_mDtLoc, "presentationLink_id=" + presLinkId + " and label='" + childCal.Element_Label + "'", "label", childCal.Element_Label);
-                string href = rowCalLoc["href"].ToString();
-                childCal.Href = GetHref(href);
-                // Keeps the schema part of the href before "#". If there is no "#", IndexOf
-                // returns -1 and Substring throws.
-                childCal.Element_Href_Schema_Path = href.Substring(0, href.IndexOf("#"));
-                try
-                {
-                    childCal.Element_Title = rowCalLoc["title"].ToString();
-                }
-                catch { }
-                // Always swaps "." for "," before parsing, so this parse depends on a culture that
-                // uses a comma decimal separator.
-                childCal.Order = Convert.ToDouble(row["order"].ToString().Replace(".", ","));
-                try
-                {
-                    childCal.Show = row["weight"].ToString();
-                }
-                catch { }
-                try
-                {
-                    childCal.Title = row["title"].ToString();
-                }
-                catch { }
-                try
-                {
-                    childCal.PreferredLabelRole = row["preferredLabel"].ToString();
-                }
-                catch
-                {
-                    childCal.PreferredLabelRole = "";
-                }
-                // An empty or missing preferredLabel falls back to the standard label role.
-                if (childCal.PreferredLabelRole == "")
-                    childCal.PreferredLabelRole = LabelRole.label.ToDescriptionString();
-                if (pres.Children == null)
-                    pres.Children = new List<PresentationBO>();
-                bool lC = false;
-                for (int i = 0; i < pres.Children.Count; i++)
-                {
-                    if (childCal.Order < pres.Children[i].Order)
-                    {
-                        pres.Children.Insert(i, childCal);
-                        lC = true;
-                        break;
-                    }
-                }
-                if (!lC)
-                    pres.Children.Add(childCal);
-    
-                CreatePresentationArc(childCal, presLinkId);
-            }
-        }
-
-        /// <summary>
-        /// Applies rowFilter to dt.DefaultView and returns the first row whose nameField equals
-        /// value, or null when none match. The view filter is left set, so later reads of the same
-        /// DefaultView see it until it is reset.
-        /// </summary>
-        private DataRowView GetRowFromFilter(DataTable dt, string rowFilter, string nameField, string value)
-        {
-            DataRowView result = null;
-            dt.DefaultView.RowFilter = rowFilter;
-            try
-            {
-                foreach (DataRowView row in dt.DefaultView)
-                {
-                    if (!string.IsNullOrEmpty(nameField) && row[nameField].ToString() == value)
-                    {
-                        return row;
-                    }
-                }
-            }
-            catch
-            {
-                return dt.DefaultView[0];
-            }
-            return result;
-        }
-
-        /// <summary>
-        /// Same as GetRowFromFilter but collects every match. It returns null rather than an empty
-        /// list when enumeration throws, so callers must handle both results.
-        /// </summary>
-        private List<DataRowView> GetRowsFromFilter(DataTable dt, string rowFilter, string nameField, string value)
-        {
-            var results = new List<DataRowView>();
-            dt.DefaultView.RowFilter = rowFilter;
-            try
-            {
-                foreach (DataRowView row in dt.DefaultView)
-                {
-                    if (!string.IsNullOrEmpty(nameField) && row[nameField].ToString() == value)
-                    {
-                        results.Add(row);
-                    }
-                }
-            }
-            catch
-            {
-                return null;
-            }
-            return results;
-        }
-
-        /// <summary>
-        /// This overload tests membership in a set of values, so one filter built from several
-        /// "from" labels joined by "or" can be checked in a single pass.
-        /// </summary>
-        private List<DataRowView> GetRowsFromFilter(DataTable dt, string rowFilter, string nameField, HashSet<string> values)
-        {
-            var results = new List<DataRowView>();
-            dt.DefaultView.RowFilter = rowFilter;
-            try
-            {
-                foreach (DataRowView row in dt.DefaultView)
-                {
-                    if (!string.IsNullOrEmpty(nameField) && values.Contains(row[nameField].ToString()))
-                    {
-                        results.Add(row);
-                    }
-                }
-            }
-            catch
-            {
-                return null;
-            }
-            return results;
-        }
-        /// <summary>
-        /// Keeps rows whose nameField ends with value. This mirrors the LIKE '*value' filter, so a
-        /// shortened href can match full href paths.
-        /// </summary>
-        private static List<DataRowView> GetRowsFromFilter_LikeEnd(DataTable dt, string rowFilter, string nameField, string value)
-        {
-            var results = new List<DataRowView>();
-            dt.DefaultView.RowFilter = rowFilter;
-            try
-            {
-                foreach (DataRowView row in dt.DefaultView)
-                {
-                    if (!string.IsNullOrEmpty(nameField) && row[nameField].ToString().EndsWith(value))
-                    {
-                        results.Add(row);
-                    }
-                }
-            }
-            catch
-            {
-                return null;
-            }
-            return results;
-        }
-
-        /// <summary>
-        /// Reduces an href to "fileName#fragment". For "a/b/c.xsd#x" the result is "c.xsd#x". The
-        /// href must contain '#', or reading arrHref[1] throws IndexOutOfRangeException.
-        /// </summary>
-        private string GetHref(string href)
-        {
-            string[] arrHref = href.Split('#');
-            if(arrHref[0].Contains('/'))
-            {
-                string[] arrTemp=arrHref[0].Split('/');
-                arrHref[0] = arrTemp[arrTemp.Length-1];
-            }
-            return arrHref[0] + "#" + arrHref[1];
         }
 
         public void SerializeSearchTree(object obj)
