@@ -1,0 +1,130 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using TaxonomyReader;
+using TaxonomyReader.Model.BusinessObjects;
+using Xunit;
+
+namespace Tests.TaxonomyReader
+{
+    /// <summary>
+    /// Loads the test taxonomy as the program does, through TaxonomyLoader. The loader finds files
+    /// only below "Taxonomies\&lt;version&gt;\" beside its own assembly, so each test copies the
+    /// taxonomy there under a version of its own and caches into a folder of its own.
+    /// </summary>
+    public class TaxonomyLoaderTests : IDisposable
+    {
+        private const string Label = "http://www.xbrl.org/2003/role/label";
+        private const string TerseLabel = "http://www.xbrl.org/2003/role/terseLabel";
+
+        private readonly string version = Guid.NewGuid().ToString("N");
+        private readonly string taxonomyDir;
+        private readonly string serializedDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly CultureInfo cultureBefore = CultureInfo.CurrentCulture;
+
+        public TaxonomyLoaderTests()
+        {
+            // The program runs under the Russian culture (App.xaml.cs).
+            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            taxonomyDir = Path.Combine(Path.GetDirectoryName(typeof(TaxonomyLoader).Assembly.Location), "Taxonomies", version);
+            Directory.CreateDirectory(taxonomyDir);
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "Taxonomy")))
+            {
+                File.Copy(file, Path.Combine(taxonomyDir, Path.GetFileName(file)));
+            }
+        }
+
+        public void Dispose()
+        {
+            CultureInfo.CurrentCulture = cultureBefore;
+            Directory.Delete(taxonomyDir, true);
+            if (Directory.Exists(serializedDir))
+            {
+                Directory.Delete(serializedDir, true);
+            }
+        }
+
+        private XsdBO Load()
+        {
+            var loader = new TaxonomyLoader(taxonomyDir, serializedDir, null, version, "Taxonomies", "");
+            return loader.LoadEntireTaxonomy(Path.Combine(taxonomyDir, "entry.xsd"), true, null);
+        }
+
+        private static void AssertTaxonomy(XsdBO xsd)
+        {
+            var presentations = xsd.PresLink.Single().PresentationLinks;
+            Assert.Equal(new[] { "http://example.com/role/Balance", "http://example.com/role/Notes" }, presentations.Select(p => p.ExtendedLinkRole));
+            Assert.Equal("entry.xsd#Balance", presentations[0].Href);
+            PresentationBO balance = presentations[0].Presentations.Single();
+            Assert.Equal("entry.xsd#t_Balance", balance.Href);
+            // Arc order 1.5 comes before 2; the prohibited arc to Loans is left out.
+            Assert.Equal(new[] { "entry.xsd#t_Cash", "entry.xsd#t_Assets" }, balance.Children.Select(c => c.Href));
+            Assert.Equal(new[] { TerseLabel, Label }, balance.Children.Select(c => c.PreferredLabelRole));
+
+            HyperCubeBO cube = xsd.DefLink.Single().DefintionLinks.Single().HyperCubes.Single();
+            Assert.Equal(ArcRole.All, cube.ArcRole);
+            Assert.Equal(ContextElement.Scenario, cube.ContextElement);
+            Assert.Equal("entry.xsd#t_Assets", cube.HypercubeDefinedOnHref);
+            Assert.Equal("entry.xsd#t_Table", cube.Hypercube_Href);
+            HycDimension dimension = cube.Dimensions.Single();
+            Assert.Equal("dim.xsd#d_CurrencyAxis", dimension.Href);
+            Assert.Equal(new[] { "dim.xsd#d_Rub", "dim.xsd#d_Usd" }, dimension.Domains.Single().ChildDomains.Select(d => d.Href));
+
+            var cashLabels = xsd.LabLink.Single().Labels.Where(l => l.Href == "entry.xsd#t_Cash").ToDictionary(l => l.LabelRole, l => l.Label);
+            Assert.Equal("Денежные средства", cashLabels[Label]);
+            Assert.Equal("Деньги", cashLabels[TerseLabel]);
+
+            CalculationBO assets = xsd.CalcLink.Single().CalculationLinks.Single().Calculations.Single();
+            Assert.Equal(new[] { "entry.xsd#t_Cash", "entry.xsd#t_Loans" }, assets.Children.Select(c => c.Element_Href));
+
+            Assert.Equal(new[] { "Баланс", "Примечания" }, xsd.RoleTypes.Select(r => r.Definition));
+            ElementBO cash = xsd.Elements.Single(e => e.Id == "t_Cash");
+            Assert.Equal(XsdType.MonetaryItemType, cash.Type);
+            Assert.Equal(XsdPeriodType.Instant, cash.PeriodType);
+            ElementBO axis = xsd.ImportedXsds.Single().Elements.Single(e => e.Name == "CurrencyAxis");
+            Assert.Equal(XsdSubstitutionGroup.dimensionItem, axis.SubstitutionGroup);
+        }
+
+        [Fact]
+        public void LoadsSchemasAndLinkbases()
+        {
+            AssertTaxonomy(Load());
+        }
+
+        [Fact]
+        public void SecondLoadIsServedFromTheCacheThatTheFirstWrote()
+        {
+            Load();
+            foreach (string file in Directory.GetFiles(taxonomyDir))
+            {
+                File.WriteAllText(file, "not xml");
+            }
+
+            AssertTaxonomy(Load());
+        }
+
+        [Fact]
+        public void MalformedLinkbaseGivesTheReadersError()
+        {
+            string definitionPath = Path.Combine(taxonomyDir, "def.xml");
+            File.WriteAllText(definitionPath, "<link:linkbase");
+
+            Exception error = Assert.Throws<Exception>(() => Load());
+            Assert.StartsWith("Метод ReadDefinitionLinkbase, сериализация файла ", error.Message);
+            Assert.EndsWith("def.xml", error.Message);
+            Assert.IsAssignableFrom<XmlException>(error.InnerException);
+        }
+
+        [Fact]
+        public void MissingLinkbaseGivesFileNotFound()
+        {
+            File.Delete(Path.Combine(taxonomyDir, "lab.xml"));
+
+            var error = Assert.Throws<FileNotFoundException>(() => Load());
+            Assert.StartsWith("Не найден файл схемы:", error.Message);
+            Assert.EndsWith("lab.xml", error.FileName);
+        }
+    }
+}
