@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using CommonInfrastructure;
 using Welverio.CB.XBRL_Converter.Model;
@@ -161,16 +163,45 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
         }
 
-        private void SetFilterForFactDataHandler()
+        /// <summary>
+        /// Поиск с начала: отчет ищется по всему дереву, показатель - в выбранном отчете
+        /// </summary>
+        private void FindInGridCommandExecute()
         {
+            RunSearch(IsReportSelected ? (Action)SearchInGridHandler : SearchHandler);
+        }
+
+        /// <summary>
+        /// Поиск следующего после текущего элемента
+        /// </summary>
+        public void FindNextInGridCommandExecute()
+        {
+            RunSearch(SearchHandler);
+        }
+
+        /// <summary>
+        /// Runs one search in the background under a new TokenSourceForSearch, which Esc cancels
+        /// while IsSearchGoing is set. A search asked for while another one runs is dropped.
+        /// </summary>
+        private async void RunSearch(Action search)
+        {
+            if (IsSearchGoing)
+            {
+                return;
+            }
+            IsSearchGoing = true;
+            TokenSourceForSearch = new CancellationTokenSource();
             try
             {
-                SetFilterFromFactData(TokenSourceForSetFilterForFactData.Token);
+                await Task.Factory.StartNew(search);
             }
             catch (Exception ex)
             {
-                Logger.Log.Error("Ошибка установки фильтра : ", ex);
-                throw ex;
+                Logger.Log.Error("Ошибка поиска", ex);
+            }
+            finally
+            {
+                IsSearchGoing = false;
             }
         }
 

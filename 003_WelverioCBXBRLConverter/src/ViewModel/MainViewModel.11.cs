@@ -378,7 +378,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
                     // Success and cancellation are both shown as information; errors and the
                     // NotInProgress result are shown as errors. Any other result shows no message.
-                    if (exportResult.Result == ExportProcessResultType.Successful ||
+                    if (exportResult.Result == ExportProcessResultType.Ok ||
                         exportResult.Result == ExportProcessResultType.Cancel)
                     {
                         MessageBox.Show(
@@ -502,6 +502,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             AsyncOperationInit("Проверка формул", "Вы действительно хотите прервать операцию проверки?");
             await System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
+                PerformFormulaValidation(out messagesCount, out internalException);
             });
 
             // AsyncOperationFinish tells whether the user stopped the operation.
@@ -529,6 +530,10 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                 MessageBoxImage.Asterisk);
                 return;
             }
+
+            // The check logs just saved replace what the log lists showed.
+            ValidationLogControlVM.ClearAll();
+            ShowLastAssertionsEvaluationLogCommandExecute();
 
             // Any message count above zero is reported as found errors with a warning; zero means
             // no errors were found.

@@ -514,7 +514,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             get
             {
                 return _validatePrevPeriodInstanceCommand
-                    ?? (_validatePrevPeriodInstanceCommand = new RelayCommand(ValidatePrevPeriodInstanceCommandExecute, () =>
+                    ?? (_validatePrevPeriodInstanceCommand = new RelayCommand(PeriodsComparisonAsync, () =>
                       {
                           if (GridTreeView != null && Builder != null)
                           {
@@ -699,7 +699,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             get
             {
                 return _validateInstanceCommand
-                    ?? (_validateInstanceCommand = new RelayCommand(ValidateInstanceCommandExecute, () =>
+                    ?? (_validateInstanceCommand = new RelayCommand(RunCheckFormulasAsync, () =>
                     {
                         return GridTreeView != null && Builder != null;
                     }));
@@ -749,7 +749,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             get
             {
                 return _createReportingPackegeCommand
-                    ?? (_createReportingPackegeCommand = new RelayCommand(СreateReportingPackegeCommandExecute, () =>
+                    ?? (_createReportingPackegeCommand = new RelayCommand(PackageExecute, () =>
                       {
                           return GridTreeView != null && Builder != null;
                       }));

@@ -261,7 +261,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 			get
 			{
 				return _createPackageCommand ?? (_createPackageCommand =
-					       new RelayCommand<object>(CreatePackageCommandExecute, (f) => IsAnyTaxonomyLoaded()));
+					       new RelayCommand<object>(NewPackageCommandExecute, (f) => IsAnyTaxonomyLoaded()));
 			}
 		}
 
@@ -347,7 +347,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 			{
 				return _setFilterFromFactDataCommand ??
 				       (_setFilterFromFactDataCommand =
-					       new RelayCommand(SetFilterFromFactDataCommandExecute, () => Package != null));
+					       new RelayCommand(SetFilterFromFactDataAsync, () => Package != null));
 			}
 		}
 
@@ -427,7 +427,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 			get
 			{
 				return _treeTaxonomyExportToExcelCommand ??
-				       (_treeTaxonomyExportToExcelCommand = new RelayCommand(TreeTaxonomyExportToExcelCommandExecute,
+				       (_treeTaxonomyExportToExcelCommand = new RelayCommand(ExportToExcelExecute,
 					       () => Package != null));
 			}
 		}

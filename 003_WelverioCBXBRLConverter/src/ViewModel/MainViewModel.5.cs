@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using System.Windows.Interactivity;
 using Welverio.CB.XBRL_Converter.Model;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using System.Xml;
@@ -22,19 +21,13 @@ using Telerik.Windows.Controls;
 using Welverio.CB.XBRL_Converter.Log;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Welverio.CB.XBRL_Converter.Utils;
 using System.IO;
-using TaxonomySelector;
-using System.Collections.ObjectModel;
 using Telerik.Windows.Controls.GridView;
-using System.Threading.Tasks;
 using System.Security.Cryptography;
 using GalaSoft.MvvmLight.Views;
 using System.Windows.Data;
 using Welverio.CB.XBRL_Converter.Properties;
 using Welverio.CB.XBRL_Converter.Infrastructure;
-using Extended.Windows.Controls.MessageBox;
-using Welverio.CB.XBRL_Converter.Infrastructure.Dialog;
 using System.Windows.Data;
 using Microsoft.Win32;
 using System.IO.IsolatedStorage;
@@ -381,168 +374,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
 
         /// <summary>
-        /// Loads the taxonomy tree on a worker thread. Because this method is async void, the
-        /// caller does not wait for it, and any exception that escapes it can never be seen by the
-        /// caller. The package's file list is copied before the background work starts, so changes
-        /// made to Package.Files after this call have no effect on this load.
-        /// </summary>
-        private async void GetAsyncTreeViewElements(string path, RadTreeListView lTree, string outXBRLFileName = null, bool changesInTreeWereMadeOld = false, bool changesInPackageWereMadeOld = false)
-        {
-            try
-            {
-                string xsdFileName = Path.GetFileNameWithoutExtension(path);
-                List<FileItem> filesFromPackage = Package.Files != null ? Package.Files.ToList() : null;
-                var packagePath = Package.PathForPackage;
-                try
-                {
-
-                    await Task.Factory.StartNew(() =>
-                        {
-                        
-                        AsyncPackagesHelper asyncPackageHelper = new AsyncPackagesHelper();
-                        // LstLogLoadCsv is a collection bound to the UI, so it is cleared on the
-                        // UI thread. Any exception thrown while clearing is swallowed, so a null
-                        // or busy log never prevents the tree from loading.
-                        lTree.Dispatcher.Invoke((Action)delegate
-                        {
-                           
-                            try
-                            {
-                                LstLogLoadCsv.Clear();
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        });
-
-                        // ListFootNotes and Package.Taxonomy are properties, and properties cannot
-                        // be passed by ref. They are therefore copied into locals and written back
-                        // once FillFootNoteList returns. Writing them back replaces the stored
-                        // values from this worker thread.
-                        var listFootNotes = ListFootNotes;
-                        var taxonomy = Package.Taxonomy;
-                        asyncPackageHelper.FillFootNoteList(ref path, ref listFootNotes, ref xsdFileName, 
-                            ref lTree, ref taxonomy, out string error, out List<LogLoadCsv> log, 
-                            out string xsdFilePath, out Dictionary<HypercubModel, List<DependedMetricModel>> hypercubMetricsDict, outXBRLFileName, filesFromPackage, packagePath);
-                        ListFootNotes = listFootNotes;
-                        Package.Taxonomy = taxonomy;
-
-                        // Log lines are added while holding _objectForLock, but on the worker
-                        // thread, whereas the clear above runs on the dispatcher.
-                        lock (_objectForLock)
-                            {
-                                if (LstLogLoadCsv == null)
-                                {
-                                    LstLogLoadCsv = new ObservableCollection<LogLoadCsv>();
-                                }
-                                if (log != null)
-                                {
-                                    foreach (var item in log)
-                                    {
-                                        LstLogLoadCsv.Add(item);
-                                    }
-                                }
-                            }
-                        // A template error is shown only for a normal open. When an XBRL file was
-                        // passed in, that message is suppressed, and the flow goes on to the file
-                        // check below.
-                        if (!string.IsNullOrEmpty(error) && string.IsNullOrWhiteSpace(outXBRLFileName))
-                        {
-                            lTree.Dispatcher.Invoke((Action)delegate
-                            {
-                                MessageBox.Show("Ошибка шаблона:"+ error, "Ошибка шаблона", MessageBoxButton.OK, MessageBoxImage.Hand);
-                            });
-
-                        }
-                        #region подгрузка файла xbrl в случае перехода по ссылке из браузера
-                        if (!string.IsNullOrWhiteSpace(outXBRLFileName))
-                        {
-                                // The XBRL file is loaded on the UI thread, because TryLoadPackage
-                                // works with the tree control. If the file is missing, the busy
-                                // indicator is cleared and the user is told the page will close.
-                                if (System.IO.File.Exists(outXBRLFileName))
-                                {
-                                    lTree.Dispatcher.Invoke((Action)delegate
-                                    {
-                                        TryLoadPackage(path, lTree, outXBRLFileName, changesInTreeWereMadeOld,
-                                                                      changesInPackageWereMadeOld);
-
-                                    });
-
-                                }
-                                else
-                                {
-                                    lTree.Dispatcher.Invoke((Action)delegate
-                                    {
-                                        window.IsBusy = false;
-
-                                        MessageBox.Show(System.Windows.Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive == true),
-                                            "Данная страница будет закрыта, так как указанного XBRL-файла в имеющемся Пакете отчетности не существует",
-                                            "Информационное сообщение",
-                                            MessageBoxButton.OK,
-                                            MessageBoxImage.Information);
-
-                                    });
-                                }
-                        }
-                        #endregion
-
-
-
-                    }).ContinueWith((t) =>
-                    {
-                        // A fault in the background work shows up here as t.Exception, and not as
-                        // an exception thrown by the await, because ContinueWith runs whether or
-                        // not the earlier task failed. That means the AggregateException catch
-                        // below does not receive those faults. This continuation can run on a pool
-                        // thread, yet it sets window.IsBusy and shows a MessageBox directly,
-                        // without going through the dispatcher.
-                        if (t.Exception != null)
-                        {
-                            window.IsBusy = false;
-                            Logger.Log.Error("Ошибка получения шаблона.", t.Exception);
-                            MessageBox.Show("Ошибка получения шаблона.", "Ошибка!", MessageBoxButton.OK, MessageBoxImage.Error);
-                        }
-                        lTree.Dispatcher.Invoke((Action)delegate
-                        {
-
-                            // The maximized state is recorded every time a load finishes, whether
-                            // it succeeded or failed, so the next session can restore the window.
-                            Settings.Maximized = Application.Current.MainWindow.WindowState == WindowState.Maximized;
-                        });
-                    });
-                }
-                catch (AggregateException exp)
-                {
-                    Logger.Log.Error("Ошибка загрузки таблиц", exp);
-                    MessageBox.Show("Ошибка загрузки таблиц.", "Ошибка загрузки таблиц", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
-
-            }
-            catch (Exception exp)
-            {
-                Logger.Log.Error("Оибка получения элементов дерева", exp);
-                MessageBox.Show("Оибка получения элементов дерева.", "Ошибка!", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-
-            }
-            finally
-            {
-                // This runs as soon as the first await yields, before the background load is done,
-                // so window can be closed and set to null while the worker still uses it.
-                if (window != null)
-                {
-                   if (!window.IsLoaded)
-                   {
-                       window.Close();
-                       window = null;
-                   }
-                }
-            }
-
-        }
-
-        /// <summary>
         /// A fresh SettingInfo is assigned before the read is attempted. If the settings file is
         /// missing or unreadable, the defaults are used and no error is raised. The store is
         /// machine-scoped, so every user on the machine shares the same settings file.
@@ -726,7 +557,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                 if (Package != null)
                                 {
                                     Package.PathForPackage = Path.GetDirectoryName(fileDialog.FileName);
-                                    GetAsyncTreeViewElements(Package.XsdPointEntryName, lTree, null, false, false);
+                                    GetAsyncTreeViewElements(Package.XsdPointEntryName, false, false, lTree, null);
                                 }
 
                                 if (!isPastPeriodsColumnsAdded && Package != null)

@@ -13,9 +13,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Xml;
 using System.Xml.Serialization;
@@ -54,7 +52,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 // PathForPackage is set from where the file was opened, not taken from the file,
                 // so a moved package saves next to itself.
                 Package.PathForPackage = Path.GetDirectoryName(path);
-                GetAsyncTreeViewElements(Package.XsdPointEntryName, lTree, outXBRLFileName , changesInTreeWereMadeOld, changesInPackageWereMadeOld);
+                GetAsyncTreeViewElements(Package.XsdPointEntryName, changesInTreeWereMadeOld, changesInPackageWereMadeOld, lTree, outXBRLFileName);
                 // Past-period columns are added only once. The flag stops duplicate columns when
                 // the same view loads again.
                 if (!isPastPeriodsColumnsAdded&& Package!=null)
@@ -96,7 +94,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 GridTreeView = null;
                 CloseFindInGridCommandExecute();
                 CheckScroll();
-                Builder.TokenSourceForSearch?.Cancel();
+                TokenSourceForSearch?.Cancel();
 
                 // The search collections are bound to the UI, so they are changed on the
                 // dispatcher thread even when this method is called from elsewhere.
@@ -110,83 +108,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             {
                 Logger.Log.Error(nameof(ClosePackageOperations), ex);
             }
-        }
-
-        /// <summary>
-        /// Причина : Необходимость сохранения пакета перед закрытием во внешнем методе до появления окна обозревателя XBRL-отчетов ConvertedReports.
-        /// </summary>
-        /// <param name="shouldSave">Указывает что пакет должен быть сохранен.</param>
-        private async Task SavePackageAsync(bool shouldSave)
-        {
-            // Like the other Run-then-OnUIThread wrappers, the save itself runs on the UI thread.
-            // SavePackage must not run on a worker thread.
-            await Task.Run(() =>
-            {
-                Execute.OnUIThread(() =>
-                {
-                    if (shouldSave)
-                    {
-                        SavePackage();
-                    }
-                });
-            });
-        }
-
-        private async Task<bool> ClosePackageCommandExecute_(bool messAboutClosePackage)
-        {
-            bool recept = false;
-
-            // The lambda runs through Execute.OnUIThread and its result is read right after, so
-            // the returned value is only correct when that call runs the lambda to completion
-            // before returning. The method never awaits anything, and messAboutClosePackage is not
-            // read.
-            Execute.OnUIThread(() =>
-            {
-                try
-                {
-                    if (Package != null && Package.ChangesInPackageWereMade)
-                    {
-                        MessageBoxResult res = MessageBox.Show(Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive), "Закрыть открытый пакет?",
-                        "Подтверждение", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-                        // Yes saves before closing, because ClosePackageOperations sets Package to
-                        // null and nothing could be saved after it. Cancel matches neither branch
-                        // and leaves the package open.
-                        if (res == MessageBoxResult.Yes)
-                        {
-                            SavePackage();
-                            ClosePackageOperations();
-                            recept = true;
-                        }
-                        if (res == MessageBoxResult.No)
-                        {
-                            ClosePackageOperations();
-                            recept = true;
-                        }
-                    }
-                    else
-                    {
-                        if (Package != null)
-                        {
-                            ClosePackageOperations();
-                            recept = true;
-                        }
-                    }
-
-                    // This check is a catch-all. It also counts "nothing was open" as closed, and
-                    // after Yes or No, Package is already null here. When Cancel is pressed,
-                    // Package stays set, recept stays false and the caller must not go on.
-                    if (Package == null)
-                    {
-                        recept = true;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Logger.Log.Error(MethodInfo.GetCurrentMethod(), ex);
-                }
-            });
-
-            return recept;
         }
 
         /// <summary>
@@ -244,7 +165,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     string path = Package.PackageFullName;
 
                     // When editing, the old package is closed before the file is reloaded. When
-                    // creating, CreatePackageCommandExecute has already closed it.
+                    // creating, NewPackageCommandExecute has already closed it.
                     if (!IsNew)
                     {
                         //Обнуление всех полей и закрытие всех открытых окон при закрытии пакета
@@ -252,7 +173,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     }
 
                     LoadPackageCommandExecute(path);
-                    GetAsyncTreeViewElements(Package.XsdPointEntryName, lTree, null, false,false);
+                    GetAsyncTreeViewElements(Package.XsdPointEntryName, false, false, lTree, null);
 
 
                     // For a new package, no past-period columns are added here.
@@ -270,42 +191,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 System.Windows.MessageBox.Show("Причина :\r\n" + ex.Message + " " + ex.StackTrace, "Ошибка!",
                      MessageBoxButton.OK, MessageBoxImage.Hand);
             }
-        }
-
-        private async void CreatePackageCommandExecute(object param)
-        {
-            try
-            {
-                bool recept = false;
-                // Work starts only when param is the tree control. Any exception, including a
-                // failed cast, is swallowed without a log entry.
-                if (param != null)
-                {
-
-                    RadTreeListView lTree = (RadTreeListView)param;
-                    if (Package != null)
-                    {
-                        // The new-package dialog opens only if closing the current package was
-                        // confirmed. Cancel stops creation.
-                        recept = await ClosePackageCommandExecute_(false);
-                    }
-                    else
-                    {
-                        recept = true;
-                    }
-                    if (recept)
-                    {
-                        AddPackageExecute(lTree, true);
-                    }
-
-                }
-            }
-            catch (Exception)
-            {
-
-            }
-
-
         }
 
         //Редактирование параметров существующего пакета
@@ -407,7 +292,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                             // hypercube's own href. An empty result skips the link.
                             string presPath = "";
                             PresentationLinkBO preslink = null;
-                            bool containsPres = TreeViewTaxonomyBuilder.CheckIfDefinitionHasPresentation(taxonomy, defLinkRole, out preslink);
+                            bool containsPres = TreeViewTaxonomyBuilder.CheckIfDefinitionHasPresentation(taxonomy, defLinkRole, ref preslink);
 
                             if (containsPres)
                             {
@@ -484,24 +369,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
             return false;
         }
-        private async void SetFilterFromFactDataCommandExecute()
-        {
-            // Task.Run only hands straight back to the UI thread, so the filter work itself still
-            // runs on the UI thread.
-            await Task.Run(() =>
-            {
-                Execute.OnUIThread(() =>
-                {
-                    if (Builder != null && Package != null && Package.XBRLInstance != null)
-                    {
-                        // If TokenSourceForSearch is null, the `?.` makes the whole left side
-                        // null, so the search runs with CancellationToken.None and cannot be
-                        // cancelled.
-                        SetFilterFromFactData(Builder?.TokenSourceForSearch.Token ?? CancellationToken.None);
-                    }
-                });
-            });
-        }
         //Настройка открытых осей
         private void EditOpenedDimensionsCommandExecute()
         {
@@ -572,17 +439,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     "Ошибка при редактировании открытых осей (Подробности в лог-файле)", "Ошибка!", MessageBoxButton.OK, MessageBoxImage.Hand);
                 Logger.Log.Error("Ошибка сохранения пакета : ", ex);
             }
-        }
-
-        private async void SavePackageCommandExecute()
-        {
-            await Task.Run(() =>
-            {
-                Execute.OnUIThread(() =>
-                {
-                    SavePackage();
-                });
-            });
         }
 
         /// <summary>

@@ -311,7 +311,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
         }
 
-        private async void SavePackageCommandExecute(object param)
+        private async void SavePackageCommandExecute()
         {
             try
             {
@@ -460,42 +460,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     MessageBox.Show(this.MainWindow, "Сравнение закончено. Ошибок не выявлено." + absentFiles,
                         "Сравнение периодов", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-        }
-
-        /// <summary>
-        /// Earlier assertion results are cleared before validation, so the log shows only this run.
-        /// The validation log is built inside the worker task, after the check itself.
-        /// </summary>
-        private async void FormulaValidationAsync(object param)
-        {
-            ClearLastAssertionsEvaluation();
-
-            int messagesCount = 0;
-            Exception internalException = null;
-
-            await Task.Factory.StartNew(
-                    () =>
-                    {
-                        // Errors come back through internalException rather than being thrown, so
-                        // the await itself does not fail for them.
-                        PerformFormulaValidation(out messagesCount, out internalException);
-                        BusyContent = "Формирование журнала проверки..";
-                        ShowLastAssertionsEvaluationLogCommandExecute();
-                    });
-
-            if (internalException != null)
-                MessageBox.Show(Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive),
-                    string.Format("Не удалось завершить проверку пакета \"{0}\"", Package.Name) + "(Подробности в лог-файле)",
-                    "Ошибка!", MessageBoxButton.OK, MessageBoxImage.Error);
-            else
-                if (messagesCount == 0)
-                    MessageBox.Show(Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive),
-                        string.Format("Проверка пакета \"{0}\" завершена.\r\n Ошибок не найдено.", Package.Name),
-                        "Проверка завершена", MessageBoxButton.OK, MessageBoxImage.Information);
-                else
-                    MessageBox.Show(Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive),
-                        string.Format("Проверка пакета \"{0}\" завершена.\r\n Найдено ошибок: {1}.", Package.Name, messagesCount),
-                        "Проверка завершена", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 }

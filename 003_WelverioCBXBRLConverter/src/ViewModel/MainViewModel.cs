@@ -712,6 +712,63 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         }
 
         /// <summary>
+        /// Opens a branch the user expanded whose children are not built yet (such a node refuses
+        /// to expand, see TreeViewItem.IsExpanded). The children are built in the background on a
+        /// copy of the node, under a token that Esc cancels, then moved onto the node, which is
+        /// expanded. A node of typed members, and a branch opened during a search, have their own
+        /// token and flag. One branch opens at a time.
+        /// </summary>
+        public async void OnRowIsExpandedChanged(object obj)
+        {
+            var item = (TreeViewItem)((Telerik.Windows.Controls.RadRowItem)(((RowEventArgs)obj).Row)).Item;
+            if (item.IsNodeFilled || (item.IsLineItem && !item.IsExpanded)
+                || IsBranchOpeningAsync || IsBranchWithTypedMembersOpeningAsync || GetIsBranchOpeningWhileSearchAsync())
+            {
+                return;
+            }
+
+            var tokenSource = new CancellationTokenSource();
+            if (IsSearchGoing)
+            {
+                TokenSourceForBranchWhileSearch = tokenSource;
+                SetIsBranchOpeningWhileSearchAsync(true);
+            }
+            else if (item.IsNodeForTypedMembers)
+            {
+                TokenSourceForAddMembers = tokenSource;
+                IsBranchWithTypedMembersOpeningAsync = true;
+            }
+            else
+            {
+                TokenSourceForBranch = tokenSource;
+                IsBranchOpeningAsync = true;
+            }
+            IsBusy = true;
+            BusyContent = "Загрузка ветки...";
+            try
+            {
+                var itemCopy = CreateCopyOfNode(item);
+                await System.Threading.Tasks.Task.Factory.StartNew(() => itemCopy.ReLoadChildrenNode(Builder, tokenSource.Token));
+                CopyChildrenToOriginalItem(item, itemCopy);
+                if (item.IsNodeFilled)
+                {
+                    item.IsExpanded = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log.Error(nameof(OnRowIsExpandedChanged), ex);
+            }
+            finally
+            {
+                IsBranchOpeningAsync = false;
+                IsBranchWithTypedMembersOpeningAsync = false;
+                SetIsBranchOpeningWhileSearchAsync(false);
+                IsBusy = false;
+            }
+        }
+
+        /// <summary>
         /// Runs before a filter node is expanded. It rebuilds the hypercube filter and counts the
         /// member leafs the expansion would produce. More than Builder.MaxCountOfLeafs, or zero
         /// leafs, cancels the expansion and offers the filter setup. It returns true when expansion
