@@ -1,0 +1,173 @@
+using System;
+using System.ComponentModel;
+using System.Configuration;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Ionic.Zip;
+using Welverio.CB.XBRL_Converter.Config;
+using Welverio.CB.XBRL_Converter.Model;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// The taxonomy versions through TaxonomyController: a version archive made from the reader's
+    /// test taxonomy, and an update server on 127.0.0.1. Each test keeps its configuration in a
+    /// file of its own and installs under a version of its own beside the program.
+    /// </summary>
+    public class TaxonomyControllerTests : IDisposable
+    {
+        private readonly string version = new Random().Next(100000, 999999).ToString();
+        private readonly string work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly string versionDir;
+        private readonly CultureInfo cultureBefore = CultureInfo.CurrentCulture;
+
+        public TaxonomyControllerTests()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            Directory.CreateDirectory(work);
+            versionDir = Path.Combine(Path.GetDirectoryName(typeof(TaxonomyController).Assembly.Location), "Taxonomies", version);
+        }
+
+        public void Dispose()
+        {
+            CultureInfo.CurrentCulture = cultureBefore;
+            Directory.Delete(work, true);
+            if (Directory.Exists(versionDir))
+            {
+                Directory.Delete(versionDir, true);
+            }
+        }
+
+        private string ConfigPath => Path.Combine(work, "program.config");
+
+        private Configuration OpenConfiguration()
+        {
+            return ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = ConfigPath }, ConfigurationUserLevel.None);
+        }
+
+        private Configuration WriteConfiguration(string url, string descriptions)
+        {
+            File.WriteAllText(ConfigPath, $@"<?xml version=""1.0"" encoding=""utf-8""?>
+<configuration>
+  <configSections>
+    <sectionGroup name=""taxonomiesGroup"">
+      <section name=""Taxonomies"" type=""Welverio.CB.XBRL_Converter.Config.TaxonomyDescriptionSection, Welverio.CB.XBRL_Converter"" />
+    </sectionGroup>
+  </configSections>
+  <taxonomiesGroup>
+    <Taxonomies ActualVersion=""1"" AutoUpdate=""true"" Url=""{url}"">
+      <TaxonomyDescriptions>{descriptions}</TaxonomyDescriptions>
+    </Taxonomies>
+  </taxonomiesGroup>
+</configuration>");
+            return OpenConfiguration();
+        }
+
+        private TaxonomyDescriptionSection ReadSection()
+        {
+            return (TaxonomyDescriptionSection)OpenConfiguration().GetSection(TaxonomyController.SECTION_NAME);
+        }
+
+        private const string Installed =
+            "<TaxonomyDescription Version=\"1\" DateBegin=\"2019-01-01T00:00:00\" DateEnd=\"2019-12-31T00:00:00\" Comments=\"\" Archive=\"1.zip\" Actual=\"true\" Complete=\"true\" />";
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void InstallingAnArchiveUnpacksItLoadsItsEntryPointsAndRecordsTheVersion()
+        {
+            string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData");
+            string archive = Path.Combine(work, "taxonomy.zip");
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry("Taxonomy.xml", File.ReadAllText(Path.Combine(data, "TaxonomyArchive", "Taxonomy.xml")).Replace("{0}", version), Encoding.UTF8);
+                zip.AddDirectory(Path.Combine(data, "Taxonomy"), "test");
+                zip.AddFile(Path.Combine(data, "TaxonomyArchive", "Entry_point.xml"), "test");
+                zip.Save(archive);
+            }
+            var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed));
+
+            Assert.Equal("", controller.InstallFromArchive(archive, new BackgroundWorker { WorkerSupportsCancellation = true }));
+
+            string union = File.ReadAllText(Path.Combine(versionDir, "entry_point.xml"));
+            Assert.Contains("<PathToXsd>\\test\\entry.xsd</PathToXsd>", union);
+            // Each schema and linkbase the reader loaded is in the version's cache.
+            var cached = Directory.GetFiles(Path.Combine(versionDir, "Serialized"), "*.bin", SearchOption.AllDirectories).Select(Path.GetFileName);
+            Assert.Contains("entry.xsd.bin", cached);
+            Assert.Contains("dim.xsd.bin", cached);
+            var installed = ReadSection().TaxonomyDescriptions.ByVersion(int.Parse(version));
+            Assert.True(installed.Complete);
+            Assert.Equal(new DateTime(2020, 1, 1), installed.DateBegin);
+            Assert.Equal(archive, installed.Archive);
+            // The version in force today is the newest that has begun.
+            Assert.True(installed.Actual);
+            Assert.False(ReadSection().TaxonomyDescriptions.ByVersion(1).Actual);
+        }
+
+        [Fact]
+        public void UpdateListsTheServersNewVersionBesideTheInstalledOne()
+        {
+            string url = $"http://127.0.0.1:{FreePort()}/taxonomies/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            var serving = Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("/update.xml") ?
+                    @"<?xml version=""1.0"" encoding=""utf-8""?>
+<ArrayOfItemListTaxomInfo>
+  <ItemListTaxomInfo><Ver>1</Ver><StartDate>2019-01-01T00:00:00</StartDate><EndDate>2020-12-31T00:00:00</EndDate><Comment>первая</Comment></ItemListTaxomInfo>
+  <ItemListTaxomInfo><Ver>2</Ver><StartDate>2021-01-01T00:00:00</StartDate><Comment>вторая</Comment></ItemListTaxomInfo>
+</ArrayOfItemListTaxomInfo>" : "");
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            try
+            {
+                TaxonomyController.UpdateTaxonomies(WriteConfiguration(url, Installed));
+                Assert.True(serving.Wait(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                listener.Close();
+            }
+
+            var descriptions = ReadSection().TaxonomyDescriptions;
+            Assert.Equal(new[] { 1, 2 }, descriptions.ToCollection().Select(t => t.Version));
+            var installed = descriptions.ByVersion(1);
+            Assert.True(installed.Complete);
+            Assert.Equal(new DateTime(2020, 12, 31), installed.DateEnd);
+            Assert.Equal("первая", installed.Comments);
+            var offered = descriptions.ByVersion(2);
+            Assert.False(offered.Complete);
+            Assert.True(offered.Actual);
+            Assert.Equal(url + "2.zip", offered.Archive);
+        }
+
+        [Fact]
+        public void UnreachableServerLeavesTheInstalledList()
+        {
+            var configuration = WriteConfiguration($"http://127.0.0.1:{FreePort()}/taxonomies/", Installed);
+            string before = File.ReadAllText(ConfigPath);
+
+            Assert.ThrowsAny<WebException>(() => TaxonomyController.UpdateTaxonomies(configuration));
+
+            Assert.Equal(before, File.ReadAllText(ConfigPath));
+        }
+    }
+}
