@@ -59,11 +59,12 @@ namespace Welverio.CB.XBRL_Converter.Model
         public TaxonomyController(Configuration configuration)
         {
             Reload(configuration);
-            UpdateFromSiteCommand = new RelayCommand(UpdateFromSiteCommandExecute, () => !IsAdonerBusy);
-            LoadFromSiteCommand = new RelayCommand<TaxonomyDescription>(LoadFromSiteCommandExecute, t => !IsAdonerBusy && t != null);
+            // The busy indicator covers the buttons while a step runs.
+            UpdateFromSiteCommand = new RelayCommand(UpdateFromSiteCommandExecute);
+            LoadFromSiteCommand = new RelayCommand<TaxonomyDescription>(LoadFromSiteCommandExecute);
             SelectArchiveCommand = new RelayCommand(SelectArchiveCommandExecute);
-            LoadArchiveCommand = new RelayCommand(LoadArchiveCommandExecute, () => !IsAdonerBusy && File.Exists(Archive));
-            SaveCommand = new RelayCommand(SaveCommandExecute, () => !IsAdonerBusy);
+            LoadArchiveCommand = new RelayCommand(LoadArchiveCommandExecute);
+            SaveCommand = new RelayCommand(SaveCommandExecute);
             CancelCommand = new RelayCommand(() => RejectAction?.Invoke());
             StopCommand = new RelayCommand(StopCommandExecute);
         }
