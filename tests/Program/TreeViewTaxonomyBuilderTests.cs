@@ -20,25 +20,13 @@ namespace Tests.Program
     /// </summary>
     public class TreeViewTaxonomyBuilderTests : IDisposable
     {
-        private class MainWithoutPackage : IMainViewModel
-        {
-            public void SetChangesInPackageWereMade(bool changesWereMade)
-            {
-            }
-        }
-
         private readonly string version = Guid.NewGuid().ToString("N");
         private readonly string taxonomyDir;
         private readonly CultureInfo cultureBefore = CultureInfo.CurrentCulture;
 
         public TreeViewTaxonomyBuilderTests()
         {
-            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
-            if (!SimpleIoc.Default.IsRegistered<IMainViewModel>())
-            {
-                SimpleIoc.Default.Register<IMainViewModel>(() => new MainWithoutPackage());
-            }
-            ServiceLocator.SetLocatorProvider(() => SimpleIoc.Default);
+            ProgramHost.Start();
             taxonomyDir = Path.Combine(Path.GetDirectoryName(typeof(TreeViewTaxonomyBuilder).Assembly.Location), "Taxonomies", version);
             Directory.CreateDirectory(taxonomyDir);
             foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "Taxonomy")))

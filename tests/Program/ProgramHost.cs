@@ -1,0 +1,64 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
+using CommonInfrastructure;
+using GalaSoft.MvvmLight.Ioc;
+using Welverio.CB.XBRL_Converter.Helpers;
+using Welverio.CB.XBRL_Converter.Infrastructure;
+using Welverio.CB.XBRL_Converter.Model;
+using Welverio.CB.XBRL_Converter.ViewModel;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// The program as its start joins it, for tests under Mono. The program's exe is started in
+    /// the test domain, so it is the domain's entry assembly and the program finds its folder (its
+    /// WPF start then fails, as WPF does not run here); the folders and files the main window makes
+    /// at start are made. ViewModelLocator registers the services.
+    /// The main view model is the program's own class, made without its window-bound constructor,
+    /// holding the package a test works on.
+    /// </summary>
+    public static class ProgramHost
+    {
+        private static bool started;
+
+        public static string Folder
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        public static MainViewModel Start(PackageModel package = null)
+        {
+            if (!started)
+            {
+                try
+                {
+                    AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(Folder, "Welverio.CB.XBRL_Converter.exe"));
+                }
+                catch (Exception)
+                {
+                }
+                new ViewModelLocator();
+                // The folders and settings file that the main window makes at start.
+                DirectoryOperations.CheckExistsDirectory(Path.Combine(Folder, "Config"), true);
+                FileOperations.CheckExistsCustomSettingsConfigurationFile(true);
+                started = true;
+            }
+            var culture = new CultureInfo("ru-RU");
+            Thread.CurrentThread.CurrentCulture = culture;
+            Thread.CurrentThread.CurrentUICulture = culture;
+
+            var main = (MainViewModel)FormatterServices.GetUninitializedObject(typeof(MainViewModel));
+            SimpleIoc.Default.Unregister<IMainViewModel>();
+            SimpleIoc.Default.Register<IMainViewModel>(() => main);
+            if (package != null)
+            {
+                typeof(MainViewModel).GetField("_package", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, package);
+            }
+            return main;
+        }
+    }
+}
