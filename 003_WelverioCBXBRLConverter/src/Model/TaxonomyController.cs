@@ -13,7 +13,7 @@ using System.Windows.Input;
 using System.Xml;
 using System.Xml.Serialization;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Ionic.Zip;
 using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Log;

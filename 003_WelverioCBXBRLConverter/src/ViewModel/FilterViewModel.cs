@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using System.Threading.Tasks;
 using System.Configuration;
 using CommonServiceLocator;

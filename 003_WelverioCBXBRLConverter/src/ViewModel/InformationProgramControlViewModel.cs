@@ -3,7 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Welverio.CB.XBRL_Converter.Log;
 
 namespace Welverio.CB.XBRL_Converter.ViewModel

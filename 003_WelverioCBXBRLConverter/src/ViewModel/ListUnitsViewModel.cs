@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using CommonInfrastructure;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Xbrl_Handle;

@@ -21,7 +21,7 @@ using Welverio.CB.XBRL_Converter.Model;
 using CommonInfrastructure;
 
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using System.Windows.Controls.Primitives;
 using Welverio.CB.XBRL_Converter.Export;
 using TreeViewItem = TaxonomyReaderApp.TreeViewItem;

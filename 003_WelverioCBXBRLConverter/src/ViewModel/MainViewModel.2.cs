@@ -2,7 +2,7 @@
 
 using System;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using System.Collections.Generic;
 using Diwen.Xbrl;
 using CommonInfrastructure;

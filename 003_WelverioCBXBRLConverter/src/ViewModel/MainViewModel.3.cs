@@ -2,7 +2,7 @@ using CommonInfrastructure;
 using Diwen.Xbrl;
 using Extended.Windows.Controls;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;
 using System;

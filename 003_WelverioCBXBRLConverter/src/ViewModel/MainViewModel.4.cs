@@ -24,7 +24,7 @@ using GalaSoft.MvvmLight.Ioc;
 using log4net;
 using GalaSoft.MvvmLight.Messaging;
 using System.Windows.Controls;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Diwen.Xbrl;
 using CommonInfrastructure;
 using WMM.Tapioca;

@@ -20,7 +20,7 @@ using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Welverio.CB.XBRL_Converter.Log;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using System.IO;
 using Telerik.Windows.Controls.GridView;
 using System.Security.Cryptography;

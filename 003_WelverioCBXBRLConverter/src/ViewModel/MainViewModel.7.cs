@@ -32,7 +32,7 @@ using log4net.Appender;
 using System.Runtime.Serialization.Json;
 
 using System.Security.Cryptography;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32.SafeHandles;
 using System.Security.Cryptography.X509Certificates;

@@ -14,7 +14,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.Log;

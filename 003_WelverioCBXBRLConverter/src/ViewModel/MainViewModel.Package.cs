@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Windows.Input;
 using System.Data;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Diwen.Xbrl;
 using System.Threading;
 using System.Threading.Tasks;

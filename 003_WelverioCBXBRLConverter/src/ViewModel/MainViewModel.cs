@@ -12,7 +12,7 @@ using System.Windows.Threading;
 using Microsoft.VisualBasic.FileIO;
 using Telerik.Windows.Controls;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Microsoft.Win32;
 using Welverio.CB.XBRL_Converter.Model;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Welverio.CB.XBRL_Converter.Log;
 using Application = System.Windows.Application;

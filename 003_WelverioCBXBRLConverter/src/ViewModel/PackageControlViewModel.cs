@@ -12,7 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Diwen.Xbrl;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonInfrastructure;
 using CommonServiceLocator;
 using Microsoft.Win32;

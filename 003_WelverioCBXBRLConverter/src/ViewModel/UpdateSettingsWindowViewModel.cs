@@ -10,7 +10,7 @@ using System.Xml.Serialization;
 using CommonInfrastructure;
 using Ionic.Zip;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Microsoft.Win32;
 using Welverio.CB.XBRL_Converter.Model;

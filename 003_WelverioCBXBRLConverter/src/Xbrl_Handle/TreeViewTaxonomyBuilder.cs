@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Diwen.Xbrl;
 using TaxonomyReaderApp;
 using Welverio.CB.XBRL_Converter.Model;
