@@ -72,7 +72,7 @@ namespace Diwen.Xbrl
     /// An instant or a start and end date. A date left at DateTime.MinValue is not set: an instant
     /// period has no start and end date, a duration has no instant.
     /// </summary>
-    public class Period : IEquatable<Period>
+    public class Period
     {
         /// <summary>
         /// A period with no dates ("forever").
@@ -103,14 +103,10 @@ namespace Diwen.Xbrl
             return (Period)MemberwiseClone();
         }
 
-        public bool Equals(Period other)
-        {
-            return other != null && Instant == other.Instant && StartDate == other.StartDate && EndDate == other.EndDate;
-        }
-
         public override bool Equals(object obj)
         {
-            return Equals(obj as Period);
+            var other = obj as Period;
+            return other != null && Instant == other.Instant && StartDate == other.StartDate && EndDate == other.EndDate;
         }
 
         public override int GetHashCode()
@@ -122,7 +118,7 @@ namespace Diwen.Xbrl
     /// <summary>
     /// The reporting entity: identifier with its scheme, and an optional segment.
     /// </summary>
-    public class Entity : IEquatable<Entity>
+    public class Entity
     {
         public Entity(string scheme, string identifier)
         {
@@ -138,15 +134,11 @@ namespace Diwen.Xbrl
             return new Entity(Identifier.Scheme, Identifier.Value) { Segment = Segment?.CopyTo(new Segment(Segment.Instance)) };
         }
 
-        public bool Equals(Entity other)
-        {
-            return other != null && Identifier.Scheme == other.Identifier.Scheme && Identifier.Value == other.Identifier.Value
-                && MemberContainer.SameMembers(Segment, other.Segment);
-        }
-
         public override bool Equals(object obj)
         {
-            return Equals(obj as Entity);
+            var other = obj as Entity;
+            return other != null && Identifier.Scheme == other.Identifier.Scheme && Identifier.Value == other.Identifier.Value
+                && MemberContainer.SameMembers(Segment, other.Segment);
         }
 
         public override int GetHashCode()
@@ -157,13 +149,13 @@ namespace Diwen.Xbrl
 
     public class EntityIdentifier
     {
-        public EntityIdentifier(string scheme, string value)
+        internal EntityIdentifier(string scheme, string value)
         {
             Scheme = scheme;
             Value = value;
         }
 
-        public string Scheme { get; }
+        internal string Scheme { get; }
 
         public string Value { get; set; }
     }

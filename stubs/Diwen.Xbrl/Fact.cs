@@ -71,11 +71,6 @@ namespace Diwen.Xbrl
 
         public bool flagProcessed { get; set; }
 
-        /// <summary>
-        /// Numeric facts are the ones with a unit.
-        /// </summary>
-        public bool IsNumeric => Unit != null;
-
         public int GetMetricNameHashCode()
         {
             return Metric.Name.GetHashCode();

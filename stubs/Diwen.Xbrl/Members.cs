@@ -1,6 +1,5 @@
 // Stands in for the Diwen.Xbrl library (the customised build the converter was made with). Written
 // from the converter's calls: scenario and segment with their dimension members.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security;
@@ -18,7 +17,7 @@ namespace Diwen.Xbrl
     {
         private static readonly MemberContainer None = new Scenario(null);
 
-        protected MemberContainer(Instance instance)
+        internal MemberContainer(Instance instance)
         {
             Instance = instance;
         }
@@ -159,9 +158,9 @@ namespace Diwen.Xbrl
     /// <summary>
     /// An explicit dimension member; both names are local names with their namespace.
     /// </summary>
-    public class ExplicitMember : IEquatable<ExplicitMember>
+    public class ExplicitMember
     {
-        public ExplicitMember(XmlQualifiedName dimension, XmlQualifiedName value)
+        internal ExplicitMember(XmlQualifiedName dimension, XmlQualifiedName value)
         {
             Dimension = dimension;
             Value = value;
@@ -171,14 +170,10 @@ namespace Diwen.Xbrl
 
         public XmlQualifiedName Value { get; }
 
-        public bool Equals(ExplicitMember other)
-        {
-            return other != null && Dimension == other.Dimension && Value == other.Value;
-        }
-
         public override bool Equals(object obj)
         {
-            return Equals(obj as ExplicitMember);
+            var other = obj as ExplicitMember;
+            return other != null && Dimension == other.Dimension && Value == other.Value;
         }
 
         public override int GetHashCode()
@@ -191,9 +186,9 @@ namespace Diwen.Xbrl
     /// A typed dimension member: dimension and domain names carry their prefix ("p:name"), the
     /// value is the text of the domain element. Prefixes take no part in equality.
     /// </summary>
-    public class TypedMember : IEquatable<TypedMember>
+    public class TypedMember
     {
-        public TypedMember(XmlQualifiedName dimension, XmlQualifiedName domain, string value)
+        internal TypedMember(XmlQualifiedName dimension, XmlQualifiedName domain, string value)
         {
             Dimension = dimension;
             Domain = domain;
@@ -206,16 +201,12 @@ namespace Diwen.Xbrl
 
         public string Value { get; }
 
-        public bool Equals(TypedMember other)
+        public override bool Equals(object obj)
         {
+            var other = obj as TypedMember;
             return other != null && Value == other.Value
                 && Dimension.Namespace == other.Dimension.Namespace && XbrlSyntax.LocalName(Dimension.Name) == XbrlSyntax.LocalName(other.Dimension.Name)
                 && Domain.Namespace == other.Domain.Namespace && XbrlSyntax.LocalName(Domain.Name) == XbrlSyntax.LocalName(other.Domain.Name);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as TypedMember);
         }
 
         public override int GetHashCode()

@@ -51,8 +51,8 @@ namespace Diwen.Xbrl
             Value = value;
         }
 
-        public string Type { get; }
+        internal string Type { get; }
 
-        public string Value { get; }
+        internal string Value { get; }
     }
 }

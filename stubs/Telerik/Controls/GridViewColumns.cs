@@ -59,10 +59,9 @@ namespace Telerik.Windows.Controls
             set { SetValue(IsVisibleProperty, value); }
         }
 
-        public KeyboardNavigationMode TabStopMode
+        internal KeyboardNavigationMode TabStopMode
         {
             get { return (KeyboardNavigationMode)GetValue(TabStopModeProperty); }
-            set { SetValue(TabStopModeProperty, value); }
         }
 
         public bool IsFilterable { get; set; }
@@ -105,7 +104,7 @@ namespace Telerik.Windows.Controls
         }
     }
 
-    public abstract class GridViewBoundColumnBase : GridViewColumn
+    public class GridViewDataColumn : GridViewColumn
     {
         public Type DataType { get; set; }
 
@@ -138,10 +137,6 @@ namespace Telerik.Windows.Controls
             }
             return DataMemberBinding == null ? null : BindingEvaluator.Evaluate(DataMemberBinding, item);
         }
-    }
-
-    public class GridViewDataColumn : GridViewBoundColumnBase
-    {
     }
 
     /// <summary>

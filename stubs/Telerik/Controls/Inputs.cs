@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 
 namespace Telerik.Windows.Controls
 {
@@ -96,44 +95,23 @@ namespace Telerik.Windows.Controls
     {
     }
 
-    public class RadRangeBase : Control
+    /// <summary>
+    /// A number and the decimal digits it is shown with. The program creates none (its value
+    /// editors are other controls); its handlers check whether an event comes from one.
+    /// </summary>
+    public class RadNumericUpDown : Control
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
-            "Value", typeof(double?), typeof(RadRangeBase),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                (d, e) => ((RadRangeBase)d).OnValueChanged()));
+            "Value", typeof(double?), typeof(RadNumericUpDown),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
-        public event EventHandler<RadRangeBaseValueChangedEventArgs> ValueChanged;
+        public static readonly DependencyProperty NumberDecimalDigitsProperty = DependencyProperty.Register(
+            "NumberDecimalDigits", typeof(int), typeof(RadNumericUpDown), new PropertyMetadata(2));
 
         public double? Value
         {
             get { return (double?)GetValue(ValueProperty); }
             set { SetValue(ValueProperty, value); }
-        }
-
-        protected virtual void OnValueChanged()
-        {
-            ValueChanged?.Invoke(this, new RadRangeBaseValueChangedEventArgs());
-        }
-    }
-
-    /// <summary>
-    /// A number in a text box with up and down buttons. The typed text becomes Value, rounded to
-    /// NumberDecimalDigits, on Enter or when the box loses focus; the Up and Down keys and the
-    /// buttons step it by one.
-    /// </summary>
-    public class RadNumericUpDown : RadRangeBase
-    {
-        public static readonly DependencyProperty NumberDecimalDigitsProperty = DependencyProperty.Register(
-            "NumberDecimalDigits", typeof(int), typeof(RadNumericUpDown),
-            new PropertyMetadata(2, (d, e) => ((RadNumericUpDown)d).ShowValue()));
-
-        private static readonly ControlTemplate UpDownTemplate = CreateTemplate();
-        private TextBox _textBox;
-
-        public RadNumericUpDown()
-        {
-            Template = UpDownTemplate;
         }
 
         public int NumberDecimalDigits
@@ -143,101 +121,8 @@ namespace Telerik.Windows.Controls
         }
 
         /// <summary>
-        /// The text in the box, as typed so far.
+        /// The value as shown, with NumberDecimalDigits decimals; empty for no value.
         /// </summary>
-        public string ContentText => _textBox?.Text ?? FormattedValue();
-
-        public override void OnApplyTemplate()
-        {
-            base.OnApplyTemplate();
-            _textBox = (TextBox)GetTemplateChild("PART_Text");
-            _textBox.LostFocus += (sender, e) => Commit();
-            _textBox.PreviewKeyDown += (sender, e) => OnTextKeyDown(e);
-            ((ButtonBase)GetTemplateChild("PART_Up")).Click += (sender, e) => Step(1);
-            ((ButtonBase)GetTemplateChild("PART_Down")).Click += (sender, e) => Step(-1);
-            ShowValue();
-        }
-
-        protected override void OnValueChanged()
-        {
-            ShowValue();
-            base.OnValueChanged();
-        }
-
-        /// <summary>
-        /// Runs after the control's own PreviewKeyDown handlers, so they can keep a key from
-        /// stepping the value.
-        /// </summary>
-        private void OnTextKeyDown(KeyEventArgs e)
-        {
-            if (e.Key == Key.Enter)
-            {
-                Commit();
-            }
-            else if (e.Key == Key.Up || e.Key == Key.Down)
-            {
-                Step(e.Key == Key.Up ? 1 : -1);
-                e.Handled = true;
-            }
-        }
-
-        private void Step(int delta)
-        {
-            Commit();
-            Value = (Value ?? 0) + delta;
-        }
-
-        private void Commit()
-        {
-            var text = ContentText.Trim();
-            if (text.Length == 0)
-            {
-                Value = null;
-            }
-            else if (double.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var value))
-            {
-                Value = Math.Round(value, Math.Max(0, Math.Min(15, NumberDecimalDigits)));
-            }
-            ShowValue();
-        }
-
-        private void ShowValue()
-        {
-            if (_textBox != null)
-            {
-                _textBox.Text = FormattedValue();
-            }
-        }
-
-        private string FormattedValue()
-        {
-            return Value?.ToString("F" + Math.Max(0, NumberDecimalDigits), CultureInfo.CurrentCulture) ?? string.Empty;
-        }
-
-        private static ControlTemplate CreateTemplate()
-        {
-            var panel = new FrameworkElementFactory(typeof(DockPanel));
-            var buttons = new FrameworkElementFactory(typeof(UniformGrid));
-            buttons.SetValue(UniformGrid.ColumnsProperty, 1);
-            buttons.SetValue(DockPanel.DockProperty, Dock.Right);
-            buttons.AppendChild(StepButton("PART_Up", "\u25B2"));
-            buttons.AppendChild(StepButton("PART_Down", "\u25BC"));
-            var text = new FrameworkElementFactory(typeof(TextBox), "PART_Text");
-            text.SetValue(TextBox.TextAlignmentProperty, TextAlignment.Right);
-            panel.AppendChild(buttons);
-            panel.AppendChild(text);
-            var template = new ControlTemplate(typeof(RadNumericUpDown)) { VisualTree = panel };
-            template.Seal();
-            return template;
-        }
-
-        private static FrameworkElementFactory StepButton(string name, string glyph)
-        {
-            var button = new FrameworkElementFactory(typeof(RepeatButton), name);
-            button.SetValue(ContentControl.ContentProperty, glyph);
-            button.SetValue(Control.FontSizeProperty, 6.0);
-            button.SetValue(UIElement.FocusableProperty, false);
-            return button;
-        }
+        public string ContentText => Value?.ToString("F" + Math.Max(0, NumberDecimalDigits), CultureInfo.CurrentCulture) ?? string.Empty;
     }
 }

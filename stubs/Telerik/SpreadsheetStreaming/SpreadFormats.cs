@@ -36,11 +36,11 @@ namespace Telerik.Documents.SpreadsheetStreaming
             B = b;
         }
 
-        public byte R { get; }
+        internal byte R { get; }
 
-        public byte G { get; }
+        internal byte G { get; }
 
-        public byte B { get; }
+        internal byte B { get; }
 
         /// <summary>
         /// The colour as an opaque ARGB hex string, e.g. "FFC0C0C0".

@@ -17,12 +17,10 @@ namespace WMM.Tapioca
         private readonly HashSet<string> visited = new HashSet<string>();
         private readonly HashSet<string> failed = new HashSet<string>();
 
-        public Dts(InstanceDocument instance)
+        internal Dts(InstanceDocument instance)
         {
             Instance = instance;
         }
-
-        public Loader Loader { get; set; }
 
         /// <summary>
         /// True while every document discovered so far has loaded.
@@ -32,17 +30,7 @@ namespace WMM.Tapioca
             get { return failed.Count == 0; }
         }
 
-        /// <summary>
-        /// The definition linkbases of the set.
-        /// </summary>
-        public List<TaxonomyRelDocument> ListLoadedTaxonomyRelDocument { get; } = new List<TaxonomyRelDocument>();
-
-        public ConceptCollection Concepts { get; } = new ConceptCollection();
-
-        /// <summary>
-        /// The arcs of the definition linkbases.
-        /// </summary>
-        public List<LinkbaseArc> Definitions { get; } = new List<LinkbaseArc>();
+        internal ConceptCollection Concepts { get; } = new ConceptCollection();
 
         internal List<LinkbaseArc> Calculations { get; } = new List<LinkbaseArc>();
 
@@ -53,31 +41,10 @@ namespace WMM.Tapioca
 
         internal XmlCachingResolver Resolver { get; set; }
 
-        internal List<string> EntryPoints { get; } = new List<string>();
-
         /// <summary>
         /// One line per document that could not be loaded.
         /// </summary>
         internal List<string> Errors { get; } = new List<string>();
-
-        /// <summary>
-        /// Adds a definition linkbase already in memory, and the schemas its locators point to.
-        /// </summary>
-        public void LoadDefinition(XmlDocument document, string fileLocation)
-        {
-            Uri location = ToUri(fileLocation);
-            visited.Add(location.AbsoluteUri);
-            Queue<Uri> pending = new Queue<Uri>();
-            ReadLinkbase(document, location, pending);
-            Discover(pending);
-        }
-
-        /// <summary>
-        /// The stand-in builds no table models; the definition arcs stay in Definitions.
-        /// </summary>
-        public void LoadTablesFromDefinition(object unused1, string unused2)
-        {
-        }
 
         internal static Uri ToUri(string location)
         {
@@ -107,7 +74,7 @@ namespace WMM.Tapioca
                 XmlDocument document;
                 try
                 {
-                    document = (Resolver ?? new XmlCachingResolver(true, Loader ?? Loader.GetInstance())).Load(location);
+                    document = Resolver.Load(location);
                 }
                 catch (Exception ex)
                 {
@@ -150,7 +117,6 @@ namespace WMM.Tapioca
 
         private void ReadLinkbase(XmlDocument document, Uri location, Queue<Uri> pending)
         {
-            bool hasDefinitions = false;
             foreach (XmlElement link in document.DocumentElement.ChildNodes.OfType<XmlElement>())
             {
                 string type = link.GetAttribute("type", XbrlDocument.XlinkNamespace);
@@ -187,13 +153,10 @@ namespace WMM.Tapioca
                     }
                 }
 
-                List<LinkbaseArc> target = link.LocalName == "calculationLink" ? Calculations
-                    : link.LocalName == "definitionLink" ? Definitions : null;
-                if (target == null)
+                if (link.LocalName != "calculationLink")
                 {
                     continue;
                 }
-                hasDefinitions |= target == Definitions;
                 string role = link.GetAttribute("role", XbrlDocument.XlinkNamespace);
                 foreach (XmlElement arc in arcs)
                 {
@@ -209,15 +172,11 @@ namespace WMM.Tapioca
                     {
                         foreach (string toId in to)
                         {
-                            target.Add(new LinkbaseArc(role, arc.GetAttribute("arcrole", XbrlDocument.XlinkNamespace),
+                            Calculations.Add(new LinkbaseArc(role, arc.GetAttribute("arcrole", XbrlDocument.XlinkNamespace),
                                 fromId, toId, weight, arc.GetAttribute("use") == "prohibited"));
                         }
                     }
                 }
-            }
-            if (hasDefinitions)
-            {
-                ListLoadedTaxonomyRelDocument.Add(new TaxonomyRelDocument(this, document, location));
             }
         }
 
@@ -231,7 +190,7 @@ namespace WMM.Tapioca
     /// <summary>
     /// The concepts of a DTS by id; an unknown id gives null.
     /// </summary>
-    public class ConceptCollection
+    internal class ConceptCollection
     {
         private readonly Dictionary<string, Concept> byId = new Dictionary<string, Concept>();
         private readonly Dictionary<XmlQualifiedName, Concept> byName = new Dictionary<XmlQualifiedName, Concept>();
@@ -264,7 +223,7 @@ namespace WMM.Tapioca
     /// <summary>
     /// A global element declared in a schema of the DTS.
     /// </summary>
-    public class Concept
+    internal class Concept
     {
         internal Concept(string id, XmlQualifiedName name)
         {
@@ -278,9 +237,9 @@ namespace WMM.Tapioca
     }
 
     /// <summary>
-    /// One relationship of a calculation or definition linkbase, between concept ids.
+    /// One relationship of a calculation linkbase, between concept ids.
     /// </summary>
-    public class LinkbaseArc
+    internal class LinkbaseArc
     {
         internal LinkbaseArc(string role, string arcrole, string from, string to, decimal weight, bool prohibited)
         {
@@ -300,9 +259,6 @@ namespace WMM.Tapioca
 
         public string To { get; }
 
-        /// <summary>
-        /// The weight of a calculation arc; 0 for other arcs.
-        /// </summary>
         public decimal Weight { get; }
 
         internal bool Prohibited { get; }

@@ -1,7 +1,6 @@
 // Stand-in for the XBRL processor's document (WMM.Tapioca.XbrlDocument): an XBRL file loaded with
 // System.Xml through the caching resolver.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
@@ -29,7 +28,6 @@ namespace WMM.Tapioca
             {
                 SchemaRefs.Add(new Uri(Location, schemaRef.GetAttribute("href", XlinkNamespace)));
             }
-            Taxonomy = new TaxonomyReference(SchemaRefs.Count > 0 ? SchemaRefs[0].AbsoluteUri : null);
         }
 
         /// <summary>
@@ -37,35 +35,10 @@ namespace WMM.Tapioca
         /// </summary>
         public string DocType { get; }
 
-        /// <summary>
-        /// Facts in the converter's own fact type. The stand-in reads facts as XML (see
-        /// InstanceDocument) and builds none of that type, so this list stays empty.
-        /// </summary>
-        public IList Facts { get; } = new ArrayList();
-
-        /// <summary>
-        /// The taxonomy named by the document's first schemaRef.
-        /// </summary>
-        public TaxonomyReference Taxonomy { get; }
-
         internal Uri Location { get; }
 
         internal XmlDocument Document { get; }
 
         internal List<Uri> SchemaRefs { get; } = new List<Uri>();
-    }
-
-    public class TaxonomyReference
-    {
-        internal TaxonomyReference(string fullUri)
-        {
-            FullURI = fullUri;
-        }
-
-        /// <summary>
-        /// The schemaRef's href made absolute against the document's location; null if the
-        /// document has no schemaRef.
-        /// </summary>
-        public string FullURI { get; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the XBRL processor's resolver (WMM.Tapioca.XmlCachingResolver): fetches taxonomy
-// files, serving local copies the loader knows and keeping downloaded ones in a cache folder.
+// files, keeping downloaded ones in a cache folder.
 using System;
 using System.IO;
 using System.Xml;
@@ -9,21 +9,14 @@ namespace WMM.Tapioca
     public class XmlCachingResolver : XmlUrlResolver
     {
         private readonly bool useCache;
-        private readonly Loader loader;
         private readonly string cacheDirectory;
 
-        public XmlCachingResolver(bool useCache, Loader loader)
-            : this(useCache, loader, null)
-        {
-        }
-
         /// <param name="useCache">Whether remote files are read from and stored in cacheDirectory.</param>
-        /// <param name="loader">Loader whose local documents are served before anything remote.</param>
+        /// <param name="loader">The converter passes its loader; the stand-in does not use it.</param>
         /// <param name="cacheDirectory">Folder for copies of remote files, one subfolder per host.</param>
         public XmlCachingResolver(bool useCache, Loader loader, string cacheDirectory)
         {
             this.useCache = useCache;
-            this.loader = loader;
             this.cacheDirectory = cacheDirectory;
         }
 
@@ -32,11 +25,6 @@ namespace WMM.Tapioca
             if (absoluteUri.IsFile)
             {
                 return base.GetEntity(absoluteUri, role, ofObjectToReturn);
-            }
-            string local = loader?.FindLocalDocument(absoluteUri);
-            if (local != null)
-            {
-                return File.OpenRead(local);
             }
             if (!useCache || string.IsNullOrEmpty(cacheDirectory))
             {

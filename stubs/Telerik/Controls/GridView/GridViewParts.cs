@@ -42,14 +42,10 @@ namespace Telerik.Windows.Controls
 
 namespace Telerik.Windows.Controls.GridView
 {
-    public abstract class GridViewRowItem : RadRowItem
-    {
-    }
-
     /// <summary>
     /// One item's row: an optional expander, then a cell per column.
     /// </summary>
-    public class GridViewRow : GridViewRowItem
+    public class GridViewRow : RadRowItem
     {
         public static readonly DependencyProperty IsSelectedProperty = DependencyProperty.Register(
             "IsSelected", typeof(bool), typeof(GridViewRow),
@@ -57,7 +53,7 @@ namespace Telerik.Windows.Controls.GridView
 
         private UIElement _expander;
 
-        public GridViewRow()
+        internal GridViewRow()
         {
             Template = BorderedTemplate.Instance;
             Background = Brushes.Transparent;
@@ -139,16 +135,11 @@ namespace Telerik.Windows.Controls.GridView
         }
     }
 
-    public abstract class GridViewCellBase : ContentControl
-    {
-        public GridViewColumn Column { get; internal set; }
-    }
-
     /// <summary>
     /// A cell: the column's CellTemplate applied to the row item, or else the column's value as
     /// text.
     /// </summary>
-    public class GridViewCell : GridViewCellBase
+    public class GridViewCell : ContentControl
     {
         public static readonly DependencyProperty IsCurrentProperty = DependencyProperty.Register(
             "IsCurrent", typeof(bool), typeof(GridViewCell),
@@ -186,6 +177,8 @@ namespace Telerik.Windows.Controls.GridView
                 Content = text;
             }
         }
+
+        public GridViewColumn Column { get; }
 
         public bool IsCurrent
         {
@@ -226,17 +219,17 @@ namespace Telerik.Windows.Controls.GridView
 
     public class RowEventArgs : EventArgs
     {
-        public RowEventArgs(GridViewRowItem row)
+        internal RowEventArgs(RadRowItem row)
         {
             Row = row;
         }
 
-        public GridViewRowItem Row { get; }
+        public RadRowItem Row { get; }
     }
 
     public class RowCancelEventArgs : RowEventArgs
     {
-        public RowCancelEventArgs(GridViewRowItem row)
+        internal RowCancelEventArgs(RadRowItem row)
             : base(row)
         {
         }
@@ -246,7 +239,7 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewAutoGeneratingColumnEventArgs : EventArgs
     {
-        public GridViewAutoGeneratingColumnEventArgs(GridViewColumn column)
+        internal GridViewAutoGeneratingColumnEventArgs(GridViewColumn column)
         {
             Column = column;
         }

@@ -13,7 +13,7 @@ namespace WMM.Tapioca.Instance
 
         /// <param name="xbrl">The loaded instance file.</param>
         /// <param name="resolver">Resolver for the taxonomy files.</param>
-        /// <param name="loader">Loader the new DTS is given.</param>
+        /// <param name="loader">The converter passes its loader; the stand-in does not use it.</param>
         /// <param name="baseXsdIRI">Local copy of the entry point, loaded when the schemaRef cannot be.</param>
         /// <param name="cachedDts">DTS loaded before for this taxonomy; when given, nothing is loaded.</param>
         public InstanceDocument(XbrlDocument xbrl, XmlCachingResolver resolver, Loader loader, string baseXsdIRI, Dts cachedDts)
@@ -40,8 +40,7 @@ namespace WMM.Tapioca.Instance
                 return;
             }
 
-            Dts loaded = new Dts(this) { Loader = loader, Resolver = resolver };
-            loaded.EntryPoints.AddRange(xbrl.SchemaRefs.Select(uri => uri.AbsoluteUri));
+            Dts loaded = new Dts(this) { Resolver = resolver };
             bool entryLoaded = false;
             foreach (Uri schemaRef in xbrl.SchemaRefs)
             {
@@ -54,18 +53,19 @@ namespace WMM.Tapioca.Instance
             if (!entryLoaded)
             {
                 loaded.Errors.Insert(0, "Документ не ссылается на доступную схему таксономии (schemaRef)");
-                throw new UnloadableTaxonomyException(loaded.Errors);
+                throw new Exception("Не удалось загрузить таксономию документа:" + Environment.NewLine
+                    + string.Join(Environment.NewLine, loaded.Errors));
             }
             Dts = loaded;
         }
 
         /// <summary>
-        /// The DTS the checks use; setting it makes this instance the one that DTS checks.
+        /// The DTS the checks use; it checks this instance.
         /// </summary>
         public Dts Dts
         {
             get { return dts; }
-            set
+            private set
             {
                 dts = value;
                 if (value != null)

@@ -11,13 +11,13 @@ namespace WMM.Tapioca.Utilities
     /// </summary>
     public sealed class MessageRole
     {
-        public static readonly MessageRole Message =
+        private static readonly MessageRole Message =
             new MessageRole("http://www.xbrl.org/2010/role/message", "Сообщение");
 
-        public static readonly MessageRole TerseMessage =
+        private static readonly MessageRole TerseMessage =
             new MessageRole("http://www.xbrl.org/2010/role/terseMessage", "Краткое сообщение");
 
-        public static readonly MessageRole VerboseMessage =
+        private static readonly MessageRole VerboseMessage =
             new MessageRole("http://www.xbrl.org/2010/role/verboseMessage", "Подробное сообщение");
 
         public static readonly MessageRole DEFAULT_DISPLAY_ROLE = Message;
