@@ -64,7 +64,20 @@ namespace Telerik.Windows.Controls
     /// </summary>
     public class RadTreeView : TreeView
     {
+        public static new readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(
+            "SelectedItem", typeof(object), typeof(RadTreeView),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+
         public event SelectionChangedEventHandler SelectionChanged;
+
+        /// <summary>
+        /// The selected item, which a binding receives when the selection changes.
+        /// </summary>
+        public new object SelectedItem
+        {
+            get { return GetValue(SelectedItemProperty); }
+            set { SetValue(SelectedItemProperty, value); }
+        }
 
         public ObservableCollection<object> SelectedItems { get; } = new ObservableCollection<object>();
 
@@ -79,6 +92,7 @@ namespace Telerik.Windows.Controls
         protected override void OnSelectedItemChanged(RoutedPropertyChangedEventArgs<object> e)
         {
             base.OnSelectedItemChanged(e);
+            SelectedItem = e.NewValue;
             var removed = SelectedItems.ToList();
             var added = new List<object>();
             SelectedItems.Clear();
