@@ -77,7 +77,7 @@ namespace Tests.Program
         private const string Installed =
             "<TaxonomyDescription Version=\"1\" DateBegin=\"2019-01-01T00:00:00\" DateEnd=\"2019-12-31T00:00:00\" Comments=\"\" Archive=\"1.zip\" Actual=\"true\" Complete=\"true\" />";
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -86,18 +86,31 @@ namespace Tests.Program
             return port;
         }
 
-        [Fact]
-        public void InstallingAnArchiveUnpacksItLoadsItsEntryPointsAndRecordsTheVersion()
+        /// <summary>The version archive of the test taxonomy; without its description when described is false.</summary>
+        private string MakeArchive(bool described = true)
         {
             string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData");
-            string archive = Path.Combine(work, "taxonomy.zip");
+            string archive = Path.Combine(work, described ? "taxonomy.zip" : "bare.zip");
             using (var zip = new ZipFile())
             {
-                zip.AddEntry("Taxonomy.xml", File.ReadAllText(Path.Combine(data, "TaxonomyArchive", "Taxonomy.xml")).Replace("{0}", version), Encoding.UTF8);
+                if (described)
+                {
+                    zip.AddEntry("Taxonomy.xml", File.ReadAllText(Path.Combine(data, "TaxonomyArchive", "Taxonomy.xml")).Replace("{0}", version), Encoding.UTF8);
+                }
                 zip.AddDirectory(Path.Combine(data, "Taxonomy"), "test");
                 zip.AddFile(Path.Combine(data, "TaxonomyArchive", "Entry_point.xml"), "test");
                 zip.Save(archive);
             }
+            return archive;
+        }
+
+        /// <summary>The test's version as the update server offers it: listed, not loaded.</summary>
+        private string Offered => $"<TaxonomyDescription Version=\"{version}\" DateBegin=\"2020-01-01T00:00:00\" Comments=\"\" Archive=\"http://127.0.0.1/{version}.zip\" Actual=\"false\" Complete=\"false\" />";
+
+        [Fact]
+        public void InstallingAnArchiveUnpacksItLoadsItsEntryPointsAndRecordsTheVersion()
+        {
+            string archive = MakeArchive();
             var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed));
 
             Assert.Equal("", controller.InstallFromArchive(archive, new BackgroundWorker { WorkerSupportsCancellation = true }));
@@ -115,6 +128,46 @@ namespace Tests.Program
             // The version in force today is the newest that has begun.
             Assert.True(installed.Actual);
             Assert.False(ReadSection().TaxonomyDescriptions.ByVersion(1).Actual);
+        }
+
+        [Fact]
+        public void ReinstallingAnOfferedVersionEmptiesItsFolderAndCompletesItsEntry()
+        {
+            // A version counts as loaded (IsLoaded) from the folder of the program's entry assembly.
+            ProgramHost.Start();
+            string archive = MakeArchive();
+            Directory.CreateDirectory(versionDir);
+            File.WriteAllText(Path.Combine(versionDir, "stale.xsd"), "");
+            var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed + Offered));
+
+            Assert.Equal("", controller.InstallFromArchive(archive, new BackgroundWorker { WorkerSupportsCancellation = true }));
+
+            Assert.False(File.Exists(Path.Combine(versionDir, "stale.xsd")));
+            var descriptions = ReadSection().TaxonomyDescriptions;
+            Assert.Equal(new[] { 1, int.Parse(version) }, descriptions.ToCollection().Select(t => t.Version));
+            Assert.Equal(archive, descriptions.ByVersion(int.Parse(version)).Archive);
+            Assert.True(descriptions.ByVersion(int.Parse(version)).IsLoaded);
+            // Complete, but its folder is not beside the program.
+            Assert.False(descriptions.ByVersion(1).IsLoaded);
+        }
+
+        [Fact]
+        public void ArchiveWithoutDescriptionAndCancelledInstallLeaveTheVersionUnloaded()
+        {
+            ProgramHost.Start();
+            var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed + Offered));
+            var cancelled = new BackgroundWorker { WorkerSupportsCancellation = true };
+            cancelled.CancelAsync();
+
+            Assert.Equal("В архиве bare.zip не найден файл с описанием версии таксономии.", controller.InstallFromArchive(MakeArchive(false), cancelled));
+            Assert.False(Directory.Exists(versionDir));
+            Assert.Equal("Загрузка была прервана", controller.InstallFromArchive(MakeArchive(), cancelled));
+
+            var offered = ReadSection().TaxonomyDescriptions.ByVersion(int.Parse(version));
+            Assert.False(offered.Complete);
+            // Its files are unpacked, but an unfinished version is not loaded.
+            Assert.True(File.Exists(Path.Combine(versionDir, "entry_point.xml")));
+            Assert.False(offered.IsLoaded);
         }
 
         [Fact]

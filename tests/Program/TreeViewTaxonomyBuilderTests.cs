@@ -47,11 +47,16 @@ namespace Tests.Program
             return node;
         }
 
+        private TreeViewTaxonomyBuilder Build()
+        {
+            return new TreeViewTaxonomyBuilder(Path.Combine(taxonomyDir, "entry.xsd"), new DateTime(2020, 12, 31), new DateTime(2019, 12, 31),
+                new Unit("RUB", "iso4217:RUB"), new Unit("pure", "xbrli:pure"), new Unit("shares", "xbrli:shares"), version, "");
+        }
+
         [Fact]
         public void TreeHoldsTheReportsTheirRowsAndTheHypercubeMembers()
         {
-            var builder = new TreeViewTaxonomyBuilder(Path.Combine(taxonomyDir, "entry.xsd"), new DateTime(2020, 12, 31), new DateTime(2019, 12, 31),
-                new Unit("RUB", "iso4217:RUB"), new Unit("pure", "xbrli:pure"), new Unit("shares", "xbrli:shares"), version, "");
+            var builder = Build();
 
             var reports = builder.GetTreeViewItems();
 
@@ -79,6 +84,16 @@ namespace Tests.Program
                 + ":" + TreeViewItem.DELIMITER_BETWEEN_AXISES_WITH_MEMBERS + "t_Assets:31122020";
             Assert.Equal(key, assets.AxisMemberId);
             Assert.Same(assets.Fact, builder.Facts[key]);
+        }
+
+        [Fact]
+        public void LabelIsTheOneOfThePreferredRoleElseTheStandardOne()
+        {
+            var builder = Build();
+
+            Assert.Equal("Деньги", builder.GetLabel("entry.xsd#t_Cash", "http://www.xbrl.org/2003/role/terseLabel", builder.Taxonomy));
+            Assert.Equal("Денежные средства", builder.GetLabel("entry.xsd#t_Cash", "http://www.xbrl.org/2003/role/periodStartLabel", builder.Taxonomy));
+            Assert.Equal("Денежные средства", builder.GetLabel("entry.xsd#t_Cash", null, builder.Taxonomy));
         }
     }
 }

@@ -106,6 +106,33 @@ namespace Tests.TaxonomyReader
         }
 
         [Fact]
+        public void ProhibitedArcsAndLinksOfUndeclaredRolesAreLeftOutAndDimensionDefaultsRead()
+        {
+            string definitionPath = Path.Combine(taxonomyDir, "def.xml");
+            File.WriteAllText(definitionPath, File.ReadAllText(definitionPath)
+                .Replace("xlink:to=\"Usd\" order=\"2\"", "xlink:to=\"Usd\" order=\"2\" use=\"prohibited\"")
+                .Replace("</link:definitionLink>", @"<link:definitionArc xlink:arcrole=""http://xbrl.org/int/dim/arcrole/dimension-default"" xlink:from=""Axis"" xlink:to=""Rub""/>
+  </link:definitionLink>
+  <link:definitionLink xlink:role=""http://example.com/role/Undeclared"">
+    <link:loc xlink:href=""entry.xsd#t_Cash"" xlink:label=""Cash""/>
+  </link:definitionLink>"));
+            string labelPath = Path.Combine(taxonomyDir, "lab.xml");
+            File.WriteAllText(labelPath, File.ReadAllText(labelPath).Replace("xlink:to=\"Usd_lbl\"", "xlink:to=\"Usd_lbl\" use=\"prohibited\""));
+
+            XsdBO xsd = Load();
+
+            DefinitionLinkBO link = xsd.DefLink.Single().DefintionLinks.Single();
+            HycDimension dimension = link.HyperCubes.Single().Dimensions.Single();
+            Assert.Equal(new[] { "dim.xsd#d_Rub" }, dimension.Domains.Single().ChildDomains.Select(d => d.Href));
+            HycDimension defaulted = link.DefaultDimensions.Single();
+            Assert.Equal("dim.xsd#d_CurrencyAxis", defaulted.Href);
+            Assert.Equal("dim.xsd#d_Rub", defaulted.Domains.Single().Href);
+            var labelled = xsd.LabLink.Single().Labels.Select(l => l.Href).ToList();
+            Assert.Contains("dim.xsd#d_Rub", labelled);
+            Assert.DoesNotContain("dim.xsd#d_Usd", labelled);
+        }
+
+        [Fact]
         public void MalformedLinkbaseGivesTheReadersError()
         {
             string definitionPath = Path.Combine(taxonomyDir, "def.xml");

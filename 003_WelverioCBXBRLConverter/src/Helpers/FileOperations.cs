@@ -65,6 +65,8 @@ namespace Welverio.CB.XBRL_Converter.Helpers
             {
                 _listAddFileCopyItem.Add(new FileCopyItem { File = file, Directory = directory });
             }
+            // A file attached again after its removal is no longer deleted by the save.
+            _listDelFileCopyItem.Remove(Path.Combine(directory, Path.GetFileName(file.FullName)));
 
             // The returned path is where the file will be, not proof that it was copied.
             return Path.Combine(directory, Path.GetFileName(file.FullName));

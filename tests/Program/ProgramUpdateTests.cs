@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
+using Welverio.CB.XBRL_Converter.ViewModel;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// The program update check as the main view model starts it at start
+    /// (UpdateSettingsWindowViewModel.AutoUpdateSoftware), with ConfigUpdateProg.xml beside the
+    /// program pointing at an update server on 127.0.0.1. The check tells its outcome to the log
+    /// and to the user; under Mono a WPF message box cannot open (calling it throws), so the test
+    /// reads the log, and the check's caller takes what the check lets escape.
+    /// </summary>
+    public class ProgramUpdateTests : IDisposable
+    {
+        private readonly string settingsPath = Path.Combine(ProgramHost.Folder, "ConfigUpdateProg.xml");
+        private readonly MemoryAppender log = new MemoryAppender();
+
+        public ProgramUpdateTests()
+        {
+            ProgramHost.Start();
+            BasicConfigurator.Configure(log);
+        }
+
+        public void Dispose()
+        {
+            ((Hierarchy)LogManager.GetRepository()).Root.RemoveAppender(log);
+            File.Delete(settingsPath);
+        }
+
+        /// <summary>The caller of the check (an async void method): it learns when the check ends.</summary>
+        private sealed class Caller : SynchronizationContext
+        {
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try
+                {
+                    d(state);
+                }
+                catch (Exception)
+                {
+                    // What escapes the check: the message box that reports its failure.
+                }
+            }
+
+            public override void OperationCompleted()
+            {
+                Done.Set();
+            }
+        }
+
+        private LoggingEvent[] Check(string url)
+        {
+            File.WriteAllText(settingsPath, $"<UpdateSettings><UpdateUrl>{url}</UpdateUrl><IsAutoUpdate>true</IsAutoUpdate></UpdateSettings>");
+            var caller = new Caller();
+            var before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(caller);
+            try
+            {
+                UpdateSettingsWindowViewModel.AutoUpdateSoftware();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(before);
+            }
+            Assert.True(caller.Done.Wait(TimeSpan.FromSeconds(30)));
+            return log.GetEvents();
+        }
+
+        /// <summary>The server offers the given program version; the probe and the version file are served.</summary>
+        private LoggingEvent[] CheckAgainst(Version version)
+        {
+            string url = $"http://127.0.0.1:{TaxonomyControllerTests.FreePort()}/program";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            var requested = new List<string>();
+            byte[] body = Encoding.UTF8.GetBytes($"<UpdateSettings><UpdateDirectory>Update.zip</UpdateDirectory><Version>{version}</Version></UpdateSettings>");
+            var serving = Task.Run(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var context = listener.GetContext();
+                    requested.Add(context.Request.Url.AbsolutePath);
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                var events = Check(url);
+                Assert.True(serving.Wait(TimeSpan.FromSeconds(10)));
+                Assert.Equal(new[] { "/program/ConfigUpdateProgRem.xml", "/program/ConfigUpdateProgRem.xml" }, requested);
+                return events;
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        private static Version ProgramVersion => typeof(UpdateSettingsWindowViewModel).Assembly.GetName().Version;
+
+        [Fact]
+        public void NewerVersionOnTheServerIsOfferedToTheUser()
+        {
+            var v = ProgramVersion;
+            var events = CheckAgainst(new Version(v.Major, v.Minor, v.Build, v.Revision + 1));
+
+            // The check asks "Обнаружена новая версия программы, загрузить сейчас?"; under Mono
+            // the message box has no body, and the check logs the failed call.
+            var asked = events.Single(e => e.Level == Level.Error).ExceptionObject;
+            Assert.Contains("System.Windows.MessageBox:Show", asked.Message);
+            Assert.DoesNotContain(events, e => e.RenderedMessage == "Программа не требует обновлений");
+        }
+
+        [Fact]
+        public void EqualVersionOnTheServerNeedsNoUpdate()
+        {
+            var events = CheckAgainst(ProgramVersion);
+
+            Assert.Contains(events, e => e.Level == Level.Info && e.RenderedMessage == "Программа не требует обновлений");
+            Assert.DoesNotContain(events, e => e.Level == Level.Error);
+        }
+
+        [Fact]
+        public void UnreachableServerIsReported()
+        {
+            var events = Check($"http://127.0.0.1:{TaxonomyControllerTests.FreePort()}/program");
+
+            var error = events.Single(e => e.Level == Level.Error);
+            Assert.Equal("При попытке автообновления произошла ошибка", error.RenderedMessage);
+            Assert.StartsWith("Сервер обновлений не доступен.", error.ExceptionObject.Message);
+            Assert.IsType<WebException>(error.ExceptionObject.InnerException);
+        }
+    }
+}
