@@ -44,6 +44,7 @@ namespace Tests.Program
                 new ViewModelLocator();
                 // The folders and settings file that the main window makes at start.
                 DirectoryOperations.CheckExistsDirectory(Path.Combine(Folder, "Config"), true);
+                Directory.CreateDirectory(Path.Combine(Folder, "Logs"));
                 FileOperations.CheckExistsCustomSettingsConfigurationFile(true);
                 started = true;
             }

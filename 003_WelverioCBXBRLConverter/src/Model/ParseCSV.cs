@@ -1216,7 +1216,7 @@ namespace Welverio.CB.XBRL_Converter.Model
                         Value = fn.Value
                     };
                     Application.Current.Dispatcher.Invoke((Action)(() => {
-                        _package.FootNoteLink.FootNotes.Add(fn);
+                        _package.FootNoteLink.FootNotes.Add(fn_l);
                     }));
                 }
                 if (_value.LocObj == null) {
@@ -1400,10 +1400,10 @@ namespace Welverio.CB.XBRL_Converter.Model
 
                     //Если валидации по типу и ед. измерения
                     if (v.UnitObj != null) {
-                        if (_ListLineItem[0].ElType == XsdType.IntegerItemType && (v.UnitObj.Measure == "xbrli:pure" || v.UnitObj.Measure == "xbrli:shares")
+                        if ((_ListLineItem[0].ElType == XsdType.IntegerItemType || _ListLineItem[0].ElType == XsdType.MonetaryItemType) && (v.UnitObj.Measure == "xbrli:pure" || v.UnitObj.Measure == "xbrli:shares")
                             || _ListLineItem[0].ElType == XsdType.DecimalItemType && v.UnitObj.Measure != "xbrli:pure"
                             || _ListLineItem[0].ElType == XsdType.SharesItemType && v.UnitObj.Measure != "xbrli:shares"
-                            || (_ListLineItem[0].ElType != XsdType.IntegerItemType && _ListLineItem[0].ElType != XsdType.DecimalItemType && _ListLineItem[0].ElType != XsdType.SharesItemType && (v.UnitObj.Measure != "xbrli:pure" && v.UnitObj.Measure != "xbrli:shares"))) {
+                            || (_ListLineItem[0].ElType != XsdType.IntegerItemType && _ListLineItem[0].ElType != XsdType.MonetaryItemType && _ListLineItem[0].ElType != XsdType.DecimalItemType && _ListLineItem[0].ElType != XsdType.SharesItemType && (v.UnitObj.Measure != "xbrli:pure" && v.UnitObj.Measure != "xbrli:shares"))) {
                             MessageInLog(v.NumberString, "Value", string.Format("Единица измерения не соответствует типу данных {0}\r\nпоказатель: {1}; Единица измерения= {2} ", _ListLineItem[0].ElType, v.Element_Name, v.UnitObj.Measure), TypeErrorLoad.Problem);
                             allLoadValue += 1;
                             continue;

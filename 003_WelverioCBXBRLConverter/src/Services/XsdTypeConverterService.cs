@@ -57,6 +57,7 @@ namespace Welverio.CB.XBRL_Converter.Services
       switch (type)
       {
         case TaxonomyReader.XsdType.Date:
+        case TaxonomyReader.XsdType.DateItemType:
           {
             var isDateGiven = inValue is DateTime;
             DateTime date = inValue is DateTime ? (DateTime)inValue : default(DateTime);
@@ -101,6 +102,7 @@ namespace Welverio.CB.XBRL_Converter.Services
           break;
 
         case TaxonomyReader.XsdType.DateTime:
+        case TaxonomyReader.XsdType.DateTimeItemType:
           {
             var isDateGiven = inValue is DateTime;
             DateTime date = inValue is DateTime ? (DateTime)inValue : default(DateTime);
@@ -145,6 +147,9 @@ namespace Welverio.CB.XBRL_Converter.Services
         case TaxonomyReader.XsdType.Float:
         case TaxonomyReader.XsdType.Monetary:
         case TaxonomyReader.XsdType.Pure:
+        case TaxonomyReader.XsdType.DecimalItemType:
+        case TaxonomyReader.XsdType.MonetaryItemType:
+        case TaxonomyReader.XsdType.SharesItemType:
           {
             var isDouble = inValue is double;
             double temp = inValue is double ? (double)inValue : 0;
@@ -198,11 +203,14 @@ namespace Welverio.CB.XBRL_Converter.Services
           break;
 
         case TaxonomyReader.XsdType.String:
+        case TaxonomyReader.XsdType.StringItemType:
+        case TaxonomyReader.XsdType.BooleanItemType:
           // Always succeeds; null becomes an empty string.
           returnValue = Convert.ToString(inValue, CultureInfo.InvariantCulture);
           break;
 
         case TaxonomyReader.XsdType.Integer:
+        case TaxonomyReader.XsdType.IntegerItemType:
           {
             var isLong = inValue is long;
             long temp = inValue is long ? (long)inValue : 0;

@@ -212,6 +212,10 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 					case XsdType.xbrliDecimalItemType:
 					case XsdType.xbrliMonetaryItemType:
 					case XsdType.xsdIntType:
+					case XsdType.MonetaryItemType:
+					case XsdType.DecimalItemType:
+					case XsdType.SharesItemType:
+					case XsdType.IntegerItemType:
 						{
 							FormatType = FormatTypeEnum.Разрядность;
 							break;
@@ -401,10 +405,11 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 		}
 
 		/// <summary>
-		/// Holds the same six types as the numeric case of the ElType switch and the FormatValue
+		/// Holds the same types as the numeric case of the ElType switch and the FormatValue
 		/// check, so all three must change together.
 		/// </summary>
-		public static List<XsdType> TYPES_WITH_FORMAT_AND_CURRENCY = new List<XsdType> { XsdType.xsdIntType, XsdType.xbrliSharesItemType, XsdType.xbrliDecimalItemType, XsdType.xbrliPerShareItemType, XsdType.xbrliMonetaryItemType, XsdType.xbrliPureItemType };
+		public static List<XsdType> TYPES_WITH_FORMAT_AND_CURRENCY = new List<XsdType> { XsdType.xsdIntType, XsdType.xbrliSharesItemType, XsdType.xbrliDecimalItemType, XsdType.xbrliPerShareItemType, XsdType.xbrliMonetaryItemType, XsdType.xbrliPureItemType,
+			XsdType.MonetaryItemType, XsdType.DecimalItemType, XsdType.SharesItemType, XsdType.IntegerItemType };
 
 		public int FormatTypeInt
 		{
@@ -451,7 +456,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 				/*десятичные числа*/
 				if (ElType == XsdType.xbrliDecimalItemType || ElType == XsdType.xbrliPerShareItemType || ElType == XsdType.xbrliPureItemType ||
 						//целочисленные числа
-						ElType == XsdType.xsdIntType || ElType == XsdType.xbrliSharesItemType || ElType == XsdType.xbrliMonetaryItemType)
+						ElType == XsdType.xsdIntType || ElType == XsdType.xbrliSharesItemType || ElType == XsdType.xbrliMonetaryItemType || TYPES_WITH_FORMAT_AND_CURRENCY.Contains(ElType))
 				{
 					// For numeric types, null is stored as 0.
 					if (_formatValue == null)
@@ -622,7 +627,8 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 			foreach (var valCl in AllValues.Values)
 			{ 
 				// Units are written only to numeric values that have an instance fact.
-				if (valCl?.FactFromInstance != null && valCl.ElType != XsdType.item && valCl.ElType != XsdType.enumItemType && valCl.ElType != XsdType.xsdstringType && valCl.ElType != XsdType.xbrliStringItemType)
+				if (valCl?.FactFromInstance != null && valCl.ElType != XsdType.item && valCl.ElType != XsdType.enumItemType && valCl.ElType != XsdType.xsdstringType && valCl.ElType != XsdType.xbrliStringItemType
+					&& valCl.ElType != XsdType.StringItemType && valCl.ElType != XsdType.EnumerationItemType && valCl.ElType != XsdType.DateItemType && valCl.ElType != XsdType.DateTimeItemType && valCl.ElType != XsdType.BooleanItemType)
 				{
 					valCl.FactFromInstance.Unit = value;
 				}

@@ -199,7 +199,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
             // the package are not duplicated.
             foreach (var unit in pack.Units)
             {
-                if (!instance.Units.Contains(unit))
+                if (!instance.Units.Contains(unit.Measure))
                 {
                     instance.Units.Add(unit);
                 }

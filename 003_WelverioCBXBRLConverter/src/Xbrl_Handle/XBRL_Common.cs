@@ -206,7 +206,9 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                 ElType == XsdType.PercentType ||
                 ElType == XsdType.SharesType ||
                 ElType == XsdType.MonetaryType ||
-                ElType == XsdType.PureType)
+                ElType == XsdType.PureType ||
+                ElType == XsdType.MonetaryItemType || ElType == XsdType.DecimalItemType ||
+                ElType == XsdType.SharesItemType || ElType == XsdType.IntegerItemType)
             {
                 if (FirstParentFact.FormatType == FormatTypeEnum.Разрядность)
                 {
@@ -224,12 +226,16 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                         case XsdType.PercentType:
                         case XsdType.DoubleType:
                         case XsdType.DecimalType:
+                        case XsdType.DecimalItemType:
                             unit = ParentModel.Builder.PureUnit;
                             break;
                         case XsdType.PureType:
+                        case XsdType.MonetaryItemType:
+                        case XsdType.IntegerItemType:
                             unit = ParentModel.Builder.DefaultUnit;
                             break;
                         case XsdType.SharesType:
+                        case XsdType.SharesItemType:
                             unit = ParentModel.Builder.SharesUnit;
                             break;
                     }

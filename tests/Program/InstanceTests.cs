@@ -1,0 +1,107 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using Diwen.Xbrl;
+using TaxonomyReaderApp;
+using Welverio.CB.XBRL_Converter.Model;
+using Welverio.CB.XBRL_Converter.Xbrl_Handle;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// The XBRL instance of an open package: values entered in the report tree, written by
+    /// InstanceCreator as the package's save writes it, and decimals set for a report as the
+    /// decimals dialog sets them.
+    /// </summary>
+    public class InstanceTests : IDisposable
+    {
+        private static readonly XNamespace Xbrli = "http://www.xbrl.org/2003/instance";
+        private static readonly XNamespace T = "http://example.com/test";
+
+        private readonly OpenPackage open = new OpenPackage();
+        private readonly ObservableCollection<TreeViewItem> reports;
+        private readonly FactValue rubAssets, usdAssets, note;
+
+        public InstanceTests()
+        {
+            reports = open.Builder.GetTreeViewItems();
+            var domain = Expand(Expand(reports[0]).Children.Single()).Children.Single();
+            Expand(domain);
+            rubAssets = Expand(domain.Children[0]).Children.Single().Fact;
+            usdAssets = Expand(domain.Children[1]).Children.Single().Fact;
+            note = Expand(Expand(reports[1]).Children.Single()).Children.Single().Fact;
+        }
+
+        public void Dispose()
+        {
+            open.Dispose();
+        }
+
+        private TreeViewItem Expand(TreeViewItem node)
+        {
+            node.ReLoadChildrenNode(open.Builder, CancellationToken.None);
+            return node;
+        }
+
+        [Fact]
+        public void SavedInstanceHoldsTheEnteredFactsWithTheirContextsAndUnits()
+        {
+            rubAssets.Value.Value = "2000";
+            note.Value.Value = "Пояснение";
+            usdAssets.Value.Value = "5";
+            usdAssets.Value.Value = "";
+
+            var b = open.Builder;
+            string name = new InstanceCreator(reports, b.Facts, b.FactValueObjects, b.Taxonomy, b).SaveInstance(open.Package, false);
+
+            Assert.Equal("XBRL_1027700000001_entry_20201231.xml", name);
+            var root = XDocument.Load(Path.Combine(open.Folder, name)).Root;
+            XElement Context(XElement fact) => root.Elements(Xbrli + "context").Single(c => (string)c.Attribute("id") == (string)fact.Attribute("contextRef"));
+            var assets = root.Element(T + "Assets");
+            Assert.Equal("2000", assets.Value);
+            Assert.Equal("0", (string)assets.Attribute("decimals"));
+            Assert.Equal("iso4217:RUB", root.Elements(Xbrli + "unit").Single(u => (string)u.Attribute("id") == (string)assets.Attribute("unitRef")).Value);
+            Assert.Equal("2020-12-31", Context(assets).Descendants(Xbrli + "instant").Single().Value);
+            Assert.EndsWith(":Rub", Context(assets).Descendants().Single(e => e.Name.LocalName == "explicitMember").Value);
+            Assert.Equal("1027700000001", Context(assets).Descendants(Xbrli + "identifier").Single().Value);
+            var noteFact = root.Element(T + "Note");
+            Assert.Null(noteFact.Attribute("unitRef"));
+            Assert.Equal("2020-01-01", Context(noteFact).Descendants(Xbrli + "startDate").Single().Value);
+            // The cleared value and its context are left out, and only the used unit is written.
+            Assert.Equal(2, root.Elements().Count(e => e.Attribute("contextRef") != null));
+            Assert.Equal(2, root.Elements(Xbrli + "context").Count());
+            Assert.Single(root.Elements(Xbrli + "unit"));
+        }
+    
+        [Fact]
+        public void DecimalsSetForTheReportGoToItsNumericFacts()
+        {
+            rubAssets.Value.Value = "2000";
+            note.Value.Value = "Пояснение";
+
+            // As the decimals dialog sets them for the whole report: precision, then decimals.
+            open.Builder.SetDecimalOrPrecisionToFacts(open.Package.XBRLInstance.Facts.ToList(), false, "4");
+            open.Builder.SetDecimalOrPrecisionToFacts(open.Package.XBRLInstance.Facts.ToList(), true, "2");
+
+            var assets = open.Package.XBRLInstance.Facts.Single(f => f.ElementName == "Assets");
+            Assert.Equal("2", assets.Decimals);
+            Assert.Null(assets.Precision);
+            Assert.Equal(2, rubAssets.FormatValue);
+            Assert.Null(open.Package.XBRLInstance.Facts.Single(f => f.ElementName == "Note").Decimals);
+        }
+
+        [Fact]
+        public void UnitsRepeatedInThePackageAreHeldOnceInTheInstance()
+        {
+            // The unit dialog adds the currencies of Config\currency.txt to the full list
+            // unchecked and moves units by measure, so a measure can reach the package twice.
+            open.Package.Units.Add(new Unit("RUR", "iso4217:RUB"));
+
+            Assert.Equal("RUB", InstanceCreator.CreateEmptyInstance(open.Package).Units.Single().Id);
+        }
+    }
+}

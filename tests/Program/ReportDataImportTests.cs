@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Diwen.Xbrl;
+using Welverio.CB.XBRL_Converter.Log;
+using Welverio.CB.XBRL_Converter.Model;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// Report data imported into an open package, through ParseCSV in the steps of the import
+    /// dialog: the program's CSV files (windows-1251, the delimiter of appSettings) or an XBRL
+    /// instance. What is imported lands in the package's instance; what is not goes to the log.
+    /// </summary>
+    public class ReportDataImportTests : IDisposable
+    {
+        private const string Header = "Element Label|Element URI|Element Name|Value|Nil|Context|Unit|Tuple|Precision|Decimals|Lang";
+        private const string Contexts = "Context ID|Period|Identifier|Scheme|Segment|Scenario";
+        private const string Rub = "\"<xbrldi:explicitMember xmlns:d=\"\"http://example.com/test/dim\"\" dimension=\"\"d:CurrencyAxis\"\">d:Rub</xbrldi:explicitMember>\"";
+
+        private readonly OpenPackage open = new OpenPackage();
+        private readonly ObservableCollection<LogLoadCsv> log = new ObservableCollection<LogLoadCsv>();
+
+        public void Dispose()
+        {
+            open.Dispose();
+        }
+
+        private List<Fact> Facts => open.Package.XBRLInstance.Facts;
+
+        private string Csv(string name, params string[] rows)
+        {
+            string delimiter = ConfigurationManager.AppSettings["delimiterCSVValue"].Substring(0, 1);
+            string path = Path.Combine(open.Folder, name + ".csv");
+            File.WriteAllLines(path, rows.Select(r => r.Replace("|", delimiter)), Encoding.GetEncoding(1251));
+            return path;
+        }
+
+        /// <summary>
+        /// The import dialog's CSV load: the templates are checked first, and an error there
+        /// stops the load before any value is set.
+        /// </summary>
+        private ParseCSV ImportCsv(string units, string contexts, params string[] values)
+        {
+            string unit = Csv("Unit", units.Split('\n'));
+            string context = Csv("Context", contexts.Split('\n'));
+            string value = Csv("Value", values);
+            var parser = new ParseCSV(open.Package, open.Builder, log, null);
+            var tokenSource = new CancellationTokenSource();
+            parser.Test_Csv_1Etap(unit, context, value, tokenSource);
+            if (parser.TypeError == TypeErrorLoad.CancelError)
+            {
+                return parser;
+            }
+            parser.LoadUnitsFromCSV(unit, tokenSource);
+            parser.LoadContextFromCSV(context, tokenSource, false);
+            parser.LoadValueFromCSV(value, tokenSource, false);
+            var footNoteLink = new FootNoteLink();
+            footNoteLink.Create();
+            int notLoaded = 0;
+            parser.LoadValueNew(false, tokenSource.Token, ref notLoaded, footNoteLink, false);
+            return parser;
+        }
+
+        [Fact]
+        public void CsvValuesLandInTheInstanceWithTheirContextsAndUnits()
+        {
+            var parser = ImportCsv("Unit ID|Content\nU1|iso4217:RUB",
+                Contexts + "\nrub|31.12.2020|1027700000001|http://www.cbr.ru||" + Rub + "\nyear|\"01.01.2020,31.12.2020\"|1027700000001|http://www.cbr.ru||",
+                Header,
+                "Активы|http://example.com/test|Assets|2000||rub|U1|||0|",
+                "|http://example.com/test|Note|Пояснение к отчету||year|||||ru",
+                "|http://example.com/test|Assets|7||nowhere|U1||||",
+                "|http://example.com/test|Missing|8||rub|U1||||");
+
+            var assets = Facts.Single(f => f.ElementName == "Assets");
+            Assert.Equal("2000", assets.Value);
+            Assert.Equal("iso4217:RUB", assets.Unit.Measure);
+            Assert.Equal("0", assets.Decimals);
+            Assert.Equal(new DateTime(2020, 12, 31), assets.Context.Period.Instant);
+            Assert.Equal("Rub", assets.Context.Scenario.ExplicitMembers.Single().Value.Name);
+            var note = Facts.Single(f => f.ElementName == "Note");
+            Assert.Equal("Пояснение к отчету", note.Value);
+            Assert.Null(note.Unit);
+            Assert.Equal(new DateTime(2020, 1, 1), note.Context.Period.StartDate);
+            Assert.Equal(2, Facts.Count);
+            // The rows naming an unknown context and an unknown element.
+            Assert.Equal(new[] { "4", "5" }, log.Select(l => l.NumberString));
+            Assert.Equal(TypeErrorLoad.Problem, parser.TypeError);
+        }
+
+        [Fact]
+        public void XbrlFactsLandInTheInstance()
+        {
+            string path = Path.Combine(open.Folder, "earlier.xml");
+            File.WriteAllText(path, @"<xbrli:xbrl xmlns:xbrli=""http://www.xbrl.org/2003/instance"" xmlns:xbrldi=""http://xbrl.org/2006/xbrldi""
+ xmlns:iso4217=""http://www.xbrl.org/2003/iso4217"" xmlns:t=""http://example.com/test"" xmlns:d=""http://example.com/test/dim"">
+ <xbrli:context id=""usd""><xbrli:entity><xbrli:identifier scheme=""http://www.cbr.ru"">1027700000001</xbrli:identifier></xbrli:entity>
+  <xbrli:period><xbrli:instant>2020-12-31</xbrli:instant></xbrli:period>
+  <xbrli:scenario><xbrldi:explicitMember dimension=""d:CurrencyAxis"">d:Usd</xbrldi:explicitMember></xbrli:scenario></xbrli:context>
+ <xbrli:context id=""year""><xbrli:entity><xbrli:identifier scheme=""http://www.cbr.ru"">1027700000001</xbrli:identifier></xbrli:entity>
+  <xbrli:period><xbrli:startDate>2020-01-01</xbrli:startDate><xbrli:endDate>2020-12-31</xbrli:endDate></xbrli:period></xbrli:context>
+ <xbrli:unit id=""u1""><xbrli:measure>iso4217:RUB</xbrli:measure></xbrli:unit>
+ <t:Assets contextRef=""usd"" unitRef=""u1"" decimals=""0"">300</t:Assets>
+ <t:Note contextRef=""year"">Из прошлого отчета</t:Note>
+ <t:Missing contextRef=""year"">9</t:Missing>
+</xbrli:xbrl>");
+            var parser = new ParseCSV(open.Package, open.Builder, log, null);
+            Instance instance = null;
+            int count = 0;
+
+            Assert.True(parser.LoadAllFromXbrl(path, open.Main, false, CancellationToken.None, ref instance, ref count, false));
+            parser.LoadValueNew(false, CancellationToken.None, ref count, instance.FootNoteLinkObj, false);
+
+            var assets = Facts.Single(f => f.ElementName == "Assets");
+            Assert.Equal("300", assets.Value);
+            Assert.Equal("iso4217:RUB", assets.Unit.Measure);
+            Assert.Equal("0", assets.Decimals);
+            Assert.Equal("Usd", assets.Context.Scenario.ExplicitMembers.Single().Value.Name);
+            Assert.Equal("Из прошлого отчета", Facts.Single(f => f.ElementName == "Note").Value);
+            Assert.Equal(2, Facts.Count);
+            Assert.Equal("3", log.Single().NumberString);
+        }
+
+        [Fact]
+        public void TemplateErrorsStopTheImportBeforeAnyValue()
+        {
+            var parser = ImportCsv("Unit ID|Content\nU1|iso4217:RUB\nU1|iso4217:RUB",
+                "Context ID|Period|Identifier|Scheme|Segment\nrub|31.12.2020|1027700000001|http://www.cbr.ru|",
+                Header,
+                "|http://example.com/test|Assets|2000||rub|U1",
+                "|http://example.com/test|Note|Текст||rub|||||");
+
+            Assert.Equal(TypeErrorLoad.CancelError, parser.TypeError);
+            Assert.Equal(new[] { "Unit", "Context", "Value" }, log.Select(l => l.Values_Context_Unit));
+            Assert.Contains("Дублирование Unit ID", log[0].Comment);
+            Assert.Contains("«Scenario»", log[1].Comment);
+            Assert.Contains("Количество значений", log[2].Comment);
+            Assert.Empty(Facts);
+        }
+
+        [Fact]
+        public void ValuesBreakingTheTypeOrUnitRulesAreLeftOut()
+        {
+            open.Package.Units.Add(new Unit("pure", "xbrli:pure"));
+
+            ImportCsv("Unit ID|Content\nRUB|iso4217:RUB\npure|xbrli:pure",
+                Contexts + "\nrub|31.12.2020|1027700000001|http://www.cbr.ru||" + Rub,
+                Header,
+                "|http://example.com/test|Assets|много||rub|RUB||||",
+                "|http://example.com/test|Assets|1||rub|pure||||",
+                "|http://example.com/test|Assets|2||rub|RUB||2||");
+
+            Assert.Equal(new[] { "2", "3", "4" }, log.Select(l => l.NumberString));
+            Assert.Contains("типу", log[0].Comment);
+            Assert.Contains("Единица измерения", log[1].Comment);
+            Assert.Contains("точность", log[2].Comment);
+            Assert.Empty(Facts);
+        }
+
+        [Fact]
+        public void ValuesGoToTheReportPeriodTheirDatesMatch()
+        {
+            open.Package.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31) });
+
+            ImportCsv("Unit ID|Content\nRUB|iso4217:RUB",
+                Contexts + "\nnow|31.12.2020|1|s||" + Rub + "\nbefore|31.12.2019|1|s||" + Rub + "\nmid|30.06.2020|1|s||" + Rub
+                + "\nyear2019|\"01.01.2019,31.12.2019\"|1|s||\npart|\"01.02.2020,31.12.2020\"|1|s||",
+                Header,
+                "|http://example.com/test|Assets|100||now|RUB||||",
+                "|http://example.com/test|Assets|90||before|RUB||||",
+                "|http://example.com/test|Assets|80||mid|RUB||||",
+                "|http://example.com/test|Note|За 2019 год||year2019|||||",
+                "|http://example.com/test|Note|Не за период||part|||||");
+
+            var assets = open.Builder.Facts.Values.Single(f => f.NameForInstance == "Assets");
+            Assert.Equal("100", assets.Value.Value);
+            Assert.Equal("90", assets.PastValues["2019"].Value);
+            Assert.Equal("За 2019 год", open.Builder.Facts.Values.Single(f => f.NameForInstance == "Note").PastValues["2019"].Value);
+            Assert.Equal(3, Facts.Count);
+            Assert.Equal(new[] { "4", "6" }, log.Select(l => l.NumberString));
+        }
+    }
+}
