@@ -54,6 +54,12 @@ namespace Tests.Program
             var main = (MainViewModel)FormatterServices.GetUninitializedObject(typeof(MainViewModel));
             SimpleIoc.Default.Unregister<IMainViewModel>();
             SimpleIoc.Default.Register<IMainViewModel>(() => main);
+            // What the constructor makes that the jobs' logic uses: the busy flag's lock and the
+            // view models of the validation and comparison logs.
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(MainViewModel).GetField("_setIsBusyLock", flags).SetValue(main, new object());
+            typeof(MainViewModel).GetProperty("ValidationLogControlVM").SetValue(main, new ValidationLogControlViewModel());
+            typeof(MainViewModel).GetProperty("PeriodCompareLogControlVM").SetValue(main, new PeriodCompareLogControlViewModel());
             if (package != null)
             {
                 typeof(MainViewModel).GetField("_package", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, package);

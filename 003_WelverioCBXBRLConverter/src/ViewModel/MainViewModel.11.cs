@@ -114,10 +114,14 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
                         // The instance file and Save are reached only when every listed file was
                         // found; after a missing file the loop stops, the archive is never saved,
-                        // and msg carries the reason shown to the user.
+                        // and msg carries the reason shown to the user. An instance listed among
+                        // the package files is in the archive already.
                         if (msg == "")
                         {
-                            zip.AddFile(Path.Combine(Package.PathForPackage, instanceName), "");
+                            if (!zip.ContainsEntry(instanceName))
+                            {
+                                zip.AddFile(Path.Combine(Package.PathForPackage, instanceName), "");
+                            }
                             zip.Save();
                         }
                     }

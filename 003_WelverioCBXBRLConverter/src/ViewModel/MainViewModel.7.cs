@@ -549,7 +549,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     // A period with an empty file name has no earlier report and is skipped. The
                     // instances and contextPeriods lists grow together, so index i refers to the
                     // same report in both.
-                    if (Package.ContextPeriods[i].XbrlFileName != "")
+                    if (!string.IsNullOrEmpty(Package.ContextPeriods[i].XbrlFileName))
                     {
                         instances.Add(Diwen.Xbrl.Instance.FromFile(Package.ContextPeriods[i].XbrlFileName, false));
                         contextPeriods.Add(Package.ContextPeriods[i]);
