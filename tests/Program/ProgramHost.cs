@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Resources;
 using System.Runtime.Serialization;
 using System.Threading;
 using CommonInfrastructure;
@@ -42,9 +43,14 @@ namespace Tests.Program
                 {
                 }
                 new ViewModelLocator();
-                // The folders and settings file that the main window makes at start.
+                // The folders, settings file and unit list that the main window makes at start.
                 DirectoryOperations.CheckExistsDirectory(Path.Combine(Folder, "Config"), true);
                 FileOperations.CheckExistsCustomSettingsConfigurationFile(true);
+                string units = Path.Combine(Folder, "Config", "UnitsFullList.xml");
+                if (!File.Exists(units))
+                {
+                    File.WriteAllText(units, new ResourceManager("Welverio.CB.XBRL_Converter.Properties.Resources", typeof(MainViewModel).Assembly).GetString("UnitsFullList"));
+                }
                 started = true;
             }
             var culture = new CultureInfo("ru-RU");
@@ -52,6 +58,9 @@ namespace Tests.Program
             Thread.CurrentThread.CurrentUICulture = culture;
 
             var main = (MainViewModel)FormatterServices.GetUninitializedObject(typeof(MainViewModel));
+            // The logs' view models, as the main view model's constructor makes them.
+            typeof(MainViewModel).GetProperty("ValidationLogControlVM").SetValue(main, new ValidationLogControlViewModel());
+            typeof(MainViewModel).GetProperty("PeriodCompareLogControlVM").SetValue(main, new PeriodCompareLogControlViewModel());
             SimpleIoc.Default.Unregister<IMainViewModel>();
             SimpleIoc.Default.Register<IMainViewModel>(() => main);
             if (package != null)

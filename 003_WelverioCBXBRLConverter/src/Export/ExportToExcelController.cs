@@ -1332,10 +1332,11 @@ namespace Welverio.CB.XBRL_Converter.Export
                 throw new ArgumentNullException("fileName");
             }
 
-            // The text after the last '_' is stripped before the name is regenerated. For example,
-            // "Bal_Sheet_2.xlsx" becomes "Bal_Sheet", which is then re-suffixed from the count of
-            // exported keys.
-            return ExportFileNameGenerator(this.ExcludeStringItemAterEndSplitter(fileName, '_'));
+            // The extension is stripped, and the "_n" of a numbered file (the first file has none)
+            // before the name is regenerated. For example, "Bal_Sheet.xlsx" becomes "Bal_Sheet"
+            // and "Bal_Sheet_2.xlsx" too, which is then re-suffixed from the count of exported keys.
+            var name = this.ExcludeStringItemAterEndSplitter(fileName, '.');
+            return ExportFileNameGenerator(this.ExportedKeys.Count > 1 ? this.ExcludeStringItemAterEndSplitter(name, '_') : name);
         }
 
         /// <summary>

@@ -60,7 +60,8 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                 AddPresentationChildren(taxonomy, presentation?.Children, node, definition, token);
                 return;
             }
-            if (node.FilteredDimensions == null)
+            // A table reads its filter each time it opens, so a filter saved meanwhile applies.
+            if (node.IsTable || node.FilteredDimensions == null)
             {
                 node.FilteredDimensions = HyperCubeFilter.BuildByDefinition(node.MyHyperCube, this, node.Href + definition.ExtendedLinkRole, token, definition.ExtendedLinkRole)?.GetHyperCubeFilter();
             }

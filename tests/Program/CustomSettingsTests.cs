@@ -1,0 +1,84 @@
+using System;
+using System.Configuration;
+using System.IO;
+using Welverio.CB.XBRL_Converter.Config;
+using Welverio.CB.XBRL_Converter.Model;
+using WMM.Tapioca.Utilities;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// The program's settings in the section that its configuration keeps in
+    /// Config\CustomSettings.config. CommonSettings.Save cannot run under Mono, whose
+    /// System.Configuration lacks ConfigurationElement.CurrentConfiguration; the settings are
+    /// written here through the controller and the configuration that holds the section, the
+    /// steps Save takes.
+    /// </summary>
+    public class CustomSettingsTests : IDisposable
+    {
+        private readonly string path;
+        private readonly string before;
+
+        public CustomSettingsTests()
+        {
+            ProgramHost.Start();
+            path = Path.Combine(ProgramHost.Folder, "Config", "CustomSettings.config");
+            before = File.ReadAllText(path);
+        }
+
+        public void Dispose()
+        {
+            File.WriteAllText(path, before);
+            ConfigurationManager.RefreshSection(CustomSettingsController.CUSTOM_SETTINGS_SECTION_PATH);
+        }
+
+        private static Configuration Open(string file)
+        {
+            return ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
+        }
+
+        [Fact]
+        public void SettingsWrittenToTheFileAreReadBack()
+        {
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var controller = new CustomSettingsController((CustomSettingsDescriptionSection)config.GetSection(CustomSettingsController.CUSTOM_SETTINGS_SECTION_PATH));
+            Assert.Equal(1000, new CommonSettings(controller).NumOfLeafs);
+            controller.AddSetting("NumOfLeafs", "250");
+            controller.AddSetting("MessageRole", MessageRole.TerseMessage.TaxonomyName);
+
+            config.Save(ConfigurationSaveMode.Modified);
+
+            Assert.Contains("SettingKey=\"NumOfLeafs\" SettingValue=\"250\"", File.ReadAllText(path));
+            var read = new CommonSettings(new CustomSettingsController());
+            Assert.Equal(250, read.NumOfLeafs);
+            Assert.Equal(MessageRole.TerseMessage, read.MessageRole);
+            Assert.Equal(250, CustomSettingsController.GetCustonNumOfLeafs());
+        }
+
+        [Fact]
+        public void SectionIsDeclaredInAConfigurationWithoutIt()
+        {
+            string work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string file = Path.Combine(work, "program.config");
+            Directory.CreateDirectory(Path.Combine(work, "Config"));
+            File.WriteAllText(Path.Combine(work, "Config", "CustomSettings.config"),
+                "<CustomSettings><CustomSettingsDescriptions><CustomSettingsDescription SettingKey=\"NumOfLeafs\" SettingValue=\"5\" /></CustomSettingsDescriptions></CustomSettings>");
+            File.WriteAllText(file, "<configuration />");
+            try
+            {
+                Assert.False(CustomSettingsController.CheckCustomSettingsSection(Open(file), false));
+                Assert.False(CustomSettingsController.CheckCustomSettingsSection(Open(file), true));
+
+                var config = Open(file);
+                Assert.True(CustomSettingsController.CheckCustomSettingsSection(config, false));
+                var section = (CustomSettingsDescriptionSection)config.GetSection(CustomSettingsController.CUSTOM_SETTINGS_SECTION_PATH);
+                Assert.Equal("5", new CustomSettingsController(section).GetValueByKey("NumOfLeafs"));
+            }
+            finally
+            {
+                Directory.Delete(work, true);
+            }
+        }
+    }
+}

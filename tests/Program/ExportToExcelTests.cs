@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using TaxonomyReaderApp;
+using Welverio.CB.XBRL_Converter.Export;
+using Welverio.CB.XBRL_Converter.Model;
+using Welverio.CB.XBRL_Converter.ViewModel;
+using Welverio.CB.XBRL_Converter.Xbrl_Handle;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// Export of reports to .xlsx as the main view model runs it: the export dialog's choice of
+    /// reports, the check of their tables, the export of each report's rows by the controller.
+    /// </summary>
+    public class ExportToExcelTests : ReportTests
+    {
+        private readonly string folder;
+
+        public ExportToExcelTests()
+        {
+            folder = Path.Combine(report.TaxonomyDir, "export");
+        }
+
+        private static Task Run(MainViewModel main, string method, params object[] arguments)
+        {
+            return (Task)typeof(MainViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, arguments);
+        }
+
+        private static List<string[]> ReadSheet(string path)
+        {
+            using (var document = SpreadsheetDocument.Open(path, false))
+            {
+                return document.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Row>()
+                    .Select(r => r.Elements<Cell>().Select(c => c.InlineString?.InnerText ?? c.CellValue?.Text).ToArray()).ToList();
+            }
+        }
+
+        [Fact]
+        public void WorkbookHoldsTheReportsRowsAndPeriodColumns()
+        {
+            var package = report.Package;
+            package.CurrentContextPeriod.StartDate = new DateTime(2020, 10, 1);
+            package.IsAdditionalPeriodNeeded = true;
+            package.CurrentAdditionalContextPeriod.StartDate = new DateTime(2020, 1, 1);
+            package.CurrentAdditionalContextPeriod.EndDate = new DateTime(2020, 12, 31);
+            package.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31) });
+            var builder = report.Build();
+            var rub = report.Open(report.Open(report.Open(builder.TreeViewItems[0])), "Рубль");
+            rub.Children.Single().Fact.Value.Value = "1500.5";
+            rub.Children.Single().Fact.PastValues["2019"].Value = "7";
+            // The export dialog, as the main view model opens it, with every report offered chosen.
+            var dialog = new TaxonomyExportToExcelControlViewModel(builder.TreeViewItems, builder.GetFactValuesReportsForExport(), 200) { ExportFolderPath = folder };
+            dialog.SelectAllCommand.Execute(null);
+
+            var result = ((Task<ExportProcessResult>)Run(report.Main, "ProcessExportToExcel", dialog.ExportFolderPath, dialog.GetRolesForExport(),
+                new List<TreeViewItem>(), new List<TreeViewItem>(), ExportToExcelMode.Default, dialog.UseFormat, CancellationToken.None)).Result;
+
+            Assert.Equal(ExportProcessResultType.Ok, result.Result);
+            Assert.Equal("Выгрузка завершена.", result.Message);
+            string workbook = Directory.GetFiles(folder).Single();
+            Assert.Equal("Баланс.xlsx", Path.GetFileName(workbook));
+            var rows = ReadSheet(workbook);
+            Assert.Equal(new[] { "№ п/п", "Уровень иерархии 1", "Уровень иерархии 2", "Уровень иерархии 3", "Уровень иерархии 4", "Уровень иерархии 5",
+                "01.10.2020 - 31.12.2020", "01.01.2020 - 31.12.2020", "2019", "Разрядность", "Величина атрибута Разрядности", "Единица измерения" }, rows[0]);
+            // The format and unit columns are left out: they follow the fact's type, which the builder
+            // names as the taxonomy does (MonetaryItemType), while FactValue, ValueClass and the
+            // export know the type under other names.
+            Assert.Equal(new[] { "1", "Баланс", "Активы", "Domain", "Рубль", "Активы", "1500.5", "1500.5", "7" }, rows[1].Take(9));
+            Assert.Equal(new[] { "2", "Баланс", "Активы", "Domain", "Доллар США", "Активы", "", "", "" }, rows[2].Take(9));
+            Assert.Equal(3, rows.Count);
+        }
+
+        [Fact]
+        public void RowsPastTheLimitGoOnInNumberedWorkbooks()
+        {
+            var settings = new ExportToExcelSettings { ExportFolder = folder, RowsMaxCount = 1, HierarchyLevelsMaxCount = 1, CurrentContextPeriod = report.Package.CurrentContextPeriod, ExportRoleNameMaxLength = 20 };
+            var row = new ExportToExcelRow { Fact = new FactValue() };
+            using (var controller = new ExportToExcelController(settings))
+            {
+                controller.BeginExport("Баланс", CancellationToken.None);
+                foreach (string name in new[] { "Касса", "Займы", "Прочее" })
+                {
+                    // As the export of the report tree numbers its rows.
+                    row.Index++;
+                    row.HierarchyLevels[1] = name;
+                    var result = controller.ProcessExport(controller.CurrentExportKey, row, CancellationToken.None);
+                    if (result.Result == ExportProcessResultType.RowIndexChanged)
+                    {
+                        row.Index = result.RowIndex;
+                    }
+                }
+                controller.EndExport();
+            }
+
+            Assert.Equal(new[] { "1", "Касса" }, ReadSheet(Path.Combine(folder, "Баланс.xlsx"))[1].Take(2));
+            Assert.Equal(new[] { "1", "Займы" }, ReadSheet(Path.Combine(folder, "Баланс_2.xlsx"))[1].Take(2));
+            Assert.Equal(new[] { "1", "Прочее" }, ReadSheet(Path.Combine(folder, "Баланс_3.xlsx"))[1].Take(2));
+            Assert.Equal(3, Directory.GetFiles(folder).Length);
+        }
+
+        [Fact]
+        public void ReportWhoseTypedAxisHasNoMembersIsNotExported()
+        {
+            using (var typed = new ReportFixture("typed.xsd"))
+            {
+                var reports = typed.Build().TreeViewItems.ToList();
+                var overLimit = new List<TreeViewItem>();
+                var withoutMembers = new List<TreeViewItem>();
+                Run(typed.Main, "ExportCheckBranchesForExceedingMaxCountOfLeaves", reports, overLimit, withoutMembers, CancellationToken.None).Wait();
+
+                var result = ((Task<ExportProcessResult>)Run(typed.Main, "ProcessExportToExcel", folder, reports, overLimit, withoutMembers,
+                    ExportToExcelMode.FullMode, true, CancellationToken.None)).Result;
+
+                Assert.Equal(reports, withoutMembers);
+                Assert.Equal(ExportProcessResultType.Ok, result.Result);
+                Assert.Equal("Не выгружено ни одного отчета.", result.Message);
+                Assert.False(Directory.Exists(folder));
+            }
+        }
+    }
+}

@@ -1,0 +1,114 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using TaxonomyReaderApp;
+using Welverio.CB.XBRL_Converter.Model;
+using Welverio.CB.XBRL_Converter.ViewModel;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// Filters of a hypercube's axes: the filter dialog's view model saves them for the package's
+    /// version and entry point, and the report tree opens its table on the members they keep.
+    /// </summary>
+    public class FilterTests : ReportTests
+    {
+        private TreeViewItem Table()
+        {
+            return report.Open(report.Builder.TreeViewItems.Single(r => r.Name == "Баланс"));
+        }
+
+        private string[] Members(TreeViewItem table)
+        {
+            return report.Open(table).Children.Select(m => m.Name).ToArray();
+        }
+
+        /// <summary>
+        /// The filter dialog on the table, as the main view model opens it, with Usd unchecked
+        /// and saved.
+        /// </summary>
+        private void SaveWithoutUsd(TreeViewItem table)
+        {
+            var dialog = new FilterViewModel(table.MyHyperCube, table.Href + table.MyDefinition.ExtendedLinkRole, table.MyDefinition.ExtendedLinkRole);
+            dialog.Axises.Single().Members.Single().Members.Single(m => m.Label == "Доллар США").IsSelected = false;
+            var saved = new ManualResetEventSlim();
+            dialog.SuccessAction = saved.Set;
+            dialog.SaveCommand.Execute(null);
+            Assert.True(saved.Wait(10000), "the filter was not saved");
+        }
+
+        [Fact]
+        public void SavedFilterIsLoadedBackAndOpensTheTableOnItsMembers()
+        {
+            report.Build();
+            SaveWithoutUsd(Table());
+
+            report.Build();
+
+            Assert.Equal(new[] { "Рубль" }, Members(Table()));
+        }
+
+        [Fact]
+        public void SavedFilterAppliesToTheOpenTreeWhenTheTableOpensAgain()
+        {
+            report.Build();
+            var table = Table();
+            Assert.Equal(new[] { "Рубль", "Доллар США" }, Members(table));
+
+            SaveWithoutUsd(table);
+            // As the main view model resets the table once the dialog is saved.
+            table.IsNodeFilled = false;
+
+            Assert.Equal(new[] { "Рубль" }, Members(table));
+        }
+
+        [Fact]
+        public void DefaultFilterOfAnAxisReplacesItsCustomFilters()
+        {
+            report.Build();
+            var table = Table();
+            SaveWithoutUsd(table);
+            var filter = HyperCubeFilter.BuildByDefinition(table.MyHyperCube, report.Builder, table.Href + table.MyDefinition.ExtendedLinkRole, CancellationToken.None, table.MyDefinition.ExtendedLinkRole);
+            var axis = filter.Axises.Single();
+            Assert.Equal(new[] { true, false }, axis.Members.Single().Members.Select(m => m.IsSelected));
+            axis.Members.Single().Members.ToList().ForEach(m => m.IsSelected = m.Label == "Доллар США");
+
+            filter.SaveAxisMembersAsDefault(axis);
+            report.Build();
+
+            Assert.Equal(new[] { "Доллар США" }, Members(Table()));
+        }
+
+        [Fact]
+        public void UnreadableFilterFileLeavesTheTableOnEveryMember()
+        {
+            string filters = Path.Combine(ProgramHost.Folder, "Config", report.Version);
+            Directory.CreateDirectory(filters);
+            File.WriteAllText(Path.Combine(filters, "CustomAxisFilter.xml"), "<ArrayOfEPCustomInfo><");
+
+            report.Build();
+
+            Assert.Equal(new[] { "Рубль", "Доллар США" }, Members(Table()));
+        }
+
+        [Fact]
+        public void FilterByDataKeepsTheMembersThatHaveValues()
+        {
+            using (var typed = new ReportFixture("typed.xsd"))
+            {
+                typed.Build();
+                typed.Package.OpenedDimensions.Single().Domains.AddRange(new[] { "Москва", "Казань" }.Select(AxisMember.GetNewTypeHycDomain));
+                var table = typed.Open(typed.Builder.TreeViewItems.Single());
+                typed.Open(table, "Москва").Children.Single().Fact.Value.Value = "12";
+
+                typeof(MainViewModel).GetMethod("SetFilterFromFactData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(typed.Main, new object[] { CancellationToken.None });
+
+                Assert.Equal(new[] { "Москва" }, typed.Open(typed.Builder.TreeViewItems.Single()).Children.Select(m => m.Name));
+                typed.Build();
+                Assert.Equal(new[] { "Москва" }, typed.Open(typed.Builder.TreeViewItems.Single()).Children.Select(m => m.Name));
+            }
+        }
+    }
+}

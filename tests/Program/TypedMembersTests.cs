@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.Linq;
+using TaxonomyReader;
+using Welverio.CB.XBRL_Converter.Model;
+using Welverio.CB.XBRL_Converter.ViewModel;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// Members of a typed dimension (typed.xsd of the test taxonomy), taken into the package by
+    /// the open dimensions' editor and the report tree's builder as the main view model does once
+    /// the editor is saved. The editor's import of a text file cannot run here: it asks for the
+    /// file through InputBox, a WPF window.
+    /// </summary>
+    public class TypedMembersTests : ReportTests
+    {
+        public TypedMembersTests()
+            : base("typed.xsd")
+        {
+        }
+
+        private string[] TableMembers()
+        {
+            return report.Open(report.Builder.TreeViewItems.Single()).Children.Select(m => m.Name).ToArray();
+        }
+
+        [Fact]
+        public void MembersTakenIntoThePackageOpenTheTypedTable()
+        {
+            report.Build();
+            var editor = new OpenedDimensionsViewModel(null);
+            var axis = editor.Axises.Single();
+            Assert.Empty(axis.Members);
+            foreach (string line in new[] { "Москва", "Казань" })
+            {
+                // As the import adds each line of its file.
+                axis.Members.Add(new AxisMember(axis, AxisMember.GetNewTypeHycDomain(line)) { Id = line, Label = line, IsNew = true });
+            }
+
+            report.Builder.ModifyTypedDomainsInDefinition(editor.GetDeletedTypedMembers(), editor.GetChangedTypedMembers(), report.Package.OpenedDimensions);
+            editor.UpdateDimensions();
+
+            Assert.Equal(new[] { "Москва", "Казань" }, TableMembers());
+            var table = report.Open(report.Builder.TreeViewItems.Single());
+            var staff = report.Open(table, "Москва").Children.Single();
+            staff.Fact.Value.Value = "12";
+            var dimension = report.Package.OpenedDimensions.Single();
+            Assert.True(report.Builder.ExistFactsOfRemoveTypedMember(dimension, "Москва"));
+            Assert.False(report.Builder.ExistFactsOfRemoveTypedMember(dimension, "Казань"));
+        }
+
+        [Fact]
+        public void DeletedAndRenamedMembersLeaveTheDefinitions()
+        {
+            report.Build();
+            var dimension = report.Package.OpenedDimensions.Single();
+            dimension.Domains.AddRange(new[] { "Москва", "Казань", "Тверь" }.Select(AxisMember.GetNewTypeHycDomain));
+            var axis = new OpenedDimensionsViewModel(null).Axises.Single();
+            // The editor's records of a deletion and of a rename.
+            var deleted = axis.CopyDimensionWithoutDomains(axis.Dimension);
+            deleted.Domains.Add(AxisMember.GetNewTypeHycDomain("Казань"));
+            var changed = axis.CopyDimensionWithoutDomains(axis.Dimension);
+            var renamed = AxisMember.GetNewTypeHycDomain("Москва");
+            renamed.DisplayName = "Москва-Сити";
+            renamed.OldName = "Москва";
+            changed.Domains.Add(renamed);
+
+            report.Builder.ModifyTypedDomainsInDefinition(new List<HycDimension> { deleted }, new List<HycDimension> { changed }, report.Package.OpenedDimensions);
+
+            Assert.Equal(new[] { "Москва-Сити", "Тверь" }, TableMembers());
+        }
+    }
+}

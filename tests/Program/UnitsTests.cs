@@ -1,0 +1,40 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Diwen.Xbrl;
+using Welverio.CB.XBRL_Converter.ViewModel;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// The package's units, as the units dialog's view model moves them from the program's full
+    /// list (Config\UnitsFullList.xml), kept in the saved package.
+    /// </summary>
+    public class UnitsTests : ReportTests
+    {
+        [Fact]
+        public void UnitAddedIsSavedAndLoadedBackAndADuplicateIsRefused()
+        {
+            var dialog = new ListUnitsViewModel();
+            Assert.Empty(dialog.ProgrammConfigObj.ListUnitsSelect);
+            // As the add dialog does once a unit of the full list is chosen.
+            dialog.ProgrammConfigObj.UnitsGo(dialog.ProgrammConfigObj.ListUnitsAll.Single(u => u.Id == "USD"), true, false);
+
+            report.Main.SavePackage(false);
+            var main = ProgramHost.Start();
+            typeof(MainViewModel).GetMethod("LoadPackageCommandExecute", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(main, new object[] { Path.Combine(report.Package.PathForPackage, "Report.pkg") });
+
+            var units = new ListUnitsViewModel().ProgrammConfigObj;
+            Assert.Equal(new[] { "iso4217:USD" }, units.ListUnitsSelect.Select(u => u.Measure));
+            Assert.DoesNotContain(units.ListUnitsAll, u => u.Id == "USD");
+            Assert.Contains(units.ListUnitsAll, u => u.Id == "RUB");
+
+            units.UnitsGo(new Unit("USD", "iso4217:USD"), true, false);
+
+            Assert.Single(main.Package.Units);
+            Assert.Single(main.Package.XBRLInstance.Units);
+        }
+    }
+}
