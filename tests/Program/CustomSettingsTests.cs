@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Configuration;
 using System.IO;
 using Welverio.CB.XBRL_Converter.Config;
@@ -45,14 +46,15 @@ namespace Tests.Program
             var controller = new CustomSettingsController((CustomSettingsDescriptionSection)config.GetSection(CustomSettingsController.CUSTOM_SETTINGS_SECTION_PATH));
             Assert.Equal(1000, new CommonSettings(controller).NumOfLeafs);
             controller.AddSetting("NumOfLeafs", "250");
-            controller.AddSetting("MessageRole", MessageRole.TerseMessage.TaxonomyName);
+            MessageRole role = MessageRole.GetValues().First(r => !r.Equals(MessageRole.DEFAULT_DISPLAY_ROLE));
+            controller.AddSetting("MessageRole", role.TaxonomyName);
 
             config.Save(ConfigurationSaveMode.Modified);
 
             Assert.Contains("SettingKey=\"NumOfLeafs\" SettingValue=\"250\"", File.ReadAllText(path));
             var read = new CommonSettings(new CustomSettingsController());
             Assert.Equal(250, read.NumOfLeafs);
-            Assert.Equal(MessageRole.TerseMessage, read.MessageRole);
+            Assert.Equal(role, read.MessageRole);
             Assert.Equal(250, CustomSettingsController.GetCustonNumOfLeafs());
         }
 

@@ -59,9 +59,6 @@ namespace Tests.Program
             Thread.CurrentThread.CurrentUICulture = culture;
 
             var main = (MainViewModel)FormatterServices.GetUninitializedObject(typeof(MainViewModel));
-            // The logs' view models, as the main view model's constructor makes them.
-            typeof(MainViewModel).GetProperty("ValidationLogControlVM").SetValue(main, new ValidationLogControlViewModel());
-            typeof(MainViewModel).GetProperty("PeriodCompareLogControlVM").SetValue(main, new PeriodCompareLogControlViewModel());
             SimpleIoc.Default.Unregister<IMainViewModel>();
             SimpleIoc.Default.Register<IMainViewModel>(() => main);
             // What the constructor makes that the jobs' logic uses: the busy flag's lock and the
@@ -72,7 +69,7 @@ namespace Tests.Program
             typeof(MainViewModel).GetProperty("PeriodCompareLogControlVM").SetValue(main, new PeriodCompareLogControlViewModel());
             if (package != null)
             {
-                typeof(MainViewModel).GetField("_package", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, package);
+                typeof(MainViewModel).GetField("_package", flags).SetValue(main, package);
             }
             return main;
         }
