@@ -1084,12 +1084,14 @@ namespace Welverio.CB.XBRL_Converter.Export
             switch (elType)
             {
                 case TaxonomyReader.XsdType.Date:
+                case TaxonomyReader.XsdType.DateItemType:
                 {
                     // Dates are written as text in dd.MM.yyyy, not as Excel date values.
                     cell.SetValue(Convert.ToDateTime(value).ToString(DATE_STRING_FORMAT));
                     break;
                 }
                 case TaxonomyReader.XsdType.DateTime:
+                case TaxonomyReader.XsdType.DateTimeItemType:
                 {
                     // Date-times are written as text in dd.MM.yyyy HH:mm:ss.
                     cell.SetValue(Convert.ToDateTime(value).ToString(DATE_TIME_STRING_FORMAT));
@@ -1101,6 +1103,10 @@ namespace Welverio.CB.XBRL_Converter.Export
                 case TaxonomyReader.XsdType.Decimal:
                 case TaxonomyReader.XsdType.Long:
                 case TaxonomyReader.XsdType.Float:
+                case TaxonomyReader.XsdType.MonetaryItemType:
+                case TaxonomyReader.XsdType.DecimalItemType:
+                case TaxonomyReader.XsdType.SharesItemType:
+                case TaxonomyReader.XsdType.IntegerItemType:
                 {
                     var stringValue = value.ToString();
                     double dValue;
@@ -1119,6 +1125,7 @@ namespace Welverio.CB.XBRL_Converter.Export
                     break;
                 }
                 case TaxonomyReader.XsdType.String:
+                case TaxonomyReader.XsdType.EnumerationItemType:
                 {
                     var stringValue = value.ToString();
 
@@ -1132,6 +1139,7 @@ namespace Welverio.CB.XBRL_Converter.Export
                     break;
                 }
                 case TaxonomyReader.XsdType.Boolean:
+                case TaxonomyReader.XsdType.BooleanItemType:
                 {
                     cell.SetValue(Convert.ToString(value));
                     break;

@@ -382,11 +382,18 @@ namespace TaxonomyReaderApp
                 switch (ElType)
                 {
                     case XsdType.M:
+                    case XsdType.EnumerationItemType:
                         { retvalue = 1; break; }
                     case XsdType.Num:
+                    case XsdType.DateItemType:
                         { retvalue = 2; break; }
                     case XsdType.D:
+                    case XsdType.StringItemType:
+                    case XsdType.BooleanItemType:
                         { retvalue = 3; break; }
+                    case XsdType.MonetaryItemType:
+                    case XsdType.DecimalItemType:
+                    case XsdType.SharesItemType:
                     case XsdType.S:
                     case XsdType.Se:
                     case XsdType.Sn:
@@ -394,8 +401,10 @@ namespace TaxonomyReaderApp
                     case XsdType.Sx:
                         { retvalue = 4; break; }
                     case XsdType.St:
+                    case XsdType.IntegerItemType:
                         { retvalue = 5; break; }
                     case XsdType.Bool:
+                    case XsdType.DateTimeItemType:
                         { retvalue = 6; break; }
                 }
                 return retvalue;

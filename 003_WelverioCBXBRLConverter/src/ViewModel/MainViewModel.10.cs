@@ -71,12 +71,16 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                             case XsdType.Boolean:
                             case XsdType.Date:
                             case XsdType.StringTbl:
+                            case XsdType.DecimalItemType:
                                 unit = Builder.PureUnit;
                                 break;
                             case XsdType.Decimal:
+                            case XsdType.MonetaryItemType:
+                            case XsdType.IntegerItemType:
                                 unit = Builder.DefaultUnit;
                                 break;
                             case XsdType.Double:
+                            case XsdType.SharesItemType:
                                 unit = Builder.SharesUnit;
                                 break;
                         }

@@ -284,7 +284,9 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                 ElType == XsdType.PercentType ||
                 ElType == XsdType.PureType ||
                 ElType == XsdType.SharesType ||
-                ElType == XsdType.DecimalType)
+                ElType == XsdType.DecimalType ||
+                ElType == XsdType.MonetaryItemType || ElType == XsdType.DecimalItemType ||
+                ElType == XsdType.SharesItemType || ElType == XsdType.IntegerItemType)
             {
                 // Decimal commas become dots, so "1234,56" is saved as "1234.56". Null saves as an
                 // empty string.
@@ -355,7 +357,9 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                     ElType == XsdType.DoubleType ||
                     ElType == XsdType.DecimalType ||
                     ElType == XsdType.PureType ||
-                    ElType == XsdType.SharesType)
+                    ElType == XsdType.SharesType ||
+                    ElType == XsdType.MonetaryItemType || ElType == XsdType.DecimalItemType ||
+                    ElType == XsdType.SharesItemType || ElType == XsdType.IntegerItemType)
                 {
                     return 4;
                 }
