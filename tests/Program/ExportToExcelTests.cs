@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
@@ -26,12 +25,7 @@ namespace Tests.Program
 
         public ExportToExcelTests()
         {
-            folder = Path.Combine(report.TaxonomyDir, "export");
-        }
-
-        private static Task Run(MainViewModel main, string method, params object[] arguments)
-        {
-            return (Task)typeof(MainViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, arguments);
+            folder = Path.Combine(package.Folder, "export");
         }
 
         private static List<string[]> ReadSheet(string path)
@@ -46,21 +40,21 @@ namespace Tests.Program
         [Fact]
         public void WorkbookHoldsTheReportsRowsAndPeriodColumns()
         {
-            var package = report.Package;
-            package.CurrentContextPeriod.StartDate = new DateTime(2020, 10, 1);
-            package.IsAdditionalPeriodNeeded = true;
-            package.CurrentAdditionalContextPeriod.StartDate = new DateTime(2020, 1, 1);
-            package.CurrentAdditionalContextPeriod.EndDate = new DateTime(2020, 12, 31);
-            package.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31) });
-            var builder = report.Build();
-            var rub = report.Open(report.Open(report.Open(builder.TreeViewItems[0])), "Рубль");
+            var model = package.Package;
+            model.CurrentContextPeriod.StartDate = new DateTime(2020, 10, 1);
+            model.IsAdditionalPeriodNeeded = true;
+            model.CurrentAdditionalContextPeriod.StartDate = new DateTime(2020, 1, 1);
+            model.CurrentAdditionalContextPeriod.EndDate = new DateTime(2020, 12, 31);
+            model.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31) });
+            var builder = package.BuildTree();
+            var rub = package.Open(package.Open(package.Open(builder.TreeViewItems[0])), "Рубль");
             rub.Children.Single().Fact.Value.Value = "1500.5";
             rub.Children.Single().Fact.PastValues["2019"].Value = "7";
             // The export dialog, as the main view model opens it, with every report offered chosen.
             var dialog = new TaxonomyExportToExcelControlViewModel(builder.TreeViewItems, builder.GetFactValuesReportsForExport(), 200) { ExportFolderPath = folder };
             dialog.SelectAllCommand.Execute(null);
 
-            var result = ((Task<ExportProcessResult>)Run(report.Main, "ProcessExportToExcel", dialog.ExportFolderPath, dialog.GetRolesForExport(),
+            var result = ((Task<ExportProcessResult>)ProgramHost.Call(package.Main, "ProcessExportToExcel", dialog.ExportFolderPath, dialog.GetRolesForExport(),
                 new List<TreeViewItem>(), new List<TreeViewItem>(), ExportToExcelMode.Default, dialog.UseFormat, CancellationToken.None)).Result;
 
             Assert.Equal(ExportProcessResultType.Ok, result.Result);
@@ -70,18 +64,20 @@ namespace Tests.Program
             var rows = ReadSheet(workbook);
             Assert.Equal(new[] { "№ п/п", "Уровень иерархии 1", "Уровень иерархии 2", "Уровень иерархии 3", "Уровень иерархии 4", "Уровень иерархии 5",
                 "01.10.2020 - 31.12.2020", "01.01.2020 - 31.12.2020", "2019", "Разрядность", "Величина атрибута Разрядности", "Единица измерения" }, rows[0]);
-            // The format and unit columns are left out: they follow the fact's type, which the builder
-            // names as the taxonomy does (MonetaryItemType), while FactValue, ValueClass and the
-            // export know the type under other names.
             Assert.Equal(new[] { "1", "Баланс", "Активы", "Domain", "Рубль", "Активы", "1500.5", "1500.5", "7" }, rows[1].Take(9));
             Assert.Equal(new[] { "2", "Баланс", "Активы", "Domain", "Доллар США", "Активы", "", "", "" }, rows[2].Take(9));
             Assert.Equal(3, rows.Count);
+            // A monetary value (MonetaryItemType) is a number in the workbook, not text.
+            using (var document = SpreadsheetDocument.Open(workbook, false))
+            {
+                Assert.Null(document.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Cell>().Single(c => c.CellReference == "G2").DataType);
+            }
         }
 
         [Fact]
         public void RowsPastTheLimitGoOnInNumberedWorkbooks()
         {
-            var settings = new ExportToExcelSettings { ExportFolder = folder, RowsMaxCount = 1, HierarchyLevelsMaxCount = 1, CurrentContextPeriod = report.Package.CurrentContextPeriod, ExportRoleNameMaxLength = 20 };
+            var settings = new ExportToExcelSettings { ExportFolder = folder, RowsMaxCount = 1, HierarchyLevelsMaxCount = 1, CurrentContextPeriod = package.Package.CurrentContextPeriod, ExportRoleNameMaxLength = 20 };
             var row = new ExportToExcelRow { Fact = new FactValue() };
             using (var controller = new ExportToExcelController(settings))
             {
@@ -109,14 +105,14 @@ namespace Tests.Program
         [Fact]
         public void ReportWhoseTypedAxisHasNoMembersIsNotExported()
         {
-            using (var typed = new ReportFixture("typed.xsd"))
+            using (var typed = new PackageInFolder("typed.xsd"))
             {
-                var reports = typed.Build().TreeViewItems.ToList();
+                var reports = typed.BuildTree().TreeViewItems.ToList();
                 var overLimit = new List<TreeViewItem>();
                 var withoutMembers = new List<TreeViewItem>();
-                Run(typed.Main, "ExportCheckBranchesForExceedingMaxCountOfLeaves", reports, overLimit, withoutMembers, CancellationToken.None).Wait();
+                ((Task)ProgramHost.Call(typed.Main, "ExportCheckBranchesForExceedingMaxCountOfLeaves", reports, overLimit, withoutMembers, CancellationToken.None)).Wait();
 
-                var result = ((Task<ExportProcessResult>)Run(typed.Main, "ProcessExportToExcel", folder, reports, overLimit, withoutMembers,
+                var result = ((Task<ExportProcessResult>)ProgramHost.Call(typed.Main, "ProcessExportToExcel", folder, reports, overLimit, withoutMembers,
                     ExportToExcelMode.FullMode, true, CancellationToken.None)).Result;
 
                 Assert.Equal(reports, withoutMembers);

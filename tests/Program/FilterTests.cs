@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using TaxonomyReaderApp;
 using Welverio.CB.XBRL_Converter.Model;
@@ -17,12 +16,12 @@ namespace Tests.Program
     {
         private TreeViewItem Table()
         {
-            return report.Open(report.Builder.TreeViewItems.Single(r => r.Name == "Баланс"));
+            return package.Open(package.Builder.TreeViewItems.Single(r => r.Name == "Баланс"));
         }
 
         private string[] Members(TreeViewItem table)
         {
-            return report.Open(table).Children.Select(m => m.Name).ToArray();
+            return package.Open(table).Children.Select(m => m.Name).ToArray();
         }
 
         /// <summary>
@@ -42,10 +41,10 @@ namespace Tests.Program
         [Fact]
         public void SavedFilterIsLoadedBackAndOpensTheTableOnItsMembers()
         {
-            report.Build();
+            package.BuildTree();
             SaveWithoutUsd(Table());
 
-            report.Build();
+            package.BuildTree();
 
             Assert.Equal(new[] { "Рубль" }, Members(Table()));
         }
@@ -53,7 +52,7 @@ namespace Tests.Program
         [Fact]
         public void SavedFilterAppliesToTheOpenTreeWhenTheTableOpensAgain()
         {
-            report.Build();
+            package.BuildTree();
             var table = Table();
             Assert.Equal(new[] { "Рубль", "Доллар США" }, Members(table));
 
@@ -67,16 +66,16 @@ namespace Tests.Program
         [Fact]
         public void DefaultFilterOfAnAxisReplacesItsCustomFilters()
         {
-            report.Build();
+            package.BuildTree();
             var table = Table();
             SaveWithoutUsd(table);
-            var filter = HyperCubeFilter.BuildByDefinition(table.MyHyperCube, report.Builder, table.Href + table.MyDefinition.ExtendedLinkRole, CancellationToken.None, table.MyDefinition.ExtendedLinkRole);
+            var filter = HyperCubeFilter.BuildByDefinition(table.MyHyperCube, package.Builder, table.Href + table.MyDefinition.ExtendedLinkRole, CancellationToken.None, table.MyDefinition.ExtendedLinkRole);
             var axis = filter.Axises.Single();
             Assert.Equal(new[] { true, false }, axis.Members.Single().Members.Select(m => m.IsSelected));
             axis.Members.Single().Members.ToList().ForEach(m => m.IsSelected = m.Label == "Доллар США");
 
             filter.SaveAxisMembersAsDefault(axis);
-            report.Build();
+            package.BuildTree();
 
             Assert.Equal(new[] { "Доллар США" }, Members(Table()));
         }
@@ -84,11 +83,11 @@ namespace Tests.Program
         [Fact]
         public void UnreadableFilterFileLeavesTheTableOnEveryMember()
         {
-            string filters = Path.Combine(ProgramHost.Folder, "Config", report.Version);
+            string filters = Path.Combine(ProgramHost.Folder, "Config", package.Version);
             Directory.CreateDirectory(filters);
             File.WriteAllText(Path.Combine(filters, "CustomAxisFilter.xml"), "<ArrayOfEPCustomInfo><");
 
-            report.Build();
+            package.BuildTree();
 
             Assert.Equal(new[] { "Рубль", "Доллар США" }, Members(Table()));
         }
@@ -96,17 +95,17 @@ namespace Tests.Program
         [Fact]
         public void FilterByDataKeepsTheMembersThatHaveValues()
         {
-            using (var typed = new ReportFixture("typed.xsd"))
+            using (var typed = new PackageInFolder("typed.xsd"))
             {
-                typed.Build();
+                typed.BuildTree();
                 typed.Package.OpenedDimensions.Single().Domains.AddRange(new[] { "Москва", "Казань" }.Select(AxisMember.GetNewTypeHycDomain));
                 var table = typed.Open(typed.Builder.TreeViewItems.Single());
                 typed.Open(table, "Москва").Children.Single().Fact.Value.Value = "12";
 
-                typeof(MainViewModel).GetMethod("SetFilterFromFactData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(typed.Main, new object[] { CancellationToken.None });
+                ProgramHost.Call(typed.Main, "SetFilterFromFactData", CancellationToken.None);
 
                 Assert.Equal(new[] { "Москва" }, typed.Open(typed.Builder.TreeViewItems.Single()).Children.Select(m => m.Name));
-                typed.Build();
+                typed.BuildTree();
                 Assert.Equal(new[] { "Москва" }, typed.Open(typed.Builder.TreeViewItems.Single()).Children.Select(m => m.Name));
             }
         }

@@ -1,12 +1,9 @@
-using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using Diwen.Xbrl;
 using TaxonomyReaderApp;
-using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.Xbrl_Handle;
 using Xunit;
 
@@ -17,52 +14,42 @@ namespace Tests.Program
     /// InstanceCreator as the package's save writes it, and decimals set for a report as the
     /// decimals dialog sets them.
     /// </summary>
-    public class InstanceTests : IDisposable
+    public class InstanceTests : ReportTests
     {
         private static readonly XNamespace Xbrli = "http://www.xbrl.org/2003/instance";
         private static readonly XNamespace T = "http://example.com/test";
 
-        private readonly OpenPackage open = new OpenPackage();
         private readonly ObservableCollection<TreeViewItem> reports;
         private readonly FactValue rubAssets, usdAssets, note;
 
         public InstanceTests()
+            : base(rub: true)
         {
-            reports = open.Builder.GetTreeViewItems();
-            var domain = Expand(Expand(reports[0]).Children.Single()).Children.Single();
-            Expand(domain);
-            rubAssets = Expand(domain.Children[0]).Children.Single().Fact;
-            usdAssets = Expand(domain.Children[1]).Children.Single().Fact;
-            note = Expand(Expand(reports[1]).Children.Single()).Children.Single().Fact;
-        }
-
-        public void Dispose()
-        {
-            open.Dispose();
-        }
-
-        private TreeViewItem Expand(TreeViewItem node)
-        {
-            node.ReLoadChildrenNode(open.Builder, CancellationToken.None);
-            return node;
+            package.BuildTree();
+            reports = package.Main.GridTreeView;
+            var domain = package.Expand(package.Open(reports[0]).Children.Single());
+            rubAssets = package.Expand(domain.Children[0]).Children.Single().Fact;
+            usdAssets = package.Expand(domain.Children[1]).Children.Single().Fact;
+            note = package.Open(reports[1]).Children.Single().Fact;
         }
 
         [Fact]
         public void SavedInstanceHoldsTheEnteredFactsWithTheirContextsAndUnits()
         {
-            rubAssets.Value.Value = "2000";
+            // As the value editor gives a number under the program's Russian culture.
+            rubAssets.Value.Value = "1234,5";
             note.Value.Value = "Пояснение";
             usdAssets.Value.Value = "5";
             usdAssets.Value.Value = "";
 
-            var b = open.Builder;
-            string name = new InstanceCreator(reports, b.Facts, b.FactValueObjects, b.Taxonomy, b).SaveInstance(open.Package, false);
+            var b = package.Builder;
+            string name = new InstanceCreator(reports, b.Facts, b.FactValueObjects, b.Taxonomy, b).SaveInstance(package.Package, false);
 
             Assert.Equal("XBRL_1027700000001_entry_20201231.xml", name);
-            var root = XDocument.Load(Path.Combine(open.Folder, name)).Root;
+            var root = XDocument.Load(Path.Combine(package.Folder, name)).Root;
             XElement Context(XElement fact) => root.Elements(Xbrli + "context").Single(c => (string)c.Attribute("id") == (string)fact.Attribute("contextRef"));
             var assets = root.Element(T + "Assets");
-            Assert.Equal("2000", assets.Value);
+            Assert.Equal("1234.5", assets.Value);
             Assert.Equal("0", (string)assets.Attribute("decimals"));
             Assert.Equal("iso4217:RUB", root.Elements(Xbrli + "unit").Single(u => (string)u.Attribute("id") == (string)assets.Attribute("unitRef")).Value);
             Assert.Equal("2020-12-31", Context(assets).Descendants(Xbrli + "instant").Single().Value);
@@ -76,7 +63,7 @@ namespace Tests.Program
             Assert.Equal(2, root.Elements(Xbrli + "context").Count());
             Assert.Single(root.Elements(Xbrli + "unit"));
         }
-    
+
         [Fact]
         public void DecimalsSetForTheReportGoToItsNumericFacts()
         {
@@ -84,14 +71,14 @@ namespace Tests.Program
             note.Value.Value = "Пояснение";
 
             // As the decimals dialog sets them for the whole report: precision, then decimals.
-            open.Builder.SetDecimalOrPrecisionToFacts(open.Package.XBRLInstance.Facts.ToList(), false, "4");
-            open.Builder.SetDecimalOrPrecisionToFacts(open.Package.XBRLInstance.Facts.ToList(), true, "2");
+            package.Builder.SetDecimalOrPrecisionToFacts(package.Package.XBRLInstance.Facts.ToList(), false, "4");
+            package.Builder.SetDecimalOrPrecisionToFacts(package.Package.XBRLInstance.Facts.ToList(), true, "2");
 
-            var assets = open.Package.XBRLInstance.Facts.Single(f => f.ElementName == "Assets");
+            var assets = package.Package.XBRLInstance.Facts.Single(f => f.ElementName == "Assets");
             Assert.Equal("2", assets.Decimals);
             Assert.Null(assets.Precision);
             Assert.Equal(2, rubAssets.FormatValue);
-            Assert.Null(open.Package.XBRLInstance.Facts.Single(f => f.ElementName == "Note").Decimals);
+            Assert.Null(package.Package.XBRLInstance.Facts.Single(f => f.ElementName == "Note").Decimals);
         }
 
         [Fact]
@@ -99,9 +86,9 @@ namespace Tests.Program
         {
             // The unit dialog adds the currencies of Config\currency.txt to the full list
             // unchecked and moves units by measure, so a measure can reach the package twice.
-            open.Package.Units.Add(new Unit("RUR", "iso4217:RUB"));
+            package.Package.Units.Add(new Unit("RUR", "iso4217:RUB"));
 
-            Assert.Equal("RUB", InstanceCreator.CreateEmptyInstance(open.Package).Units.Single().Id);
+            Assert.Equal("RUB", InstanceCreator.CreateEmptyInstance(package.Package).Units.Single().Id);
         }
     }
 }

@@ -1,8 +1,9 @@
 using System;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Threading;
 using Diwen.Xbrl;
+using TaxonomyReaderApp;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.ViewModel;
 using Welverio.CB.XBRL_Converter.Xbrl_Handle;
@@ -10,9 +11,9 @@ using Welverio.CB.XBRL_Converter.Xbrl_Handle;
 namespace Tests.Program
 {
     /// <summary>
-    /// A package of the reader's test taxonomy (installed beside the program under a version of its
-    /// own) in a folder of its own, held by the program's main view model; the report tree is built
-    /// on request as GetAsyncTreeViewElements builds it.
+    /// A package for the year 2020 on the reader's test taxonomy (installed beside the program
+    /// under a version of its own) in a folder of its own, held by the program's main view model;
+    /// the report tree is built on request as GetAsyncTreeViewElements builds it.
     /// </summary>
     internal sealed class PackageInFolder : IDisposable
     {
@@ -21,15 +22,12 @@ namespace Tests.Program
         public readonly PackageModel Package;
         public readonly MainViewModel Main;
 
-        public PackageInFolder()
+        /// <param name="entry">The entry point's schema in the test taxonomy.</param>
+        /// <param name="rub">Whether the unit RUB is chosen for the package.</param>
+        public PackageInFolder(string entry = "entry.xsd", bool rub = false)
         {
             ProgramHost.Start();
-            string taxonomyDir = Path.Combine(ProgramHost.Folder, "Taxonomies", Version);
-            Directory.CreateDirectory(taxonomyDir);
-            foreach (string file in Directory.GetFiles(Path.Combine(ProgramHost.Folder, "TestData", "Taxonomy")))
-            {
-                File.Copy(file, Path.Combine(taxonomyDir, Path.GetFileName(file)));
-            }
+            ProgramHost.InstallTaxonomy(Version);
             Directory.CreateDirectory(Folder);
             Package = new PackageModel
             {
@@ -37,29 +35,61 @@ namespace Tests.Program
                 Version = Version,
                 OgrnValue = "1027700000001",
                 PathForPackage = Folder,
-                XsdPointEntryName = "\\Taxonomies\\" + Version + "\\entry.xsd",
-                EntryPoint = new EntryPoint { PathToXsd = "\\example.com\\test\\entry.xsd" },
+                XsdPointEntryName = "\\Taxonomies\\" + Version + "\\" + entry,
+                EntryPoint = new EntryPoint { PathToXsd = "\\example.com\\test\\" + entry },
                 CurrentContextPeriod = new ContextPeriod { StartDate = new DateTime(2020, 1, 1), EndDate = new DateTime(2020, 12, 31) }
             };
+            if (rub)
+            {
+                Package.Units.Add(new Unit("RUB", "iso4217:RUB"));
+            }
             Main = ProgramHost.Start(Package);
         }
+
+        public TreeViewTaxonomyBuilder Builder => Main.Builder;
 
         public void Dispose()
         {
             Directory.Delete(Path.Combine(ProgramHost.Folder, "Taxonomies", Version), true);
             Directory.Delete(Folder, true);
+            // The filters saved for the version.
+            string filters = Path.Combine(ProgramHost.Folder, "Config", Version);
+            if (Directory.Exists(filters))
+            {
+                Directory.Delete(filters, true);
+            }
         }
 
         /// <summary>
-        /// The report tree of the package, as GetAsyncTreeViewElements builds it.
+        /// The report tree of the package, built afresh (so that the filters saved for the version
+        /// are read) as GetAsyncTreeViewElements builds it: with the package's units by measure.
         /// </summary>
         public TreeViewTaxonomyBuilder BuildTree()
         {
+            Unit UnitOf(string id, string measure) => Package.Units.FirstOrDefault(u => u.Measure == measure) ?? new Unit(id, measure);
             Main.Builder = new TreeViewTaxonomyBuilder(Path.GetDirectoryName(typeof(MainViewModel).Assembly.Location) + Package.XsdPointEntryName, Package.CurrentContextPeriod.EndDate,
-                Package.CurrentContextPeriod.StartDate.AddDays(-1.0), new Unit("RUB", "iso4217:RUB"), new Unit("pure", "xbrli:pure"),
-                new Unit("shares", "xbrli:shares"), Package.Version, Package.CatalogPath);
+                Package.CurrentContextPeriod.StartDate.AddDays(-1.0), UnitOf("RUB", "iso4217:RUB"), UnitOf("pure", "xbrli:pure"),
+                UnitOf("shares", "xbrli:shares"), Package.Version, Package.CatalogPath);
             Main.GridTreeView = Main.Builder.GetTreeViewItems();
             return Main.Builder;
+        }
+
+        /// <summary>
+        /// The node, its children built.
+        /// </summary>
+        public TreeViewItem Expand(TreeViewItem node)
+        {
+            node.ReLoadChildrenNode(Builder, CancellationToken.None);
+            return node;
+        }
+
+        /// <summary>
+        /// The child of node named name (the only one where name is null), the children of both built.
+        /// </summary>
+        public TreeViewItem Open(TreeViewItem node, string name = null)
+        {
+            var children = Expand(node).Children;
+            return Expand(name == null ? children.Single() : children.Single(c => c.Name == name));
         }
 
         /// <summary>
@@ -67,11 +97,8 @@ namespace Tests.Program
         /// </summary>
         public void EnterNote(string text)
         {
-            var builder = BuildTree();
-            var notes = Main.GridTreeView[1];
-            notes.ReLoadChildrenNode(builder, CancellationToken.None);
-            notes.Children[0].ReLoadChildrenNode(builder, CancellationToken.None);
-            notes.Children[0].Children[0].Fact.Value.Value = text;
+            BuildTree();
+            Open(Main.GridTreeView[1]).Children[0].Fact.Value.Value = text;
         }
 
         /// <summary>
@@ -95,82 +122,23 @@ namespace Tests.Program
                 + "<xbrli:unit id=\"RUB\"><xbrli:measure>iso4217:RUB</xbrli:measure></xbrli:unit>" + facts + "</xbrli:xbrl>");
             return path;
         }
+    }
 
-        /// <summary>
-        /// Calls a private method of a main view model; out arguments come back in args.
-        /// </summary>
-        public static object Call(MainViewModel main, string method, params object[] args)
+    /// <summary>
+    /// Tests on a package of the test taxonomy made afresh for each test.
+    /// </summary>
+    public abstract class ReportTests : IDisposable
+    {
+        internal readonly PackageInFolder package;
+
+        protected ReportTests(string entry = "entry.xsd", bool rub = false)
         {
-            return typeof(MainViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, args);
+            package = new PackageInFolder(entry, rub);
         }
 
-        /// <summary>
-        /// Runs an async void method of the program to its end and gives the exception it ended
-        /// with (under Mono, that of the message box it shows last), or null.
-        /// </summary>
-        public static Exception RunAsyncVoid(Action start)
+        public void Dispose()
         {
-            var caller = new Caller();
-            SynchronizationContext before = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(caller);
-            try
-            {
-                start();
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(before);
-            }
-            if (!caller.Done.Wait(TimeSpan.FromMinutes(1)))
-            {
-                throw new TimeoutException();
-            }
-            return caller.Error;
-        }
-
-        /// <summary>
-        /// Runs what an async void method posts on the pool, keeping what it throws, and tells
-        /// when the method has ended.
-        /// </summary>
-        private sealed class Caller : SynchronizationContext
-        {
-            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
-            public Exception Error;
-            private int pending;
-            private bool completed;
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                Interlocked.Increment(ref pending);
-                ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    SetSynchronizationContext(this);
-                    try
-                    {
-                        d(state);
-                    }
-                    catch (Exception ex)
-                    {
-                        Error = ex;
-                    }
-                    Interlocked.Decrement(ref pending);
-                    Check();
-                });
-            }
-
-            public override void OperationCompleted()
-            {
-                completed = true;
-                Check();
-            }
-
-            private void Check()
-            {
-                if (completed && Volatile.Read(ref pending) == 0)
-                {
-                    Done.Set();
-                }
-            }
+            package.Dispose();
         }
     }
 }

@@ -12,46 +12,39 @@ namespace Tests.Program
     /// Save and open a package: the .pkg that SavePackage writes reads back as the package is
     /// opened (LoadPackageCommandExecute), on a main view model of its own.
     /// </summary>
-    public class PackageTests : IDisposable
+    public class PackageTests : ReportTests
     {
-        private readonly PackageInFolder saved = new PackageInFolder();
-
-        public void Dispose()
-        {
-            saved.Dispose();
-        }
-
         [Fact]
         public void SavedPackageOpensWithItsPeriodsFilesSettingsAndInstance()
         {
-            PackageModel package = saved.Package;
+            PackageModel saved = package.Package;
             // A value entered in the tree: the save writes the instance and keeps its name.
-            saved.EnterNote("Пояснение");
-            package.IsAdditionalPeriodNeeded = true;
-            package.CurrentAdditionalContextPeriod.StartDate = new DateTime(2020, 1, 1);
-            package.CurrentAdditionalContextPeriod.EndDate = new DateTime(2020, 12, 31);
-            package.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31), XbrlFileName = "prev.xml" });
+            package.EnterNote("Пояснение");
+            saved.IsAdditionalPeriodNeeded = true;
+            saved.CurrentAdditionalContextPeriod.StartDate = new DateTime(2020, 1, 1);
+            saved.CurrentAdditionalContextPeriod.EndDate = new DateTime(2020, 12, 31);
+            saved.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31), XbrlFileName = "prev.xml" });
             // Added once the instance exists: the save hands a unit that no fact uses back to the
             // full list through WPF's dispatcher.
-            package.Units.Add(new Unit("RUB", "iso4217:RUB"));
+            saved.Units.Add(new Unit("RUB", "iso4217:RUB"));
             // An attached file is queued for copying into the package folder (as the files dialog
             // does); the save copies it.
             string attachment = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(attachment, "пояснения");
-            FileOperations.CopyFile(new FileInfo(attachment), package.PathForPackage);
-            package.Files.Add(new FileItem { Name = Path.GetFileName(attachment), Description = "Пояснения" });
+            FileOperations.CopyFile(new FileInfo(attachment), saved.PathForPackage);
+            saved.Files.Add(new FileItem { Name = Path.GetFileName(attachment), Description = "Пояснения" });
 
-            saved.Main.SavePackage();
+            package.Main.SavePackage();
             File.Delete(attachment);
 
             var opened = ProgramHost.Start();
-            PackageInFolder.Call(opened, "LoadPackageCommandExecute", Path.Combine(saved.Folder, "Отчет.pkg"));
+            ProgramHost.Call(opened, "LoadPackageCommandExecute", Path.Combine(package.Folder, "Отчет.pkg"));
 
             PackageModel p = opened.Package;
-            Assert.NotSame(package, p);
-            Assert.Equal(new object[] { "Отчет", saved.Version, "1027700000001", saved.Folder, package.XsdPointEntryName, "\\example.com\\test\\entry.xsd", "XBRL_1027700000001_entry_20201231.xml" },
+            Assert.NotSame(saved, p);
+            Assert.Equal(new object[] { "Отчет", package.Version, "1027700000001", package.Folder, saved.XsdPointEntryName, "\\example.com\\test\\entry.xsd", "XBRL_1027700000001_entry_20201231.xml" },
                 new object[] { p.Name, p.Version, p.OgrnValue, p.PathForPackage, p.XsdPointEntryName, p.EntryPoint.PathToXsd, p.OutXBRLFileName });
-            Assert.Equal("Пояснение", Instance.FromFile(Path.Combine(saved.Folder, p.OutXBRLFileName), false).Facts.Single().Value);
+            Assert.Equal("Пояснение", Instance.FromFile(Path.Combine(package.Folder, p.OutXBRLFileName), false).Facts.Single().Value);
             Assert.Equal(new DateTime(2020, 12, 31), p.CurrentContextPeriod.EndDate);
             Assert.True(p.IsAdditionalPeriodNeeded);
             Assert.Equal(new DateTime(2020, 1, 1), p.CurrentAdditionalContextPeriod.StartDate);
@@ -61,7 +54,7 @@ namespace Tests.Program
             Assert.Equal("iso4217:RUB", p.Units.Single().Measure);
             var file = p.Files.Single();
             Assert.Equal("Пояснения", file.Description);
-            Assert.Equal("пояснения", File.ReadAllText(Path.Combine(saved.Folder, file.Name)));
+            Assert.Equal("пояснения", File.ReadAllText(Path.Combine(package.Folder, file.Name)));
         }
     }
 }

@@ -13,18 +13,11 @@ namespace Tests.Program
     /// Compare with previous periods (ValidatePrevPeriodInstanceCommand): the current report's
     /// facts of a previous period against that period's report.
     /// </summary>
-    public class PeriodComparisonTests : IDisposable
+    public class PeriodComparisonTests : ReportTests
     {
-        private readonly PackageInFolder package = new PackageInFolder();
-
         public PeriodComparisonTests()
         {
             package.BuildTree();
-        }
-
-        public void Dispose()
-        {
-            package.Dispose();
         }
 
         [Fact]
@@ -38,7 +31,7 @@ namespace Tests.Program
                 XbrlFileName = package.WriteInstance("2019.xml", "<t:Note contextRef=\"y2019\">старое</t:Note>"
                     + "<t:Assets contextRef=\"rub\" unitRef=\"RUB\" decimals=\"0\">10</t:Assets><t:Assets contextRef=\"usd\" unitRef=\"RUB\" decimals=\"0\">5</t:Assets>") });
 
-            PackageInFolder.RunAsyncVoid(() => package.Main.ValidatePrevPeriodInstanceCommand.Execute(null));
+            ProgramHost.RunAsyncVoid(() => package.Main.ValidatePrevPeriodInstanceCommand.Execute(null));
 
             DataTable table = package.Main.PeriodCompareLogControlVM.PeriodCompareTable;
             Assert.Equal(new[] { "Пояснение||01.01.2019 - 31.12.2019|новое|старое", "Активы|Валюта: Доллар США|31.12.2019||5" },
@@ -59,7 +52,7 @@ namespace Tests.Program
 
             // The steps of ValidatePrevPeriodInstanceCommand, whose report of unread files is a message box.
             var args = new object[] { new LogFactsComparisonLog(4), null, null, null, CancellationToken.None };
-            PackageInFolder.Call(package.Main, "PerformPeriodsComparison", args);
+            ProgramHost.Call(package.Main, "PerformPeriodsComparison", args);
 
             Assert.Null(args[2]);
             Assert.Equal("2017: невозможно открыть файл \"нет.xml\" (файл не существует или некорректный формат)\r\n", args[3]);

@@ -73,5 +73,97 @@ namespace Tests.Program
             }
             return main;
         }
+
+        /// <summary>
+        /// Installs the reader's test taxonomy beside the program as the version given and gives
+        /// its folder.
+        /// </summary>
+        public static string InstallTaxonomy(string version)
+        {
+            string dir = Path.Combine(Folder, "Taxonomies", version);
+            Directory.CreateDirectory(dir);
+            foreach (string file in Directory.GetFiles(Path.Combine(Folder, "TestData", "Taxonomy")))
+            {
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            }
+            return dir;
+        }
+
+        /// <summary>
+        /// Calls a private method of a main view model; out arguments come back in args.
+        /// </summary>
+        public static object Call(MainViewModel main, string method, params object[] args)
+        {
+            return typeof(MainViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, args);
+        }
+
+        /// <summary>
+        /// Runs an async void method of the program to its end and gives the exception it ended
+        /// with (under Mono, that of the message box it shows last), or null.
+        /// </summary>
+        public static Exception RunAsyncVoid(Action start)
+        {
+            var caller = new Caller();
+            SynchronizationContext before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(caller);
+            try
+            {
+                start();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(before);
+            }
+            if (!caller.Done.Wait(TimeSpan.FromMinutes(1)))
+            {
+                throw new TimeoutException();
+            }
+            return caller.Error;
+        }
+
+        /// <summary>
+        /// Runs what an async void method posts on the pool, keeping what it throws, and tells
+        /// when the method has ended.
+        /// </summary>
+        private sealed class Caller : SynchronizationContext
+        {
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+            public Exception Error;
+            private int pending;
+            private bool completed;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                Interlocked.Increment(ref pending);
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    SetSynchronizationContext(this);
+                    try
+                    {
+                        d(state);
+                    }
+                    catch (Exception ex)
+                    {
+                        Error = ex;
+                    }
+                    Interlocked.Decrement(ref pending);
+                    Check();
+                });
+            }
+
+            public override void OperationCompleted()
+            {
+                completed = true;
+                Check();
+            }
+
+            private void Check()
+            {
+                if (completed && Volatile.Read(ref pending) == 0)
+                {
+                    Done.Set();
+                }
+            }
+        }
     }
 }

@@ -1,11 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
@@ -40,77 +36,24 @@ namespace Tests.Program
             File.Delete(settingsPath);
         }
 
-        /// <summary>The caller of the check (an async void method): it learns when the check ends.</summary>
-        private sealed class Caller : SynchronizationContext
-        {
-            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                try
-                {
-                    d(state);
-                }
-                catch (Exception)
-                {
-                    // What escapes the check: the message box that reports its failure.
-                }
-            }
-
-            public override void OperationCompleted()
-            {
-                Done.Set();
-            }
-        }
-
         private LoggingEvent[] Check(string url)
         {
             File.WriteAllText(settingsPath, $"<UpdateSettings><UpdateUrl>{url}</UpdateUrl><IsAutoUpdate>true</IsAutoUpdate></UpdateSettings>");
-            var caller = new Caller();
-            var before = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(caller);
-            try
-            {
-                UpdateSettingsWindowViewModel.AutoUpdateSoftware();
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(before);
-            }
-            Assert.True(caller.Done.Wait(TimeSpan.FromSeconds(30)));
+            // What escapes the check is the message box that reports its failure.
+            ProgramHost.RunAsyncVoid(UpdateSettingsWindowViewModel.AutoUpdateSoftware);
             return log.GetEvents();
         }
 
         /// <summary>The server offers the given program version; the probe and the version file are served.</summary>
         private LoggingEvent[] CheckAgainst(Version version)
         {
-            string url = $"http://127.0.0.1:{TaxonomyControllerTests.FreePort()}/program";
-            var listener = new HttpListener();
-            listener.Prefixes.Add(url + "/");
-            listener.Start();
-            var requested = new List<string>();
-            byte[] body = Encoding.UTF8.GetBytes($"<UpdateSettings><UpdateDirectory>Update.zip</UpdateDirectory><Version>{version}</Version></UpdateSettings>");
-            var serving = Task.Run(() =>
+            string body = $"<UpdateSettings><UpdateDirectory>Update.zip</UpdateDirectory><Version>{version}</Version></UpdateSettings>";
+            using (var server = new LocalServer("program", 2, path => body))
             {
-                for (int i = 0; i < 2; i++)
-                {
-                    var context = listener.GetContext();
-                    requested.Add(context.Request.Url.AbsolutePath);
-                    context.Response.ContentLength64 = body.Length;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            });
-            try
-            {
-                var events = Check(url);
-                Assert.True(serving.Wait(TimeSpan.FromSeconds(10)));
-                Assert.Equal(new[] { "/program/ConfigUpdateProgRem.xml", "/program/ConfigUpdateProgRem.xml" }, requested);
+                var events = Check(server.Url);
+                Assert.True(server.Served);
+                Assert.Equal(new[] { "/program/ConfigUpdateProgRem.xml", "/program/ConfigUpdateProgRem.xml" }, server.Requested);
                 return events;
-            }
-            finally
-            {
-                listener.Close();
             }
         }
 
@@ -141,7 +84,7 @@ namespace Tests.Program
         [Fact]
         public void UnreachableServerIsReported()
         {
-            var events = Check($"http://127.0.0.1:{TaxonomyControllerTests.FreePort()}/program");
+            var events = Check(LocalServer.UrlOnFreePort("program"));
 
             var error = events.Single(e => e.Level == Level.Error);
             Assert.Equal("При попытке автообновления произошла ошибка", error.RenderedMessage);

@@ -18,26 +18,26 @@ namespace Tests.Program
     /// dialog: the program's CSV files (windows-1251, the delimiter of appSettings) or an XBRL
     /// instance. What is imported lands in the package's instance; what is not goes to the log.
     /// </summary>
-    public class ReportDataImportTests : IDisposable
+    public class ReportDataImportTests : ReportTests
     {
         private const string Header = "Element Label|Element URI|Element Name|Value|Nil|Context|Unit|Tuple|Precision|Decimals|Lang";
         private const string Contexts = "Context ID|Period|Identifier|Scheme|Segment|Scenario";
         private const string Rub = "\"<xbrldi:explicitMember xmlns:d=\"\"http://example.com/test/dim\"\" dimension=\"\"d:CurrencyAxis\"\">d:Rub</xbrldi:explicitMember>\"";
 
-        private readonly OpenPackage open = new OpenPackage();
         private readonly ObservableCollection<LogLoadCsv> log = new ObservableCollection<LogLoadCsv>();
 
-        public void Dispose()
+        public ReportDataImportTests()
+            : base(rub: true)
         {
-            open.Dispose();
+            package.BuildTree();
         }
 
-        private List<Fact> Facts => open.Package.XBRLInstance.Facts;
+        private List<Fact> Facts => package.Package.XBRLInstance.Facts;
 
         private string Csv(string name, params string[] rows)
         {
             string delimiter = ConfigurationManager.AppSettings["delimiterCSVValue"].Substring(0, 1);
-            string path = Path.Combine(open.Folder, name + ".csv");
+            string path = Path.Combine(package.Folder, name + ".csv");
             File.WriteAllLines(path, rows.Select(r => r.Replace("|", delimiter)), Encoding.GetEncoding(1251));
             return path;
         }
@@ -51,7 +51,7 @@ namespace Tests.Program
             string unit = Csv("Unit", units.Split('\n'));
             string context = Csv("Context", contexts.Split('\n'));
             string value = Csv("Value", values);
-            var parser = new ParseCSV(open.Package, open.Builder, log, null);
+            var parser = new ParseCSV(package.Package, package.Builder, log, null);
             var tokenSource = new CancellationTokenSource();
             parser.Test_Csv_1Etap(unit, context, value, tokenSource);
             if (parser.TypeError == TypeErrorLoad.CancelError)
@@ -98,7 +98,7 @@ namespace Tests.Program
         [Fact]
         public void XbrlFactsLandInTheInstance()
         {
-            string path = Path.Combine(open.Folder, "earlier.xml");
+            string path = Path.Combine(package.Folder, "earlier.xml");
             File.WriteAllText(path, @"<xbrli:xbrl xmlns:xbrli=""http://www.xbrl.org/2003/instance"" xmlns:xbrldi=""http://xbrl.org/2006/xbrldi""
  xmlns:iso4217=""http://www.xbrl.org/2003/iso4217"" xmlns:t=""http://example.com/test"" xmlns:d=""http://example.com/test/dim"">
  <xbrli:context id=""usd""><xbrli:entity><xbrli:identifier scheme=""http://www.cbr.ru"">1027700000001</xbrli:identifier></xbrli:entity>
@@ -111,11 +111,11 @@ namespace Tests.Program
  <t:Note contextRef=""year"">Из прошлого отчета</t:Note>
  <t:Missing contextRef=""year"">9</t:Missing>
 </xbrli:xbrl>");
-            var parser = new ParseCSV(open.Package, open.Builder, log, null);
+            var parser = new ParseCSV(package.Package, package.Builder, log, null);
             Instance instance = null;
             int count = 0;
 
-            Assert.True(parser.LoadAllFromXbrl(path, open.Main, false, CancellationToken.None, ref instance, ref count, false));
+            Assert.True(parser.LoadAllFromXbrl(path, package.Main, false, CancellationToken.None, ref instance, ref count, false));
             parser.LoadValueNew(false, CancellationToken.None, ref count, instance.FootNoteLinkObj, false);
 
             var assets = Facts.Single(f => f.ElementName == "Assets");
@@ -148,7 +148,7 @@ namespace Tests.Program
         [Fact]
         public void ValuesBreakingTheTypeOrUnitRulesAreLeftOut()
         {
-            open.Package.Units.Add(new Unit("pure", "xbrli:pure"));
+            package.Package.Units.Add(new Unit("pure", "xbrli:pure"));
 
             ImportCsv("Unit ID|Content\nRUB|iso4217:RUB\npure|xbrli:pure",
                 Contexts + "\nrub|31.12.2020|1027700000001|http://www.cbr.ru||" + Rub,
@@ -167,7 +167,7 @@ namespace Tests.Program
         [Fact]
         public void ValuesGoToTheReportPeriodTheirDatesMatch()
         {
-            open.Package.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31) });
+            package.Package.ContextPeriods.Add(new ContextPeriod { Name = "2019", StartDate = new DateTime(2019, 1, 1), EndDate = new DateTime(2019, 12, 31) });
 
             ImportCsv("Unit ID|Content\nRUB|iso4217:RUB",
                 Contexts + "\nnow|31.12.2020|1|s||" + Rub + "\nbefore|31.12.2019|1|s||" + Rub + "\nmid|30.06.2020|1|s||" + Rub
@@ -179,10 +179,10 @@ namespace Tests.Program
                 "|http://example.com/test|Note|За 2019 год||year2019|||||",
                 "|http://example.com/test|Note|Не за период||part|||||");
 
-            var assets = open.Builder.Facts.Values.Single(f => f.NameForInstance == "Assets");
+            var assets = package.Builder.Facts.Values.Single(f => f.NameForInstance == "Assets");
             Assert.Equal("100", assets.Value.Value);
             Assert.Equal("90", assets.PastValues["2019"].Value);
-            Assert.Equal("За 2019 год", open.Builder.Facts.Values.Single(f => f.NameForInstance == "Note").PastValues["2019"].Value);
+            Assert.Equal("За 2019 год", package.Builder.Facts.Values.Single(f => f.NameForInstance == "Note").PastValues["2019"].Value);
             Assert.Equal(3, Facts.Count);
             Assert.Equal(new[] { "4", "6" }, log.Select(l => l.NumberString));
         }

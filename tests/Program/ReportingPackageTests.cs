@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -14,10 +13,9 @@ namespace Tests.Program
     /// Create the reporting package (СreateReportingPackegeCommand): the submission archive of the
     /// package folder holds the service file, the attached files and the instance.
     /// </summary>
-    public class ReportingPackageTests : IDisposable
+    public class ReportingPackageTests : ReportTests
     {
         private const string Stem = "1027700000001_entry_20201231";
-        private readonly PackageInFolder package = new PackageInFolder();
 
         public ReportingPackageTests()
         {
@@ -26,14 +24,9 @@ namespace Tests.Program
             package.Package.Files.Add(new FileItem { Name = "Письмо.txt", Description = "Сопроводительное письмо" });
         }
 
-        public void Dispose()
-        {
-            package.Dispose();
-        }
-
         private void CreateReportingPackage()
         {
-            PackageInFolder.RunAsyncVoid(() => package.Main.СreateReportingPackegeCommand.Execute(null));
+            ProgramHost.RunAsyncVoid(() => package.Main.СreateReportingPackegeCommand.Execute(null));
         }
 
         [Fact]

@@ -1,13 +1,10 @@
 using System;
 using System.ComponentModel;
 using System.Configuration;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using Ionic.Zip;
 using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Model;
@@ -25,18 +22,17 @@ namespace Tests.Program
         private readonly string version = new Random().Next(100000, 999999).ToString();
         private readonly string work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly string versionDir;
-        private readonly CultureInfo cultureBefore = CultureInfo.CurrentCulture;
 
         public TaxonomyControllerTests()
         {
-            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            // A version counts as loaded (IsLoaded) from the folder of the program's entry assembly.
+            ProgramHost.Start();
             Directory.CreateDirectory(work);
-            versionDir = Path.Combine(Path.GetDirectoryName(typeof(TaxonomyController).Assembly.Location), "Taxonomies", version);
+            versionDir = Path.Combine(ProgramHost.Folder, "Taxonomies", version);
         }
 
         public void Dispose()
         {
-            CultureInfo.CurrentCulture = cultureBefore;
             Directory.Delete(work, true);
             if (Directory.Exists(versionDir))
             {
@@ -76,15 +72,6 @@ namespace Tests.Program
 
         private const string Installed =
             "<TaxonomyDescription Version=\"1\" DateBegin=\"2019-01-01T00:00:00\" DateEnd=\"2019-12-31T00:00:00\" Comments=\"\" Archive=\"1.zip\" Actual=\"true\" Complete=\"true\" />";
-
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         /// <summary>The version archive of the test taxonomy; without its description when described is false.</summary>
         private string MakeArchive(bool described = true)
@@ -133,8 +120,6 @@ namespace Tests.Program
         [Fact]
         public void ReinstallingAnOfferedVersionEmptiesItsFolderAndCompletesItsEntry()
         {
-            // A version counts as loaded (IsLoaded) from the folder of the program's entry assembly.
-            ProgramHost.Start();
             string archive = MakeArchive();
             Directory.CreateDirectory(versionDir);
             File.WriteAllText(Path.Combine(versionDir, "stale.xsd"), "");
@@ -154,7 +139,6 @@ namespace Tests.Program
         [Fact]
         public void ArchiveWithoutDescriptionAndCancelledInstallLeaveTheVersionUnloaded()
         {
-            ProgramHost.Start();
             var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed + Offered));
             var cancelled = new BackgroundWorker { WorkerSupportsCancellation = true };
             cancelled.CancelAsync();
@@ -173,31 +157,16 @@ namespace Tests.Program
         [Fact]
         public void UpdateListsTheServersNewVersionBesideTheInstalledOne()
         {
-            string url = $"http://127.0.0.1:{FreePort()}/taxonomies/";
-            var listener = new HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            var serving = Task.Run(() =>
-            {
-                var context = listener.GetContext();
-                byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("/update.xml") ?
-                    @"<?xml version=""1.0"" encoding=""utf-8""?>
+            var server = new LocalServer("taxonomies", 1, path => path.EndsWith("/update.xml") ?
+                @"<?xml version=""1.0"" encoding=""utf-8""?>
 <ArrayOfItemListTaxomInfo>
   <ItemListTaxomInfo><Ver>1</Ver><StartDate>2019-01-01T00:00:00</StartDate><EndDate>2020-12-31T00:00:00</EndDate><Comment>первая</Comment></ItemListTaxomInfo>
   <ItemListTaxomInfo><Ver>2</Ver><StartDate>2021-01-01T00:00:00</StartDate><Comment>вторая</Comment></ItemListTaxomInfo>
 </ArrayOfItemListTaxomInfo>" : "");
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            });
-            try
+            using (server)
             {
-                TaxonomyController.UpdateTaxonomies(WriteConfiguration(url, Installed));
-                Assert.True(serving.Wait(TimeSpan.FromSeconds(10)));
-            }
-            finally
-            {
-                listener.Close();
+                TaxonomyController.UpdateTaxonomies(WriteConfiguration(server.Url, Installed));
+                Assert.True(server.Served);
             }
 
             var descriptions = ReadSection().TaxonomyDescriptions;
@@ -209,13 +178,13 @@ namespace Tests.Program
             var offered = descriptions.ByVersion(2);
             Assert.False(offered.Complete);
             Assert.True(offered.Actual);
-            Assert.Equal(url + "2.zip", offered.Archive);
+            Assert.Equal(server.Url + "2.zip", offered.Archive);
         }
 
         [Fact]
         public void UnreachableServerLeavesTheInstalledList()
         {
-            var configuration = WriteConfiguration($"http://127.0.0.1:{FreePort()}/taxonomies/", Installed);
+            var configuration = WriteConfiguration(LocalServer.UrlOnFreePort("taxonomies"), Installed);
             string before = File.ReadAllText(ConfigPath);
 
             Assert.ThrowsAny<WebException>(() => TaxonomyController.UpdateTaxonomies(configuration));

@@ -22,13 +22,13 @@ namespace Tests.Program
 
         private string[] TableMembers()
         {
-            return report.Open(report.Builder.TreeViewItems.Single()).Children.Select(m => m.Name).ToArray();
+            return package.Open(package.Builder.TreeViewItems.Single()).Children.Select(m => m.Name).ToArray();
         }
 
         [Fact]
         public void MembersTakenIntoThePackageOpenTheTypedTable()
         {
-            report.Build();
+            package.BuildTree();
             var editor = new OpenedDimensionsViewModel(null);
             var axis = editor.Axises.Single();
             Assert.Empty(axis.Members);
@@ -38,23 +38,23 @@ namespace Tests.Program
                 axis.Members.Add(new AxisMember(axis, AxisMember.GetNewTypeHycDomain(line)) { Id = line, Label = line, IsNew = true });
             }
 
-            report.Builder.ModifyTypedDomainsInDefinition(editor.GetDeletedTypedMembers(), editor.GetChangedTypedMembers(), report.Package.OpenedDimensions);
+            package.Builder.ModifyTypedDomainsInDefinition(editor.GetDeletedTypedMembers(), editor.GetChangedTypedMembers(), package.Package.OpenedDimensions);
             editor.UpdateDimensions();
 
             Assert.Equal(new[] { "Москва", "Казань" }, TableMembers());
-            var table = report.Open(report.Builder.TreeViewItems.Single());
-            var staff = report.Open(table, "Москва").Children.Single();
+            var table = package.Open(package.Builder.TreeViewItems.Single());
+            var staff = package.Open(table, "Москва").Children.Single();
             staff.Fact.Value.Value = "12";
-            var dimension = report.Package.OpenedDimensions.Single();
-            Assert.True(report.Builder.ExistFactsOfRemoveTypedMember(dimension, "Москва"));
-            Assert.False(report.Builder.ExistFactsOfRemoveTypedMember(dimension, "Казань"));
+            var dimension = package.Package.OpenedDimensions.Single();
+            Assert.True(package.Builder.ExistFactsOfRemoveTypedMember(dimension, "Москва"));
+            Assert.False(package.Builder.ExistFactsOfRemoveTypedMember(dimension, "Казань"));
         }
 
         [Fact]
         public void DeletedAndRenamedMembersLeaveTheDefinitions()
         {
-            report.Build();
-            var dimension = report.Package.OpenedDimensions.Single();
+            package.BuildTree();
+            var dimension = package.Package.OpenedDimensions.Single();
             dimension.Domains.AddRange(new[] { "Москва", "Казань", "Тверь" }.Select(AxisMember.GetNewTypeHycDomain));
             var axis = new OpenedDimensionsViewModel(null).Axises.Single();
             // The editor's records of a deletion and of a rename.
@@ -66,7 +66,7 @@ namespace Tests.Program
             renamed.OldName = "Москва";
             changed.Domains.Add(renamed);
 
-            report.Builder.ModifyTypedDomainsInDefinition(new List<HycDimension> { deleted }, new List<HycDimension> { changed }, report.Package.OpenedDimensions);
+            package.Builder.ModifyTypedDomainsInDefinition(new List<HycDimension> { deleted }, new List<HycDimension> { changed }, package.Package.OpenedDimensions);
 
             Assert.Equal(new[] { "Москва-Сити", "Тверь" }, TableMembers());
         }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Diwen.Xbrl;
 using Welverio.CB.XBRL_Converter.ViewModel;
 using Xunit;
@@ -21,10 +20,9 @@ namespace Tests.Program
             // As the add dialog does once a unit of the full list is chosen.
             dialog.ProgrammConfigObj.UnitsGo(dialog.ProgrammConfigObj.ListUnitsAll.Single(u => u.Id == "USD"), true, false);
 
-            report.Main.SavePackage(false);
+            package.Main.SavePackage(false);
             var main = ProgramHost.Start();
-            typeof(MainViewModel).GetMethod("LoadPackageCommandExecute", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(main, new object[] { Path.Combine(report.Package.PathForPackage, "Report.pkg") });
+            ProgramHost.Call(main, "LoadPackageCommandExecute", Path.Combine(package.Folder, "Отчет.pkg"));
 
             var units = new ListUnitsViewModel().ProgrammConfigObj;
             Assert.Equal(new[] { "iso4217:USD" }, units.ListUnitsSelect.Select(u => u.Measure));

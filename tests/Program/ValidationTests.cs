@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -15,9 +14,8 @@ namespace Tests.Program
     /// validation online (the schemaRef and the XBRL schemas are remote; the latter stand here as
     /// empty schemas).
     /// </summary>
-    public class ValidationTests : IDisposable
+    public class ValidationTests : ReportTests
     {
-        private readonly PackageInFolder package = new PackageInFolder();
 
         public ValidationTests()
         {
@@ -36,16 +34,11 @@ namespace Tests.Program
             }
         }
 
-        public void Dispose()
-        {
-            package.Dispose();
-        }
-
         private void Validate(string facts)
         {
             package.Package.OutXBRLFileName = "XBRL_1027700000001_entry_20201231.xml";
             package.Package.XBRLInstance = Instance.FromFile(package.WriteInstance(package.Package.OutXBRLFileName, facts), false);
-            PackageInFolder.RunAsyncVoid(() => package.Main.ValidateInstanceCommand.Execute(null));
+            ProgramHost.RunAsyncVoid(() => package.Main.ValidateInstanceCommand.Execute(null));
         }
 
         [Fact]
@@ -77,7 +70,7 @@ namespace Tests.Program
         {
             package.EnterNote("Пояснение");
 
-            PackageInFolder.RunAsyncVoid(() => package.Main.ValidateInstanceCommand.Execute(null));
+            ProgramHost.RunAsyncVoid(() => package.Main.ValidateInstanceCommand.Execute(null));
 
             Assert.False(package.Package.ChangesInTreeWereMade);
             Assert.Equal("XBRL_1027700000001_entry_20201231.xml", package.Package.OutXBRLFileName);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using TaxonomyReader;
 using TaxonomyReader.Model.BusinessObjects;
+using Tests.Program;
 using Xunit;
 
 namespace Tests.TaxonomyReader
@@ -28,12 +29,7 @@ namespace Tests.TaxonomyReader
         {
             // The program runs under the Russian culture (App.xaml.cs).
             CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
-            taxonomyDir = Path.Combine(Path.GetDirectoryName(typeof(TaxonomyLoader).Assembly.Location), "Taxonomies", version);
-            Directory.CreateDirectory(taxonomyDir);
-            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "Taxonomy")))
-            {
-                File.Copy(file, Path.Combine(taxonomyDir, Path.GetFileName(file)));
-            }
+            taxonomyDir = ProgramHost.InstallTaxonomy(version);
         }
 
         public void Dispose()
