@@ -29,8 +29,7 @@ namespace TaxonomyReader.Controller
         internal LabelLinkbaseBO ReadLabelLinkbase()
         {
             FillMembers();
-            string[] arPath = _labelLinkPath.Split('\\');
-            var result = new LabelLinkbaseBO { Href = arPath[arPath.Length - 1], Labels = new List<LabelBO>() };
+            var result = new LabelLinkbaseBO { Labels = new List<LabelBO>() };
             var locators = _locators.ToLookup(l => Tuple.Create(l.Parent_Id, l.Label));
             var labels = _labelElements.ToLookup(l => Tuple.Create(l.LabelLink_Id, l.Label));
             foreach (LabelArc arc in _labelArcs.Where(a => a.Use != ARC_USE_PROHOBIT_STRING))

@@ -30,8 +30,7 @@ namespace TaxonomyReader.Controller
             {
                 _dsPresLin.ReadXml(reader);
             }
-            string[] arPath = _presentationLinkPath.Split('\\');
-            var result = new PresentationLinkbaseBO { Href = arPath[arPath.Length - 1], PresentationLinks = new List<PresentationLinkBO>() };
+            var result = new PresentationLinkbaseBO { PresentationLinks = new List<PresentationLinkBO>() };
             _mDtLoc = _dsPresLin.Tables["loc"];
             _mDtPresArc = _dsPresLin.Tables["presentationArc"];
             DataTable roleRefs = _dsPresLin.Tables["roleRef"];

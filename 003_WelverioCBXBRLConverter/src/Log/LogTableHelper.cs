@@ -80,7 +80,7 @@ namespace Welverio.CB.XBRL_Converter.Log
                     GetConceptLabel(_builder, m.Dimension.Namespace, m.Dimension.Name, "") + ": "
                     + GetConceptLabel(_builder, m.Value.Namespace, m.Value.Name, "")));
                 parts.AddRange(members.TypedMembers.Select(m =>
-                    GetConceptLabel(_builder, m.Dimension.Namespace, LocalName(m.Dimension.Name), "") + ": " + m.Value));
+                    GetConceptLabel(_builder, m.Dimension.Namespace, TreeViewTaxonomyBuilder.LocalName(m.Dimension.Name), "") + ": " + m.Value));
             }
             return string.Join("; ", parts);
         }
@@ -124,14 +124,6 @@ namespace Welverio.CB.XBRL_Converter.Log
             {
                 list.Add(report);
             }
-        }
-
-        /// <summary>
-        /// "p:name" gives "name".
-        /// </summary>
-        public static string LocalName(string name)
-        {
-            return name.Substring(name.IndexOf(':') + 1);
         }
     }
 }

@@ -66,7 +66,6 @@ namespace Welverio.CB.XBRL_Converter.Model
             LoadArchiveCommand = new RelayCommand(LoadArchiveCommandExecute);
             SaveCommand = new RelayCommand(SaveCommandExecute);
             CancelCommand = new RelayCommand(() => RejectAction?.Invoke());
-            StopCommand = new RelayCommand(StopCommandExecute);
         }
 
         public ICommand UpdateFromSiteCommand { get; private set; }
@@ -75,7 +74,6 @@ namespace Welverio.CB.XBRL_Converter.Model
         public ICommand LoadArchiveCommand { get; private set; }
         public ICommand SaveCommand { get; private set; }
         public ICommand CancelCommand { get; private set; }
-        public ICommand StopCommand { get; private set; }
 
         /// <summary>
         /// The versions of the section, by start date.

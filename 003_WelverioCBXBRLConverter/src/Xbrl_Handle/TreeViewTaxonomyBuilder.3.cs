@@ -512,7 +512,10 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
             return members;
         }
 
-        private static string LocalName(string name)
+        /// <summary>
+        /// "p:name" gives "name".
+        /// </summary>
+        internal static string LocalName(string name)
         {
             return name.Substring(name.IndexOf(':') + 1);
         }

@@ -94,7 +94,6 @@ namespace TaxonomyReader.Model.BusinessObjects
     public enum XsdSubstitutionGroup
     {
         item,
-        tuple,
         hypercubeItem,
         dimensionItem
     }

@@ -6,7 +6,6 @@ namespace TaxonomyReader
     [Serializable]
     public class PresentationLinkbaseBO
     {
-        public string Href { get; set; }
         public string LinkBaseName { get; set; }
         public List<PresentationLinkBO> PresentationLinks { get; set; }
     }
@@ -44,7 +43,6 @@ namespace TaxonomyReader
     [Serializable]
     public class LabelLinkbaseBO
     {
-        public string Href { get; set; }
         public string LinkBaseName { get; set; }
         public List<LabelBO> Labels { get; set; }
     }
