@@ -39,6 +39,7 @@ namespace Welverio.CB.XBRL_Converter.View {
         }
 
         private void ExportСalculationToExcelButton_Click(object sender, RoutedEventArgs e) {
+            ExportToExcel(СalculationGridView);
         }
 
         /// <summary>
