@@ -9,6 +9,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Telerik.Windows.Controls.GridView;
@@ -20,27 +21,26 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// A grid whose rows form a tree. With ChildrenPath set, each item's children (the
-    /// collection under that property) are shown below it, indented, while it is expanded; its
-    /// expanded state is the bool property named by IsExpandedPath, or kept by the control when
-    /// that is not set. Changes to those properties and collections are followed.
+    /// A grid whose rows form a tree. With a table definition in ChildTableDefinitions, each
+    /// item's children (its ItemsSource binding read on the item) are shown below it, indented,
+    /// while it is expanded; its expanded state is read and written through IsExpandedBinding, or
+    /// kept by the control when that is not set. Changes to the bound properties and collections
+    /// are followed.
     /// </summary>
     public class RadTreeListView : GridViewDataControl
     {
-        public static readonly DependencyProperty ChildrenPathProperty = DependencyProperty.Register(
-            "ChildrenPath", typeof(string), typeof(RadTreeListView),
-            new PropertyMetadata(null, (d, e) => ((RadTreeListView)d).RebuildRows()));
-
-        public static readonly DependencyProperty IsExpandedPathProperty = DependencyProperty.Register(
-            "IsExpandedPath", typeof(string), typeof(RadTreeListView),
-            new PropertyMetadata(null, (d, e) => ((RadTreeListView)d).RebuildRows()));
-
         private readonly ObservableCollection<object> _shownItems = new ObservableCollection<object>();
         private readonly Dictionary<object, int> _levels = new Dictionary<object, int>();
         private readonly HashSet<object> _expandedItems = new HashSet<object>();
         private readonly List<INotifyPropertyChanged> _watchedItems = new List<INotifyPropertyChanged>();
         private readonly List<INotifyCollectionChanged> _watchedLists = new List<INotifyCollectionChanged>();
+        private Binding _isExpandedBinding;
         private bool _rebuildPending;
+
+        public RadTreeListView()
+        {
+            ChildTableDefinitions.CollectionChanged += (sender, e) => RebuildRows();
+        }
 
         /// <summary>
         /// Raised before a row is expanded or collapsed by its expander; Cancel keeps it as it is.
@@ -49,17 +49,26 @@ namespace Telerik.Windows.Controls
 
         public event EventHandler<RowEventArgs> RowIsExpandedChanged;
 
-        public string ChildrenPath
+        /// <summary>
+        /// The hierarchy: the first definition's ItemsSource binds an item to its children.
+        /// </summary>
+        public ObservableCollection<TreeListViewTableDefinition> ChildTableDefinitions { get; } =
+            new ObservableCollection<TreeListViewTableDefinition>();
+
+        /// <summary>
+        /// Binds an item to its expanded state (a bool), read and written by the control.
+        /// </summary>
+        public Binding IsExpandedBinding
         {
-            get { return (string)GetValue(ChildrenPathProperty); }
-            set { SetValue(ChildrenPathProperty, value); }
+            get { return _isExpandedBinding; }
+            set
+            {
+                _isExpandedBinding = value;
+                RebuildRows();
+            }
         }
 
-        public string IsExpandedPath
-        {
-            get { return (string)GetValue(IsExpandedPathProperty); }
-            set { SetValue(IsExpandedPathProperty, value); }
-        }
+        private Binding ChildrenBinding => ChildTableDefinitions.FirstOrDefault()?.ItemsSource;
 
         /// <summary>
         /// The row that shows the item, or null while the item is not shown.
@@ -77,7 +86,7 @@ namespace Telerik.Windows.Controls
 
         internal override UIElement CreateExpander(GridViewRow row)
         {
-            if (ChildrenPath == null)
+            if (ChildrenBinding == null)
             {
                 return null;
             }
@@ -126,18 +135,18 @@ namespace Telerik.Windows.Controls
             {
                 return false;
             }
-            if (IsExpandedPath == null)
+            if (IsExpandedBinding == null)
             {
                 return _expandedItems.Contains(item);
             }
-            return TypeDescriptor.GetProperties(item)[IsExpandedPath]?.GetValue(item) as bool? == true;
+            return BindingEvaluator.Evaluate(IsExpandedBinding, item) as bool? == true;
         }
 
         private void SetExpanded(object item, bool isExpanded)
         {
-            if (IsExpandedPath != null)
+            if (IsExpandedBinding != null)
             {
-                TypeDescriptor.GetProperties(item)[IsExpandedPath]?.SetValue(item, isExpanded);
+                BindingEvaluator.Write(IsExpandedBinding, item, isExpanded);
             }
             else if (isExpanded)
             {
@@ -151,7 +160,7 @@ namespace Telerik.Windows.Controls
 
         private IEnumerable Children(object item)
         {
-            return item == null ? null : TypeDescriptor.GetProperties(item)[ChildrenPath]?.GetValue(item) as IEnumerable;
+            return item == null || ChildrenBinding == null ? null : BindingEvaluator.Evaluate(ChildrenBinding, item) as IEnumerable;
         }
 
         /// <summary>
@@ -191,7 +200,7 @@ namespace Telerik.Windows.Controls
         private void AddRow(List<object> rows, object item, int level)
         {
             rows.Add(item);
-            if (item == null || ChildrenPath == null)
+            if (item == null || ChildrenBinding == null)
             {
                 return;
             }
@@ -246,7 +255,8 @@ namespace Telerik.Windows.Controls
 
         private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == IsExpandedPath || e.PropertyName == ChildrenPath)
+            if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == IsExpandedBinding?.Path?.Path
+                || e.PropertyName == ChildrenBinding?.Path?.Path)
             {
                 ScheduleRebuild();
             }
@@ -268,6 +278,14 @@ namespace Telerik.Windows.Controls
                 Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new Action(RebuildRows));
             }
         }
+    }
+
+    /// <summary>
+    /// A level of a RadTreeListView's hierarchy: ItemsSource binds an item to its children.
+    /// </summary>
+    public class TreeListViewTableDefinition
+    {
+        public Binding ItemsSource { get; set; }
     }
 
     /// <summary>

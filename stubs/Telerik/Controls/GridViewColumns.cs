@@ -185,7 +185,7 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// Reads a binding's value for one source object.
+    /// Reads a binding's value for one source object, or writes it back.
     /// </summary>
     internal sealed class BindingEvaluator : DependencyObject
     {
@@ -194,6 +194,19 @@ namespace Telerik.Windows.Controls
 
         public static object Evaluate(Binding binding, object source)
         {
+            return Bind(binding, source, BindingMode.OneTime).GetValue(ValueProperty);
+        }
+
+        /// <summary>
+        /// Sets the property the binding's path names on the source object.
+        /// </summary>
+        public static void Write(Binding binding, object source, object value)
+        {
+            Bind(binding, source, BindingMode.TwoWay).SetCurrentValue(ValueProperty, value);
+        }
+
+        private static BindingEvaluator Bind(Binding binding, object source, BindingMode mode)
+        {
             var evaluator = new BindingEvaluator();
             var copy = new Binding
             {
@@ -201,14 +214,14 @@ namespace Telerik.Windows.Controls
                 Converter = binding.Converter,
                 ConverterParameter = binding.ConverterParameter,
                 ConverterCulture = binding.ConverterCulture,
-                Mode = BindingMode.OneTime
+                Mode = mode
             };
             if (source != null)
             {
                 copy.Source = source;
             }
             BindingOperations.SetBinding(evaluator, ValueProperty, copy);
-            return evaluator.GetValue(ValueProperty);
+            return evaluator;
         }
     }
 }

@@ -60,7 +60,8 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// A tree view with single selection that reports it as SelectedItems and SelectionChanged.
+    /// A tree view with single selection that reports it as SelectedItems and SelectionChanged;
+    /// its nodes are RadTreeViewItems.
     /// </summary>
     public class RadTreeView : TreeView
     {
@@ -89,6 +90,16 @@ namespace Telerik.Windows.Controls
             }
         }
 
+        protected override DependencyObject GetContainerForItemOverride()
+        {
+            return new RadTreeViewItem();
+        }
+
+        protected override bool IsItemItsOwnContainerOverride(object item)
+        {
+            return item is RadTreeViewItem;
+        }
+
         protected override void OnSelectedItemChanged(RoutedPropertyChangedEventArgs<object> e)
         {
             base.OnSelectedItemChanged(e);
@@ -102,6 +113,22 @@ namespace Telerik.Windows.Controls
                 added.Add(e.NewValue);
             }
             SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(Selector.SelectionChangedEvent, removed, added));
+        }
+    }
+
+    /// <summary>
+    /// A node of a RadTreeView, whose child nodes are RadTreeViewItems too.
+    /// </summary>
+    public class RadTreeViewItem : TreeViewItem
+    {
+        protected override DependencyObject GetContainerForItemOverride()
+        {
+            return new RadTreeViewItem();
+        }
+
+        protected override bool IsItemItsOwnContainerOverride(object item)
+        {
+            return item is RadTreeViewItem;
         }
     }
 
