@@ -172,6 +172,9 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         /// </summary>
         private void FindInGridCommandExecute()
         {
+            // A report search lists every report found; MoveCommand takes the one picked there.
+            if (IsReportSelected && GridTreeView != null && !string.IsNullOrEmpty(TextFindInTree))
+                ReportsForSearch = new ObservableCollection<TreeViewItem>(GridTreeView.Where(r => r.Name.ToUpper().Contains(TextFindInTree.ToUpper())));
             RunSearch(IsReportSelected ? (Action)SearchInGridHandler : SearchHandler);
         }
 

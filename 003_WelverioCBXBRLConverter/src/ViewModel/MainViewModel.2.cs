@@ -684,6 +684,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             if (Package != null)
             {
                 IsSearchPanelActive = true;
+                Visibility_Find = Visibility.Visible;
 
                 if (_txtFindInTree != null)
                 {

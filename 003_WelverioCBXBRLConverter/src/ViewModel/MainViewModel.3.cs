@@ -527,6 +527,19 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 		}
 
 		/// <summary>
+		/// Максимальное значение слайдера скрола
+		/// </summary>
+		public int Maximum_ScrollBar
+		{
+			get { return _maximumScrollBar; }
+			set
+			{
+				_maximumScrollBar = value;
+				RaisePropertyChanged(() => Maximum_ScrollBar);
+			}
+		}
+
+		/// <summary>
 		/// Значение выбранной сноски для отображения
 		/// </summary>
 		public FootNote AddFootNote_SelectedItem
@@ -737,6 +750,8 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 		{
 			if (sender is GridViewScrollViewer scrollViewer)
 			{
+				// The slider's range follows the grid's, on the same scale.
+				Maximum_ScrollBar = Convert.ToInt32(scrollViewer.ScrollableHeight / 10);
 				// Same scale as the setter: offset divided by 10 and rounded, so offsets that
 				// differ by less than 5 pixels can give the same slider value.
 				var newValue = Convert.ToInt32(scrollViewer.VerticalOffset / 10);

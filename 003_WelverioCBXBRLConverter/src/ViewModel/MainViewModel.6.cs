@@ -102,6 +102,10 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 {
                     ReportsForSearch?.Clear();
                     ReportForSearch = null;
+                    // The grid's ItemsSource is set in code when a package opens, so the grid is
+                    // emptied here as well.
+                    if (_radTreeListView != null)
+                        _radTreeListView.ItemsSource = null;
                 }));
             }
             catch (Exception ex)

@@ -181,6 +181,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         private ObservableCollection<PackageDateTime> _packageDateList;
         private SettingInfo _settings;
         private int _minimumScrollBar;
+        private int _maximumScrollBar;
         private int _valueScrollBar;
         private ValueClass _currentValueClass;
         private DispatcherTimer _timerForFocus;

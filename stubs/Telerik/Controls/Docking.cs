@@ -56,16 +56,43 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// A pane, shown as a tab of its group; Activated is raised when it is selected.
+    /// A pane, shown as a tab of its group; Activated is raised when it is selected. Setting
+    /// IsActive selects it, and it stops being active when another pane of its group is selected.
+    /// IsPinned is only held: without docking every pane stays shown.
     /// </summary>
     public class RadPane : TabItem
     {
+        public static readonly DependencyProperty IsActiveProperty = DependencyProperty.Register(
+            "IsActive", typeof(bool), typeof(RadPane),
+            new PropertyMetadata(false, (d, e) => { if ((bool)e.NewValue) ((RadPane)d).SetCurrentValue(IsSelectedProperty, true); }));
+
+        public static readonly DependencyProperty IsPinnedProperty = DependencyProperty.Register(
+            "IsPinned", typeof(bool), typeof(RadPane), new PropertyMetadata(true));
+
         public event EventHandler Activated;
+
+        public bool IsActive
+        {
+            get { return (bool)GetValue(IsActiveProperty); }
+            set { SetValue(IsActiveProperty, value); }
+        }
+
+        public bool IsPinned
+        {
+            get { return (bool)GetValue(IsPinnedProperty); }
+            set { SetValue(IsPinnedProperty, value); }
+        }
 
         protected override void OnSelected(RoutedEventArgs e)
         {
             base.OnSelected(e);
             Activated?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected override void OnUnselected(RoutedEventArgs e)
+        {
+            base.OnUnselected(e);
+            SetCurrentValue(IsActiveProperty, false);
         }
     }
 
