@@ -209,6 +209,19 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
         }
 
+        private void SetFilterForFactDataHandler()
+        {
+            try
+            {
+                SetFilterFromFactData(TokenSourceForSetFilterForFactData.Token);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log.Error("Ошибка установки фильтра : ", ex);
+                throw ex;
+            }
+        }
+
         #region Передача данных в Backswcv
         private void UploadToBackswcv()
         {

@@ -13,7 +13,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Xml;
 using System.Xml.Serialization;
@@ -191,6 +193,42 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 System.Windows.MessageBox.Show("Причина :\r\n" + ex.Message + " " + ex.StackTrace, "Ошибка!",
                      MessageBoxButton.OK, MessageBoxImage.Hand);
             }
+        }
+
+        private async void CreatePackageCommandExecute(object param)
+        {
+            try
+            {
+                bool recept = false;
+                // Work starts only when param is the tree control. Any exception, including a
+                // failed cast, is swallowed without a log entry.
+                if (param != null)
+                {
+
+                    RadTreeListView lTree = (RadTreeListView)param;
+                    if (Package != null)
+                    {
+                        // The new-package dialog opens only if closing the current package was
+                        // confirmed. Cancel stops creation.
+                        recept = await ClosePackageCommandExecute_(false);
+                    }
+                    else
+                    {
+                        recept = true;
+                    }
+                    if (recept)
+                    {
+                        AddPackageExecute(lTree, true);
+                    }
+
+                }
+            }
+            catch (Exception)
+            {
+
+            }
+
+
         }
 
         //Редактирование параметров существующего пакета

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -9,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
@@ -34,12 +36,15 @@ using CommonInfrastructure;
 using WMM.Tapioca;
 using WMM.Tapioca.Utilities;
 using WMM.Tapioca.Instance;
+using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using WMM.Tapioca.Formula;
+using System.Xml.Linq;
 using System.Windows.Controls.Primitives;
 using WMM.Tapioca.Validate;
 using System.Threading;
+using Microsoft.Win32;
 
 namespace Welverio.CB.XBRL_Converter.ViewModel
 {

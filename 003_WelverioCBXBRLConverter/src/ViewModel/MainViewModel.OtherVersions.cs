@@ -5,27 +5,16 @@
 // the comment above a block names the copy that is built instead.
 
 // From MainViewModel.5.cs
-using System.Collections.Generic;
 using Welverio.CB.XBRL_Converter.Utils;
 using TaxonomySelector;
-using System.Collections.ObjectModel;
-using System.Threading.Tasks;
 using Extended.Windows.Controls.MessageBox;
 using Welverio.CB.XBRL_Converter.Infrastructure.Dialog;
-// From MainViewModel.6.cs
-using System.Reflection;
-using System.Threading.Tasks;
 // From MainViewModel.8.cs
-using System.Configuration;
-using System.Text;
 using Welverio.CB.XBRLConverter;
 using Welverio.CB.XBRLConverter.ViewModel;
 using Welverio.WinForms;
 using Welverio.CB.XBRL_Converter.Converter;
 using WMM.ExcelReports;
-using System.Xml;
-using System.Xml.Linq;
-using Microsoft.Win32;
 // From MainViewModel.9.cs
 using Welverio.CB.XBRL_Converter.BusinessRules;
 using Welverio.CB.XBRL_Converter.Import;
@@ -279,44 +268,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             });
 
             return recept;
-        }
-
-        // From MainViewModel.6.cs: CreatePackageCommandExecute(object): CreatePackageCommand runs the fuller NewPackageCommandExecute
-        // (MainViewModel.Package.cs), which also clears the log and asks before closing the open package.
-        private async void CreatePackageCommandExecute(object param)
-        {
-            try
-            {
-                bool recept = false;
-                // Work starts only when param is the tree control. Any exception, including a
-                // failed cast, is swallowed without a log entry.
-                if (param != null)
-                {
-
-                    RadTreeListView lTree = (RadTreeListView)param;
-                    if (Package != null)
-                    {
-                        // The new-package dialog opens only if closing the current package was
-                        // confirmed. Cancel stops creation.
-                        recept = await ClosePackageCommandExecute_(false);
-                    }
-                    else
-                    {
-                        recept = true;
-                    }
-                    if (recept)
-                    {
-                        AddPackageExecute(lTree, true);
-                    }
-
-                }
-            }
-            catch (Exception)
-            {
-
-            }
-
-
         }
 
         // From MainViewModel.6.cs: SetFilterFromFactDataCommandExecute(): Execute.OnUIThread and Builder.TokenSourceForSearch exist nowhere;
@@ -1241,20 +1192,5 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
         }
         #endregion
-
-        // From MainViewModel.10.cs: SetFilterForFactDataHandler(): the worker body of SetFilterFromFactDataAsync (MainViewModel.Package.cs)
-        // once more, called by nothing.
-        private void SetFilterForFactDataHandler()
-        {
-            try
-            {
-                SetFilterFromFactData(TokenSourceForSetFilterForFactData.Token);
-            }
-            catch (Exception ex)
-            {
-                Logger.Log.Error("Ошибка установки фильтра : ", ex);
-                throw ex;
-            }
-        }
     }
 }
