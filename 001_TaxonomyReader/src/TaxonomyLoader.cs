@@ -397,14 +397,35 @@ namespace TaxonomyReader
                     }
                 }
 
-                foreach (string link in calcLinks)
+                if (calcLinks.Count > 0)
                 {
-                    StopLoadingIfUserCanceled(worker);
-                    obj = _mSrDr.Deserialize(link, PartPathTaxonomies);
-                    var calcLinkbase = obj as CalculationLinkbaseBO ?? ReadCalculationLinkbase(link, worker);
-                    if (obj == null)
-                        _mSrDr.Serialize(link, calcLinkbase, PartPathTaxonomies);
-                    xsd.CalcLink.Add(calcLinkbase);
+                    foreach (string link in calcLinks)
+                    {
+                        StopLoadingIfUserCanceled(worker);
+                        if (string.IsNullOrEmpty(link))
+                            continue;
+                        arrlF = link.Split('\\');
+                        lF = arrlF[arrlF.Length - 1];
+                        OnActionDelegate(lF);
+                        obj = _mSrDr.Deserialize(link, PartPathTaxonomies);
+                        if (obj == null)
+                        {
+                            CalculationLinkbaseBO calcLinkbase = ReadCalculationLinkbase(link, worker);
+                            calcLinkbase.LinkBaseName = lF;
+                            lock (xsd)
+                            {
+                                xsd.CalcLink.Add(calcLinkbase);
+                            }
+                            _mSrDr.Serialize(link, calcLinkbase, PartPathTaxonomies);
+                        }
+                        else
+                        {
+                            lock (xsd)
+                            {
+                                xsd.CalcLink.Add((CalculationLinkbaseBO)obj);
+                            }
+                        }
+                    }
                 }
 
                 if (defLinks.Count > 0)

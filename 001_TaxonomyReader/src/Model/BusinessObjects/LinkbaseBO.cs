@@ -62,6 +62,7 @@ namespace TaxonomyReader
     [Serializable]
     public class CalculationLinkbaseBO
     {
+        public string LinkBaseName { get; set; }
         public string Href { get; set; }
         public List<CalculationLinkBO> CalculationLinks { get; set; }
     }
