@@ -10,6 +10,7 @@ using System.Windows.Input;
 using CommonInfrastructure;
 using CommonServiceLocator;
 using Diwen.Xbrl;
+using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using Microsoft.Win32;
 using Welverio.CB.XBRL_Converter.Log;
@@ -23,7 +24,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
     /// already filled in are replaced only if asked; previous periods met in the data are added
     /// to the package if asked. What could not be loaded goes to LstLogLoadCsv.
     /// </summary>
-    public class AddReportDataWindowViewModel : DialogViewModelBase
+    public class AddReportDataWindowViewModel : ViewModelBase
     {
         private readonly object _logLock = new object();
         private bool _isCsv = true;
@@ -32,12 +33,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         {
             { "Unit", "" }, { "Context", "" }, { "Value", "" }, { "FootNote", "" }, { "Xbrl", "" }
         };
-
-        public AddReportDataWindowViewModel()
-        {
-            BrowseCommand = new RelayCommand<string>(Browse);
-            LoadCommand = new RelayCommand(Load, CanLoad);
-        }
 
         public ObservableCollection<LogLoadCsv> LstLogLoadCsv { get; set; }
 
@@ -100,12 +95,56 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         /// </summary>
         public bool IsAutoCreatePeriods { get; set; }
 
+        private Action _rejectAction;
+        public Action RejectAction
+        {
+            get { return _rejectAction; }
+            set
+            {
+                _rejectAction = value;
+                RaisePropertyChanged("RejectAction");
+            }
+        }
+
+        private Action _successAction;
+        public Action SuccessAction
+        {
+            get { return _successAction; }
+            set
+            {
+                _successAction = value;
+                RaisePropertyChanged("SuccessAction");
+            }
+        }
+
+        private RelayCommand<string> _browseCommand;
         /// <summary>
         /// Chooses the file named by the parameter: Unit, Context, Value, FootNote or Xbrl.
         /// </summary>
-        public ICommand BrowseCommand { get; }
+        public ICommand BrowseCommand
+        {
+            get { return _browseCommand ?? (_browseCommand = new RelayCommand<string>(Browse)); }
+        }
 
-        public ICommand LoadCommand { get; }
+        private RelayCommand _loadCommand;
+        public ICommand LoadCommand
+        {
+            get { return _loadCommand ?? (_loadCommand = new RelayCommand(Load, CanLoad)); }
+        }
+
+        private RelayCommand _cancelCommand;
+        public ICommand CancelCommand
+        {
+            get { return _cancelCommand ?? (_cancelCommand = new RelayCommand(CancelCommandExecute)); }
+        }
+
+        private void CancelCommandExecute()
+        {
+            if (RejectAction != null)
+            {
+                RejectAction();
+            }
+        }
 
         private void Browse(string file)
         {

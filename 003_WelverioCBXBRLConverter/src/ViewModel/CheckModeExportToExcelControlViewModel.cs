@@ -11,33 +11,85 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
     /// </summary>
     public class CheckModeExportToExcelControlViewModel : ViewModelBase
     {
-        public CheckModeExportToExcelControlViewModel()
-        {
-            FullModeExportCommand = new RelayCommand(() => Choose(ExportToExcelMode.FullMode, FullModeExportAction));
-            SpecificModeExportCommand = new RelayCommand(() => Choose(ExportToExcelMode.SpecificMode, SpecificModeExportAction));
-            CancelCommand = new RelayCommand(() => CancelAction?.Invoke());
-        }
-
         public string Message { get; set; }
 
         public ExportToExcelMode ExportMode { get; private set; }
 
-        public Action FullModeExportAction { get; set; }
-
-        public Action SpecificModeExportAction { get; set; }
-
-        public Action CancelAction { get; set; }
-
-        public ICommand FullModeExportCommand { get; }
-
-        public ICommand SpecificModeExportCommand { get; }
-
-        public ICommand CancelCommand { get; }
-
-        private void Choose(ExportToExcelMode mode, Action action)
+        private Action _fullModeExportAction;
+        public Action FullModeExportAction
         {
-            ExportMode = mode;
-            action?.Invoke();
+            get { return _fullModeExportAction; }
+            set
+            {
+                _fullModeExportAction = value;
+                RaisePropertyChanged("FullModeExportAction");
+            }
+        }
+
+        private Action _specificModeExportAction;
+        public Action SpecificModeExportAction
+        {
+            get { return _specificModeExportAction; }
+            set
+            {
+                _specificModeExportAction = value;
+                RaisePropertyChanged("SpecificModeExportAction");
+            }
+        }
+
+        private Action _cancelAction;
+        public Action CancelAction
+        {
+            get { return _cancelAction; }
+            set
+            {
+                _cancelAction = value;
+                RaisePropertyChanged("CancelAction");
+            }
+        }
+
+        private RelayCommand _fullModeExportCommand;
+        public ICommand FullModeExportCommand
+        {
+            get { return _fullModeExportCommand ?? (_fullModeExportCommand = new RelayCommand(FullModeExportCommandExecute)); }
+        }
+
+        private RelayCommand _specificModeExportCommand;
+        public ICommand SpecificModeExportCommand
+        {
+            get { return _specificModeExportCommand ?? (_specificModeExportCommand = new RelayCommand(SpecificModeExportCommandExecute)); }
+        }
+
+        private RelayCommand _cancelCommand;
+        public ICommand CancelCommand
+        {
+            get { return _cancelCommand ?? (_cancelCommand = new RelayCommand(CancelCommandExecute)); }
+        }
+
+        private void FullModeExportCommandExecute()
+        {
+            ExportMode = ExportToExcelMode.FullMode;
+            if (FullModeExportAction != null)
+            {
+                FullModeExportAction();
+            }
+        }
+
+        private void SpecificModeExportCommandExecute()
+        {
+            ExportMode = ExportToExcelMode.SpecificMode;
+            if (SpecificModeExportAction != null)
+            {
+                SpecificModeExportAction();
+            }
+        }
+
+        private void CancelCommandExecute()
+        {
+            if (CancelAction != null)
+            {
+                CancelAction();
+            }
         }
     }
 }

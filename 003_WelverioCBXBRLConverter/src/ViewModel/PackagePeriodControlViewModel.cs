@@ -1,7 +1,4 @@
 using System;
-using System.ComponentModel;
-using System.IO;
-using System.Linq;
 using System.Windows.Input;
 using CommonServiceLocator;
 using GalaSoft.MvvmLight;
@@ -16,10 +13,8 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
     /// XBRL file that holds its report. A new period is added to the package's periods before
     /// SuccessAction gets it; an edited one gets the new values only on success.
     /// </summary>
-    public class PackagePeriodControlViewModel : ViewModelBase, IDataErrorInfo
+    public class PackagePeriodControlViewModel : ViewModelBase
     {
-        private static readonly string[] CheckedProperties = { "Name", "StartDate", "EndDate", "XbrlFileName" };
-
         private readonly bool _isNew;
         private readonly ContextPeriod _periodEdit;
         private string _name = "";
@@ -38,9 +33,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 _endDate = periodEdit.EndDate;
                 _xbrlFileName = periodEdit.XbrlFileName ?? "";
             }
-            BrowseXbrlFileCommand = new RelayCommand(BrowseXbrlFile);
-            SaveCommand = new RelayCommand(Save, () => Error == "");
-            CancelCommand = new RelayCommand(() => RejectAction?.Invoke());
         }
 
         public string Name
@@ -52,13 +44,13 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         public DateTime? StartDate
         {
             get { return _startDate; }
-            set { _startDate = value; RaisePropertyChanged("StartDate"); RaisePropertyChanged("EndDate"); }
+            set { _startDate = value; RaisePropertyChanged("StartDate"); }
         }
 
         public DateTime? EndDate
         {
             get { return _endDate; }
-            set { _endDate = value; RaisePropertyChanged("EndDate"); RaisePropertyChanged("StartDate"); }
+            set { _endDate = value; RaisePropertyChanged("EndDate"); }
         }
 
         public string XbrlFileName
@@ -67,52 +59,59 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             set { _xbrlFileName = value ?? ""; RaisePropertyChanged("XbrlFileName"); }
         }
 
-        public Action RejectAction { get; set; }
+        private Action _rejectAction;
+        public Action RejectAction
+        {
+            get { return _rejectAction; }
+            set
+            {
+                _rejectAction = value;
+                RaisePropertyChanged("RejectAction");
+            }
+        }
 
-        public Action<ContextPeriod> SuccessAction { get; set; }
+        private Action<ContextPeriod> _successAction;
+        public Action<ContextPeriod> SuccessAction
+        {
+            get { return _successAction; }
+            set
+            {
+                _successAction = value;
+                RaisePropertyChanged("SuccessAction");
+            }
+        }
 
-        public ICommand BrowseXbrlFileCommand { get; }
+        private RelayCommand _browseXbrlFileCommand;
+        public ICommand BrowseXbrlFileCommand
+        {
+            get { return _browseXbrlFileCommand ?? (_browseXbrlFileCommand = new RelayCommand(BrowseXbrlFile)); }
+        }
 
-        public ICommand SaveCommand { get; }
+        private RelayCommand _saveCommand;
+        /// <summary>
+        /// A period keeps both its dates, so saving waits for them.
+        /// </summary>
+        public ICommand SaveCommand
+        {
+            get { return _saveCommand ?? (_saveCommand = new RelayCommand(Save, () => StartDate.HasValue && EndDate.HasValue)); }
+        }
 
-        public ICommand CancelCommand { get; }
+        private RelayCommand _cancelCommand;
+        public ICommand CancelCommand
+        {
+            get { return _cancelCommand ?? (_cancelCommand = new RelayCommand(CancelCommandExecute)); }
+        }
 
         private static PackageModel OpenPackage
         {
             get { return (ServiceLocator.Current.GetInstance<CommonInfrastructure.IMainViewModel>() as MainViewModel)?.Package; }
         }
 
-        public string Error
+        private void CancelCommandExecute()
         {
-            get { return CheckedProperties.Select(p => this[p]).FirstOrDefault(e => e != "") ?? ""; }
-        }
-
-        public string this[string columnName]
-        {
-            get
+            if (RejectAction != null)
             {
-                switch (columnName)
-                {
-                    case "Name":
-                        if (string.IsNullOrWhiteSpace(Name))
-                        {
-                            return "Не указано наименование периода.";
-                        }
-                        return OpenPackage != null && OpenPackage.ContextPeriods.Any(p => p != _periodEdit && p.Name == Name)
-                            ? "Период с таким наименованием уже есть в пакете."
-                            : "";
-                    case "StartDate":
-                        return StartDate.HasValue ? "" : "Не указана дата начала периода.";
-                    case "EndDate":
-                        if (!EndDate.HasValue)
-                        {
-                            return "Не указана дата окончания периода.";
-                        }
-                        return StartDate.HasValue && EndDate < StartDate ? "Дата окончания периода раньше даты его начала." : "";
-                    case "XbrlFileName":
-                        return XbrlFileName == "" || File.Exists(XbrlFileName) ? "" : "Файл не найден.";
-                }
-                return "";
+                RejectAction();
             }
         }
 
@@ -136,7 +135,10 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             {
                 OpenPackage.ContextPeriods.Add(period);
             }
-            SuccessAction?.Invoke(period);
+            if (SuccessAction != null)
+            {
+                SuccessAction(period);
+            }
         }
     }
 }

@@ -15,11 +15,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
     {
         private DataTable _periodCompareTable = new DataTable();
 
-        public PeriodCompareLogControlViewModel()
-        {
-            MoveFromTableCommand = new RelayCommand<TreeViewItem>(item => OnTableHeaderClick?.Invoke(item));
-        }
-
         public event Action<TreeViewItem> OnTableHeaderClick;
 
         public DataTable PeriodCompareTable
@@ -32,7 +27,19 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
         }
 
-        public ICommand MoveFromTableCommand { get; }
+        private RelayCommand<TreeViewItem> _moveFromTableCommand;
+        public ICommand MoveFromTableCommand
+        {
+            get { return _moveFromTableCommand ?? (_moveFromTableCommand = new RelayCommand<TreeViewItem>(MoveFromTableCommandExecute)); }
+        }
+
+        private void MoveFromTableCommandExecute(TreeViewItem item)
+        {
+            if (OnTableHeaderClick != null)
+            {
+                OnTableHeaderClick(item);
+            }
+        }
 
         /// <summary>
         /// Empties the log, e.g. when another package is opened.

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Windows.Input;
+using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using WMM.Tapioca.Utilities;
 using Welverio.CB.XBRL_Converter.Config;
@@ -10,12 +12,11 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
     /// The settings dialog edits the given settings in place; its opener saves them when the
     /// dialog closes with success.
     /// </summary>
-    public class SettingsViewModel : DialogViewModelBase
+    public class SettingsViewModel : ViewModelBase
     {
         public SettingsViewModel(CommonSettings settings)
         {
             Settings = settings;
-            SetCommand = new RelayCommand(() => SuccessAction?.Invoke());
         }
 
         public CommonSettings Settings { get; }
@@ -25,6 +26,54 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             get { return MessageRole.GetValues(); }
         }
 
-        public ICommand SetCommand { get; }
+        private Action _rejectAction;
+        public Action RejectAction
+        {
+            get { return _rejectAction; }
+            set
+            {
+                _rejectAction = value;
+                RaisePropertyChanged("RejectAction");
+            }
+        }
+
+        private Action _successAction;
+        public Action SuccessAction
+        {
+            get { return _successAction; }
+            set
+            {
+                _successAction = value;
+                RaisePropertyChanged("SuccessAction");
+            }
+        }
+
+        private RelayCommand _setCommand;
+        public ICommand SetCommand
+        {
+            get { return _setCommand ?? (_setCommand = new RelayCommand(SetCommandExecute)); }
+        }
+
+        private RelayCommand _cancelCommand;
+        public ICommand CancelCommand
+        {
+            get { return _cancelCommand ?? (_cancelCommand = new RelayCommand(CancelCommandExecute)); }
+        }
+
+        private void CancelCommandExecute()
+        {
+            if (RejectAction != null)
+            {
+                RejectAction();
+            }
+        }
+
+        private void SetCommandExecute()
+        {
+            if (SuccessAction != null)
+            {
+                SuccessAction();
+            }
+        }
     }
 }

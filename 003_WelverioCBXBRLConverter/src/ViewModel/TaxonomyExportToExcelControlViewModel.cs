@@ -1,9 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Input;
+using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using TaxonomyReaderApp;
 
@@ -14,7 +16,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
     /// sheets get number formats. The folder path may be at most availableNameLength long, so
     /// that the exported files' full names stay within what Windows accepts.
     /// </summary>
-    public class TaxonomyExportToExcelControlViewModel : DialogViewModelBase, IDataErrorInfo
+    public class TaxonomyExportToExcelControlViewModel : ViewModelBase, IDataErrorInfo
     {
         private readonly List<TreeViewItem> _reports;
         private readonly List<TreeViewItem> _reportsWithValues;
@@ -33,9 +35,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             _onlyReportsWithValues = _reportsWithValues.Count > 0;
             UseFormat = true;
             SelectedRoles = new ObservableCollection<object>();
-            SelectAllCommand = new RelayCommand(SelectAll);
-            BrowseFolderCommand = new RelayCommand(BrowseFolder);
-            StartCommand = new RelayCommand(() => SuccessAction?.Invoke(), () => SelectedRoles.Count > 0 && Error == "");
         }
 
         /// <summary>
@@ -76,11 +75,67 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
         public bool UseFormat { get; set; }
 
-        public ICommand SelectAllCommand { get; }
+        private Action _rejectAction;
+        public Action RejectAction
+        {
+            get { return _rejectAction; }
+            set
+            {
+                _rejectAction = value;
+                RaisePropertyChanged("RejectAction");
+            }
+        }
 
-        public ICommand BrowseFolderCommand { get; }
+        private Action _successAction;
+        public Action SuccessAction
+        {
+            get { return _successAction; }
+            set
+            {
+                _successAction = value;
+                RaisePropertyChanged("SuccessAction");
+            }
+        }
 
-        public ICommand StartCommand { get; }
+        private RelayCommand _selectAllCommand;
+        public ICommand SelectAllCommand
+        {
+            get { return _selectAllCommand ?? (_selectAllCommand = new RelayCommand(SelectAll)); }
+        }
+
+        private RelayCommand _browseFolderCommand;
+        public ICommand BrowseFolderCommand
+        {
+            get { return _browseFolderCommand ?? (_browseFolderCommand = new RelayCommand(BrowseFolder)); }
+        }
+
+        private RelayCommand _startCommand;
+        public ICommand StartCommand
+        {
+            get { return _startCommand ?? (_startCommand = new RelayCommand(StartCommandExecute, () => Error == "")); }
+        }
+
+        private RelayCommand _cancelCommand;
+        public ICommand CancelCommand
+        {
+            get { return _cancelCommand ?? (_cancelCommand = new RelayCommand(CancelCommandExecute)); }
+        }
+
+        private void CancelCommandExecute()
+        {
+            if (RejectAction != null)
+            {
+                RejectAction();
+            }
+        }
+
+        private void StartCommandExecute()
+        {
+            if (SuccessAction != null)
+            {
+                SuccessAction();
+            }
+        }
 
         /// <summary>
         /// Why the folder path cannot be used, or "" when it can.
@@ -94,15 +149,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         {
             get
             {
-                if (columnName != "ExportFolderPath")
-                {
-                    return "";
-                }
-                if (string.IsNullOrWhiteSpace(ExportFolderPath))
-                {
-                    return "Не указан каталог для выгрузки.";
-                }
-                return ExportFolderPath.Length > _availableNameLength
+                return columnName == "ExportFolderPath" && ExportFolderPath.Length > _availableNameLength
                     ? string.Format("Путь к каталогу для выгрузки не должен быть длиннее {0} символов.", _availableNameLength)
                     : "";
             }
