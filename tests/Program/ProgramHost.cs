@@ -123,14 +123,14 @@ namespace Tests.Program
 
         /// <summary>
         /// Runs what an async void method posts on the pool, keeping what it throws, and tells
-        /// when the method has ended.
+        /// when the method, and the operations it started (a BackgroundWorker's), have ended.
         /// </summary>
         private sealed class Caller : SynchronizationContext
         {
             public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
             public Exception Error;
             private int pending;
-            private bool completed;
+            private int operations;
 
             public override void Post(SendOrPostCallback d, object state)
             {
@@ -151,15 +151,20 @@ namespace Tests.Program
                 });
             }
 
+            public override void OperationStarted()
+            {
+                Interlocked.Increment(ref operations);
+            }
+
             public override void OperationCompleted()
             {
-                completed = true;
+                Interlocked.Decrement(ref operations);
                 Check();
             }
 
             private void Check()
             {
-                if (completed && Volatile.Read(ref pending) == 0)
+                if (Volatile.Read(ref operations) == 0 && Volatile.Read(ref pending) == 0)
                 {
                     Done.Set();
                 }

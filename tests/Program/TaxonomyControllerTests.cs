@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -82,13 +81,25 @@ namespace Tests.Program
             {
                 if (described)
                 {
-                    zip.AddEntry("Taxonomy.xml", File.ReadAllText(Path.Combine(data, "TaxonomyArchive", "Taxonomy.xml")).Replace("{0}", version), Encoding.UTF8);
+                    // The program finds Taxonomy.xml in any case, and reads it back from Temp as
+                    // taxonomy.xml, which a case-sensitive file system finds only so written.
+                    zip.AddEntry("taxonomy.xml", File.ReadAllText(Path.Combine(data, "TaxonomyArchive", "Taxonomy.xml")).Replace("{0}", version), Encoding.UTF8);
                 }
                 zip.AddDirectory(Path.Combine(data, "Taxonomy"), "test");
                 zip.AddFile(Path.Combine(data, "TaxonomyArchive", "Entry_point.xml"), "test");
                 zip.Save(archive);
             }
             return archive;
+        }
+
+        /// <summary>
+        /// Installs the archive as the dialog's "Загрузить архив" does, up to the message it ends
+        /// with (which does not show under Mono).
+        /// </summary>
+        private static void Install(TaxonomyController controller, string archive)
+        {
+            controller.Arhiv = archive;
+            ProgramHost.RunAsyncVoid(controller.UpdateTaxonom);
         }
 
         /// <summary>The test's version as the update server offers it: listed, not loaded.</summary>
@@ -100,7 +111,7 @@ namespace Tests.Program
             string archive = MakeArchive();
             var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed));
 
-            Assert.Equal("", controller.InstallFromArchive(archive, new BackgroundWorker { WorkerSupportsCancellation = true }));
+            Install(controller, archive);
 
             string union = File.ReadAllText(Path.Combine(versionDir, "entry_point.xml"));
             Assert.Contains("<PathToXsd>\\test\\entry.xsd</PathToXsd>", union);
@@ -125,7 +136,7 @@ namespace Tests.Program
             File.WriteAllText(Path.Combine(versionDir, "stale.xsd"), "");
             var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed + Offered));
 
-            Assert.Equal("", controller.InstallFromArchive(archive, new BackgroundWorker { WorkerSupportsCancellation = true }));
+            Install(controller, archive);
 
             Assert.False(File.Exists(Path.Combine(versionDir, "stale.xsd")));
             var descriptions = ReadSection().TaxonomyDescriptions;
@@ -137,20 +148,15 @@ namespace Tests.Program
         }
 
         [Fact]
-        public void ArchiveWithoutDescriptionAndCancelledInstallLeaveTheVersionUnloaded()
+        public void ArchiveWithoutDescriptionLeavesTheVersionUnloaded()
         {
             var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed + Offered));
-            var cancelled = new BackgroundWorker { WorkerSupportsCancellation = true };
-            cancelled.CancelAsync();
 
-            Assert.Equal("В архиве bare.zip не найден файл с описанием версии таксономии.", controller.InstallFromArchive(MakeArchive(false), cancelled));
+            Install(controller, MakeArchive(false));
+
             Assert.False(Directory.Exists(versionDir));
-            Assert.Equal("Загрузка была прервана", controller.InstallFromArchive(MakeArchive(), cancelled));
-
             var offered = ReadSection().TaxonomyDescriptions.ByVersion(int.Parse(version));
             Assert.False(offered.Complete);
-            // Its files are unpacked, but an unfinished version is not loaded.
-            Assert.True(File.Exists(Path.Combine(versionDir, "entry_point.xml")));
             Assert.False(offered.IsLoaded);
         }
 

@@ -1,23 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using System.Xml;
 using System.Xml.Serialization;
-using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
-using Ionic.Zip;
 using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Log;
-using Welverio.CB.XBRL_Converter.Xbrl_Handle;
+using Welverio.CB.XBRL_Converter.ViewModel;
 
 namespace Welverio.CB.XBRL_Converter.Model
 {
@@ -25,12 +21,13 @@ namespace Welverio.CB.XBRL_Converter.Model
     /// The installed and offered taxonomy versions, kept in the section taxonomiesGroup/Taxonomies
     /// of the program's configuration. The update server lists its versions in update.xml (an
     /// XmlSerializer list of ItemListTaxomInfo) at the section's Url and serves each version as
-    /// &lt;Url&gt;&lt;version&gt;.zip. A version archive (from the server or from disk) holds
-    /// Taxonomy.xml (ItemListTaxomInfo) and folders with Entry_point.xml; it is unpacked into
-    /// Taxonomies\&lt;version&gt; and each entry point is loaded through the taxonomy reader into the
-    /// cache. DataContext of View/TaxonomyUpdateControl.
+    /// &lt;Url&gt;&lt;version&gt;.zip. A version archive (downloaded from the server, or Arhiv on
+    /// disk) is installed by UpdateTaxonomiesViewModel's own steps (UpdateTaxonom,
+    /// LoadFile_HttpCommand): unpacked into Taxonomies\&lt;version&gt;, its entry points merged and
+    /// loaded through the taxonomy reader; the version they then add to ListFile is recorded here
+    /// as complete. DataContext of View/TaxonomyUpdateControl.
     /// </summary>
-    public class TaxonomyController : ViewModelBase
+    public class TaxonomyController : UpdateTaxonomiesViewModel
     {
         public const string SECTION_NAME = "taxonomiesGroup/Taxonomies";
 
@@ -43,37 +40,42 @@ namespace Welverio.CB.XBRL_Converter.Model
 
         private Configuration _configuration;
         private ObservableCollection<TaxonomyDescription> _taxonomies;
-        private string _archive;
-        private bool _isAdonerBusy;
-        private string _busyContent = "Идет загрузка...";
-        private Action _rejectAction;
-        private Action _successAction;
-        private HashSet<EntryPoint> entryPoints;
-        private BackgroundWorker _worker;
+        private WebClient _client;
+        private RelayCommand _updateFromSiteCommand;
+        private RelayCommand<TaxonomyDescription> _loadFromSiteCommand;
+        private RelayCommand _saveCommand;
+        private RelayCommand _cancelCommand;
 
         public TaxonomyController() : this(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None))
         {
             Updated += () => Reload(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None));
         }
 
-        public TaxonomyController(Configuration configuration)
+        public TaxonomyController(Configuration configuration) : base(false)
         {
             Reload(configuration);
-            // The busy indicator covers the buttons while a step runs.
-            UpdateFromSiteCommand = new RelayCommand(UpdateFromSiteCommandExecute);
-            LoadFromSiteCommand = new RelayCommand<TaxonomyDescription>(LoadFromSiteCommandExecute);
-            SelectArchiveCommand = new RelayCommand(SelectArchiveCommandExecute);
-            LoadArchiveCommand = new RelayCommand(LoadArchiveCommandExecute);
-            SaveCommand = new RelayCommand(SaveCommandExecute);
-            CancelCommand = new RelayCommand(() => RejectAction?.Invoke());
+            ListFile.CollectionChanged += ListFile_CollectionChanged;
         }
 
-        public ICommand UpdateFromSiteCommand { get; private set; }
-        public ICommand LoadFromSiteCommand { get; private set; }
-        public ICommand SelectArchiveCommand { get; private set; }
-        public ICommand LoadArchiveCommand { get; private set; }
-        public ICommand SaveCommand { get; private set; }
-        public ICommand CancelCommand { get; private set; }
+        public ICommand UpdateFromSiteCommand
+        {
+            get { return _updateFromSiteCommand ?? (_updateFromSiteCommand = new RelayCommand(UpdateFromSiteCommandExecute)); }
+        }
+
+        public ICommand LoadFromSiteCommand
+        {
+            get { return _loadFromSiteCommand ?? (_loadFromSiteCommand = new RelayCommand<TaxonomyDescription>(LoadFromSiteCommandExecute)); }
+        }
+
+        public ICommand SaveCommand
+        {
+            get { return _saveCommand ?? (_saveCommand = new RelayCommand(SaveCommandExecute)); }
+        }
+
+        public ICommand CancelCommand
+        {
+            get { return _cancelCommand ?? (_cancelCommand = new RelayCommand(CancelCommandExecute)); }
+        }
 
         /// <summary>
         /// The versions of the section, by start date.
@@ -101,60 +103,11 @@ namespace Welverio.CB.XBRL_Converter.Model
         }
 
         /// <summary>
-        /// The archive (zip) on disk to install.
-        /// </summary>
-        public string Archive
-        {
-            get { return _archive; }
-            set
-            {
-                _archive = value;
-                RaisePropertyChanged(() => Archive);
-            }
-        }
-
-        /// <summary>
         /// True while a version is being installed or the list updated.
         /// </summary>
         public bool IsAdonerBusy
         {
-            get { return _isAdonerBusy; }
-            set
-            {
-                _isAdonerBusy = value;
-                if (!_isAdonerBusy) BusyContent = "Идет загрузка...";
-                RaisePropertyChanged(() => IsAdonerBusy);
-            }
-        }
-
-        public string BusyContent
-        {
-            get { return _busyContent; }
-            set
-            {
-                _busyContent = value;
-                RaisePropertyChanged(() => BusyContent);
-            }
-        }
-
-        public Action RejectAction
-        {
-            get { return _rejectAction; }
-            set
-            {
-                _rejectAction = value;
-                RaisePropertyChanged(() => RejectAction);
-            }
-        }
-
-        public Action SuccessAction
-        {
-            get { return _successAction; }
-            set
-            {
-                _successAction = value;
-                RaisePropertyChanged(() => SuccessAction);
-            }
+            get { return IsBusy; }
         }
 
         private TaxonomyDescriptionSection Section
@@ -237,333 +190,104 @@ namespace Welverio.CB.XBRL_Converter.Model
         }
 
         /// <summary>
-        /// Installs a version archive: unpacks it into Taxonomies\&lt;version&gt;, merges its entry
-        /// points, loads each through the taxonomy reader into the cache (worker cancels), and
-        /// records the version as complete. Returns the error, or "" on success.
+        /// The archive steps add the version they have installed to ListFile; it is recorded in
+        /// the section as complete, with the archive it came from.
         /// </summary>
-        public string InstallFromArchive(string archivePath, BackgroundWorker worker)
+        private void ListFile_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            ItemListTaxomInfo info;
-            using (var zip = ZipFile.Read(archivePath, new ReadOptions { Encoding = Encoding.GetEncoding("cp866") }))
+            if (e.Action != NotifyCollectionChangedAction.Add)
             {
-                var entry = zip["Taxonomy.xml"];
-                if (entry == null)
+                return;
+            }
+            foreach (ItemListTaxomInfo info in e.NewItems)
+            {
+                int version;
+                if (int.TryParse(info.Ver, out version))
                 {
-                    return $"В архиве {Path.GetFileName(archivePath)} не найден файл с описанием версии таксономии.";
+                    var description = Section.TaxonomyDescriptions.ByVersion(version) ?? Section.TaxonomyDescriptions.Add(new TaxonomyDescription { Version = version });
+                    Describe(description, info);
+                    description.Archive = Arhiv;
+                    description.Complete = true;
                 }
-                using (var stream = entry.OpenReader())
-                {
-                    info = (ItemListTaxomInfo)new XmlSerializer(typeof(ItemListTaxomInfo)).Deserialize(stream);
-                }
             }
-            int version;
-            if (!int.TryParse(info.Ver, out version))
-            {
-                return "Недопустимая версия таксономии: " + info.Ver;
-            }
-            string versionDir = GetVersionDirectoryPath(info.Ver);
-            ExtractTaxonomy(archivePath, versionDir);
-            string error = LoadEntryPointsThroughReader(info.Ver, worker);
-            if (error != "")
-            {
-                return error;
-            }
-            var description = Section.TaxonomyDescriptions.ByVersion(version) ?? Section.TaxonomyDescriptions.Add(new TaxonomyDescription { Version = version });
-            Describe(description, info);
-            description.Archive = archivePath;
-            description.Complete = true;
             Save(_configuration);
-            return "";
+            Reload(_configuration);
         }
 
         /// <summary>
-        /// The folder of a version, Taxonomies\&lt;version&gt; beside the program.
-        /// </summary>
-        protected static string GetVersionDirectoryPath(string ver)
-        {
-            // All version folders live under Taxonomies next to the executable.
-            var taxonomiesDir = Path.GetFullPath(
-                Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Taxonomies"));
-            var versionDir = Path.GetFullPath(Path.Combine(taxonomiesDir, ver));
-            var prefix = taxonomiesDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            // The resolved version path must stay strictly inside Taxonomies. A Ver such as ..\x
-            // or an absolute path would otherwise send the deletes and the extraction to another
-            // place.
-            if (!versionDir.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidOperationException("Недопустимая версия таксономии: " + ver);
-            }
-
-            return versionDir;
-        }
-
-        /// <summary>
-        /// Unpacks the archive into the version's folder, emptied first, and merges the entry
-        /// points it holds.
-        /// </summary>
-        protected void ExtractTaxonomy(string archivePath, string destinationDirPath)
-        {
-            try
-            {
-                // The version directory is wiped so that files from an earlier extract of the
-                // same version cannot mix with the new ones. Any failure, such as the
-                // directory not existing yet, is ignored, and CreateDirectory below runs in
-                // every case.
-                Directory.Delete(destinationDirPath, true);
-            }
-            catch (Exception)
-            {
-                // ignored
-            }
-
-            Directory.CreateDirectory(destinationDirPath);
-
-            BusyContent = "Разархиваци таксономии";
-            // Entry names in the archive are decoded as code page 866. Reading them with
-            // another encoding would give different non-ASCII file names on disk.
-            ReadOptions zrOptions = new ReadOptions() {Encoding = Encoding.GetEncoding("cp866")};
-            using (ZipFile zip = ZipFile.Read(archivePath, zrOptions))
-            {
-                zip.ExtractProgress += (o,   e) =>
-                {
-                    // Only the after-entry event updates the busy text, so it shows one step
-                    // per extracted file.
-                    if (e.EventType != ZipProgressEventType.Extracting_AfterExtractEntry) return;
-                    BusyContent =
-                        $"Разархивировано {e.EntriesExtracted} из {e.EntriesTotal}";
-                };
-
-
-                zip.ExtractAll(destinationDirPath);
-            }
-
-            BusyContent = "Создании точек входа...";
-            // Entry points are merged only after the whole archive is on disk, because the
-            // merge walks the extracted directory tree.
-            CreateUnionEntryPoints(destinationDirPath);
-        }
-
-        /// <summary>
-        /// This walks d and every subdirectory depth-first. Each Entry_point.xml found is read, its
-        /// paths are made relative to serializedDirPath, and the results go into the shared
-        /// entryPoints set.
-        /// </summary>
-        private void LoadEntryPoints(DirectoryInfo d, string serializedDirPath)
-        {
-            foreach (var file in d.GetFiles("Entry_point.xml"))
-            {
-                var mySerializer = new XmlSerializer(typeof(HashSet<EntryPoint>));
-                using (FileStream fs = new FileStream(file.FullName, FileMode.Open))
-                {
-                    var reader = XmlReader.Create(fs);
-                    foreach (var entryPoint in (HashSet<EntryPoint>) mySerializer.Deserialize(reader))
-                    {
-                        // The catalog path is the folder's path with the root prefix removed, so
-                        // it keeps a leading separator. For example, root C:\T and folder C:\T\a\b
-                        // give \a\b\catalog.xml.
-                        entryPoint.PathCatalogXml = Path.Combine(
-                            d.FullName.Substring(serializedDirPath.Length)
-                            , "catalog.xml");
-
-                        entryPoint.PathToXsd = Path.Combine(
-                            d.FullName.Substring(serializedDirPath.Length), entryPoint.PathToXsd);
-
-                        // Forward slashes from the XML are normalised first, so the ".." search
-                        // below only needs to deal with backslashes.
-                        entryPoint.PathToXsd = entryPoint.PathToXsd.Replace("/", "\\");
-                        // Only the first ".." is collapsed, together with the one folder before
-                        // it. Example: \a\b\..\c.xsd has ".." at index 5. The backslash search
-                        // starts at index 3 and finds index 2, so the result is \a + \c.xsd =
-                        // \a\c.xsd.
-                        var posUp = entryPoint.PathToXsd.IndexOf("..");
-                        if (posUp > 0)
-                        {
-                            var posBackSlesh = entryPoint.PathToXsd.LastIndexOf("\\", posUp - 2);
-                            entryPoint.PathToXsd = entryPoint.PathToXsd.Substring(0, posBackSlesh) +
-                                                   entryPoint.PathToXsd.Substring(posUp + 2);
-                        }
-
-                        // Duplicate entry points are merged only as far as EntryPoint's own
-                        // equality allows.
-                        entryPoints.Add(entryPoint);
-                    }
-                }
-            }
-
-            var dirss = d.GetDirectories();
-            for (var i = 0; i < dirss.Length; i++)
-             {
-                    // The counter starts at 0, so the text shows the number of subfolders already
-                    // finished.
-                    BusyContent = $"Обработка каталога {i} из {dirss.Length}";
-                 LoadEntryPoints(dirss[i], serializedDirPath);
-             }
-        }
-
-        protected   void  CreateUnionEntryPoints(string path)
-        {
-            entryPoints = new HashSet<EntryPoint>();
-
-            var dirs = new DirectoryInfo(path);
-            // The merged file is deleted before the walk. On a case-insensitive file system, the
-            // GetFiles("Entry_point.xml") search in the walk would also match entry_point.xml in
-            // the root, and a stale union would be read back into itself.
-            var fileUnion = Path.Combine(path, "entry_point.xml");
-            if (File.Exists(fileUnion))
-            {
-                try
-                {
-                    File.Delete(fileUnion);
-                }
-                catch (Exception)
-                {
-                    // ignored
-                }
-            }
-
-            
-            LoadEntryPoints(dirs, path);
-
-            var mySerializerUnion = new XmlSerializer(typeof(HashSet<EntryPoint>));
-            // FileMode.Create overwrites whatever is still there if the delete above failed.
-            using (FileStream fsunion = new FileStream(fileUnion, FileMode.Create, FileAccess.Write))
-            {
-                mySerializerUnion.Serialize(fsunion, entryPoints);
-            }
-        }
-
-        /// <summary>
-        /// Loads each entry point of the version's entry_point.xml through the taxonomy reader,
-        /// which fills the version's cache. Returns the error, or "" on success.
-        /// </summary>
-        protected static string LoadEntryPointsThroughReader(string ver, BackgroundWorker _worker)
-        {
-            // GetSerializedDirPath fills xbrlDirPath through ref. Both paths depend only on the
-            // version.
-            string xbrlDirPath = "";
-            var serializedDirPath =
-                TreeViewTaxonomyBuilder.GetSerializedDirPath(ver, ref xbrlDirPath);
-            Directory.CreateDirectory(serializedDirPath);
-
-            string filePathUnion = Path.Combine(xbrlDirPath, "entry_point.xml");
-            if (!File.Exists(filePathUnion))
-            {
-                return "Не найден файл entry_point.xml";
-            }
-
-            var mySerializer = new XmlSerializer(typeof(HashSet<EntryPoint>));
-            using (FileStream fs = new FileStream(filePathUnion, FileMode.Open))
-            {
-                var reader = XmlReader.Create(fs);
-                foreach (var entryPoint in (HashSet<EntryPoint>) mySerializer.Deserialize(reader))
-                {
-                    // The path is built by plain concatenation. This relies on PathToXsd starting
-                    // with a separator, as the paths written by CreateUnionEntryPoints do.
-                    var baseFilePath = xbrlDirPath + entryPoint.PathToXsd;
-
-                    var taxonomyLoader =
-                        new TaxonomyReader.TaxonomyLoader(Path.GetDirectoryName(xbrlDirPath), serializedDirPath,
-                            null, ver, "Taxonomies", entryPoint.PathCatalogXml);
-
-                    // Cancellation takes effect only between entry points. An entry point that is
-                    // already loading runs to the end.
-                    if (_worker.CancellationPending)
-                    {
-                        return "Загрузка была прервана";
-                    }
-
-                    try
-                    {
-                        taxonomyLoader.LoadEntireTaxonomy(baseFilePath, true, _worker, null);
-                    }
-                    catch (Exception e)
-                    {
-                        // A failure in one entry point is only logged and the loop goes on. The
-                        // overall result is still reported as success.
-                        Logger.Log.Error(e);
-                    }
-                }
-            }
-
-            return "";
-        }
-
-        /// <summary>
-        /// Asks the running installation to stop (Esc on the busy indicator).
+        /// Asks the running download of a version archive to stop (Esc on the busy indicator).
         /// </summary>
         public void StopCommandExecute()
         {
-            if (_worker != null && _worker.WorkerSupportsCancellation)
+            if (_client != null)
             {
-                _worker.CancelAsync();
+                _client.CancelAsync();
             }
         }
 
         private async void UpdateFromSiteCommandExecute()
         {
+            IsBusy = true;
             BusyContent = "Обновление списка версий...";
-            await RunBusy(() =>
-            {
-                UpdateTaxonomies(_configuration);
-                return "";
-            });
-        }
-
-        private async void LoadFromSiteCommandExecute(TaxonomyDescription description)
-        {
-            BusyContent = "Загрузка архива таксономии...";
-            await RunBusy(() =>
-            {
-                string archivePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Temp", description.Version + ".zip");
-                using (var client = new WebClient { Proxy = WebRequest.DefaultWebProxy })
-                {
-                    client.DownloadFile(description.Archive, archivePath);
-                }
-                return InstallFromArchive(archivePath, _worker);
-            });
-        }
-
-        private async void LoadArchiveCommandExecute()
-        {
-            await RunBusy(() => InstallFromArchive(Archive, _worker));
-        }
-
-        /// <summary>
-        /// Runs a step off the UI thread while the busy indicator shows, then shows its error
-        /// and the section as it now is.
-        /// </summary>
-        private async Task RunBusy(Func<string> step)
-        {
-            IsAdonerBusy = true;
-            _worker = new BackgroundWorker { WorkerSupportsCancellation = true };
-            string error;
+            string error = "";
             try
             {
-                error = await Task.Run(step);
+                await Task.Run(() => UpdateTaxonomies(_configuration));
             }
             catch (Exception ex)
             {
                 Logger.Log.Error("TaxonomyController", ex);
                 error = ex.Message;
             }
-            _worker = null;
-            IsAdonerBusy = false;
+            IsBusy = false;
             Reload(_configuration);
             ShowMessage(error == "" ? "Операция выполнена" : error, error == "");
+        }
+
+        /// <summary>
+        /// Downloads the version's archive into Temp, then installs it as an archive from disk.
+        /// </summary>
+        private async void LoadFromSiteCommandExecute(TaxonomyDescription description)
+        {
+            string archivePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Temp", description.Version + ".zip");
+            IsBusy = true;
+            BusyContent = "Загрузка архива таксономии...";
+            try
+            {
+                using (_client = new WebClient { Proxy = WebRequest.DefaultWebProxy })
+                {
+                    await _client.DownloadFileTaskAsync(description.Archive, archivePath);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log.Error("TaxonomyController", ex);
+                IsBusy = false;
+                ShowMessage(ex.Message, false);
+                return;
+            }
+            finally
+            {
+                _client = null;
+            }
+            Arhiv = archivePath;
+            UpdateTaxonom();
         }
 
         private void SaveCommandExecute()
         {
             Save(_configuration);
-            SuccessAction?.Invoke();
+            if (SuccessAction != null)
+            {
+                SuccessAction();
+            }
         }
 
-        private void SelectArchiveCommandExecute()
+        private void CancelCommandExecute()
         {
-            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Файлы архива zip|*.zip;" };
-            if (dialog.ShowDialog() == true)
+            if (RejectAction != null)
             {
-                Archive = dialog.FileName;
+                RejectAction();
             }
         }
 

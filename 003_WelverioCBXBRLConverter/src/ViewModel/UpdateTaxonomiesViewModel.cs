@@ -23,7 +23,7 @@ using TaxonomyReader;
 
 namespace Welverio.CB.XBRL_Converter.ViewModel
 {
-    public class UpdateTaxonomiesViewModel : TaxonomyController, IDataErrorInfo
+    public class UpdateTaxonomiesViewModel : ViewModelBase, IDataErrorInfo
     {
         private RelayCommand _loadFileHttpCommand;
         private RelayCommand _selectFileLoc;
@@ -38,11 +38,16 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
         private ObservableCollection<ItemListTaxomInfo> _listFile;
         private bool _ok;
+        private bool _isBusy;
+        private Action _rejectAction;
+        private Action _successAction;
         private ConfigUpdateProg _cup;
         private string arhiv;
+        private HashSet<EntryPoint> entryPoints;
         private BackgroundWorker bwFindData;
 
         private RelayCommand<KeyEventArgs> _previewKeyDownWindow;
+        private string _busyContent = "Идет загрузка...";
 
         public UpdateTaxonomiesViewModel(bool autoUpdateNow)
         {
@@ -83,7 +88,45 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 }
 
 
-                ExtractTaxonomy(archivePath, GetVersionDirectotyPath());
+                var destinationDirPath = GetVersionDirectotyPath();
+                try
+                {
+                    // The version directory is wiped so that files from an earlier extract of the
+                    // same version cannot mix with the new ones. Any failure, such as the
+                    // directory not existing yet, is ignored, and CreateDirectory below runs in
+                    // every case.
+                    Directory.Delete(destinationDirPath, true);
+                }
+                catch (Exception)
+                {
+                    // ignored
+                }
+
+                Directory.CreateDirectory(destinationDirPath);
+
+                BusyContent = "Разархиваци таксономии";
+                // Entry names in the archive are decoded as code page 866. Reading them with
+                // another encoding would give different non-ASCII file names on disk.
+                ReadOptions zrOptions = new ReadOptions() {Encoding = Encoding.GetEncoding("cp866")};
+                using (ZipFile zip = ZipFile.Read(archivePath, zrOptions))
+                {
+                    zip.ExtractProgress += (o,   e) =>
+                    {
+                        // Only the after-entry event updates the busy text, so it shows one step
+                        // per extracted file.
+                        if (e.EventType != ZipProgressEventType.Extracting_AfterExtractEntry) return;
+                        BusyContent =
+                            $"Разархивировано {e.EntriesExtracted} из {e.EntriesTotal}";
+                    };
+
+
+                    zip.ExtractAll(destinationDirPath);
+                }
+
+                BusyContent = "Создании точек входа...";
+                // Entry points are merged only after the whole archive is on disk, because the
+                // merge walks the extracted directory tree.
+                CreateUnionEntryPoints(destinationDirPath);
             }
             catch (Exception e)
             {
@@ -97,9 +140,112 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             return true;
         }
 
+        /// <summary>
+        /// This walks d and every subdirectory depth-first. Each Entry_point.xml found is read, its
+        /// paths are made relative to serializedDirPath, and the results go into the shared
+        /// entryPoints set.
+        /// </summary>
+        private void LoadEntryPoints(DirectoryInfo d, string serializedDirPath)
+        {
+            foreach (var file in d.GetFiles("Entry_point.xml"))
+            {
+                var mySerializer = new XmlSerializer(typeof(HashSet<EntryPoint>));
+                using (FileStream fs = new FileStream(file.FullName, FileMode.Open))
+                {
+                    var reader = XmlReader.Create(fs);
+                    foreach (var entryPoint in (HashSet<EntryPoint>) mySerializer.Deserialize(reader))
+                    {
+                        // The catalog path is the folder's path with the root prefix removed, so
+                        // it keeps a leading separator. For example, root C:\T and folder C:\T\a\b
+                        // give \a\b\catalog.xml.
+                        entryPoint.PathCatalogXml = Path.Combine(
+                            d.FullName.Substring(serializedDirPath.Length)
+                            , "catalog.xml");
+
+                        entryPoint.PathToXsd = Path.Combine(
+                            d.FullName.Substring(serializedDirPath.Length), entryPoint.PathToXsd);
+
+                        // Forward slashes from the XML are normalised first, so the ".." search
+                        // below only needs to deal with backslashes.
+                        entryPoint.PathToXsd = entryPoint.PathToXsd.Replace("/", "\\");
+                        // Only the first ".." is collapsed, together with the one folder before
+                        // it. Example: \a\b\..\c.xsd has ".." at index 5. The backslash search
+                        // starts at index 3 and finds index 2, so the result is \a + \c.xsd =
+                        // \a\c.xsd.
+                        var posUp = entryPoint.PathToXsd.IndexOf("..");
+                        if (posUp > 0)
+                        {
+                            var posBackSlesh = entryPoint.PathToXsd.LastIndexOf("\\", posUp - 2);
+                            entryPoint.PathToXsd = entryPoint.PathToXsd.Substring(0, posBackSlesh) +
+                                                   entryPoint.PathToXsd.Substring(posUp + 2);
+                        }
+
+                        // Duplicate entry points are merged only as far as EntryPoint's own
+                        // equality allows.
+                        entryPoints.Add(entryPoint);
+                    }
+                }
+            }
+
+            var dirss = d.GetDirectories();
+            for (var i = 0; i < dirss.Length; i++)
+             {
+                    // The counter starts at 0, so the text shows the number of subfolders already
+                    // finished.
+                    BusyContent = $"Обработка каталога {i} из {dirss.Length}";
+                 LoadEntryPoints(dirss[i], serializedDirPath);
+             }
+        }
+
+        private   void  CreateUnionEntryPoints(string path)
+        {
+            entryPoints = new HashSet<EntryPoint>();
+
+            var dirs = new DirectoryInfo(path);
+            // The merged file is deleted before the walk. On a case-insensitive file system, the
+            // GetFiles("Entry_point.xml") search in the walk would also match entry_point.xml in
+            // the root, and a stale union would be read back into itself.
+            var fileUnion = Path.Combine(path, "entry_point.xml");
+            if (File.Exists(fileUnion))
+            {
+                try
+                {
+                    File.Delete(fileUnion);
+                }
+                catch (Exception)
+                {
+                    // ignored
+                }
+            }
+
+            
+            LoadEntryPoints(dirs, path);
+
+            var mySerializerUnion = new XmlSerializer(typeof(HashSet<EntryPoint>));
+            // FileMode.Create overwrites whatever is still there if the delete above failed.
+            using (FileStream fsunion = new FileStream(fileUnion, FileMode.Create, FileAccess.Write))
+            {
+                mySerializerUnion.Serialize(fsunion, entryPoints);
+            }
+        }
+
+
         private string GetVersionDirectotyPath()
         {
-            return GetVersionDirectoryPath(Taxonomy_xml.Ver);
+            // All version folders live under Taxonomies next to the executable.
+            var taxonomiesDir = Path.GetFullPath(
+                Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Taxonomies"));
+            var versionDir = Path.GetFullPath(Path.Combine(taxonomiesDir, Taxonomy_xml.Ver));
+            var prefix = taxonomiesDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            // The resolved version path must stay strictly inside Taxonomies. A Ver such as ..\x
+            // or an absolute path would otherwise send the deletes and the extraction to another
+            // place.
+            if (!versionDir.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("Недопустимая версия таксономии: " + Taxonomy_xml.Ver);
+            }
+
+            return versionDir;
         }
 
         /// <summary>
@@ -154,7 +300,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
          
             try
             {
-                IsAdonerBusy = true;
+                IsBusy = true;
                 BusyContent = "Готовлю таксономию к работе ...";
                 bwFindData = new BackgroundWorker {WorkerSupportsCancellation = true};
                 bwFindData.DoWork +=
@@ -183,7 +329,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         private void BwFindData_RunWorkerCompleted(
             object sender, RunWorkerCompletedEventArgs e)
         {
-            IsAdonerBusy = false;
+            IsBusy = false;
 
             var result = e.Result;
             // The worker reports success as an empty string. Any other text is the error to show,
@@ -264,7 +410,54 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
 
 
-            return LoadEntryPointsThroughReader(Taxonomy_xml.Ver, _worker);
+            // GetSerializedDirPath fills xbrlDirPath through ref. Both paths depend only on the
+            // version.
+            string xbrlDirPath = "";
+            var serializedDirPath =
+                TreeViewTaxonomyBuilder.GetSerializedDirPath(Taxonomy_xml.Ver, ref xbrlDirPath);
+            Directory.CreateDirectory(serializedDirPath);
+
+            string filePathUnion = Path.Combine(xbrlDirPath, "entry_point.xml");
+            if (!File.Exists(filePathUnion))
+            {
+                return "Не найден файл entry_point.xml";
+            }
+
+            var mySerializer = new XmlSerializer(typeof(HashSet<EntryPoint>));
+            using (FileStream fs = new FileStream(filePathUnion, FileMode.Open))
+            {
+                var reader = XmlReader.Create(fs);
+                foreach (var entryPoint in (HashSet<EntryPoint>) mySerializer.Deserialize(reader))
+                {
+                    // The path is built by plain concatenation. This relies on PathToXsd starting
+                    // with a separator, as the paths written by CreateUnionEntryPoints do.
+                    var baseFilePath = xbrlDirPath + entryPoint.PathToXsd;
+
+                    var taxonomyLoader =
+                        new TaxonomyReader.TaxonomyLoader(Path.GetDirectoryName(xbrlDirPath), serializedDirPath,
+                            null, Taxonomy_xml.Ver, "Taxonomies", entryPoint.PathCatalogXml);
+
+                    // Cancellation takes effect only between entry points. An entry point that is
+                    // already loading runs to the end.
+                    if (_worker.CancellationPending)
+                    {
+                        return "Загрузка была прервана";
+                    }
+
+                    try
+                    {
+                        taxonomyLoader.LoadEntireTaxonomy(baseFilePath, true, _worker, null);
+                    }
+                    catch (Exception e)
+                    {
+                        // A failure in one entry point is only logged and the loop goes on. The
+                        // overall result is still reported as success.
+                        Logger.Log.Error(e);
+                    }
+                }
+            }
+
+            return "";
         }
 
         private void Loadlst()
@@ -464,7 +657,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             try
             {
                 var flLoad = false;
-                IsAdonerBusy = true;
+                IsBusy = true;
                 BusyContent = "Загружаю архив...";
                 await Task.Factory.StartNew(() =>
                 {
@@ -510,7 +703,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
                     // The busy flag is cleared here because the reader preparation is a separate
                     // step that sets it again.
-                    IsAdonerBusy = false;
+                    IsBusy = false;
                 });
                 if (flLoad)
                     LoadTaxonomyReaderCommandExecute();
@@ -525,6 +718,26 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         public void UpdateTaxonom()
         {
             LoadFile_HttpCommandExecute();
+        }
+
+        public Action RejectAction
+        {
+            get { return _rejectAction; }
+            set
+            {
+                _rejectAction = value;
+                RaisePropertyChanged(() => RejectAction);
+            }
+        }
+
+        public Action SuccessAction
+        {
+            get { return _successAction; }
+            set
+            {
+                _successAction = value;
+                RaisePropertyChanged(() => SuccessAction);
+            }
         }
 
         public ICommand PreviewKeyDown_Window
@@ -615,6 +828,30 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 RaisePropertyChanged(() => IsAutoUpdateTaxonom);
             }
         }
+
+        public string BusyContent
+        {
+            get { return _busyContent; }
+            set
+            {
+                _busyContent = value;
+                RaisePropertyChanged(() => BusyContent);
+            }
+        }
+
+        public bool IsBusy
+        {
+            get { return _isBusy; }
+            set
+            {
+                _isBusy = value;
+                // Clearing the busy flag resets the text to the default, so the next run does not
+                // briefly show a stale step.
+                if (!_isBusy) BusyContent = "Идет загрузка...";
+                RaisePropertyChanged(() => IsBusy);
+            }
+        }
+
 
         /// <summary>
         /// Ok is true when no description is loaded, or when the loaded version is already the
