@@ -626,7 +626,7 @@ namespace TaxonomyReader
             {
                 StopLoadingIfUserCanceled(worker);
                 XsdReader xsdReader = new XsdReader();
-                return xsdReader.ReadSchema(schemaPath, actualPath);
+                return xsdReader.ReadSchema(schemaPath, actualPath, GetTypeAttributesForElement);
             }
             catch (Exception e)
             {
@@ -643,8 +643,7 @@ namespace TaxonomyReader
                     case "restriction":
                         try
                         {
-                            temp.Type = (XsdType)Enum.Parse(typeof(XsdType),
-                                node.Attribute("base").Value.Replace("xbrli:", ""));
+                            temp.Type = XsdReader.TypeOf(node.Attribute("base").Value);
                         }
                         catch { }
                         break;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
@@ -19,7 +20,7 @@ namespace Tests.Program
         private static readonly XNamespace Xbrli = "http://www.xbrl.org/2003/instance";
         private static readonly XNamespace T = "http://example.com/test";
 
-        private readonly ObservableCollection<TreeViewItem> reports;
+        private readonly ObservableCollection<TreeViewItem> reports, notes;
         private readonly FactValue rubAssets, usdAssets, note;
 
         public InstanceTests()
@@ -30,7 +31,8 @@ namespace Tests.Program
             var domain = package.Expand(package.Open(reports[0]).Children.Single());
             rubAssets = package.Expand(domain.Children[0]).Children.Single().Fact;
             usdAssets = package.Expand(domain.Children[1]).Children.Single().Fact;
-            note = package.Open(reports[1]).Children.Single().Fact;
+            notes = package.Open(reports[1]).Children;
+            note = notes[0].Fact;
         }
 
         [Fact]
@@ -62,6 +64,18 @@ namespace Tests.Program
             Assert.Equal(2, root.Elements().Count(e => e.Attribute("contextRef") != null));
             Assert.Equal(2, root.Elements(Xbrli + "context").Count());
             Assert.Single(root.Elements(Xbrli + "unit"));
+        }
+
+        [Fact]
+        public void DatesAreSavedAsXmlSchemaDatesAndDateTimes()
+        {
+            // As the date and date-time editors give them.
+            notes[2].Fact.Value.Value = new DateTime(2021, 3, 31);
+            notes[3].Fact.Value.Value = new DateTime(2021, 3, 31, 10, 15, 0);
+
+            var facts = package.Package.XBRLInstance.Facts;
+            Assert.Equal("2021-03-31", facts.Single(f => f.ElementName == "ReportDate").Value);
+            Assert.Equal("2021-03-31T10:15:00", facts.Single(f => f.ElementName == "SignedAt").Value);
         }
 
         [Fact]

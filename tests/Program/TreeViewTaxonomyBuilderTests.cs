@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using TaxonomyReaderApp;
 using Xunit;
@@ -22,11 +23,13 @@ namespace Tests.Program
             var notesRoot = package.Expand(reports[1]).Children.Single();
             Assert.Equal("Баланс", notesRoot.Name);
             Assert.True(notesRoot.IsAbstract);
-            var note = package.Expand(notesRoot).Children.Single();
-            Assert.Equal("Пояснение", note.Name);
-            Assert.Same(note.Fact, builder.Facts["t_Note"]);
-            // The value editors pick their template by the code of the row's type: text (3).
-            Assert.Equal(3, note.ElementType);
+            var rows = package.Expand(notesRoot).Children;
+            Assert.Equal(new[] { "Пояснение", "Валюта отчета", "Дата отчета", "Время подписания" }, rows.Select(r => r.Name));
+            Assert.Same(rows[0].Fact, builder.Facts["t_Note"]);
+            // The value editors pick their template by the code of the row's type: text (3), the
+            // enumeration's list (1), date (2) and date-time (6), these two of types that the
+            // taxonomy defines.
+            Assert.Equal(new[] { 3, 1, 2, 6 }, rows.Select(r => r.ElementType));
 
             // A report with a hypercube shows its table; the table opens on the axis' members and
             // a member on the cube's rows, each keyed by its members.
@@ -44,6 +47,19 @@ namespace Tests.Program
                 + ":" + TreeViewItem.DELIMITER_BETWEEN_AXISES_WITH_MEMBERS + "t_Assets:31122020";
             Assert.Equal(key, assets.AxisMemberId);
             Assert.Same(assets.Fact, builder.Facts[key]);
+        }
+
+        [Fact]
+        public void EnumerationOffersTheMembersOfItsDomainAndSavesTheChosenOnesQName()
+        {
+            package.BuildTree();
+            var currency = package.Open(package.Main.GridTreeView[1]).Children[1].Fact;
+
+            Assert.Equal(new Dictionary<string, string> { ["dim:Rub"] = "Рубль", ["dim:Usd"] = "Доллар США" }, currency.EnumItems);
+            // As the enumeration's list sets the key of the item chosen.
+            currency.Value.Value = "dim:Usd";
+            Assert.Equal("dim:Usd", package.Package.XBRLInstance.Facts.Single(f => f.ElementName == "ReportCurrency").Value);
+            Assert.Equal("http://example.com/test/dim", package.Package.XBRLInstance.Namespaces.LookupNamespace("dim"));
         }
 
         [Fact]

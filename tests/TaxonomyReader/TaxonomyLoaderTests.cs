@@ -102,6 +102,20 @@ namespace Tests.TaxonomyReader
         }
 
         [Fact]
+        public void ItemTypesThatXsdTypeLacksAreReadAsTheTypeOfTheirKindOfValue()
+        {
+            string schemaPath = Path.Combine(taxonomyDir, "entry.xsd");
+            File.WriteAllText(schemaPath, File.ReadAllText(schemaPath)
+                .Replace("xbrli:monetaryItemType", "xbrli:pureItemType").Replace("xbrli:dateItemType", "xbrli:positiveIntegerItemType"));
+
+            var elements = Load().Elements;
+
+            Assert.Equal(XsdType.DecimalItemType, elements.Single(e => e.Name == "Cash").Type);
+            // So is the base of a type that the taxonomy defines.
+            Assert.Equal(XsdType.IntegerItemType, elements.Single(e => e.Name == "ReportDate").Type);
+        }
+
+        [Fact]
         public void ProhibitedArcsAndLinksOfUndeclaredRolesAreLeftOutAndDimensionDefaultsRead()
         {
             string definitionPath = Path.Combine(taxonomyDir, "def.xml");

@@ -556,8 +556,8 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 
 		private Dictionary<string, string> _enumItems;
 		/// <summary>
-		/// Словарь: ключ - NamespacePrefix + localPart enum, значение: NamespacePrefix + шаблонное имя (Name), зависит от выбранного XBRL стандарта.
-		/// Является свойством FactValue, заполняется при обработке enum элемента таксономии в TreeNodeHandler.cs.
+		/// Словарь: ключ - NamespacePrefix + localPart члена домена enum, значение: метка члена.
+		/// Является свойством FactValue, заполняется по enum:domain и enum:linkrole элемента таксономии в TreeViewTaxonomyBuilder.SetFactAttributes.
 		/// Загруженные значения используются для заполнения ComboBox, (PropertyValueGrid.xaml).
 		/// </summary>
 		public Dictionary<string, string> EnumItems

@@ -332,6 +332,36 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
             fact.PeriodType = element.PeriodType;
             fact.Nillable = element.IsNillable;
             fact.Pattern = element.Pattern;
+            fact.EnumItems = GetEnumItems(element);
+        }
+
+        /// <summary>
+        /// The values of an extensible enumeration: the members below its domain in its link role,
+        /// by the QName that the instance holds, with their labels. Null for other elements.
+        /// </summary>
+        private Dictionary<string, string> GetEnumItems(ElementBO element)
+        {
+            Tuple<ElementBO, XsdBO> domain;
+            if (element.EnumDomain == null || !_elementsByQName.TryGetValue(element.EnumDomain, out domain))
+            {
+                return null;
+            }
+            var cubes = TaxonomyAndAllImportsWithDefinitionsOnly.SelectMany(t => t.DefLink).SelectMany(l => l.DefintionLinks)
+                .Where(d => d.ExtendedLinkRole == element.EnumLinkrole).SelectMany(d => d.HyperCubes).ToList();
+            var found = cubes.SelectMany(h => h.Dimensions).Select(d => FindDomain(d.Domains, domain.Item2.XsdName + "#" + domain.Item1.Id)).FirstOrDefault(d => d != null);
+            // The reader gives a role of domain-member arcs alone as a cube, defined on no element,
+            // whose axes are the arcs' targets.
+            var members = found != null ? DomainHrefs(found.ChildDomains) : cubes.Where(h => h.HypercubeDefinedOn == null).SelectMany(h => h.Dimensions).Select(d => d.Href);
+            var items = new Dictionary<string, string>();
+            foreach (string href in members)
+            {
+                var member = FindByHref(href);
+                if (member != null)
+                {
+                    items[GetPrefixByFullNmsp(member.Item2.TargetNamespace) + ":" + member.Item1.Name] = GetLabel(href, "", null);
+                }
+            }
+            return items;
         }
 
         /// <summary>

@@ -176,10 +176,10 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
         private void SetValueToFact()
         {
             FactFromInstance.Value = GetValueForSave();
-            if (ElType == XsdType.ElementType)
+            if (ElType == XsdType.ElementType || ElType == XsdType.EnumerationItemType)
             {
-                // For element-typed values such as "prefix:name", the prefix namespace is
-                // registered only when the prefix has at least two characters.
+                // For element-typed and enumeration values such as "prefix:name", the prefix
+                // namespace is registered only when the prefix has at least two characters.
                 int start = FactFromInstance.Value.IndexOf(":");
                 if (start > 1)
                 {
@@ -292,7 +292,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                 // empty string.
                 return _value?.ToString().Replace(",", ".") ?? "";
             }
-            if (ElType == XsdType.DateTimeXsdType)
+            if (ElType == XsdType.DateTimeXsdType || ElType == XsdType.DateItemType)
             {
                 if (_value == null || (_value.ToString() == ""))
                 {
@@ -308,7 +308,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                 Logger.Log.Error($"Не удалось преобразовать дату {_value.ToString()}. Показатель {Key}.");
                 return "";
             }
-            if (ElType == XsdType.MomentTimeType)
+            if (ElType == XsdType.MomentTimeType || ElType == XsdType.DateTimeItemType)
             {
                 if (_value == null || (_value.ToString() == ""))
                 {

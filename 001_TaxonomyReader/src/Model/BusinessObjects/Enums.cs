@@ -38,7 +38,9 @@ namespace TaxonomyReader
     /// <summary>
     /// Data type of a concept. The lower-case and prefixed names are the spellings that callers
     /// use for the same kinds of value; XsdReader sets the member whose name equals the local name
-    /// of the schema type (ignoring case), CustomType for any other type and Undefined without one.
+    /// of the schema type (ignoring case), or that of its kind of value (XsdReader.TypeOf), the
+    /// base's for a type that the schema defines, CustomType for any other type and Undefined
+    /// without one.
     /// </summary>
     public enum XsdType
     {

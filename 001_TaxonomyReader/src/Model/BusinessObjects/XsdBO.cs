@@ -87,5 +87,11 @@ namespace TaxonomyReader
         public string TypedDomainRef { get; set; }
         public string Pattern { get; set; }
         public int Length { get; set; }
+        /// <summary>
+        /// Of an extensible enumeration (enum:domain, enum:linkrole): the domain of its values as
+        /// "namespace:name", and the link role of the domain's members.
+        /// </summary>
+        public string EnumDomain { get; set; }
+        public string EnumLinkrole { get; set; }
     }
 }
