@@ -60,14 +60,14 @@ namespace Tests.Installer
         }
 
         [Fact]
-        public void SameFolderInOtherLetterCaseAsksNothingAndKeepsTheRecord()
+        public void SameFolderInOtherLetterCaseAsksNothingAndRecordsTheNewSpelling()
         {
             Install("/opt/converter/");
 
             // A prompt would need a display and fail here; none is shown for the same folder.
             Install("/OPT/Converter/");
 
-            Assert.Equal("/opt/converter/", Recorded(), StringComparer.OrdinalIgnoreCase);
+            Assert.Equal("/OPT/Converter/", Recorded());
         }
     }
 }

@@ -11,10 +11,11 @@ namespace Tests.Program
 {
     /// <summary>
     /// The program's settings in the section that its configuration keeps in
-    /// Config\CustomSettings.config. CommonSettings.Save cannot run under Mono, whose
-    /// System.Configuration lacks ConfigurationElement.CurrentConfiguration; the settings are
-    /// written here through the controller and the configuration that holds the section, the
-    /// steps Save takes.
+    /// Config\CustomSettings.config. CommonSettings.Save cannot run under Mono: it reaches the
+    /// configuration it saves through ConfigurationElement.CurrentConfiguration, which Mono's
+    /// System.Configuration lacks (the call fails with MissingMethodException before any line of
+    /// Save runs). The settings are written here by Save's own SaveSetting, and the configuration
+    /// that holds the section is saved as Save saves it.
     /// </summary>
     public class CustomSettingsTests : IDisposable
     {
@@ -40,15 +41,16 @@ namespace Tests.Program
         }
 
         [Fact]
-        public void SettingsWrittenToTheFileAreReadBack()
+        public void SettingsSavedAreReadBack()
         {
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            var controller = new CustomSettingsController((CustomSettingsDescriptionSection)config.GetSection(CustomSettingsController.CUSTOM_SETTINGS_SECTION_PATH));
-            Assert.Equal(1000, new CommonSettings(controller).NumOfLeafs);
-            controller.AddSetting("NumOfLeafs", "250");
+            var settings = new CommonSettings(new CustomSettingsController((CustomSettingsDescriptionSection)config.GetSection(CustomSettingsController.CUSTOM_SETTINGS_SECTION_PATH)));
+            Assert.Equal(1000, settings.NumOfLeafs);
             MessageRole role = MessageRole.GetValues().First(r => !r.Equals(MessageRole.DEFAULT_DISPLAY_ROLE));
-            controller.AddSetting("MessageRole", role.TaxonomyName);
 
+            // Save's steps that run here: each setting updated or added, then the configuration saved.
+            ProgramHost.Call(settings, "SaveSetting", "NumOfLeafs", "250");
+            ProgramHost.Call(settings, "SaveSetting", "MessageRole", role.TaxonomyName);
             config.Save(ConfigurationSaveMode.Modified);
 
             Assert.Contains("SettingKey=\"NumOfLeafs\" SettingValue=\"250\"", File.ReadAllText(path));

@@ -77,29 +77,27 @@ namespace Tests.Program
         [Fact]
         public void RowsPastTheLimitGoOnInNumberedWorkbooks()
         {
-            var settings = new ExportToExcelSettings { ExportFolder = folder, RowsMaxCount = 1, HierarchyLevelsMaxCount = 1, CurrentContextPeriod = package.Package.CurrentContextPeriod, ExportRoleNameMaxLength = 20 };
-            var row = new ExportToExcelRow { Fact = new FactValue() };
-            using (var controller = new ExportToExcelController(settings))
+            var builder = package.BuildTree();
+            // The tree's limit of rows, which the builder takes from appSettings MaxCount, set to
+            // one (Mono's ConfigurationManager does not read appSettings again after a save).
+            var limit = typeof(TreeViewTaxonomyBuilder).GetProperty("MaxCount");
+            object before = limit.GetValue(null);
+            limit.SetValue(null, 1);
+            ExportProcessResult result;
+            try
             {
-                controller.BeginExport("Баланс", CancellationToken.None);
-                foreach (string name in new[] { "Касса", "Займы", "Прочее" })
-                {
-                    // As the export of the report tree numbers its rows.
-                    row.Index++;
-                    row.HierarchyLevels[1] = name;
-                    var result = controller.ProcessExport(controller.CurrentExportKey, row, CancellationToken.None);
-                    if (result.Result == ExportProcessResultType.RowIndexChanged)
-                    {
-                        row.Index = result.RowIndex;
-                    }
-                }
-                controller.EndExport();
+                result = ((Task<ExportProcessResult>)ProgramHost.Call(package.Main, "ProcessExportToExcel", folder, builder.TreeViewItems.Take(1).ToList(),
+                    new List<TreeViewItem>(), new List<TreeViewItem>(), ExportToExcelMode.Default, true, CancellationToken.None)).Result;
+            }
+            finally
+            {
+                limit.SetValue(null, before);
             }
 
-            Assert.Equal(new[] { "1", "Касса" }, ReadSheet(Path.Combine(folder, "Баланс.xlsx"))[1].Take(2));
-            Assert.Equal(new[] { "1", "Займы" }, ReadSheet(Path.Combine(folder, "Баланс_2.xlsx"))[1].Take(2));
-            Assert.Equal(new[] { "1", "Прочее" }, ReadSheet(Path.Combine(folder, "Баланс_3.xlsx"))[1].Take(2));
-            Assert.Equal(3, Directory.GetFiles(folder).Length);
+            Assert.Equal(ExportProcessResultType.Ok, result.Result);
+            Assert.Equal(new[] { "1", "Баланс", "Активы", "Domain", "Рубль" }, ReadSheet(Path.Combine(folder, "Баланс.xlsx"))[1].Take(5));
+            Assert.Equal(new[] { "1", "Баланс", "Активы", "Domain", "Доллар США" }, ReadSheet(Path.Combine(folder, "Баланс_2.xlsx"))[1].Take(5));
+            Assert.Equal(2, Directory.GetFiles(folder).Length);
         }
 
         [Fact]

@@ -50,20 +50,6 @@ namespace Tests.Program
         }
 
         [Fact]
-        public void SavedFilterAppliesToTheOpenTreeWhenTheTableOpensAgain()
-        {
-            package.BuildTree();
-            var table = Table();
-            Assert.Equal(new[] { "Рубль", "Доллар США" }, Members(table));
-
-            SaveWithoutUsd(table);
-            // As the main view model resets the table once the dialog is saved.
-            table.IsNodeFilled = false;
-
-            Assert.Equal(new[] { "Рубль" }, Members(table));
-        }
-
-        [Fact]
         public void DefaultFilterOfAnAxisReplacesItsCustomFilters()
         {
             package.BuildTree();

@@ -1,49 +1,60 @@
 using System;
+using System.ComponentModel;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Diwen.Xbrl;
 using TaxonomyReaderApp;
+using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.ViewModel;
 using Welverio.CB.XBRL_Converter.Xbrl_Handle;
+using Xunit;
 
 namespace Tests.Program
 {
     /// <summary>
-    /// A package for the year 2020 on the reader's test taxonomy (installed beside the program
-    /// under a version of its own) in a folder of its own, held by the program's main view model;
-    /// the report tree is built on request as GetAsyncTreeViewElements builds it.
+    /// A package for the year 2020 on the reader's test taxonomy, made as a user makes it: the
+    /// taxonomy's archive (a version of its own) installed through TaxonomyController into the
+    /// program's taxonomy list, then the new-package dialog (PackageControlViewModel) with that
+    /// version and the year's period of an entry point chosen in its tree, and the package it
+    /// writes opened by the program's main view model. The report tree is built on request by
+    /// GetAsyncTreeViewElements, as the program builds it once the dialog closes.
     /// </summary>
     internal sealed class PackageInFolder : IDisposable
     {
-        public readonly string Version = Guid.NewGuid().ToString("N");
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        public readonly string Version = new Random().Next(100000, 999999).ToString();
+        /// <summary>The package's folder (empty, as the dialog asks), written as on Windows.</summary>
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")).Replace('/', '\\');
         public readonly PackageModel Package;
         public readonly MainViewModel Main;
 
         /// <param name="entry">The entry point's schema in the test taxonomy.</param>
-        /// <param name="rub">Whether the unit RUB is chosen for the package.</param>
+        /// <param name="rub">Whether the package keeps the unit RUB that the dialog gives it.</param>
         public PackageInFolder(string entry = "entry.xsd", bool rub = false)
         {
-            ProgramHost.Start();
-            ProgramHost.InstallTaxonomy(Version);
+            Main = ProgramHost.Start();
+            string archive = ProgramHost.TaxonomyArchive(Version, Folder + ".zip");
+            Assert.Equal("", new TaxonomyController(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None))
+                .InstallFromArchive(archive, new BackgroundWorker { WorkerSupportsCancellation = true }));
+            File.Delete(archive);
+
             Directory.CreateDirectory(Folder);
-            Package = new PackageModel
+            var dialog = new PackageControlViewModel(true) { PackageName = "Отчет", PackageFolderPath = Folder, OgrnValue = "1027700000001", Year = 2020, SuccessAction = () => { } };
+            dialog.CurrentTaxonomInfo = dialog.TaxomInfoList.Single(t => t.Ver == Version);
+            dialog.SelectedItem_ReportPeriod = dialog.ItemsNFOTypes.Single().ReportTypes.SelectMany(r => r.ReportPeriodTypes)
+                .Single(t => t.EntryPoint.PathToXsd.EndsWith("\\" + entry)).ReportPeriodes.Single();
+            dialog.ApplyPackageNameCommand.Execute(null);
+            ProgramHost.Call(Main, "LoadPackageCommandExecute", Main.Package.PackageFullName);
+            Package = Main.Package;
+            // The units the dialog gives the package and a test leaves unused are taken back to
+            // the full list as the units dialog takes them: the save would hand them back through
+            // WPF's dispatcher.
+            foreach (var unit in Package.Units.Where(u => !rub || u.Id != "RUB").ToList())
             {
-                Name = "Отчет",
-                Version = Version,
-                OgrnValue = "1027700000001",
-                PathForPackage = Folder,
-                XsdPointEntryName = "\\Taxonomies\\" + Version + "\\" + entry,
-                EntryPoint = new EntryPoint { PathToXsd = "\\example.com\\test\\" + entry },
-                CurrentContextPeriod = new ContextPeriod { StartDate = new DateTime(2020, 1, 1), EndDate = new DateTime(2020, 12, 31) }
-            };
-            if (rub)
-            {
-                Package.Units.Add(new Unit("RUB", "iso4217:RUB"));
+                Package.ListUnits.UnitsGo(unit, false, false);
             }
-            Main = ProgramHost.Start(Package);
         }
 
         public TreeViewTaxonomyBuilder Builder => Main.Builder;
@@ -58,19 +69,22 @@ namespace Tests.Program
             {
                 Directory.Delete(filters, true);
             }
+            var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var taxonomies = ((TaxonomyDescriptionSection)configuration.GetSection(TaxonomyController.SECTION_NAME)).TaxonomyDescriptions;
+            taxonomies.Remove(taxonomies.ByVersion(int.Parse(Version)));
+            configuration.Save(ConfigurationSaveMode.Modified);
         }
 
         /// <summary>
-        /// The report tree of the package, built afresh (so that the filters saved for the version
-        /// are read) as GetAsyncTreeViewElements builds it: with the package's units by measure.
+        /// The report tree of the package, built afresh by GetAsyncTreeViewElements (so that the
+        /// filters saved for the version are read, and the values of the package's instance file
+        /// loaded). Its last, WPF part (the tree control, here none) is left out.
         /// </summary>
         public TreeViewTaxonomyBuilder BuildTree()
         {
-            Unit UnitOf(string id, string measure) => Package.Units.FirstOrDefault(u => u.Measure == measure) ?? new Unit(id, measure);
-            Main.Builder = new TreeViewTaxonomyBuilder(Path.GetDirectoryName(typeof(MainViewModel).Assembly.Location) + Package.XsdPointEntryName, Package.CurrentContextPeriod.EndDate,
-                Package.CurrentContextPeriod.StartDate.AddDays(-1.0), UnitOf("RUB", "iso4217:RUB"), UnitOf("pure", "xbrli:pure"),
-                UnitOf("shares", "xbrli:shares"), Package.Version, Package.CatalogPath);
-            Main.GridTreeView = Main.Builder.GetTreeViewItems();
+            Main.GridTreeView = null;
+            ProgramHost.RunAsyncVoid(() => Main.GetAsyncTreeViewElements(Package.XsdPointEntryName, false, false, null));
+            Assert.NotNull(Main.GridTreeView);
             return Main.Builder;
         }
 

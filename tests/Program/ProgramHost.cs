@@ -4,9 +4,11 @@ using System.IO;
 using System.Reflection;
 using System.Resources;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Threading;
 using CommonInfrastructure;
 using GalaSoft.MvvmLight.Ioc;
+using Ionic.Zip;
 using Welverio.CB.XBRL_Converter.Helpers;
 using Welverio.CB.XBRL_Converter.Infrastructure;
 using Welverio.CB.XBRL_Converter.Model;
@@ -43,14 +45,18 @@ namespace Tests.Program
                 {
                 }
                 new ViewModelLocator();
-                // The folders, settings file and unit list that the main window makes at start.
+                // The folders, settings file, unit list and taxonomy list that the main window makes at start.
                 DirectoryOperations.CheckExistsDirectory(Path.Combine(Folder, "Config"), true);
                 Directory.CreateDirectory(Path.Combine(Folder, "Logs"));
                 FileOperations.CheckExistsCustomSettingsConfigurationFile(true);
-                string units = Path.Combine(Folder, "Config", "UnitsFullList.xml");
-                if (!File.Exists(units))
+                var resources = new ResourceManager("Welverio.CB.XBRL_Converter.Properties.Resources", typeof(MainViewModel).Assembly);
+                foreach (string name in new[] { "UnitsFullList", "Taxonomies" })
                 {
-                    File.WriteAllText(units, new ResourceManager("Welverio.CB.XBRL_Converter.Properties.Resources", typeof(MainViewModel).Assembly).GetString("UnitsFullList"));
+                    string file = Path.Combine(Folder, "Config", name + (name == "Taxonomies" ? ".config" : ".xml"));
+                    if (!File.Exists(file))
+                    {
+                        File.WriteAllText(file, resources.GetString(name));
+                    }
                 }
                 started = true;
             }
@@ -61,10 +67,11 @@ namespace Tests.Program
             var main = (MainViewModel)FormatterServices.GetUninitializedObject(typeof(MainViewModel));
             SimpleIoc.Default.Unregister<IMainViewModel>();
             SimpleIoc.Default.Register<IMainViewModel>(() => main);
-            // What the constructor makes that the jobs' logic uses: the busy flag's lock and the
-            // view models of the validation and comparison logs.
+            // What the constructor makes that the jobs' logic uses: the busy flag's lock, the
+            // program's settings and the view models of the validation and comparison logs.
             var flags = BindingFlags.NonPublic | BindingFlags.Instance;
             typeof(MainViewModel).GetField("_setIsBusyLock", flags).SetValue(main, new object());
+            Call(main, "GetLocalProgramSettings");
             typeof(MainViewModel).GetProperty("ValidationLogControlVM").SetValue(main, new ValidationLogControlViewModel());
             typeof(MainViewModel).GetProperty("PeriodCompareLogControlVM").SetValue(main, new PeriodCompareLogControlViewModel());
             if (package != null)
@@ -75,26 +82,33 @@ namespace Tests.Program
         }
 
         /// <summary>
-        /// Installs the reader's test taxonomy beside the program as the version given and gives
-        /// its folder.
+        /// Writes the version archive of the reader's test taxonomy, in the layout that the
+        /// taxonomy install reads: Taxonomy.xml (the version's description, left out when
+        /// described is false) at its root and the folder example.com\test holding Entry_point.xml
+        /// and the taxonomy's files.
         /// </summary>
-        public static string InstallTaxonomy(string version)
+        public static string TaxonomyArchive(string version, string path, bool described = true)
         {
-            string dir = Path.Combine(Folder, "Taxonomies", version);
-            Directory.CreateDirectory(dir);
-            foreach (string file in Directory.GetFiles(Path.Combine(Folder, "TestData", "Taxonomy")))
+            string data = Path.Combine(Folder, "TestData");
+            using (var zip = new ZipFile())
             {
-                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+                if (described)
+                {
+                    zip.AddEntry("Taxonomy.xml", File.ReadAllText(Path.Combine(data, "TaxonomyArchive", "Taxonomy.xml")).Replace("{0}", version), Encoding.UTF8);
+                }
+                zip.AddDirectory(Path.Combine(data, "Taxonomy"), "example.com/test");
+                zip.AddFile(Path.Combine(data, "TaxonomyArchive", "Entry_point.xml"), "example.com/test");
+                zip.Save(path);
             }
-            return dir;
+            return path;
         }
 
         /// <summary>
-        /// Calls a private method of a main view model; out arguments come back in args.
+        /// Calls a private method of one of the program's objects; out arguments come back in args.
         /// </summary>
-        public static object Call(MainViewModel main, string method, params object[] args)
+        public static object Call(object target, string method, params object[] args)
         {
-            return typeof(MainViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, args);
+            return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
         }
 
         /// <summary>

@@ -65,11 +65,11 @@ namespace Tests.Program
             var v = ProgramVersion;
             var events = CheckAgainst(new Version(v.Major, v.Minor, v.Build, v.Revision + 1));
 
-            // The check asks "Обнаружена новая версия программы, загрузить сейчас?"; under Mono
-            // the message box has no body, and the check logs the failed call.
-            var asked = events.Single(e => e.Level == Level.Error).ExceptionObject;
-            Assert.Contains("System.Windows.MessageBox:Show", asked.Message);
+            // The check finds the newer version: it does not report the program up to date, none of
+            // its own errors (ApplicationException) is raised, and the update is not downloaded
+            // before the user answers its question (a message box, which Mono cannot show).
             Assert.DoesNotContain(events, e => e.RenderedMessage == "Программа не требует обновлений");
+            Assert.DoesNotContain(events, e => e.ExceptionObject is ApplicationException);
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Diwen.Xbrl;
+using Welverio.CB.XBRL_Converter.ViewModel;
 using Welverio.CB.XBRL_Converter.Log;
 using Welverio.CB.XBRL_Converter.Model;
 using Xunit;
@@ -14,9 +15,10 @@ using Xunit;
 namespace Tests.Program
 {
     /// <summary>
-    /// Report data imported into an open package, through ParseCSV in the steps of the import
-    /// dialog: the program's CSV files (windows-1251, the delimiter of appSettings) or an XBRL
-    /// instance. What is imported lands in the package's instance; what is not goes to the log.
+    /// Report data imported into an open package by the import dialog
+    /// (AddReportDataWindowViewModel): the program's CSV files (windows-1251, the delimiter of
+    /// appSettings) or an XBRL instance. What is imported lands in the package's instance; what
+    /// is not goes to the dialog's log.
     /// </summary>
     public class ReportDataImportTests : ReportTests
     {
@@ -24,7 +26,9 @@ namespace Tests.Program
         private const string Contexts = "Context ID|Period|Identifier|Scheme|Segment|Scenario";
         private const string Rub = "\"<xbrldi:explicitMember xmlns:d=\"\"http://example.com/test/dim\"\" dimension=\"\"d:CurrencyAxis\"\">d:Rub</xbrldi:explicitMember>\"";
 
-        private readonly ObservableCollection<LogLoadCsv> log = new ObservableCollection<LogLoadCsv>();
+        private readonly AddReportDataWindowViewModel dialog = new AddReportDataWindowViewModel { LstLogLoadCsv = new ObservableCollection<LogLoadCsv>() };
+
+        private ObservableCollection<LogLoadCsv> log => dialog.LstLogLoadCsv;
 
         public ReportDataImportTests()
             : base(rub: true)
@@ -42,29 +46,30 @@ namespace Tests.Program
             return path;
         }
 
-        /// <summary>
-        /// The import dialog's CSV load: the templates are checked first, and an error there
-        /// stops the load before any value is set.
-        /// </summary>
         private ParseCSV ImportCsv(string units, string contexts, params string[] values)
         {
-            string unit = Csv("Unit", units.Split('\n'));
-            string context = Csv("Context", contexts.Split('\n'));
-            string value = Csv("Value", values);
-            var parser = new ParseCSV(package.Package, package.Builder, log, null);
-            var tokenSource = new CancellationTokenSource();
-            parser.Test_Csv_1Etap(unit, context, value, tokenSource);
-            if (parser.TypeError == TypeErrorLoad.CancelError)
+            dialog["Unit"] = Csv("Unit", units.Split('\n'));
+            dialog["Context"] = Csv("Context", contexts.Split('\n'));
+            dialog["Value"] = Csv("Value", values);
+            return Load();
+        }
+
+        /// <summary>
+        /// What the dialog's load runs on its worker thread, LoadCsv or LoadXbrl, with the parser
+        /// it makes for the open package; the load's WPF parts (the log's synchronisation with the
+        /// window, the closing message) are left out.
+        /// </summary>
+        private ParseCSV Load()
+        {
+            var parser = new ParseCSV(package.Package, package.Builder, dialog.LstLogLoadCsv, dialog.LstValueCsv);
+            if (dialog.IsCsv)
             {
-                return parser;
+                ProgramHost.Call(dialog, "LoadCsv", parser, new CancellationTokenSource(), false, false);
             }
-            parser.LoadUnitsFromCSV(unit, tokenSource);
-            parser.LoadContextFromCSV(context, tokenSource, false);
-            parser.LoadValueFromCSV(value, tokenSource, false);
-            var footNoteLink = new FootNoteLink();
-            footNoteLink.Create();
-            int notLoaded = 0;
-            parser.LoadValueNew(false, tokenSource.Token, ref notLoaded, footNoteLink, false);
+            else
+            {
+                ProgramHost.Call(dialog, "LoadXbrl", parser, package.Main, CancellationToken.None, false, false);
+            }
             return parser;
         }
 
@@ -111,12 +116,10 @@ namespace Tests.Program
  <t:Note contextRef=""year"">Из прошлого отчета</t:Note>
  <t:Missing contextRef=""year"">9</t:Missing>
 </xbrli:xbrl>");
-            var parser = new ParseCSV(package.Package, package.Builder, log, null);
-            Instance instance = null;
-            int count = 0;
+            dialog.IsXbrl = true;
+            dialog["Xbrl"] = path;
 
-            Assert.True(parser.LoadAllFromXbrl(path, package.Main, false, CancellationToken.None, ref instance, ref count, false));
-            parser.LoadValueNew(false, CancellationToken.None, ref count, instance.FootNoteLinkObj, false);
+            Load();
 
             var assets = Facts.Single(f => f.ElementName == "Assets");
             Assert.Equal("300", assets.Value);

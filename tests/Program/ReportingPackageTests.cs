@@ -4,6 +4,10 @@ using System.Text;
 using System.Xml.Serialization;
 using Diwen.Xbrl;
 using Ionic.Zip;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Repository.Hierarchy;
 using Welverio.CB.XBRL_Converter.Model;
 using Xunit;
 
@@ -54,13 +58,26 @@ namespace Tests.Program
         }
 
         [Fact]
-        public void MissingAttachedFileLeavesNoArchive()
+        public void MissingAttachedFileIsFoundByTheCheckAndLeavesNoArchive()
         {
             File.Delete(Path.Combine(package.Folder, "Письмо.txt"));
+            var log = new MemoryAppender();
+            BasicConfigurator.Configure(log);
+            try
+            {
+                CreateReportingPackage();
+            }
+            finally
+            {
+                ((Hierarchy)LogManager.GetRepository()).Root.RemoveAppender(log);
+            }
 
-            CreateReportingPackage();
-
+            // The service file is written, then the check of the attached files stops before the
+            // archive is saved; the archive never tries to read the missing file. The program's
+            // message naming the file goes straight to a message box, which Mono cannot show.
+            Assert.True(File.Exists(Path.Combine(package.Folder, "Service_" + Stem + ".xml")));
             Assert.False(File.Exists(Path.Combine(package.Folder, "Arch_" + Stem + ".zip")));
+            Assert.DoesNotContain(log.GetEvents(), e => e.ExceptionObject is FileNotFoundException);
         }
 
         [Fact]

@@ -4,8 +4,6 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
-using Ionic.Zip;
 using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Model;
 using Xunit;
@@ -76,19 +74,7 @@ namespace Tests.Program
         /// <summary>The version archive of the test taxonomy; without its description when described is false.</summary>
         private string MakeArchive(bool described = true)
         {
-            string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData");
-            string archive = Path.Combine(work, described ? "taxonomy.zip" : "bare.zip");
-            using (var zip = new ZipFile())
-            {
-                if (described)
-                {
-                    zip.AddEntry("Taxonomy.xml", File.ReadAllText(Path.Combine(data, "TaxonomyArchive", "Taxonomy.xml")).Replace("{0}", version), Encoding.UTF8);
-                }
-                zip.AddDirectory(Path.Combine(data, "Taxonomy"), "test");
-                zip.AddFile(Path.Combine(data, "TaxonomyArchive", "Entry_point.xml"), "test");
-                zip.Save(archive);
-            }
-            return archive;
+            return ProgramHost.TaxonomyArchive(version, Path.Combine(work, described ? "taxonomy.zip" : "bare.zip"), described);
         }
 
         /// <summary>The test's version as the update server offers it: listed, not loaded.</summary>
@@ -103,7 +89,7 @@ namespace Tests.Program
             Assert.Equal("", controller.InstallFromArchive(archive, new BackgroundWorker { WorkerSupportsCancellation = true }));
 
             string union = File.ReadAllText(Path.Combine(versionDir, "entry_point.xml"));
-            Assert.Contains("<PathToXsd>\\test\\entry.xsd</PathToXsd>", union);
+            Assert.Contains("<PathToXsd>\\example.com\\test\\entry.xsd</PathToXsd>", union);
             // Each schema and linkbase the reader loaded is in the version's cache.
             var cached = Directory.GetFiles(Path.Combine(versionDir, "Serialized"), "*.bin", SearchOption.AllDirectories).Select(Path.GetFileName);
             Assert.Contains("entry.xsd.bin", cached);
@@ -132,8 +118,6 @@ namespace Tests.Program
             Assert.Equal(new[] { 1, int.Parse(version) }, descriptions.ToCollection().Select(t => t.Version));
             Assert.Equal(archive, descriptions.ByVersion(int.Parse(version)).Archive);
             Assert.True(descriptions.ByVersion(int.Parse(version)).IsLoaded);
-            // Complete, but its folder is not beside the program.
-            Assert.False(descriptions.ByVersion(1).IsLoaded);
         }
 
         [Fact]

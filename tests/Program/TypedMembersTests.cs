@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using TaxonomyReader;
 using Welverio.CB.XBRL_Converter.Model;
 using Welverio.CB.XBRL_Converter.ViewModel;
@@ -10,8 +12,8 @@ namespace Tests.Program
     /// <summary>
     /// Members of a typed dimension (typed.xsd of the test taxonomy), taken into the package by
     /// the open dimensions' editor and the report tree's builder as the main view model does once
-    /// the editor is saved. The editor's import of a text file cannot run here: it asks for the
-    /// file through InputBox, a WPF window.
+    /// the editor is saved. The editor's import command asks for its file through InputBox, a WPF
+    /// window; the tests call the import beneath it (ImportTypedMembers) with the file.
     /// </summary>
     public class TypedMembersTests : ReportTests
     {
@@ -32,11 +34,10 @@ namespace Tests.Program
             var editor = new OpenedDimensionsViewModel(null);
             var axis = editor.Axises.Single();
             Assert.Empty(axis.Members);
-            foreach (string line in new[] { "Москва", "Казань" })
-            {
-                // As the import adds each line of its file.
-                axis.Members.Add(new AxisMember(axis, AxisMember.GetNewTypeHycDomain(line)) { Id = line, Label = line, IsNew = true });
-            }
+            string file = Path.Combine(package.Folder, "members.txt");
+            File.WriteAllLines(file, new[] { "Москва", "Казань", "москва" }, Encoding.GetEncoding(1251));
+
+            ProgramHost.Call(editor, "ImportTypedMembers", axis, file);
 
             package.Builder.ModifyTypedDomainsInDefinition(editor.GetDeletedTypedMembers(), editor.GetChangedTypedMembers(), package.Package.OpenedDimensions);
             editor.UpdateDimensions();

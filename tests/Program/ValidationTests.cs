@@ -23,7 +23,7 @@ namespace Tests.Program
             string dir = null;
             string cache = Path.Combine(TreeViewTaxonomyBuilder.GetSerializedDirPath(package.Version, ref dir), "Tapioca");
             Directory.CreateDirectory(Path.Combine(cache, "example.com", "test"));
-            foreach (string file in Directory.GetFiles(dir))
+            foreach (string file in Directory.GetFiles(Path.Combine(dir, "example.com", "test")))
             {
                 File.Copy(file, Path.Combine(cache, "example.com", "test", Path.GetFileName(file)));
             }

@@ -13,7 +13,8 @@ namespace Tests.TaxonomyReader
     /// <summary>
     /// Loads the test taxonomy as the program does, through TaxonomyLoader. The loader finds files
     /// only below "Taxonomies\&lt;version&gt;\" beside its own assembly, so each test copies the
-    /// taxonomy there under a version of its own and caches into a folder of its own.
+    /// taxonomy there (into example.com\test, where the program's install puts it) under a version
+    /// of its own and caches into a folder of its own.
     /// </summary>
     public class TaxonomyLoaderTests : IDisposable
     {
@@ -29,13 +30,18 @@ namespace Tests.TaxonomyReader
         {
             // The program runs under the Russian culture (App.xaml.cs).
             CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
-            taxonomyDir = ProgramHost.InstallTaxonomy(version);
+            taxonomyDir = Path.Combine(ProgramHost.Folder, "Taxonomies", version, "example.com", "test");
+            Directory.CreateDirectory(taxonomyDir);
+            foreach (string file in Directory.GetFiles(Path.Combine(ProgramHost.Folder, "TestData", "Taxonomy")))
+            {
+                File.Copy(file, Path.Combine(taxonomyDir, Path.GetFileName(file)));
+            }
         }
 
         public void Dispose()
         {
             CultureInfo.CurrentCulture = cultureBefore;
-            Directory.Delete(taxonomyDir, true);
+            Directory.Delete(Path.Combine(ProgramHost.Folder, "Taxonomies", version), true);
             if (Directory.Exists(serializedDir))
             {
                 Directory.Delete(serializedDir, true);

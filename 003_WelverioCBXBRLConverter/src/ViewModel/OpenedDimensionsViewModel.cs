@@ -530,48 +530,56 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 var filePath = "";
                 if ((filePath = inputBox.ShowDialog()) != "")
                 {
-                    string lineOfText;
-                    // The file is read as Windows-1251 unless a byte-order mark says otherwise,
-                    // because detectEncodingFromByteOrderMarks is true.
-                    using (System.IO.StreamReader file = new System.IO.StreamReader(filePath, Encoding.GetEncoding(1251), true))
+                    ImportTypedMembers(axis, filePath);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds each line of the file as a new member of the typed axis.
+        /// </summary>
+        private void ImportTypedMembers(Axis axis, string filePath)
+        {
+            string lineOfText;
+            // The file is read as Windows-1251 unless a byte-order mark says otherwise,
+            // because detectEncodingFromByteOrderMarks is true.
+            using (System.IO.StreamReader file = new System.IO.StreamReader(filePath, Encoding.GetEncoding(1251), true))
+            {
+                while ((lineOfText = file.ReadLine()) != null)
+                {
+                    // The pattern ends in a literal space, so it only strips a run of
+                    // unlisted characters that is followed by a space. Inside the class,
+                    // ")-+" is a range and covers more than those three characters.
+                    string filtrString = System.Text.RegularExpressions.Regex.Replace(lineOfText, @"[^a-zA-Zа-яА-Я0-9_.,!@#$%^&*()-+=\|/><]+ ", "",System.Text.RegularExpressions.RegexOptions.Compiled);
+                    if (filtrString != lineOfText)
                     {
-                        while ((lineOfText = file.ReadLine()) != null)
+                        Logger.Log.Warn("Элемент с именем " + lineOfText + " содержит запрещенные символы. Запрещенные символы удалены. ");
+                        lineOfText = filtrString;
+                    }
+                    // The line is kept only when it has 1 to 499 characters after
+                    // filtering. Lines are not trimmed, so a line of spaces is accepted.
+                    if (lineOfText.Length > 0 && lineOfText.Length < 500)
+                    {
+                        // Lines matching an existing member case-insensitively, including
+                        // earlier lines of the same file, are skipped without a log entry.
+                        if (axis.Members.FirstOrDefault(m => string.Equals(m.Label, lineOfText, StringComparison.OrdinalIgnoreCase)) == null)
                         {
-                            // The pattern ends in a literal space, so it only strips a run of
-                            // unlisted characters that is followed by a space. Inside the class,
-                            // ")-+" is a range and covers more than those three characters.
-                            string filtrString = System.Text.RegularExpressions.Regex.Replace(lineOfText, @"[^a-zA-Zа-яА-Я0-9_.,!@#$%^&*()-+=\|/><]+ ", "",System.Text.RegularExpressions.RegexOptions.Compiled);
-                            if (filtrString != lineOfText)
+                            // The domain is built from filePath, not from the line text.
+                            // Its Domain_Label feeds OldName and the deleted record if the
+                            // member is later renamed or deleted.
+                            var d = AxisMember.GetNewTypeHycDomain(filePath);
+                            axis.Members.Add(new AxisMember(axis, d)
                             {
-                                Logger.Log.Warn("Элемент с именем " + lineOfText + " содержит запрещенные символы. Запрещенные символы удалены. ");
-                                lineOfText = filtrString;
-                            }
-                            // The line is kept only when it has 1 to 499 characters after
-                            // filtering. Lines are not trimmed, so a line of spaces is accepted.
-                            if (lineOfText.Length > 0 && lineOfText.Length < 500)
-                            {
-                                // Lines matching an existing member case-insensitively, including
-                                // earlier lines of the same file, are skipped without a log entry.
-                                if (axis.Members.FirstOrDefault(m => string.Equals(m.Label, lineOfText, StringComparison.OrdinalIgnoreCase)) == null)
-                                {
-                                    // The domain is built from filePath, not from the line text.
-                                    // Its Domain_Label feeds OldName and the deleted record if the
-                                    // member is later renamed or deleted.
-                                    var d = AxisMember.GetNewTypeHycDomain(filePath);
-                                    axis.Members.Add(new AxisMember(axis, d)
-                                    {
-                                        Id = lineOfText,
-                                        Label = lineOfText,
-                                        IsNew = true,
-                                    });
-                                    ChangesWereMade = true;
-                                }
-                            }
-                            else 
-                            {
-                                Logger.Log.Warn("Элемент с именем " + lineOfText + " не загружен, так как имеет слишком большую длину или пустой.  ");
-                            }
+                                Id = lineOfText,
+                                Label = lineOfText,
+                                IsNew = true,
+                            });
+                            ChangesWereMade = true;
                         }
+                    }
+                    else 
+                    {
+                        Logger.Log.Warn("Элемент с именем " + lineOfText + " не загружен, так как имеет слишком большую длину или пустой.  ");
                     }
                 }
             }
