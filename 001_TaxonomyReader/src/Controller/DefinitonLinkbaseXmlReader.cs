@@ -183,8 +183,7 @@ namespace TaxonomyReader.Controller
             // construction.
             if (_needReInit)
                 ReInitMembers();
-            else
-                _needReInit = true;
+            _needReInit = true;
             FillMembers();
             return BuildDefinitionLinkbaseObject();
         }
