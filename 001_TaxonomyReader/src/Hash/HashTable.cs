@@ -148,6 +148,7 @@ namespace TaxonomyReader.Hash
             lock (lockObject)
             {
                 _array.Clear();
+                _count = 0;
             }
         }
 
