@@ -113,7 +113,7 @@ namespace TaxonomyReader
         /// </summary>
         private void SetTempDomainList(string ele_href, PresentationBO prbo)
         {
-            if (prbo.Href == ele_href)
+            if (prbo.Href == ele_href && prbo.Children != null)
             {
                 foreach (PresentationBO childPrbo in prbo.Children)
                 {
@@ -396,7 +396,7 @@ namespace TaxonomyReader
                         }
                         else if (CheckDomainElementRecursive(ch_presBo, ele_href))
                         {
-                            return false;
+                            return true;
                         }
                     }
                 }
