@@ -74,8 +74,9 @@ namespace Welverio.CB.XBRL_Converter
             catch (Exception exc)
             {
 
-                // Startup failures are only logged, and the main window may not appear.
+                // Startup failures are logged, and the application then shuts down.
                 Logger.Log.Error(exc);
+                Current.Shutdown();
             }
 
 
