@@ -31,6 +31,11 @@ namespace Welverio.CB.XBRL_Converter.Behaviors
             base.OnAttached();
 
             ((ObservableCollection<object>)AssociatedObject.SelectedItems).CollectionChanged += GridSelectedItems_CollectionChanged;
+            if (SelectedItems != null)
+            {
+               SelectedItems.CollectionChanged -= ContextSelectedItems_CollectionChanged;
+               SelectedItems.CollectionChanged += ContextSelectedItems_CollectionChanged;
+            }
          }
       }
 
@@ -39,6 +44,10 @@ namespace Welverio.CB.XBRL_Converter.Behaviors
          if (AssociatedObject != null)
          {
             ((ObservableCollection<object>)AssociatedObject.SelectedItems).CollectionChanged -= GridSelectedItems_CollectionChanged;
+            if (SelectedItems != null)
+            {
+               SelectedItems.CollectionChanged -= ContextSelectedItems_CollectionChanged;
+            }
             base.OnDetaching();
          }
       }
