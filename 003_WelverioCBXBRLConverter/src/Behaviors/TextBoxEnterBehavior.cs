@@ -16,12 +16,11 @@ namespace Welverio.CB.XBRL_Converter.Behaviors
               typeof(TextBoxEnterBehavior), new FrameworkPropertyMetadata(null));
 
         /// <summary>
-        /// The metadata default is null, yet the getter casts to bool, so this property must be
-        /// bound or set before it is read.
+        /// The metadata default is false, so an unbound property reads as no report selected.
         /// </summary>
         public static readonly DependencyProperty IsReportSelectedProperty =
             DependencyProperty.Register("IsReportSelected", typeof(bool),
-              typeof(TextBoxEnterBehavior), new FrameworkPropertyMetadata(null));
+              typeof(TextBoxEnterBehavior), new FrameworkPropertyMetadata(false));
 
         public static readonly DependencyProperty FindCommandProperty =
             DependencyProperty.Register("FindCommand", typeof(ICommand),
