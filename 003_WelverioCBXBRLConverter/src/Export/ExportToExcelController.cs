@@ -332,12 +332,14 @@ namespace Welverio.CB.XBRL_Converter.Export
             {
                 result.Result = ExportProcessResultType.Cancel;
                 result.Message = CANCEL_EXPORT_MESSAGE;
+                return result;
             }
 
             if (_inProgress)
             {
                 result.Result = ExportProcessResultType.Error;
                 result.Message = string.Format(ERROR_START_EXPORT_IN_PROGRESS, this.CurrentExportKey);
+                return result;
             }
 
             // The flag is set here and is cleared only by EndExport. ProcessExport refuses rows
@@ -1129,11 +1131,11 @@ namespace Welverio.CB.XBRL_Converter.Export
                 {
                     var stringValue = value.ToString();
 
-                    // String values are written only through the enum map. A value that has no key
-                    // in enumItems, or a null map, yields an empty cell.
+                    // String values are mapped through the enum map. A value that has no key
+                    // in enumItems, or a null map, is written as its original text.
                     var enumVal = enumItems != null && enumItems.ContainsKey(stringValue)
                         ? enumItems[stringValue]
-                        : string.Empty;
+                        : stringValue;
 
                     cell.SetValue(enumVal);
                     break;
