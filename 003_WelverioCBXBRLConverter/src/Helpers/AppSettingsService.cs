@@ -8,7 +8,7 @@ namespace Welverio.CB.XBRL_Converter.Helpers
         {
             get
             {
-                return Properties.Settings.Default.CustomTmpFilterFileName;
+                return Properties.Settings.Default.CustomFilterFileName;
             }
         }
 
