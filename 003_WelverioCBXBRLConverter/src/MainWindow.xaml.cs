@@ -32,6 +32,7 @@ namespace Welverio.CB.XBRL_Converter
         {
             // Column removal is deferred to a ContextIdle tick, so it runs after pending input and
             // layout rather than inside the caller's event.
+            _remColTimer.Tick -= HandleRemColTick;
             _remColTimer.Tick += HandleRemColTick;
             // The index is read only when the tick fires, so a second call before then replaces
             // it.
