@@ -476,7 +476,7 @@ namespace Welverio.CB.XBRL_Converter.Model
                     // Registers the list in the shared store on the first save of a new document.
                     // Because the list instance is shared, axes added later need no new
                     // registration.
-                    if (_needAddCustomFilter && !Builder.CustomTmpFilter.ContainsKey(_documentId))
+                    if (_needAddCustomFilter && !Builder.CustomFilter.ContainsKey(_documentId))
                     {
                         Builder.CustomFilter.Add(_documentId, customFilter);
                         _needAddCustomFilter = false;
@@ -555,14 +555,14 @@ namespace Welverio.CB.XBRL_Converter.Model
 
                 AxisMember child = new AxisMember(source, childDomain)
                 {
-                    Id = element.Id,
+                    Id = element == null ? childDomain.DisplayName : element.Id,
                     Label = (string.IsNullOrEmpty(label) ? childDomain.Domain_Label : label),
                     ParentMember = member
                 };
 
                 if (axisFilter != null)
                 {
-                    child.IsSelected = GetSelected(element.Id, axisFilter);
+                    child.IsSelected = GetSelected(child.Id, axisFilter);
                 }
                 else
                 {
