@@ -250,6 +250,7 @@ namespace Welverio.CB.XBRL_Converter.Model
             // spaces. The file is opened and closed on every entry.
             string fileName = DateTime.Now.ToString() + "  " + logEntry;
             File.AppendAllText(FullNameLog(pref), fileName + Environment.NewLine);
+            _log.Add(fileName);
 
             if (onLogUpdated != null)
             {
