@@ -109,10 +109,14 @@ namespace Tests.Program
  <xbrli:context id=""usd""><xbrli:entity><xbrli:identifier scheme=""http://www.cbr.ru"">1027700000001</xbrli:identifier></xbrli:entity>
   <xbrli:period><xbrli:instant>2020-12-31</xbrli:instant></xbrli:period>
   <xbrli:scenario><xbrldi:explicitMember dimension=""d:CurrencyAxis"">d:Usd</xbrldi:explicitMember></xbrli:scenario></xbrli:context>
+ <xbrli:context id=""rub""><xbrli:entity><xbrli:identifier scheme=""http://www.cbr.ru"">1027700000001</xbrli:identifier></xbrli:entity>
+  <xbrli:period><xbrli:instant>2020-12-31</xbrli:instant></xbrli:period>
+  <xbrli:scenario><xbrldi:explicitMember dimension=""d:CurrencyAxis"">d:Rub</xbrldi:explicitMember></xbrli:scenario></xbrli:context>
  <xbrli:context id=""year""><xbrli:entity><xbrli:identifier scheme=""http://www.cbr.ru"">1027700000001</xbrli:identifier></xbrli:entity>
   <xbrli:period><xbrli:startDate>2020-01-01</xbrli:startDate><xbrli:endDate>2020-12-31</xbrli:endDate></xbrli:period></xbrli:context>
  <xbrli:unit id=""u1""><xbrli:measure>iso4217:RUB</xbrli:measure></xbrli:unit>
  <t:Assets contextRef=""usd"" unitRef=""u1"" decimals=""0"">300</t:Assets>
+ <t:Assets contextRef=""rub"" unitRef=""u1"" decimals=""INF"">40</t:Assets>
  <t:Note contextRef=""year"">Из прошлого отчета</t:Note>
  <t:Missing contextRef=""year"">9</t:Missing>
 </xbrli:xbrl>");
@@ -121,14 +125,15 @@ namespace Tests.Program
 
             Load();
 
-            var assets = Facts.Single(f => f.ElementName == "Assets");
-            Assert.Equal("300", assets.Value);
+            var assets = Facts.Single(f => f.ElementName == "Assets" && f.Value == "300");
             Assert.Equal("iso4217:RUB", assets.Unit.Measure);
             Assert.Equal("0", assets.Decimals);
             Assert.Equal("Usd", assets.Context.Scenario.ExplicitMembers.Single().Value.Name);
             Assert.Equal("Из прошлого отчета", Facts.Single(f => f.ElementName == "Note").Value);
-            Assert.Equal(2, Facts.Count);
-            Assert.Equal("3", log.Single().NumberString);
+            // Decimals "INF" (an exact value) is no number of digits, and the value lands all the same.
+            Assert.Equal("Rub", Facts.Single(f => f.ElementName == "Assets" && f.Value == "40").Context.Scenario.ExplicitMembers.Single().Value.Name);
+            Assert.Equal(3, Facts.Count);
+            Assert.Equal("4", log.Single().NumberString);
         }
 
         [Fact]

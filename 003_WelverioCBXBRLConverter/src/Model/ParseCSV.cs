@@ -253,7 +253,7 @@ namespace Welverio.CB.XBRL_Converter.Model
                     // Read in the fields for the current line
 
                     parser.CommentTokens = new string[] { "#" };
-                    parser.SetDelimiters(new string[] { ",", });
+                    parser.SetDelimiters(DelimiterCSV);
                     parser.HasFieldsEnclosedInQuotes = true;
                     parser.TrimWhiteSpace = false;
 
@@ -366,7 +366,7 @@ namespace Welverio.CB.XBRL_Converter.Model
                     // Read in the fields for the current line
 
                     parser.CommentTokens = new string[] { "#" };
-                    parser.SetDelimiters(new string[] { ",", });
+                    parser.SetDelimiters(DelimiterCSV);
                     parser.HasFieldsEnclosedInQuotes = true;
                     parser.TrimWhiteSpace = false;
 
@@ -549,7 +549,7 @@ namespace Welverio.CB.XBRL_Converter.Model
                     // Read in the fields for the current line
 
                     parser.CommentTokens = new string[] { "#" };
-                    parser.SetDelimiters(new string[] { ",", });
+                    parser.SetDelimiters(DelimiterCSV);
                     parser.HasFieldsEnclosedInQuotes = true;
                     parser.TrimWhiteSpace = false;
 
@@ -820,8 +820,8 @@ namespace Welverio.CB.XBRL_Converter.Model
                         }
                     }
                 }
-                if (!IsFind) {
-                    DateTime _StartDate = new DateTime(InstantDate.Year, 1, 1);
+                DateTime _StartDate = new DateTime(InstantDate.Year, 1, 1);
+                if (!IsFind && !_package.ContextPeriods.Any(p => p.StartDate == _StartDate && p.EndDate == InstantDate)) {
                     string _name = GetNamePeriod(_StartDate, InstantDate);
                     ContextPeriod context = new ContextPeriod() { StartDate = _StartDate, EndDate = InstantDate, Name = _name };
                     _package.ContextPeriods.Add(context);
@@ -897,7 +897,7 @@ namespace Welverio.CB.XBRL_Converter.Model
                     Value = f.Value,
                     KeyPathWithoutDate = _path,
                     Element_URI = f.Metric.Namespace,
-                    IsMemberTyped = (cont != null && cont.Scenario != null && (cont.Scenario.TypedMembers != null && cont.Scenario.TypedMembers.Any() || cont.Entity.Segment != null && cont.Entity.Segment.TypedMembers != null && cont.Entity.Segment.TypedMembers.Any())),
+                    IsMemberTyped = (cont != null && (cont.Scenario != null && cont.Scenario.TypedMembers != null && cont.Scenario.TypedMembers.Any() || cont.Entity.Segment != null && cont.Entity.Segment.TypedMembers != null && cont.Entity.Segment.TypedMembers.Any())),
                     UnitObj = _unit,
                     ScenarioObj=cont.Scenario,
                     SegmentObj=cont.Entity.Segment,
@@ -1528,10 +1528,10 @@ namespace Welverio.CB.XBRL_Converter.Model
                         }
                         Set_Unit:
                         if (fact.ElType != XsdType.EnumerationItemType) {//для всего кроме Перечисления  ( для Перечисления attribute отсутствует in xsd-schema   FormatForVisual)
-                            if (!string.IsNullOrWhiteSpace(v.Decimals)) {
+                            if (!string.IsNullOrWhiteSpace(v.Decimals) && int.TryParse(v.Decimals, out int _decimals)) {
                                 if (_Exist || fact.IsCreate || !fact.IsCreate && _isReLoadValue && (_CreateFor_lineItemBegin | _CreateFor_lineItemEnd)) {
                                     fact.FormatType = FormatTypeEnum.Разрядность;
-                                    fact.FormatValue = Convert.ToInt32(v.Decimals);
+                                    fact.FormatValue = _decimals;
                                 }
 
                             }
