@@ -102,7 +102,7 @@ namespace Welverio.CB.XBRL_Converter.Model
         public void SaveObj()
         {
             string _path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
-                "Config", "ProgrammConfig.xml");
+                "Config", "UnitsFullList.xml");
             XmlSerializer xmlFormat = new XmlSerializer(typeof (listUnits));
             using (Stream fStream = new FileStream(_path, FileMode.Create, FileAccess.Write))
             {
