@@ -50,7 +50,7 @@ namespace Welverio.CB.XBRL_Converter.Services
     public bool TryGet(TaxonomyReader.XsdType type, object inValue, out object returnValue)
     {
       returnValue = null;
-      var isSuccess = true;
+      var isSuccess = false;
       var inString = inValue as String;
       var isString = inString != null;
 
@@ -65,6 +65,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             {
               // An xsd:date keeps no time of day.
               returnValue = date.Date;
+              isSuccess = true;
               break;
             }
 
@@ -109,6 +110,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             if (isDateGiven)
             {
               returnValue = date;
+              isSuccess = true;
               break;
             }
 
@@ -156,6 +158,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             if (isDouble)
             {
               returnValue = temp;
+              isSuccess = true;
               break;
             }
 
@@ -207,6 +210,7 @@ namespace Welverio.CB.XBRL_Converter.Services
         case TaxonomyReader.XsdType.BooleanItemType:
           // Always succeeds; null becomes an empty string.
           returnValue = Convert.ToString(inValue, CultureInfo.InvariantCulture);
+          isSuccess = true;
           break;
 
         case TaxonomyReader.XsdType.Integer:
@@ -217,6 +221,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             if (isLong)
             {
               returnValue = (long)temp;
+              isSuccess = true;
               break;
             }
 
@@ -227,6 +232,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             if (isInt)
             {
               returnValue = (Int32)temp1;
+              isSuccess = true;
               break;
             }
 
