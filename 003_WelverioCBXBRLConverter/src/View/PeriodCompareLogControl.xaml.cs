@@ -66,15 +66,15 @@ namespace Welverio.CB.XBRL_Converter.View {
                 }
                 else
                 {
-                    // Assumes every cell context is a GridViewDataColumn and every value is
-                    // non-null; a different context or a null value throws here.
+                    // Assumes every cell context is a GridViewDataColumn; a different context
+                    // throws here.
                     var column = arg.Context as GridViewDataColumn;
                     // Only columns whose unique name starts with this prefix are typed as numbers.
                     if (column.UniqueName.StartsWith("Значение")){
                         double len;
                         // Parsing uses the invariant culture, so a comma decimal separator does
                         // not count as a decimal point and "1,5" may parse as 15.
-                        var result = double.TryParse(arg.Value.ToString(),
+                        var result = arg.Value != null && double.TryParse(arg.Value.ToString(),
                             NumberStyles.Number,
                             CultureInfo.InvariantCulture,
                             out len);
@@ -102,7 +102,7 @@ namespace Welverio.CB.XBRL_Converter.View {
                             .Contains(column.UniqueName);
                         // Date parsing here follows the current culture, unlike the invariant
                         // parsing used for numbers.
-                        if (!isInExceptionalColumns && DateTime.TryParse(arg.Value.ToString(), out dT))
+                        if (!isInExceptionalColumns && arg.Value != null && DateTime.TryParse(arg.Value.ToString(), out dT))
                         {
                             var parameters = arg.VisualParameters as GridViewExcelMLVisualExportParameters;
                             if (parameters != null) {
@@ -176,7 +176,7 @@ namespace Welverio.CB.XBRL_Converter.View {
                             PeriodCompareGridView.Export(
                                 stream,
                                 new GridViewExportOptions {
-                                    Format = ExportFormat.Csv,
+                                    Format = ExportFormat.ExcelML,
                                     ShowColumnHeaders = true,
                                     ShowColumnFooters = true,
                                     ShowGroupFooters = false
