@@ -507,8 +507,8 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         }
 
         /// <summary>
-        /// async void: there is no catch here, so an exception from SetFilterByData escapes after
-        /// IsBusy is reset in finally.
+        /// async void: an exception from SetFilterByData is logged and shown, and IsBusy is reset
+        /// in finally.
         /// </summary>
         private async void SetByDataExecute()
         {
@@ -518,6 +518,11 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
                 var task = Task.Factory.StartNew(() => _hyperCubeFilter.SetFilterByData());
                 await task;
+            }
+            catch (Exception ex)
+            {
+                Logger.Log.Error("Ошибка при заполнении фильтра по данным: " + ex.Message);
+                MessageBox.Show(String.Format("Произошла ошибка: {0}", ex.Message), "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
