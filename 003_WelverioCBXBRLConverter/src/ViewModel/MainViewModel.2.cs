@@ -898,10 +898,10 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 // cell instead of stopping on the cell's content wrapper.
                 if (e.OldFocus is TextBox)
                 {
-                    // The text box comes from the grid's current cell, not from OldFocus, and is
-                    // taken to exist because OldFocus was a text box.
+                    // The text box comes from the grid's current cell, not from OldFocus, and may
+                    // be absent when OldFocus lay outside that cell.
                     TextBox textBox = ((GridViewDataControl)_radTreeListView).CurrentCell.ChildrenOfType<TextBox>().FirstOrDefault();
-                    if (textBox.CaretIndex == 0 && Keyboard.Modifiers == ModifierKeys.Shift)
+                    if (textBox != null && textBox.CaretIndex == 0 && Keyboard.Modifiers == ModifierKeys.Shift)
                     {
                         RadGridViewCommands.MovePrevious.Execute(null);
                         e.Handled = true;
