@@ -989,7 +989,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 							// Восстановление триггера
 							if (eventTrigger != null && eventTrigger.EventName == "PreviewLostKeyboardFocus")
 							{
-								eventTrigger.Attach(e.Source as RadNumericUpDown);
+								eventTrigger.Attach(e.Source as System.Windows.Controls.Control);
 							}
 						}
 					}
