@@ -101,7 +101,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     var parentModel = ServiceLocator.Current.GetInstance<IMainViewModel>() as MainViewModel;
                     if (parentModel != null && parentModel.Settings != null)
                     {
-                        OgrnValue = parentModel.Settings.OgrnValue;
+                        OgrnValue = parentModel.Package.OgrnValue;
                         PackageName = parentModel.Package.Name;
                         PackageFolderPath = parentModel.Package.PathForPackage;
                         // _entryPointForEditPackage stays set for this view model's lifetime, and
@@ -652,7 +652,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
                         if (CurrentEntryPoint != null)
                         {
-                           this.XsdPointEntryName = Path.Combine(pathVer, CurrentEntryPoint.PathToXsd);
+                           this.XsdPointEntryName = pathVer + CurrentEntryPoint.PathToXsd;
                         }
                     }
                 }
@@ -908,6 +908,10 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                         if (StartDate.Value.Month > 1 && StartDate.Value.Month < 12)
                         {
                             parentModel.Package.IsAdditionalPeriodNeeded = true;
+                            if (parentModel.Package.CurrentAdditionalContextPeriod == null)
+                            {
+                                parentModel.Package.CurrentAdditionalContextPeriod = new ContextPeriod();
+                            }
                             parentModel.Package.CurrentAdditionalContextPeriod.StartDate = new DateTime(StartDate.Value.Year, 1, 1);
                             parentModel.Package.CurrentAdditionalContextPeriod.EndDate = EndDate.Value;
                         }
