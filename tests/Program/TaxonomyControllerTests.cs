@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
+using Ionic.Zip;
 using Welverio.CB.XBRL_Converter.Config;
 using Welverio.CB.XBRL_Converter.Model;
 using Xunit;
@@ -140,6 +141,22 @@ namespace Tests.Program
             var offered = ReadSection().TaxonomyDescriptions.ByVersion(int.Parse(version));
             Assert.False(offered.Complete);
             Assert.False(offered.IsLoaded);
+        }
+
+        [Fact]
+        public void ArchiveWhoseSchemaTheReaderCannotLoadLeavesTheVersionUnloaded()
+        {
+            string archive = MakeArchive();
+            using (var zip = ZipFile.Read(archive))
+            {
+                zip.UpdateEntry("example.com/test/entry.xsd", "<xs:schema");
+                zip.Save();
+            }
+            var controller = new TaxonomyController(WriteConfiguration("http://127.0.0.1/", Installed + Offered));
+
+            Install(controller, archive);
+
+            Assert.False(ReadSection().TaxonomyDescriptions.ByVersion(int.Parse(version)).Complete);
         }
 
         [Fact]

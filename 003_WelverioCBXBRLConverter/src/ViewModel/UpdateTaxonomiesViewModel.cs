@@ -266,7 +266,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             var entryPoint = new HashSet<EntryPoint>();
 
 
-            var dirs = new DirectoryInfo(dirVersionTaxonomyXml);
+            var dirs = Directory.CreateDirectory(dirVersionTaxonomyXml);
             int c = 0;
             foreach (var dir in dirs.GetDirectories())
             {
@@ -331,12 +331,13 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         {
             IsBusy = false;
 
-            var result = e.Result;
+            if (e.Error != null) Logger.Log.Error(e.Error);
+            var result = e.Error != null ? e.Error.Message : e.Result;
             // The worker reports success as an empty string. Any other text is the error to show,
             // and the partly prepared version folder is then removed.
             if ( result.ToString() != "")
             {
-                MessageBox.Show("Ошибка загрузки: \r\n" + e.Result, "Ошибка", MessageBoxButton.OK,
+                MessageBox.Show("Ошибка загрузки: \r\n" + result, "Ошибка", MessageBoxButton.OK,
                     MessageBoxImage.Error);
                 RemoveExtractedFiles();
 
@@ -450,9 +451,10 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     }
                     catch (Exception e)
                     {
-                        // A failure in one entry point is only logged and the loop goes on. The
-                        // overall result is still reported as success.
+                        // A failure in one entry point is logged and reported as the overall
+                        // result.
                         Logger.Log.Error(e);
+                        return baseFilePath + "\r\n" + e.Message;
                     }
                 }
             }
@@ -711,6 +713,9 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             catch (Exception exception)
             {
                 Logger.Log.Error(exception);
+                IsBusy = false;
+                MessageBox.Show("Ошибка загрузки: \r\n" + exception.Message, "Ошибка", MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             }
         }
 
