@@ -437,10 +437,10 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 					foreach (var valCl in AllValues.Values)
 					{
 						// The first value with an instance fact decides. Empty Decimals reads as
-						// 0, and "-3" reads as -3. Any text that is not an integer makes
-						// Convert.ToInt64 throw FormatException.
+						// 0, and "-3" reads as -3. Any text that is not an integer reads as
+						// the stored format value.
 						if (valCl?.FactFromInstance != null)
-							return (string.IsNullOrEmpty(valCl.FactFromInstance.Decimals)) ? 0 : Convert.ToInt64(valCl.FactFromInstance.Decimals, CultureInfo.InvariantCulture);
+							return (string.IsNullOrEmpty(valCl.FactFromInstance.Decimals)) ? 0 : long.TryParse(valCl.FactFromInstance.Decimals, NumberStyles.Integer, CultureInfo.InvariantCulture, out long decimalsValue) ? decimalsValue : _formatValue;
 					}
 				}
 
