@@ -166,9 +166,9 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
             {
                 foreach (var vc in FactsValuesObjects.Where(vc => vc.Value.FactFromInstance == factToRemove).ToList())
                 {
-                    // Clears the context from every other value object that shares it, because the
-                    // removed fact's context may itself have been dropped from the instance.
-                    foreach (var vc1 in FactsValuesObjects.Where(vc1 => vc1.Value.Context == vc.Value.Context).ToList())
+                    // Clears the context from every other value object that shares it, but only when
+                    // the removed fact's context has itself been dropped from the instance.
+                    foreach (var vc1 in FactsValuesObjects.Where(vc1 => vc1.Value.Context == vc.Value.Context && !package.XBRLInstance.Contexts.Contains(vc.Value.Context)).ToList())
                     {
                         vc1.Value.Context = null;
                     }
