@@ -569,7 +569,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                     
                 }
                 var presLink = prFiltered != null ? prFiltered.FirstOrDefault(p => p.PreferredLabelRole != START_LABEL) : null;
-                if (prFiltered == null || presLink != null)
+                if (prFiltered == null || presLink != null || prFiltered.Count == 0)
                 {
                     if (elDef.Element.PeriodType == XsdPeriodType.Instant)
                     {
