@@ -4,18 +4,18 @@
 // why). Each block, and each using line below, is moved unchanged from the file named above it;
 // the comment above a block names the copy that is built instead.
 
-// From MainViewModel.5.cs
+// From MainViewModel.TemplatesFilesAndOpening.cs
 using Welverio.CB.XBRL_Converter.Utils;
 using TaxonomySelector;
 using Extended.Windows.Controls.MessageBox;
 using Welverio.CB.XBRL_Converter.Infrastructure.Dialog;
-// From MainViewModel.8.cs
+// From MainViewModel.ValidationAndFilters.cs
 using Welverio.CB.XBRLConverter;
 using Welverio.CB.XBRLConverter.ViewModel;
 using Welverio.WinForms;
 using Welverio.CB.XBRL_Converter.Converter;
 using WMM.ExcelReports;
-// From MainViewModel.9.cs
+// From MainViewModel.ExcelExportAndSettings.cs
 using Welverio.CB.XBRL_Converter.BusinessRules;
 using Welverio.CB.XBRL_Converter.Import;
 using Welverio.CB.XBRL_Converter.Update;
@@ -24,7 +24,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 {
     public sealed partial class MainViewModel
     {
-        // From MainViewModel.5.cs: GetAsyncTreeViewElements(string, RadTreeListView, string, bool, bool): a tree loader of another product
+        // From MainViewModel.TemplatesFilesAndOpening.cs: GetAsyncTreeViewElements(string, RadTreeListView, string, bool, bool): a tree loader of another product
         // (AsyncPackagesHelper, HypercubModel, DependedMetricModel, window, _objectForLock, SettingInfo.Maximized exist
         // nowhere). It never sets Builder or GridTreeView; the loader built is MainViewModel.Package.cs's.
         /// <summary>
@@ -189,7 +189,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
         }
 
-        // From MainViewModel.6.cs: SavePackageAsync(bool): saves only, through Execute.OnUIThread (exists nowhere); the copy built,
+        // From MainViewModel.PackageOperations.cs: SavePackageAsync(bool): saves only, through Execute.OnUIThread (exists nowhere); the copy built,
         // MainViewModel.Package.cs's, saves and closes as ClosePackageCommandExecute_ needs.
         /// <summary>
         /// Причина : Необходимость сохранения пакета перед закрытием во внешнем методе до появления окна обозревателя XBRL-отчетов ConvertedReports.
@@ -211,7 +211,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             });
         }
 
-        // From MainViewModel.6.cs: ClosePackageCommandExecute_(bool): ignores its flag and runs through Execute.OnUIThread; the copy built is
+        // From MainViewModel.PackageOperations.cs: ClosePackageCommandExecute_(bool): ignores its flag and runs through Execute.OnUIThread; the copy built is
         // MainViewModel.Package.cs's, which closes through its own SavePackageAsync.
         private async Task<bool> ClosePackageCommandExecute_(bool messAboutClosePackage)
         {
@@ -270,7 +270,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             return recept;
         }
 
-        // From MainViewModel.6.cs: SetFilterFromFactDataCommandExecute(): Execute.OnUIThread and Builder.TokenSourceForSearch exist nowhere;
+        // From MainViewModel.PackageOperations.cs: SetFilterFromFactDataCommandExecute(): Execute.OnUIThread and Builder.TokenSourceForSearch exist nowhere;
         // SetFilterFromFactDataCommand runs SetFilterFromFactDataAsync (MainViewModel.Package.cs), whose token Esc cancels.
         private async void SetFilterFromFactDataCommandExecute()
         {
@@ -291,7 +291,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             });
         }
 
-        // From MainViewModel.6.cs: SavePackageCommandExecute(): Execute.OnUIThread exists nowhere; the parameterless copy built is
+        // From MainViewModel.PackageOperations.cs: SavePackageCommandExecute(): Execute.OnUIThread exists nowhere; the parameterless copy built is
         // MainViewModel.Package.cs's, with the busy indicator and the error message.
         private async void SavePackageCommandExecute()
         {
@@ -306,7 +306,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
         // From MainViewModel.Package.cs: FormulaValidationAsync(object): the formula check without AsyncOperationInit, so the token it reads is
         // null, and with ClearLastAssertionsEvaluation, which exists nowhere; ValidateInstanceCommand runs
-        // RunCheckFormulasAsync (MainViewModel.11.cs).
+        // RunCheckFormulasAsync (MainViewModel.AsyncCommands.cs).
         /// <summary>
         /// Earlier assertion results are cleared before validation, so the log shows only this run.
         /// The validation log is built inside the worker task, after the check itself.
@@ -343,9 +343,9 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                         "Проверка завершена", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        // From MainViewModel.8.cs: ValidateInstanceCommandExecute(): another product's check (MessageBoxWindow, HelpAction, MainWindow.IsBusy,
+        // From MainViewModel.ValidationAndFilters.cs: ValidateInstanceCommandExecute(): another product's check (MessageBoxWindow, HelpAction, MainWindow.IsBusy,
         // UnloadableTaxonomyException, TreeViewTaxonomyBuilder.GetAppropriateReportsFromPackage, Package.IsNodeChecked);
-        // ValidateInstanceCommand runs RunCheckFormulasAsync (MainViewModel.11.cs).
+        // ValidateInstanceCommand runs RunCheckFormulasAsync (MainViewModel.AsyncCommands.cs).
         /// <summary>
         /// Выполняет проверку документа (выполнить проверку корректности документа)
         /// </summary>
@@ -443,9 +443,9 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 });
         }
 
-        // From MainViewModel.8.cs: TreeTaxonomyExportToExcelCommandExecute(): another product's "ReportPackage" zip export (MessageBoxWindow,
+        // From MainViewModel.ValidationAndFilters.cs: TreeTaxonomyExportToExcelCommandExecute(): another product's "ReportPackage" zip export (MessageBoxWindow,
         // HelpAction, MainWindow.IsBusy, PackageHandler, Utils, IXBRL, OutXBRLInstance, TaxonomyExportSettings, GetExport*);
-        // TreeTaxonomyExportToExcelCommand runs ExportToExcelExecute (MainViewModel.11.cs).
+        // TreeTaxonomyExportToExcelCommand runs ExportToExcelExecute (MainViewModel.AsyncCommands.cs).
         /// <summary>
         /// Сохраняет таксономию/форму с учетом фильтра + экспортирует данные в excel файл
         /// </summary>
@@ -996,9 +996,9 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
         }
 
-        // From MainViewModel.9.cs: СreateReportingPackegeCommandExecute(): another product's package form (PackageFormInvoker, PackageForm,
+        // From MainViewModel.ExcelExportAndSettings.cs: СreateReportingPackegeCommandExecute(): another product's package form (PackageFormInvoker, PackageForm,
         // ReportingPackage, ValidationResultOfInputData, StatusStringFormer, ChangeWithPackageModel, ResultOfOperation,
-        // SettingInfo members); СreateReportingPackegeCommand runs PackageExecute (MainViewModel.11.cs).
+        // SettingInfo members); СreateReportingPackegeCommand runs PackageExecute (MainViewModel.AsyncCommands.cs).
         #region СreateReportingPackege
 
         /// <summary>
