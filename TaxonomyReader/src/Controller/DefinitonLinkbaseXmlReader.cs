@@ -672,29 +672,29 @@ namespace TaxonomyReader.Controller
         void SetDefinitionArcsSerachKeys(int definitionArcIndex, DefinitionArc definitionArc, int definitionLink_Id)
         {
             int hashCodeGen = HashCodeGenerator.GetHashFromComplex(definitionLink_Id, definitionArc.Type, definitionArc.ArcRole);
-            List<int> definitionLinkIndexes;            
-            if (Keys_DefArcs_DefLinkId_Type_ArcRole.TryGetValue(hashCodeGen, out definitionLinkIndexes))
+            List<int> definitionArcIndexes;            
+            if (Keys_DefArcs_DefLinkId_Type_ArcRole.TryGetValue(hashCodeGen, out definitionArcIndexes))
             {
-                if (!definitionLinkIndexes.Contains(definitionArcIndex))
-                    definitionLinkIndexes.Add(definitionArcIndex);
+                if (!definitionArcIndexes.Contains(definitionArcIndex))
+                    definitionArcIndexes.Add(definitionArcIndex);
             }
             else
                 Keys_DefArcs_DefLinkId_Type_ArcRole.Add(hashCodeGen, new List<int>() { definitionArcIndex });
-            definitionLinkIndexes = null;
+            definitionArcIndexes = null;
             hashCodeGen = HashCodeGenerator.GetHashFromComplex(definitionLink_Id, definitionArc.From, definitionArc.ArcRole);
-            if (Keys_DefArcs_DefLinkId_From_ArcRole.TryGetValue(hashCodeGen, out definitionLinkIndexes))
+            if (Keys_DefArcs_DefLinkId_From_ArcRole.TryGetValue(hashCodeGen, out definitionArcIndexes))
             {
-                if (!definitionLinkIndexes.Contains(definitionArcIndex))
-                    definitionLinkIndexes.Add(definitionArcIndex);
+                if (!definitionArcIndexes.Contains(definitionArcIndex))
+                    definitionArcIndexes.Add(definitionArcIndex);
             }
             else
                 Keys_DefArcs_DefLinkId_From_ArcRole.Add(hashCodeGen, new List<int>() { definitionArcIndex });
-            definitionLinkIndexes = null;
+            definitionArcIndexes = null;
             hashCodeGen = HashCodeGenerator.GetHashFromComplex(definitionLink_Id, definitionArc.ArcRole);
-            if (Keys_DefArcs_DefLinkId_ArcRole.TryGetValue(hashCodeGen, out definitionLinkIndexes))
+            if (Keys_DefArcs_DefLinkId_ArcRole.TryGetValue(hashCodeGen, out definitionArcIndexes))
             {
-                if (!definitionLinkIndexes.Contains(definitionArcIndex))
-                    definitionLinkIndexes.Add(definitionArcIndex);
+                if (!definitionArcIndexes.Contains(definitionArcIndex))
+                    definitionArcIndexes.Add(definitionArcIndex);
             }
             else
                 Keys_DefArcs_DefLinkId_ArcRole.Add(hashCodeGen, new List<int>() { definitionArcIndex });            
@@ -706,11 +706,11 @@ namespace TaxonomyReader.Controller
         void SetDefinitionArcsHasContextElemnt(int definitionArcIndex, int definitionLink_Id)
         {
             int hashCodeGen = HashCodeGenerator.GetHashFromInt(definitionLink_Id);
-            List<int> definitionLinkIndexes;
-            if (Keys_DefArcs_DefLinkId_ContextElement.TryGetValue(hashCodeGen, out definitionLinkIndexes))
+            List<int> definitionArcIndexes;
+            if (Keys_DefArcs_DefLinkId_ContextElement.TryGetValue(hashCodeGen, out definitionArcIndexes))
             {
-                if (!definitionLinkIndexes.Contains(definitionArcIndex))
-                    definitionLinkIndexes.Add(definitionArcIndex);
+                if (!definitionArcIndexes.Contains(definitionArcIndex))
+                    definitionArcIndexes.Add(definitionArcIndex);
             }
             else
                 Keys_DefArcs_DefLinkId_ContextElement.Add(hashCodeGen, new List<int>() { definitionArcIndex });
@@ -723,20 +723,20 @@ namespace TaxonomyReader.Controller
         void SetLocatorsSearchKeys(int locatorIndex, Locator locator, int definitionLink_Id)
         {
             int hashCodeGen = HashCodeGenerator.GetHashFromComplex(definitionLink_Id, locator.Label);
-            List<int> definitionLinkIndexes;            
-            if (Keys_Locs_DefLinkId_Label.TryGetValue(hashCodeGen, out definitionLinkIndexes))
+            List<int> locatorIndexes;            
+            if (Keys_Locs_DefLinkId_Label.TryGetValue(hashCodeGen, out locatorIndexes))
             {
-                if (!definitionLinkIndexes.Contains(locatorIndex))
-                    definitionLinkIndexes.Add(locatorIndex);
+                if (!locatorIndexes.Contains(locatorIndex))
+                    locatorIndexes.Add(locatorIndex);
             }
             else
                 Keys_Locs_DefLinkId_Label.Add(hashCodeGen, new List<int>() { locatorIndex });
-            definitionLinkIndexes = null;
+            locatorIndexes = null;
             hashCodeGen = HashCodeGenerator.GetHashFromInt(definitionLink_Id);
-            if (Keys_Locs_DefLinkId.TryGetValue(hashCodeGen, out definitionLinkIndexes))
+            if (Keys_Locs_DefLinkId.TryGetValue(hashCodeGen, out locatorIndexes))
             {
-                if (!definitionLinkIndexes.Contains(locatorIndex))
-                    definitionLinkIndexes.Add(locatorIndex);
+                if (!locatorIndexes.Contains(locatorIndex))
+                    locatorIndexes.Add(locatorIndex);
             }
             else
                 Keys_Locs_DefLinkId.Add(hashCodeGen, new List<int>() { locatorIndex }); 

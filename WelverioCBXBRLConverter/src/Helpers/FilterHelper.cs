@@ -167,9 +167,9 @@ namespace Welverio.CB.XBRL_Converter.Helpers
             {
                 // This is a rooted path. LoadDefaultFilter combines it with the folder again, and
                 // Path.Combine keeps a rooted second part as is.
-                string filterDirectoryPath = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Config\" + version), fileName);
+                string filterFullPath = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Config\" + version), fileName);
 
-                var epList = LoadDefaultFilter(version, filterDirectoryPath);
+                var epList = LoadDefaultFilter(version, filterFullPath);
                 var ep = epList.Find(l => l.Id == epName);
                 if (ep != null)
                 {
@@ -189,13 +189,13 @@ namespace Welverio.CB.XBRL_Converter.Helpers
             var emptyResult = new SerializableDictionary<string, List<AxisFilter>>();
             try
             {
-                string directoryPath = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Config\" + version), fileName);
+                string filterFullPath = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Config\" + version), fileName);
 
-                if (File.Exists(directoryPath))
+                if (File.Exists(filterFullPath))
                 {
                     XmlSerializer x = new XmlSerializer(typeof(List<EPCustomInfo>));
                     List<EPCustomInfo> epList;
-                    using (FileStream fs = new FileStream(directoryPath, FileMode.Open))
+                    using (FileStream fs = new FileStream(filterFullPath, FileMode.Open))
                     {
                         epList = (List<EPCustomInfo>)x.Deserialize(fs);
                     }
@@ -230,11 +230,11 @@ namespace Welverio.CB.XBRL_Converter.Helpers
             var emptyResult = new List<EPInfo>();
             try
             {
-                string filterDirectoryPath = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Config\" + version), fileName);
-                if (File.Exists(filterDirectoryPath))
+                string filterFullPath = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Config\" + version), fileName);
+                if (File.Exists(filterFullPath))
                 {
                     XmlSerializer x = new XmlSerializer(typeof(List<EPInfo>));
-                    using (FileStream fs = new FileStream(filterDirectoryPath, FileMode.Open))
+                    using (FileStream fs = new FileStream(filterFullPath, FileMode.Open))
                     {
                         return (List<EPInfo>)x.Deserialize(fs);
                     }

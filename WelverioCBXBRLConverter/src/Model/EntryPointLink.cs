@@ -124,7 +124,7 @@ namespace Welverio.CB.XBRL_Converter.Model
 		{
 			//соединяем коллекцию точек входа и типов отчетности по типу отчетности и
 			//выбираем типы отчетности из точек входа по определенному типу НФО
-			IEnumerable<ReportType> RRRR =
+			IEnumerable<ReportType> reportTypes =
 				from typesF in
 					from f3 in _entryPoints where f3.NFOType == nfoType.Id select f3
 				join f2 in this.ReportTypes on typesF.ReportType equals f2.Id
@@ -133,7 +133,7 @@ namespace Welverio.CB.XBRL_Converter.Model
 			List<ReportType> result = new List<ReportType>();
 			// Keeps the first occurrence of each id in entry-point order; for example, entry
 			// points with BFO, NDZR, BFO give BFO, NDZR.
-			foreach (ReportType v in RRRR)
+			foreach (ReportType v in reportTypes)
 			{
 				if (result.Where(f => f.Id == v.Id).Count() == 0)
 					result.Add(new ReportType { Id = v.Id, Name = v.Name });

@@ -145,9 +145,9 @@ namespace Welverio.CB.XBRL_Converter.Model
 
                     // Once a filter list is found for the axis, members missing from it come out
                     // unselected (see GetSelected).
-                    var lstDomainInfo = hyperCubeFilter.customFilter.Find(f => f.Id == axis.Id);
-                    if (lstDomainInfo != null)
-                        axisFilter = lstDomainInfo.Members;
+                    var customAxisFilter = hyperCubeFilter.customFilter.Find(f => f.Id == axis.Id);
+                    if (customAxisFilter != null)
+                        axisFilter = customAxisFilter.Members;
                     else
                     {
                         List<DomainInfo> srcFilter;

@@ -248,9 +248,9 @@ namespace Welverio.CB.XBRL_Converter.Model
         {
             // Each line is prefixed with the current time in the current culture's format and two
             // spaces. The file is opened and closed on every entry.
-            string fileName = DateTime.Now.ToString() + "  " + logEntry;
-            File.AppendAllText(FullNameLog(pref), fileName + Environment.NewLine);
-            _log.Add(fileName);
+            string line = DateTime.Now.ToString() + "  " + logEntry;
+            File.AppendAllText(FullNameLog(pref), line + Environment.NewLine);
+            _log.Add(line);
 
             if (onLogUpdated != null)
             {

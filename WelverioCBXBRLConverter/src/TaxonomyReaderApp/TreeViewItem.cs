@@ -107,7 +107,7 @@ namespace TaxonomyReaderApp
 
         /// <summary>
         /// Доменные элементы, которые были выбраны пользователем как Явные Члены
-        /// Это нужно для реализации пункта Задачи, описанного в методе SelectExplicitMembersForFilteredTreeHavingHyperCubeWithOneExplicitDimensionOnly 
+        /// Это нужно для отбора, описанного в методе SelectExplicitMembersForFilteredTreeHavingHyperCubeWithOneExplicitDimensionOnly 
         /// класса ViewModel.SelectionTreeViewDialogViewModel, файл ViewModel/SelectionTreeViewDialogViewModel.cs
         /// </summary>
         public List<string> AxisesHrefsAlreadyBuilt { get; set; }

@@ -169,10 +169,10 @@ namespace Welverio.CB.XBRL_Converter.View {
      
 
         /// <summary>
-        /// Despite its name this runs on the calling thread, and it returns any failure through the
-        /// out parameter instead of throwing.
+        /// Runs on the calling thread, and returns any failure through the out parameter instead of
+        /// throwing.
         /// </summary>
-        private void AsyncExportToExcel(System.IO.Stream stream, RadGridView grid, out Exception internalException) {
+        private void ExportGridToStream(System.IO.Stream stream, RadGridView grid, out Exception internalException) {
             internalException = null;
             try {
                 //NOTE: We use Export from GridViewDataControl that is base of RadGridView and RadPivotGrid.
@@ -218,10 +218,10 @@ namespace Welverio.CB.XBRL_Converter.View {
                         grid.ElementExporting += ElementExportingHandler;
                         grid.InitializingExcelMLStyles += GridView_InitializingExcelMLStyles;
 
-                        AsyncExportToExcel(stream, grid, out internalException);
+                        ExportGridToStream(stream, grid, out internalException);
 
                         // These lines are skipped if the export throws out of the using block, but
-                        // AsyncExportToExcel catches its own errors, so that path is limited to
+                        // ExportGridToStream catches its own errors, so that path is limited to
                         // OpenFile failing.
                         grid.ElementExporting -= ElementExportingHandler;
                         grid.InitializingExcelMLStyles -= GridView_InitializingExcelMLStyles;

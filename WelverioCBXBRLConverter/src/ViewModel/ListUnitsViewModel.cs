@@ -223,7 +223,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             {
                 // The dialog's DataContext is this instance, which makes the casts below valid and
                 // lets the callbacks close this window.
-                WindowWithButtonHelp windowEditYearsPeriod = new WindowWithButtonHelp
+                WindowWithButtonHelp windowAddUnit = new WindowWithButtonHelp
                 {
                     ShowInTaskbar = true,
                     Topmost = false,
@@ -237,29 +237,29 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     Title = "Добавление единицы измерения"
                 };
 
-                ((System.Windows.Controls.UserControl)windowEditYearsPeriod.Content).HorizontalAlignment = HorizontalAlignment.Stretch;
-                ((System.Windows.Controls.UserControl)windowEditYearsPeriod.Content).VerticalAlignment = VerticalAlignment.Stretch;
+                ((System.Windows.Controls.UserControl)windowAddUnit.Content).HorizontalAlignment = HorizontalAlignment.Stretch;
+                ((System.Windows.Controls.UserControl)windowAddUnit.Content).VerticalAlignment = VerticalAlignment.Stretch;
 
-                ((ListUnitsViewModel)((View.AddUnitInList)windowEditYearsPeriod.Content).DataContext).RejectActionAdd = () =>
+                ((ListUnitsViewModel)((View.AddUnitInList)windowAddUnit.Content).DataContext).RejectActionAdd = () =>
                 {
                     // DialogResult is set before Close so that ShowDialog returns it.
-                    windowEditYearsPeriod.DialogResult = false;
-                    windowEditYearsPeriod.Close();
+                    windowAddUnit.DialogResult = false;
+                    windowAddUnit.Close();
                 };
-                ((ListUnitsViewModel)((View.AddUnitInList)windowEditYearsPeriod.Content).DataContext).SuccessActionAdd = () =>
+                ((ListUnitsViewModel)((View.AddUnitInList)windowAddUnit.Content).DataContext).SuccessActionAdd = () =>
                 {
-                    windowEditYearsPeriod.DialogResult = true;
-                    windowEditYearsPeriod.Close();
+                    windowAddUnit.DialogResult = true;
+                    windowAddUnit.Close();
                 };
 
                 // Owned by the currently active window. If no window is active the owner is null
                 // and the dialog has no owner.
-                windowEditYearsPeriod.Owner = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
-                windowEditYearsPeriod.HelpAction = () => MessageBox.Show("Форма предназначена для добавления новой единицы измерения к списку используемых в системе.\r\n" +
+                windowAddUnit.Owner = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
+                windowAddUnit.HelpAction = () => MessageBox.Show("Форма предназначена для добавления новой единицы измерения к списку используемых в системе.\r\n" +
                                                                                                         "Для добавления следует выбрать единицу измерения из списка и нажать кнопку «Добавить».",
                                                                                                         "Информация", MessageBoxButton.OK, MessageBoxImage.Information);
 
-                if (windowEditYearsPeriod.ShowDialog() == true)
+                if (windowAddUnit.ShowDialog() == true)
                 {
                     // Reached only through OK, so UnitSelectInAdd is set. Cancel or closing the
                     // window leaves the list untouched.

@@ -248,13 +248,13 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                             .ToList();
 
                 List<TreeViewItem> listExceededLeaves = new List<TreeViewItem>();
-                List<TreeViewItem> listNotExceededLeaves = new List<TreeViewItem>();
+                List<TreeViewItem> listZerosTypedDomains = new List<TreeViewItem>();
 
                 ExportToExcelMode exportMode = ExportToExcelMode.Default;
 
                 // The selected reports are split into those whose dimension count exceeds the set
-                // limit and those that do not; both lists are filled by the check and later passed
-                // to the export.
+                // limit and those whose typed domains have no members; both lists are filled by the
+                // check and later passed to the export.
                 if (selectedListForExport != null && selectedListForExport.Count > 0)
                 {
                     //Для выбранных отчетов ищем элементы,
@@ -265,7 +265,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     await ExportCheckBranchesForExceedingMaxCountOfLeaves(
                         selectedListForExport, 
                         listExceededLeaves, 
-                        listNotExceededLeaves,
+                        listZerosTypedDomains,
                         TokenSourceForExportToExcel.Token
                         );
                 }
@@ -360,7 +360,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                     taxonomyExportToExcelControlViewModel.ExportFolderPath,
                     taxonomyExportToExcelControlViewModel.GetRolesForExport(),
                     listExceededLeaves,
-                    listNotExceededLeaves,
+                    listZerosTypedDomains,
                     exportMode,
                     defaultMode,
                     TokenSourceForExportToExcel.Token);
@@ -413,7 +413,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 taxonomyExportToExcelControlViewModel = null;
 
                 listExceededLeaves = null;
-                listNotExceededLeaves = null;
+                listZerosTypedDomains = null;
             }
             catch (Exception e)
             {

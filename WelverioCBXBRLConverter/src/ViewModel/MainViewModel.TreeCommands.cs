@@ -950,12 +950,12 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 							// The PreviewLostKeyboardFocus trigger is detached while the value is
 							// written and focus is moved, so the focus jump below does not run the
 							// lost-focus check on a half-updated value.
-							var precisionRnumericPreviewKeyDownTriggers =
+							var sourceTriggers =
 								Interaction.GetTriggers(e.Source as System.Windows.Controls.Control).ToList();
 
-							for (int i = 0; i < precisionRnumericPreviewKeyDownTriggers.Count; i++)
+							for (int i = 0; i < sourceTriggers.Count; i++)
 							{
-								eventTrigger = (precisionRnumericPreviewKeyDownTriggers[i] as EventTrigger);
+								eventTrigger = (sourceTriggers[i] as EventTrigger);
 
 								if (eventTrigger != null && eventTrigger.EventName == "PreviewLostKeyboardFocus")
 								{

@@ -413,18 +413,18 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                 return;
                             }
                             member.Label = rez.Trim();
-                            HycDimension deletedDimension;
+                            HycDimension changedDimension;
                             // There is one entry per axis Id, holding a copy of the dimension with
                             // no domains. Every rename appends a domain to it, so renaming the
                             // same member twice records two entries.
-                            if (!changedTypedAxisMembersDictionary.TryGetValue(axis.Id, out deletedDimension))
+                            if (!changedTypedAxisMembersDictionary.TryGetValue(axis.Id, out changedDimension))
                             {
-                                deletedDimension = axis.CopyDimensionWithoutDomains(axis.Dimension);
-                                changedTypedAxisMembersDictionary.Add(axis.Id, deletedDimension);
+                                changedDimension = axis.CopyDimensionWithoutDomains(axis.Dimension);
+                                changedTypedAxisMembersDictionary.Add(axis.Id, changedDimension);
                             }
-                            if (deletedDimension.Domains == null)
+                            if (changedDimension.Domains == null)
                             {
-                                deletedDimension.Domains = new List<HycDomain>();
+                                changedDimension.Domains = new List<HycDomain>();
                             }
                             var d = AxisMember.GetNewTypeHycDomain(member.Domain.Domain_Label);
                             d.DisplayName = member.Label;
@@ -432,7 +432,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                             // fixed across repeated renames, while DisplayName carries the latest
                             // label.
                             d.OldName = member.Domain.Domain_Label;
-                            deletedDimension.Domains.Add(d);
+                            changedDimension.Domains.Add(d);
                             ChangesWereMade = true;
                         }
                     }

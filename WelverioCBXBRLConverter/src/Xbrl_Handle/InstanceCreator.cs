@@ -60,7 +60,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 
             // Facts with a null or empty value are collected first, before any removal, so the
             // same list can also clear the matching value objects after the file is written.
-            var everyFactInInstance = package.XBRLInstance.Facts.Where(f => string.IsNullOrEmpty(f.Value)).ToList();
+            var factsWithoutValue = package.XBRLInstance.Facts.Where(f => string.IsNullOrEmpty(f.Value)).ToList();
 
             // The entity is rebuilt when it is missing or when its identifier no longer matches
             // the package OGRN value, so the loop over contexts below copies the current value
@@ -71,7 +71,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
             }
 
 
-            foreach (var fact in everyFactInInstance)// 1. Убрали все факты без значений
+            foreach (var fact in factsWithoutValue)// 1. Убрали все факты без значений
             {
                 var i = package.XBRLInstance.Facts.IndexOf(fact);
                 package.XBRLInstance.Facts.RemoveAt(i);
@@ -147,14 +147,14 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                 var mLoc = package.XBRLInstance.FootNoteLinkObj.Locators.Where(f => mId.Contains(f?.Id)).ToList();
                 // Arcs are selected by locator label rather than by Id, because an arc refers to
                 // its locator through Loc_label.
-                var misc = package.XBRLInstance.FootNoteLinkObj.FootNoteArcs.Where(f => mLoc.Select(f1 => f1?.Label).Contains(f.Loc_label)).ToList();
+                var mArcs = package.XBRLInstance.FootNoteLinkObj.FootNoteArcs.Where(f => mLoc.Select(f1 => f1?.Label).Contains(f.Loc_label)).ToList();
 
                 foreach (var l in mLoc)
                 {
                     package.XBRLInstance.FootNoteLinkObj.Locators.Remove(l);
                 }
 
-                foreach (var a in misc)
+                foreach (var a in mArcs)
                 {
                     package.XBRLInstance.FootNoteLinkObj.FootNoteArcs.Remove(a);
                 }
@@ -162,7 +162,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
 
             package.XBRLInstance.ToFile(filePath);
             // Удалить из словаря фактов-значений (FactValueItems) факты, которые я удалил в модели
-            foreach (var factToRemove in everyFactInInstance)
+            foreach (var factToRemove in factsWithoutValue)
             {
                 foreach (var vc in FactsValuesObjects.Where(vc => vc.Value.FactFromInstance == factToRemove).ToList())
                 {
