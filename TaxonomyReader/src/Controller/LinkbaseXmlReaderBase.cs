@@ -34,7 +34,6 @@ namespace TaxonomyReader.Controller
         /// </summary>
         internal static DataRowView GetRowFromFilter(DataTable dt, string rowFilter, string nameField, string value)
         {
-            DataRowView result = null;
             dt.DefaultView.RowFilter = rowFilter;
             try
             {
@@ -50,7 +49,7 @@ namespace TaxonomyReader.Controller
             {
                 return dt.DefaultView[0];
             }
-            return result;
+            return null;
         }
 
         /// <summary>

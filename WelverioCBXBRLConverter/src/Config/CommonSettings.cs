@@ -193,12 +193,11 @@ namespace Welverio.CB.XBRL_Converter.Config
          hasUnsavedChanges = false;
 
          //Обновление конфигурационных данных
-         var res = true;
          // Refreshing the section makes the next read from ConfigurationManager see the saved file
          // and not the cached copy.
          ConfigurationManager.RefreshSection(controller.Section.SectionInformation.Name);
 
-         return res;
+         return true;
       }
       #endregion
    }

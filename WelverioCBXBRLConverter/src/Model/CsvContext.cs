@@ -48,11 +48,11 @@ namespace Welverio.CB.XBRL_Converter.Model
         string[] tmpP = value.Split(',');
         if (tmpP.Count() > 0)
         {
-          Date1 = Convert.ToDateTime(tmpP[0]) as DateTime?;
+          Date1 = Convert.ToDateTime(tmpP[0]);
         }
         if (tmpP.Count() > 1)
         {
-          Date2 = Convert.ToDateTime(tmpP[1]) as DateTime?;
+          Date2 = Convert.ToDateTime(tmpP[1]);
         }
       }
 

@@ -85,9 +85,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             {
               try
               {
-              // ReSharper disable once RedundantCast.0
-              var temp = (DateTime)Convert.ToDateTime(inValue, CultureInfo.InvariantCulture);
-                returnValue = temp.Date;
+                returnValue = Convert.ToDateTime(inValue, CultureInfo.InvariantCulture).Date;
                 isSuccess = true;
               }
               catch (FormatException)
@@ -220,7 +218,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             long temp = inValue is long ? (long)inValue : 0;
             if (isLong)
             {
-              returnValue = (long)temp;
+              returnValue = temp;
               isSuccess = true;
               break;
             }
@@ -231,7 +229,7 @@ namespace Welverio.CB.XBRL_Converter.Services
             Int32 temp1 = inValue is Int32 ? (Int32)inValue : 0;
             if (isInt)
             {
-              returnValue = (Int32)temp1;
+              returnValue = temp1;
               isSuccess = true;
               break;
             }

@@ -23,11 +23,7 @@ namespace Welverio.CB.XBRL_Converter.View {
             var parent =
                 ExVisualTreeHelper.FindVisualParent<WindowWithButtonHelp>(this);
             if (parent != null) {
-                var parentWindow = parent as WindowWithButtonHelp;
-                if (parentWindow != null)
-                {
-                    parentWindow.Closed += parentWindow_Closed;
-                }
+                parent.Closed += parentWindow_Closed;
             }
         }
 

@@ -252,11 +252,7 @@ namespace Welverio.CB.XBRL_Converter.View {
         {
             // This assumes the selected tab is a TabItem whose content is the busy indicator; any
             // other content gives null and the export runs without one.
-            var busyIndicator = ((TabItem)ValidationPaneGroup.SelectedItem).Content as RadBusyIndicator;
-            if (busyIndicator != null) {
-                    return busyIndicator;
-            }
-            return null;
+            return ((TabItem)ValidationPaneGroup.SelectedItem).Content as RadBusyIndicator;
         }
     }
 }

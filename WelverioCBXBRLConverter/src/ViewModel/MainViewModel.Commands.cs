@@ -900,7 +900,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 {
                     // The text box comes from the grid's current cell, not from OldFocus, and may
                     // be absent when OldFocus lay outside that cell.
-                    TextBox textBox = ((GridViewDataControl)_radTreeListView).CurrentCell.ChildrenOfType<TextBox>().FirstOrDefault();
+                    TextBox textBox = _radTreeListView.CurrentCell.ChildrenOfType<TextBox>().FirstOrDefault();
                     if (textBox != null && textBox.CaretIndex == 0 && Keyboard.Modifiers == ModifierKeys.Shift)
                     {
                         RadGridViewCommands.MovePrevious.Execute(null);

@@ -532,12 +532,11 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                 // Facts whose duration matches the period exactly are deleted
                                 // together with the period.
                                 var factWithSamePeriod = Package.XBRLInstance.Facts.Where(f => f.Context.Period.StartDate == periodDel.StartDate && f.Context.Period.EndDate == periodDel.EndDate);
-                                var instimeFacts = (IEnumerable<Fact>)null;
                                 // Instant facts on the period end date, or on the day before the
                                 // start date, are deleted as well. An instant fact is kept only
                                 // when it is found in the tree and another period still starts the
                                 // next day or ends on that date.
-                                instimeFacts = Package.XBRLInstance.Facts.Where(f => (f.Context.Period.Instant == periodDel.EndDate
+                                var instimeFacts = Package.XBRLInstance.Facts.Where(f => (f.Context.Period.Instant == periodDel.EndDate
                                                                                         || f.Context.Period.Instant == periodDel.StartDate.AddDays(-1))
                                                                                         && ((!Builder.CheckExistanceInTreeWithoutFlag(f, new List<string>(), f.Context.Scenario == null ? ContextElement.Segment : ContextElement.Scenario, false, true, true)
                                                                                             || periodsWithoutCurrent.FirstOrDefault(ff => ff.StartDate.AddDays(-1) == f.Context.Period.Instant) == null)

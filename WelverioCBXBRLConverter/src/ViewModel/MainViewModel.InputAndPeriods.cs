@@ -355,8 +355,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
         /// <param name="e"></param>
         private void TextBox_PreviewText_LostFocus_Execute(KeyboardFocusChangedEventArgs e)
         {
-            var source = e.OriginalSource as PreviewTextBox;
-            var textBox = source;
+            var textBox = e.OriginalSource as PreviewTextBox;
             // A lone "-" left when focus moves is not a number, so the text is cleared.
             if (textBox != null && String.Equals(textBox.Text, "-"))
                 textBox.Text = string.Empty;

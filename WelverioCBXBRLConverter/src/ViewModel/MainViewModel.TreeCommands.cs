@@ -727,7 +727,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 		/// </summary>
 		private void Loaded_WindowExecute(RoutedEventArgs e)
 		{
-			if ((e.OriginalSource as MainWindow) is MainWindow mainWindow)
+			if (e.OriginalSource is MainWindow mainWindow)
 			{
 				MainWindow = mainWindow;
 
@@ -788,7 +788,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 				{
 					var viewItem =
 						(
-							((ContentControl) textBoxParent)
+							textBoxParent
 								?.Content as FrameworkElement
 						)?.DataContext;
 
@@ -843,7 +843,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 				{
 					var viewItem =
 						(
-							((ContentControl) textBoxParent)
+							textBoxParent
 								?.Content as FrameworkElement
 						)?.DataContext;
 

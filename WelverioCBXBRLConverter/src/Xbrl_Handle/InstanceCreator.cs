@@ -89,7 +89,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
             if (!saveInTemp)
             {
                 // Заполнение мер для фактов, которые они и не содержат (заполнить в памяти полностью
-                foreach (var u in package.XBRLInstance.Units.Except(package.XBRLInstance.Facts.Select(f => f.Unit)).ToList().ToList())
+                foreach (var u in package.XBRLInstance.Units.Except(package.XBRLInstance.Facts.Select(f => f.Unit)).ToList())
                 {
                     // The unit list is bound to the UI, so the change is sent to the application
                     // dispatcher instead of running on the calling thread.

@@ -340,7 +340,6 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
         {
             get
             {
-                int elementType = 0;
                 if (ElType == XsdType.ElementType)
                 {
                     return 1;
@@ -371,7 +370,7 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                 {
                     return 6;
                 }
-                return elementType;
+                return 0;
             }
         }
 
