@@ -91,7 +91,7 @@ namespace Welverio.CB.XBRL_Converter.View
                 int y = (int)(mw.Top + mw.Height / 2);
 
                 //перемешение окна OpenFileDialog для попадания этого окна в центр главного окна приложения 
-                SetWindowPos(m_ParentHandle, 0, x, y, rctCood.Right - rctCood.Left, rctCood.Bottom - rctCood.Top + 32, 4);
+                SetWindowPos(m_ParentHandle, 0, x, y, rctCood.Right - rctCood.Left, rctCood.Bottom - rctCood.Top + 32, SWP_NOZORDER);
 
                 //вычисление координат для вставки текста "Кодировка:" на интерфейс OpenFileDialog
                 int dlgItemend = GetDlgItem(m_ParentHandle, 1089);

@@ -168,7 +168,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 // The folder name length the user may enter is whatever is left of 248 characters
                 // after the longest role name and the fixed part of an exported file name. For
                 // example a longest role name of 100 and a fixed part of 40 leave 108.
-                int availableNameLength = 248 - (ExportToExcelController.GetExportRoleNameMaxLength() + ExportToExcelController.FIXED_LENGTH_OF_PART_EXPORTED_FILE_NAME);
+                int availableNameLength = Helpers.DirectoryOperations.MAX_LENGTH_PATH_STRING_TO_DIRECTORY - (ExportToExcelController.GetExportRoleNameMaxLength() + ExportToExcelController.FIXED_LENGTH_OF_PART_EXPORTED_FILE_NAME);
 
                 TaxonomyExportToExcelControlViewModel taxonomyExportToExcelControlViewModel =
                     new TaxonomyExportToExcelControlViewModel(Builder.TreeViewItems, factValuesReports, availableNameLength);
