@@ -282,7 +282,6 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
 
 
-            Directory.CreateDirectory(dirVersionTaxonomyXml);
             var fileName = Path.Combine(dirVersionTaxonomyXml, "entry_point.xml");
             var mySerializer = new XmlSerializer(typeof(HashSet<EntryPoint>));
             using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.Write))
