@@ -974,9 +974,9 @@ namespace TaxonomyReader
                 StopLoadingIfUserCanceled(worker);
                 int calLinkId = Convert.ToInt32(row["calculationLink_id"]);
                 var temp = new CalculationLinkBO { ExtendedLinkRole = row["role"].ToString() };
-                // Takes the first roleRef with a matching roleURI. If the role has no roleRef, the
-                // index [0] throws.
-                temp.Href = dsCalLin.Tables["roleRef"].Select("roleURI='" + temp.ExtendedLinkRole + "'")[0]["href"].ToString();
+                // Takes the first roleRef with a matching roleURI. The standard link role needs no
+                // roleRef, so a role without one keeps a null Href.
+                temp.Href = dsCalLin.Tables["roleRef"]?.Select("roleURI='" + temp.ExtendedLinkRole + "'").FirstOrDefault()?["href"].ToString();
                 _mDtCalArc.DefaultView.RowFilter = "calculationLink_id=" + calLinkId;
                 var fromC = new List<string>();
                 foreach (DataRowView calRow in _mDtCalArc.DefaultView)

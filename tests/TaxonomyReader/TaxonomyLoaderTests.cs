@@ -149,6 +149,19 @@ namespace Tests.TaxonomyReader
         }
 
         [Fact]
+        public void CalculationsInTheStandardLinkRoleNeedNoRoleRef()
+        {
+            string calculationPath = Path.Combine(taxonomyDir, "cal.xml");
+            File.WriteAllText(calculationPath, File.ReadAllText(calculationPath)
+                .Replace("xlink:role=\"http://example.com/role/Balance\"", "xlink:role=\"http://www.xbrl.org/2003/role/link\""));
+
+            CalculationLinkBO link = Load().CalcLink.Single().CalculationLinks.Single();
+
+            Assert.Null(link.Href);
+            Assert.Equal(new[] { "entry.xsd#t_Cash", "entry.xsd#t_Loans" }, link.Calculations.Single().Children.Select(c => c.Element_Href));
+        }
+
+        [Fact]
         public void MalformedLinkbaseGivesTheReadersError()
         {
             string definitionPath = Path.Combine(taxonomyDir, "def.xml");
