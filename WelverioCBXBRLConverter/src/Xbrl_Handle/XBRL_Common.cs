@@ -222,14 +222,14 @@ namespace Welverio.CB.XBRL_Converter.Xbrl_Handle
                     Unit unit = null;
                     switch (FirstParentFact.ElType)
                     {
-                        case XsdType.MonetaryType:
+                        case XsdType.PureType:
                         case XsdType.PercentType:
                         case XsdType.DoubleType:
                         case XsdType.DecimalType:
                         case XsdType.DecimalItemType:
                             unit = ParentModel.Builder.PureUnit;
                             break;
-                        case XsdType.PureType:
+                        case XsdType.MonetaryType:
                         case XsdType.MonetaryItemType:
                         case XsdType.IntegerItemType:
                             unit = ParentModel.Builder.DefaultUnit;
