@@ -128,7 +128,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
                 });
                 // Any exception in the worker surfaces at the await and lands in the catch, which
-                // only clears the busy flag and logs; the user gets no message.
+                // clears the busy flag, logs and tells the user the reason.
                 IsBusy = false;
                 if (msg == "")
                 {
@@ -151,6 +151,11 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             {
                 IsBusy = false;
                 Logger.Log.Error("Ошибка во время создания пакета отчетности.", e);
+                MessageBox.Show(Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive),
+                                    "Причина :\r\n" + e.Message,
+                                    "Ошибка!",
+                                    MessageBoxButton.OK,
+                                    MessageBoxImage.Error);
             }
         }
         #endregion
