@@ -530,7 +530,15 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                 var filePath = "";
                 if ((filePath = inputBox.ShowDialog()) != "")
                 {
-                    ImportTypedMembers(axis, filePath);
+                    try
+                    {
+                        ImportTypedMembers(axis, filePath);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log.Error("Ошибка при импорте членов типизированной оси: " + ex.Message);
+                        MessageBox.Show(ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
         }
