@@ -799,8 +799,8 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                                     : Path.Combine(savingPath, "reports");
 
                         // When taxonomy and instance share a name, the instance is rebuilt from
-                        // the tree and copied next to the package. Otherwise the package saves its
-                        // own files.
+                        // the tree and copied into the package folder. Otherwise the package saves
+                        // its own files.
                         if (Package.TaxonomyNameAndInstanceDocNameAreTheSame)
                         {
                             string instanceXmlPath = Path.Combine(Builder.BufferPath, Package.Name + ".xml");
@@ -811,7 +811,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                                             Builder.FactValueObjects,
                                                             Package.Name);
                             reportInstance.Save(instanceXmlPath);
-                            File.Copy(instanceXmlPath, Package.PathForPackage + Package.Name + ".xml");
+                            File.Copy(instanceXmlPath, Path.Combine(Package.PathForPackage, Package.Name + ".xml"));
                         }
                         else
                         {
