@@ -928,7 +928,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                         {
 
                             {
-                                string baseXsdIRI = Path.Combine(Package.PackageRootDir, Package.XsdPointEntryName);
+                                string baseXsdIRI = Package.PackageRootDir + Package.XsdPointEntryName;
 
                                 InstanceDocument instance = new InstanceDocument(xbrl, resolver, Builder.Loader,
                                                                                 baseXsdIRI, Package.CachedDts);
