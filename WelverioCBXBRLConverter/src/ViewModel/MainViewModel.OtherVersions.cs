@@ -986,6 +986,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
             }
             catch (Exception ex)
             {
+                MainWindow.IsBusy = false;
                 MessageBoxWindow winds =
                         new MessageBoxWindow(new MessageBoxWindowViewModel(
                                                 String.Format(
