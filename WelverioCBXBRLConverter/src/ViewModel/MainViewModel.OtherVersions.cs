@@ -363,10 +363,12 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
 
                     PerformFormulaValidation(out messagesCount, out exInternal);
 
-                    // A new token source is created after validation, so a cancellation requested
-                    // during the run does not carry over into the next operation. For the same
-                    // reason, the IsCancellationRequested check in the dispatcher callback sees
-                    // the new source, which is never cancelled at that point.
+                    // A cancellation requested during the run is read first, so a cancelled run is
+                    // not reported as passed. A new token source is then created, so the
+                    // cancellation does not carry over into the next operation; the
+                    // IsCancellationRequested check in the dispatcher callback sees the new source,
+                    // which is never cancelled at that point.
+                    bool isCancelled = CurentAsyncOperationCancellationTokenSource.IsCancellationRequested;
                     CurentAsyncOperationCancellationTokenSource = new CancellationTokenSource();
 
                     // Invoke blocks the worker until the dialogs close, so the busy flag is
@@ -414,7 +416,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                                 windCauseOfError.ShowDialog();
                             }
                         }
-                        else
+                        else if (!isCancelled)
                         {
                             string descriptionOfConformance = "";
                             var listOfSuitableReports = TreeViewTaxonomyBuilder.GetAppropriateReportsFromPackage();
@@ -427,7 +429,7 @@ namespace Welverio.CB.XBRL_Converter.ViewModel
                             string outMess = string.Format("Контроль выполнен.{0}\r\n" +
                                     "Документ целиком пригоден в качестве отчетности состоящей из следующих отчетов: \r\n{1}", (messagesCount > 0 ? string.Format("\r\nОбнаружены ошибки или предупреждения. Их кол-во: {0}.", messagesCount) : ""), descriptionOfConformance);
                             // The package is marked as checked even when warnings or errors were
-                            // found. Only an exception prevents it.
+                            // found. Only an exception or a cancelled run prevents it.
                             Package.IsNodeChecked = true;
                             MessageBoxWindow wind =
                                 new MessageBoxWindow(new MessageBoxWindowViewModel(outMess, "Результаты проверки", true,
