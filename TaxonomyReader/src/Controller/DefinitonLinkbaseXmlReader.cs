@@ -239,9 +239,10 @@ namespace TaxonomyReader.Controller
                                 }
                                 else// when no hyperCube-dimesion and no dimension-domain
                                 {
-                                    // Builds a cube from domain-member arcs. DefineCube only
-                                    // treats hypercube-dimension arcs as dimensions, because
-                                    // GetDimensions looks up the arc targets as dimensions.
+                                    // Builds a cube from domain-member arcs. GetDimensions takes
+                                    // each arc's target as a dimension, so the cube's dimensions
+                                    // are the members, and the program reads enumeration items
+                                    // from them.
                                     hashCodeGen = HashCodeGenerator.GetHashFromComplex(Id, TYPE_DA_ARC_STRING, ARC_ROLE_DOMAIN_MEMBER_STRING);
                                     defArcIds = CheckDefinitionArcId_TypeArcRole(GetFilteredIds(Keys_DefArcs_DefLinkId_Type_ArcRole, hashCodeGen), Id, TYPE_DA_ARC_STRING, ARC_ROLE_DOMAIN_MEMBER_STRING);
                                     DefineCube(Id, hyperCubes, hyperCube, defArcIds);
